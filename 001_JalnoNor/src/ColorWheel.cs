@@ -36,7 +36,7 @@ public class ColorWheel : MonoBehaviour
         BuildTexture(v);
     }
 
-    public void MoveKnob(float hue, float saturation, float value)
+    public void MoveKnob(float hue, float saturation, float value = 1f)
     {
         float r = Mathf.Clamp01(saturation) * radius;
         // Angle 0 points right. Since UI y grows downward, hue increases clockwise on screen. This

@@ -14,7 +14,7 @@ public static class DestructiveConfirmDialog
         string message,
         string confirmText,
         Action onConfirm,
-        Action onCancel)
+        Action onCancel = null)
     {
         if (appRoot == null)
         {

@@ -256,9 +256,9 @@ public class GhostToolController : MonoBehaviour
         // hit at 5.0, radius 0.25 and band 0.4 gives 5.1. A negative band is treated as zero.
         float surfaceDistance = hit.distance + radius * Mathf.Max(0f, band);
 
-        if (BrushErases()) ghoster.EraseSphere(hit.point, radius, frontFacesOnly: true,
+        if (BrushErases()) ghoster.EraseSphere(hit.point, radius, frontFacingOnly: true,
                                                surfaceDistance: surfaceDistance);
-        else ghoster.MarkSphere(hit.point, radius, frontFacesOnly: true,
+        else ghoster.MarkSphere(hit.point, radius, frontFacingOnly: true,
                                 surfaceDistance: surfaceDistance);
         return true;
     }
@@ -402,9 +402,9 @@ public class GhostToolController : MonoBehaviour
 
         // FULL depth: everything inside the loop, front or back, caves included.
         ghoster.BeginUndoGroup();
-        // frontFacesOnly is false, unlike the brush, so hidden and back-facing faces inside the
+        // frontFacingOnly is false, unlike the brush, so hidden and back-facing faces inside the
         // loop are changed too.
-        ghoster.MarkPolygon(screenPolygon, addMode, frontFacesOnly: false);
+        ghoster.MarkPolygon(screenPolygon, addMode, frontFacingOnly: false);
         ghoster.EndUndoGroup();
         RefreshMenuState();
     }

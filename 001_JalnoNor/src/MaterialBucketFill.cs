@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using JalnoNor.PBR;
+using XDPaint;
 
 /// <summary>
 /// The material brush on a filled surface: ONE click covers every uncovered

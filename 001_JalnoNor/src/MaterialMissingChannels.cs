@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using JalnoNor.PBR;
+using XDPaint;
 
 /// <summary>
 /// Channel COVERAGE for material strokes: a PBR material's sparse channels

@@ -1,5 +1,6 @@
 using UnityEngine;
 using JalnoNor.PBR;
+using XDPaint;
 
 /// <summary>
 /// Rasterizes a photo source map onto a part's paint canvas mapped over the

@@ -118,8 +118,8 @@ public class ModelReloadController : MonoBehaviour
 
         // During the load there are no paint managers yet and no layers to hand over.
         if (appManager.currentState == AppManager.AppState.Loading) return;
-        // The Intro screen has no model to reload onto.
-        if (appManager.currentState == AppManager.AppState.Intro) return;
+        // The empty state has no model to reload onto.
+        if (appManager.currentState == AppManager.AppState.Empty) return;
 
         // Our own reload consumes the pending file.
         if (transferPending) return;

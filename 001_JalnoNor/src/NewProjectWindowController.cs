@@ -689,7 +689,7 @@ public class NewProjectWindowController : MonoBehaviour
     {
         var console = FindObjectOfType<ConsoleWindowController>(true);
         if (console == null) return;
-        console.SetFilter(ConsoleWindowController.LogType.Warning);
+        console.SetFilter(1);
         console.Open();
     }
 

@@ -30,7 +30,7 @@ public class PhotoParamControl
 
     public void SetTarget(PhotoParams p) => target = p;
 
-    public static PhotoParamControl Build(PhotoParamRow row, PhotoParams target, PhotoParamRerunScheduler scheduler, bool deferred, Action onChanged)
+    public static PhotoParamControl Build(PhotoParamRow row, PhotoParams target, PhotoParamRerunScheduler scheduler, bool deferred, Action onChanged = null)
     {
         // Returns null for a null row and for Header and MaskColor rows, so callers must skip a
         // null control rather than add its root.

@@ -206,7 +206,7 @@ public static class ProjectMeshIO
         // A right-handed file gets the right-handed conversion on load, mirroring the X flip
         // applied when writing.
         FastObjImporter.AxisConversion axisConversion = rightHandedObj
-            ? FastObjImporter.AxisConversion.RightHandedOnly
+            ? FastObjImporter.AxisConversion.FlipX
             : FastObjImporter.AxisConversion.None;
         GameObject root = new GameObject(string.IsNullOrEmpty(rootName) ? "RebuiltModel" : rootName);
         int count = 0;

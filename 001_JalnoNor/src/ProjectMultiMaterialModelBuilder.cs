@@ -24,7 +24,7 @@ public static class ProjectMultiMaterialModelBuilder
         }
 
         FastObjImporter.AxisConversion axisConversion = rightHandedObj
-            ? FastObjImporter.AxisConversion.RightHandedOnly
+            ? FastObjImporter.AxisConversion.FlipX
             : FastObjImporter.AxisConversion.None;
         GameObject part = FastObjImporter.Load(objPath, null, false, axisConversion, false);
         if (part == null)

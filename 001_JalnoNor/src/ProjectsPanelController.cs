@@ -412,7 +412,7 @@ public class ProjectsPanelController : MonoBehaviour
     public bool HasSaveableMesh()
     {
         if (appManager == null) return true;
-        return appManager.currentState != AppManager.AppState.Instructions
+        return appManager.currentState != AppManager.AppState.Empty
             && appManager.currentState != AppManager.AppState.Loading;
     }
 

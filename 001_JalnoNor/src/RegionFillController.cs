@@ -956,7 +956,7 @@ public class RegionFillController : MonoBehaviour
         {
             gradientManager.SetStartColor(d.gradStart);
             gradientManager.SetEndColor(d.gradEnd);
-            gradientManager.SetFillMode(d.gradMode == 1 ? GradientManager.FillMode.Radial : GradientManager.FillMode.Linear);
+            gradientManager.SetFillMode(d.gradMode == 1 ? GradientManager.FillMode.Radial : GradientManager.FillMode.Drag);
             gradientManager.SetGradientOn(true);
         }
         else
@@ -2962,7 +2962,7 @@ public class RegionFillController : MonoBehaviour
     bool GradientLinearActive()
     {
         return gradientManager != null && gradientManager.gradientOn
-            && gradientManager.fillMode == GradientManager.FillMode.Linear && HasRegion;
+            && gradientManager.fillMode == GradientManager.FillMode.Drag && HasRegion;
     }
 
     /// <summary>Resolve the live linear axis/extent and radial center/radius.</summary>

@@ -93,7 +93,7 @@ public class RobloxR15Exporter : MonoBehaviour
         {
             HideExcludedLayers(ref hidden);
 
-            Texture2D composite = layeredExporter.GetSubmeshComposite(upperTorso, includeOverlays: false);
+            Texture2D composite = layeredExporter.GetSubmeshComposite(upperTorso, allLayers: false);
             if (composite == null) { Report("Could not composite the UpperTorso texture.", isError: true); return; }
 
             // Point-sample the front face straight from the composite.
@@ -157,7 +157,7 @@ public class RobloxR15Exporter : MonoBehaviour
                 // exports with that area left blank and the report flagged as an error.
                 if (positional < 0) { missing.Add(RobloxR15Map.PartName(part)); continue; }
 
-                Texture2D comp = layeredExporter.GetSubmeshComposite(positional, includeOverlays: false);
+                Texture2D comp = layeredExporter.GetSubmeshComposite(positional, allLayers: false);
                 if (comp == null) { missing.Add(RobloxR15Map.PartName(part)); continue; }
 
                 CopyFaces(comp, dst, width, height, part);
@@ -244,7 +244,7 @@ public class RobloxR15Exporter : MonoBehaviour
         {
             HideExcludedLayers(ref hidden);
 
-            composite = layeredExporter.GetSubmeshComposite(head, includeOverlays: false);
+            composite = layeredExporter.GetSubmeshComposite(head, allLayers: false);
             if (composite == null) { Report("Could not composite the head texture.", isError: true); return; }
 
             exported = RobloxTemplateResampler.FitWithin(composite, maxMarketplaceTexture, downscaleSamples);
@@ -395,7 +395,7 @@ public class RobloxR15Exporter : MonoBehaviour
         Texture2D composite = null, watermarked = null;
         try
         {
-            composite = layeredExporter.GetSubmeshComposite(positionalIndex, includeOverlays: false);
+            composite = layeredExporter.GetSubmeshComposite(positionalIndex, allLayers: false);
             // A null composite reports false so the caller lists the part as textureless instead
             // of throwing.
             if (composite == null) return false;

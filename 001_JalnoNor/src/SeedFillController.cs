@@ -134,7 +134,7 @@ public class SeedFillController : MonoBehaviour
         bool maskAuth = MaskAuthoring();
         // A linear gradient takes the drag path only when no mask is being authored and no
         // material fill is armed; those always use the click path.
-        if (!maskAuth && !MaterialArmed() && gradientManager != null && gradientManager.gradientOn && gradientManager.fillMode == GradientManager.GradientFillMode.Linear)
+        if (!maskAuth && !MaterialArmed() && gradientManager != null && gradientManager.gradientOn && gradientManager.fillMode == GradientManager.FillMode.Drag)
         { UpdateGradientDrag(screenPos, cameraBusy, startInMagic); return; }
         // Any other path cancels a pending drag, e.g. if the gradient is switched off while
         // dragging.

@@ -303,7 +303,7 @@ public class TutorWindowController : MonoBehaviour
             string status = TutorResponse.StatusLine(r.status, r.remaining, true);
             AddAnswerRow(r.answer, status);
             if (!string.IsNullOrEmpty(r.note)) AddStatusRow(r.note);
-            if (history != null) history.Add(question, r.answer, status, fromServer: true);
+            if (history != null) history.Add(question, r.answer, status, online: true);
             return;
         }
         // the hosted answer failed, so the question is answered on this machine instead
@@ -317,7 +317,7 @@ public class TutorWindowController : MonoBehaviour
         // count.
         string kind = string.IsNullOrEmpty(status) ? "Answered offline from the manual." : TutorResponse.StatusLine(status, -1, true);
         AddAnswerRow(answer, kind);
-        if (history != null) history.Add(question, answer, kind, fromServer: false);
+        if (history != null) history.Add(question, answer, kind, online: false);
     }
 
     void SetAsking(bool value)

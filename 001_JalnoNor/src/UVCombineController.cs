@@ -169,8 +169,7 @@ public class UVCombineController : MonoBehaviour
         // polygon sizes let quads and n-gons be written back as polygons instead of triangles.
         bool ok2 = ProjectMeshIO.WriteSubmeshObj(combined, 0, Matrix4x4.identity, saveFile,
                                                  mtlOk ? mtlPath : null, mtlOk ? matName : null,
-                                                 emitPolygons: true,
-                                                 faceSources: baker.combinedPolygonSizes);
+                                                 polygonSizes: baker.combinedPolygonSizes);
         // Logged only when at least one polygon was kept or split; a pure triangle result stays
         // quiet.
         if (ok2 && (ProjectMeshIO.LastPolygonCount > 0 || ProjectMeshIO.LastSplitFaceCount > 0))

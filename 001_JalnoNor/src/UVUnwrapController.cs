@@ -708,7 +708,7 @@ public class UVUnwrapController : MonoBehaviour
                 string matName = !PaintEngine.IsGenericSubmeshName(r.baseName) ? r.baseName
                     : (count == 1 ? name : name + "_" + (i + 1));
                 var part = new ObjExportPart(r.newMesh, 0, r.toRootLocal, matName,
-                                             albedoResolution: r.resolution);
+                                             resolution: r.resolution);
                 part.polygonSizes = r.polygonSizes;   // quads stay quads in the saved file
                 exportParts.Add(part);
             }
@@ -824,7 +824,7 @@ public class UVUnwrapController : MonoBehaviour
                 string matName = !PaintEngine.IsGenericSubmeshName(r.baseName) ? r.baseName
                     : (count == 1 ? name : name + "_" + (i + 1));
                 var part = new ObjExportPart(r.newMesh, 0, r.toRootLocal, matName,
-                                             albedoResolution: r.resolution);
+                                             resolution: r.resolution);
                 part.polygonSizes = r.polygonSizes;
                 exportParts.Add(part);
             }

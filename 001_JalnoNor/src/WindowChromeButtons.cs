@@ -206,7 +206,7 @@ public class WindowResizeGrip
     /// <summary>
     /// Minimums passed here replace the field defaults of 220 by 180.
     /// </summary>
-    public static WindowResizeGrip Attach(VisualElement window, float minWidth, float minHeight, Action onResized)
+    public static WindowResizeGrip Attach(VisualElement window, float minWidth, float minHeight, Action onResized = null)
     {
         WindowResizeGrip g = new WindowResizeGrip
         {

@@ -115,7 +115,7 @@ namespace JalnoNor.Export
     public static class ExportPlanFileList
     {
         public static List<string> Files(ExportPlan plan, LayeredTextureExporter composite,
-                                         PbrExporter pbr, string modelName, List<string> notes)
+                                         PbrExporter pbr, string modelName, List<string> notes = null)
         {
             List<string> files = new List<string>();
             if (notes != null) notes.Clear();
