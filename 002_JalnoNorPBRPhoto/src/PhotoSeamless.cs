@@ -98,12 +98,13 @@ namespace JalnoNor.PBR.Photo
         {
             for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
             {
-                int d = Math.Abs(x - cx);
+                // The seam runs between columns cx - 1 and cx, so both are at distance 0.
+                int d = x < cx ? cx - 1 - x : x - cx;
                 if (d >= f) continue;
                 double a = Falloff(d, f);
-                // Each pixel near the seam blends with its mirror across column cx, wrapped into
+                // Each pixel near the seam blends with its mirror across the seam, wrapped into
                 // range.
-                int xm = (((2 * cx - x) % w) + w) % w;
+                int xm = (((2 * cx - 1 - x) % w) + w) % w;
                 int yp = ((y % h) + h) % h;
                 int i = (y * w + x) * 4, j = (yp * w + xm) * 4;
                 for (int c = 0; c < 3; c++) outImg.data[i + c] = (float)(src.data[i + c] * (1 - a) + src.data[j + c] * a);
@@ -115,10 +116,10 @@ namespace JalnoNor.PBR.Photo
         {
             for (int y = 0; y < h; y++)
             {
-                int d = Math.Abs(y - cy);
+                int d = y < cy ? cy - 1 - y : y - cy;
                 if (d >= f) continue;
                 double a = Falloff(d, f);
-                int yp = (((2 * cy - y) % h) + h) % h;
+                int yp = (((2 * cy - 1 - y) % h) + h) % h;
                 for (int x = 0; x < w; x++)
                 {
                     int xp = ((x % w) + w) % w;
