@@ -251,7 +251,7 @@ public class CS2WeaponWindowController : MonoBehaviour
     void OnGripMove(PointerMoveEvent evt)
     {
         if (!resizing || evt.pointerId != resizePointerId || window == null) return;
-        Vector2 delta = evt.position - resizeStart;
+        Vector2 delta = (Vector2)evt.position - resizeStart;
         // Minimum size is 360 x 440; dragging 100 px left from a 400-wide start gives 300, which
         // is held at 360.
         window.style.width = Mathf.Max(360f, startWidth + delta.x);

@@ -436,7 +436,7 @@ public class IdealTexelRulerOverlay : MonoBehaviour
     void OnPointerMove(PointerMoveEvent e)
     {
         if (grabbed == Grab.None) return;
-        Vector2 delta = e.position - grabStart;
+        Vector2 delta = (Vector2)e.position - grabStart;
         if (grabbed == Grab.Body)
         {
             stickX = grabStartX + delta.x;

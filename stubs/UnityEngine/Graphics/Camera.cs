@@ -116,8 +116,6 @@ namespace UnityEngine
             set => _worldToCamera = value;
         }
 
-        public void ResetWorldToCameraMatrix() => _worldToCamera = null;
-
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         /// <summary>The first enabled camera tagged MainCamera, else the first enabled camera.</summary>

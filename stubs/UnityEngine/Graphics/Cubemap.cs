@@ -24,6 +24,8 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
 
+        internal override PixelLayout Layout => _layout;
+
         private Color[] Face(CubemapFace face) => _faces[Math.Clamp((int)face, 0, 5)];
 
         public Color[] GetPixels(CubemapFace face, int miplevel = 0) => (Color[])Face(face).Clone();

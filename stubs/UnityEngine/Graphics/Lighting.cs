@@ -56,8 +56,8 @@ namespace UnityEngine
         public RenderTexture realtimeTexture { get; set; }
         public Texture texture => mode == ReflectionProbeMode.Realtime ? realtimeTexture : bakedTexture;
 
-        /// <summary>The sky reflection cubemap used when no probe applies (a grey cube).</summary>
-        public static Texture defaultTexture => _default ?? (_default = new Cubemap(16, TextureFormat.RGBA32, false) { name = "DefaultReflection" });
+        /// <summary>The reflection cubemap used when no probe applies (a blank cube: nothing renders the sky).</summary>
+        public static Texture defaultTexture => _default != null ? _default : (_default = new Cubemap(16, TextureFormat.RGBA32, false) { name = "DefaultReflection" });
 
         /// <summary>Starts a (no-op) render and returns its id.</summary>
         public int RenderProbe(RenderTexture targetTexture = null) => ++_renderId;

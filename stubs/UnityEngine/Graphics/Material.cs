@@ -124,7 +124,7 @@ namespace UnityEngine
             {
                 return null;
             }
-            if (!Found.TryGetValue(name, out Shader s) || s is null)
+            if (!Found.TryGetValue(name, out Shader s) || s == null)
             {
                 Found[name] = s = new Shader(name);
             }
@@ -245,8 +245,6 @@ namespace UnityEngine
         public void SetMatrix(int nameID, Matrix4x4 value) => SetMatrix(N(nameID), value);
         public void SetVectorArray(string name, Vector4[] values) => Store.VectorArrays[name] = (Vector4[])values.Clone();
         public void SetVectorArray(int nameID, Vector4[] values) => SetVectorArray(N(nameID), values);
-        public void SetVectorArray(string name, List<Vector4> values) => Store.VectorArrays[name] = values.ToArray();
-        public void SetVectorArray(int nameID, List<Vector4> values) => SetVectorArray(N(nameID), values);
 
         public float GetFloat(string name)
         {
@@ -308,12 +306,6 @@ namespace UnityEngine
 
         public int[] GetTexturePropertyNameIDs() => GetTexturePropertyNames().Select(Shader.PropertyToID).ToArray();
 
-        public void GetTexturePropertyNameIDs(List<int> outNames)
-        {
-            outNames.Clear();
-            outNames.AddRange(GetTexturePropertyNameIDs());
-        }
-
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
@@ -356,8 +348,6 @@ namespace UnityEngine
         public void Clear() => Store.Clear();
         public void SetFloat(string name, float value) => Store.Floats[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(N(nameID), value);
-        public void SetInt(string name, int value) => Store.Floats[name] = value;
-        public void SetInt(int nameID, int value) => SetInt(N(nameID), value);
         public void SetColor(string name, Color value) => Store.SetColor(name, value);
         public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
         public void SetVector(string name, Vector4 value) => Store.SetVector(name, value);
@@ -366,19 +356,14 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
         public void SetMatrix(string name, Matrix4x4 value) => Store.Matrices[name] = value;
         public void SetMatrix(int nameID, Matrix4x4 value) => SetMatrix(N(nameID), value);
-        public void SetVectorArray(string name, Vector4[] values) => Store.VectorArrays[name] = (Vector4[])values.Clone();
         public float GetFloat(string name) => Store.Floats.TryGetValue(name, out float f) ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(N(nameID));
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => Store.TryColor(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
         public Color GetColor(int nameID) => GetColor(N(nameID));
         public Vector4 GetVector(string name) => Store.TryVector(name, out Vector4 v) ? v : default;
         public Vector4 GetVector(int nameID) => GetVector(N(nameID));
         public Texture GetTexture(string name) => Store.Textures.TryGetValue(name, out Texture t) ? t : null;
         public Texture GetTexture(int nameID) => GetTexture(N(nameID));
-        public Matrix4x4 GetMatrix(string name) => Store.Matrices.TryGetValue(name, out Matrix4x4 m) ? m : Matrix4x4.identity;
-        public bool HasProperty(string name) => Store.Has(name);
-        public bool HasProperty(int nameID) => HasProperty(N(nameID));
 
         /// <summary>Copies this block's values into another block (used by renderers to keep a snapshot).</summary>
         internal void CopyTo(MaterialPropertyBlock other) => other.Store.CopyFrom(Store);

@@ -45,25 +45,6 @@ namespace UnityEngine
             set => graphicsFormat = GraphicsFormatUtility.GetGraphicsFormat(value, sRGB);
         }
 
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0)
-        {
-        }
-
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat) : this(width, height, colorFormat, 0)
-        {
-        }
-
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
-            : this(width, height, GraphicsFormatUtility.GetGraphicsFormat(colorFormat, false), depthBufferBits)
-        {
-        }
-
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits, int mipCount)
-            : this(width, height, colorFormat, depthBufferBits)
-        {
-            this.mipCount = mipCount;
-        }
-
         public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
         {
             this.width = width;
@@ -95,10 +76,6 @@ namespace UnityEngine
             base.width = desc.width;
             base.height = desc.height;
             dimension = desc.dimension == TextureDimension.Unknown ? TextureDimension.Tex2D : desc.dimension;
-        }
-
-        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.descriptor)
-        {
         }
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
@@ -173,7 +150,7 @@ namespace UnityEngine
             }
         }
 
-        internal PixelLayout Layout => PixelLayout.Of(format);
+        internal override PixelLayout Layout => PixelLayout.Of(format);
 
         public bool Create()
         {
@@ -200,11 +177,6 @@ namespace UnityEngine
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
         {
             return new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer", antiAliasing = antiAliasing };
-        }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, GraphicsFormat format)
-        {
-            return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
         }
 
         public static void ReleaseTemporary(RenderTexture temp)
@@ -243,12 +215,6 @@ namespace UnityEngine
             Copy(source, dest, new Vector2(1f, 1f), new Vector2(0f, 0f));
         }
 
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass, int destDepthSlice) => Blit(source, dest, mat, pass);
-
-        public static void Blit(Texture source, Material mat) => Blit(source, null, mat, -1);
-
-        public static void Blit(Texture source, Material mat, int pass) => Blit(source, null, mat, pass);
-
         /// <summary>Copies source into dest (null dest is the screen: nothing kept), bilinear-resampled when sizes differ.</summary>
         private static void Copy(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
@@ -279,37 +245,32 @@ namespace UnityEngine
             dest.IncrementUpdate();
         }
 
-        /// <summary>Copies a whole texture into another of the same size (pixels kept).</summary>
+        /// <summary>Copies a whole texture into another of the same size, stored in the destination's format.</summary>
         public static void CopyTexture(Texture src, Texture dst)
         {
             if (src is null || dst is null)
             {
                 return;
             }
+            if (src.width != dst.width || src.height != dst.height)
+            {
+                Debug.LogError("Graphics.CopyTexture called with mismatching texture sizes (src " + src.width + "x" + src.height + " dst " + dst.width + "x" + dst.height + ")");
+                return;
+            }
             Color[] s = src.CpuPixels, d = dst.CpuPixels;
-            if (s != null && d != null)
+            if (s == null || d == null)
             {
-                Array.Copy(s, d, Math.Min(s.Length, d.Length));
+                return;
             }
-        }
-
-        public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
-        {
-            if (srcMip == 0 && dstMip == 0)
+            PixelLayout layout = dst.Layout;
+            for (int i = 0; i < Math.Min(s.Length, d.Length); i++)
             {
-                CopyTexture(src, dst);
+                d[i] = layout.Store(s[i]);
             }
+            dst.IncrementUpdate();
         }
-
-        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
-
-        public static void SetRenderTarget(RenderTexture rt, int mipLevel) => RenderTexture.active = rt;
 
         public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face) => RenderTexture.active = rt;
-
-        public static void SetRenderTarget(RenderBuffer colorBuffer, RenderBuffer depthBuffer) => RenderTexture.active = colorBuffer.owner;
-
-        public static void SetRenderTarget(RenderBuffer colorBuffer, RenderBuffer depthBuffer, int mipLevel) => RenderTexture.active = colorBuffer.owner;
 
         /// <summary>Multiple render targets: the first colour buffer becomes RenderTexture.active.</summary>
         public static void SetRenderTarget(RenderBuffer[] colorBuffers, RenderBuffer depthBuffer)
@@ -325,30 +286,8 @@ namespace UnityEngine
         {
         }
 
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation)
-        {
-        }
-
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation, int materialIndex)
-        {
-        }
-
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0,
             MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true, bool useLightProbes = true)
-        {
-        }
-
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
-            MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows = true, Transform probeAnchor = null)
-        {
-        }
-
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null,
-            int submeshIndex = 0, MaterialPropertyBlock properties = null, bool castShadows = true, bool receiveShadows = true)
-        {
-        }
-
-        public static void DrawTexture(Rect screenRect, Texture texture, Material mat = null)
         {
         }
     }
@@ -356,9 +295,7 @@ namespace UnityEngine
     /// <summary>Immediate-mode drawing: calls are accepted and draw nothing, except Clear which clears the active target.</summary>
     public static class GL
     {
-        public const int TRIANGLES = 4;
         public const int QUADS = 7;
-        public const int LINES = 1;
 
         public static bool sRGBWrite { get; set; }
 
@@ -372,15 +309,37 @@ namespace UnityEngine
             }
         }
 
-        public static void Begin(int mode) { }
-        public static void End() { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void TexCoord2(float x, float y) { }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
+        public static void Begin(int mode)
+        {
+        }
+
+        public static void End()
+        {
+        }
+
+        public static void Vertex3(float x, float y, float z)
+        {
+        }
+
+        public static void TexCoord2(float x, float y)
+        {
+        }
+
+        public static void PushMatrix()
+        {
+        }
+
+        public static void PopMatrix()
+        {
+        }
+
+        public static void LoadOrtho()
+        {
+        }
+
+        public static void LoadPixelMatrix(float left, float right, float bottom, float top)
+        {
+        }
 
         /// <summary>The projection as the GPU would take it (OpenGL-like: unchanged).</summary>
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;

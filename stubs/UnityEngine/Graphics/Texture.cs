@@ -61,6 +61,9 @@ namespace UnityEngine
         /// <summary>Level-0 pixels, row 0 at the bottom, or null when the texture has none on the CPU.</summary>
         internal virtual Color[] CpuPixels => null;
 
+        /// <summary>How this texture stores a colour.</summary>
+        internal virtual PixelLayout Layout => PixelLayout.Of(TextureFormat.RGBA32);
+
         /// <summary>Bilinear sample at normalized uv honouring the wrap modes (clear when no pixels).</summary>
         internal Color SampleBilinear(float u, float v)
         {

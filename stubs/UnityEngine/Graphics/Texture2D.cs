@@ -27,25 +27,10 @@ namespace UnityEngine
             this.linear = linear;
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear, bool createUninitialized)
-            : this(width, height, textureFormat, mipChain, linear)
-        {
-        }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
-            : this(width, height, textureFormat, mipCount != 1, linear)
-        {
-        }
-
         public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
         {
             Init(width, height, GraphicsFormatUtility.GetTextureFormat(format), (flags & TextureCreationFlags.MipChain) != 0);
             linear = !GraphicsFormatUtility.IsSRGBFormat(format);
-        }
-
-        public Texture2D(int width, int height, GraphicsFormat format, int mipCount, TextureCreationFlags flags)
-            : this(width, height, format, mipCount != 1 ? TextureCreationFlags.MipChain : flags)
-        {
         }
 
         private void Init(int w, int h, TextureFormat f, bool mipChain)
@@ -73,14 +58,15 @@ namespace UnityEngine
         public override int mipmapCount => _mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) : 1;
         public override GraphicsFormat graphicsFormat { get => GraphicsFormatUtility.GetGraphicsFormat(_format, !linear); set { } }
         internal override Color[] CpuPixels => _px;
+        internal override PixelLayout Layout => _layout;
 
 
 
         private static Texture2D _white, _black, _normal;
 
-        public static Texture2D whiteTexture => _white ?? (_white = Solid(new Color(1f, 1f, 1f, 1f), "UnityWhite"));
-        public static Texture2D blackTexture => _black ?? (_black = Solid(new Color(0f, 0f, 0f, 0f), "UnityBlack"));
-        public static Texture2D normalTexture => _normal ?? (_normal = Solid(new Color(0.5f, 0.5f, 1f, 0.5f), "UnityNormalMap"));
+        public static Texture2D whiteTexture => _white != null ? _white : (_white = Solid(new Color(1f, 1f, 1f, 1f), "UnityWhite"));
+        public static Texture2D blackTexture => _black != null ? _black : (_black = Solid(new Color(0f, 0f, 0f, 0f), "UnityBlack"));
+        public static Texture2D normalTexture => _normal != null ? _normal : (_normal = Solid(new Color(0.5f, 0.5f, 1f, 0.5f), "UnityNormalMap"));
 
         private static Texture2D Solid(Color c, string name)
         {
@@ -125,33 +111,13 @@ namespace UnityEngine
             return _px[Wrap(y, height, wrapModeV) * width + Wrap(x, width, wrapModeU)];
         }
 
-        public Color GetPixel(int x, int y, int mipLevel)
-        {
-            if (mipLevel == 0)
-            {
-                return GetPixel(x, y);
-            }
-            Color[] m = Mip(mipLevel, out int w, out int h);
-            return m[Wrap(y, h, wrapModeV) * w + Wrap(x, w, wrapModeU)];
-        }
-
         public Color GetPixelBilinear(float u, float v) => SampleBilinear(u, v);
-
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => SampleBilinear(u, v);
 
         public void SetPixel(int x, int y, Color color)
         {
             if (x >= 0 && y >= 0 && x < width && y < height)
             {
                 _px[y * width + x] = _layout.Store(color);
-            }
-        }
-
-        public void SetPixel(int x, int y, Color color, int mipLevel)
-        {
-            if (mipLevel == 0)
-            {
-                SetPixel(x, y, color);
             }
         }
 
@@ -182,8 +148,6 @@ namespace UnityEngine
 
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors, 0);
 
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(0, 0, MipSize(width, miplevel), MipSize(height, miplevel), colors, miplevel);
-
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) => SetPixels(x, y, blockWidth, blockHeight, colors, 0);
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
@@ -210,6 +174,18 @@ namespace UnityEngine
             }
         }
 
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors == null || colors.Length < _px.Length)
+            {
+                throw new ArgumentException("Texture2D.SetPixels32: array size does not match the texture.");
+            }
+            for (int i = 0; i < _px.Length; i++)
+            {
+                _px[i] = _layout.Store(ToColor(colors[i]));
+            }
+        }
+
         public Color32[] GetPixels32() => GetPixels32(0);
 
         public Color32[] GetPixels32(int miplevel)
@@ -223,32 +199,7 @@ namespace UnityEngine
             return res;
         }
 
-        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
-        public void SetPixels32(Color32[] colors, int miplevel)
-        {
-            if (miplevel != 0)
-            {
-                return;
-            }
-            SetPixels32(0, 0, width, height, colors, 0);
-        }
-
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors) => SetPixels32(x, y, blockWidth, blockHeight, colors, 0);
-
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel)
-        {
-            if (colors == null || colors.Length < blockWidth * blockHeight)
-            {
-                throw new ArgumentException("Texture2D.SetPixels32: array size does not match the block.");
-            }
-            var c = new Color[blockWidth * blockHeight];
-            for (int i = 0; i < c.Length; i++)
-            {
-                c[i] = ToColor(colors[i]);
-            }
-            SetPixels(x, y, blockWidth, blockHeight, c, miplevel);
-        }
 
         internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
@@ -292,16 +243,6 @@ namespace UnityEngine
             Init(width, height, format, hasMipMap);
             return true;
         }
-
-        public bool Reinitialize(int width, int height, GraphicsFormat format, bool hasMipMap)
-        {
-            Init(width, height, GraphicsFormatUtility.GetTextureFormat(format), hasMipMap);
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         /// <summary>Copies a rect of RenderTexture.active (bottom-left origin) into this texture at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
