@@ -40,7 +40,8 @@ namespace TriLibCore
         /// <summary>Reads the file and returns the new root (named after the file), parented to parent when given.</summary>
         public static GameObject Build(string path, AssetLoaderOptions options, GameObject parent)
         {
-            GltfModelBuilder builder = new GltfModelBuilder(ModelRoot.Load(path), options);
+            ReadSettings settings = new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.TryFix };
+            GltfModelBuilder builder = new GltfModelBuilder(ModelRoot.Load(path, settings), options);
             GameObject root = new GameObject(Path.GetFileNameWithoutExtension(path));
             if (parent != null)
             {

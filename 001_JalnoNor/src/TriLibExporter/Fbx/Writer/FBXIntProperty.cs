@@ -2,7 +2,7 @@ using System.IO;
 
 namespace TriLibExporter.Fbx.Writer
 {
-    /// <summary>A int property ('I'; 'i' arrays).</summary>
+    /// <summary>An int property ('I'; 'i' arrays).</summary>
     public class FBXIntProperty : IFBXProperty
     {
         public readonly int Value;

@@ -1,0 +1,325 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UIElements;
+using XDPaint;
+
+/// <summary>
+/// The main decal brush. A press on the model starts a stroke; every dab is placed along the
+/// pointer path with DecalSettings (radius, angle, jitter, orientation, tip texture), rendered
+/// through DecalBridge into the manager's stroke scratch and composited over the stroke-start
+/// snapshot of the active layer. With symmetry on, each dab is repeated at the hit of the view ray
+/// mirrored across the symmetry plane. Release commits each touched layer once (one undo step).
+/// </summary>
+public class DecalBrushController : MonoBehaviour
+{
+    [Header("References")]
+    public PaintEngine paintEngine;
+    public LayerManager layerManager;
+    [Tooltip("Renders each dab through PaintIn3D.")]
+    public DecalBridge decalBridge;
+    [Tooltip("Brush settings every dab reads.")]
+    public DecalSettings settings;
+    [Tooltip("View camera; null uses Camera.main.")]
+    public Camera viewCamera;
+    public SymmetrySettings symmetry;
+    public PaintInputBlocker paintInputBlocker;
+    public OrbitCamera orbitCamera;
+    public UIDocument uiDocument;
+    public StrokeDepthLock depthLock;
+    [Tooltip("Lazy-mouse rope; when active the stroke follows its brush point.")]
+    public SmoothFollowBrush followBrush;
+    [Tooltip("Facing-angle cutoff that writes the settings' normal front/fade.")]
+    public BrushAngleCutoff brushAngle;
+    [Tooltip("Island mask that keeps dabs on the connected surface under the hit.")]
+    public SurfaceIslandMask surfaceIsland;
+
+    [Header("State")]
+    public bool brushActive;
+    [Tooltip("Dabs erase the active layer instead of painting.")]
+    public bool eraseMode;
+    [Tooltip("Run the seam fix (dilate) when a stroke is committed.")]
+    public bool autoSeamFix = true;
+    [Tooltip("Dabs wrap the surface under the hit instead of projecting through the model.")]
+    public bool stickToSurface = true;
+    [Tooltip("Mirrored dabs also land on ghosted (hidden) faces.")]
+    public bool mirrorPaintsHidden;
+    [Tooltip("Strokes are buffered per manager and composited, so overlapping dabs do not build up.")]
+    public bool useStrokeBuffer = true;
+    [Tooltip("Another tool draws the hover preview through ShowExternalHoverPreview.")]
+    public bool externalPreviewOwner;
+
+    [Header("Stroke")]
+    [Tooltip("Pen pressure below which no dab is made (0..0.3).")]
+    public float pressureThreshold = 0.04f;
+    [Tooltip("Exponential smoothing of the pointer path (0 = none, 0.9 = heavy).")]
+    public float strokeSmoothing = 0.3f;
+    [Tooltip("Dab spacing as a fraction of the dab diameter.")]
+    public float dabSpacingFraction = 0.25f;
+
+    private class StrokeTarget
+    {
+        public RenderTexture snapshot;
+        public bool first = true;
+    }
+
+    private readonly Dictionary<PaintManager, StrokeTarget> stroke = new Dictionary<PaintManager, StrokeTarget>();
+    private Material compositeMaterial;
+    private bool strokePainting;
+    private Vector2 lastScreen;
+    private Vector2 smoothed;
+    private Vector2 lastDirection = Vector2.up;
+    private float leftover;
+    private bool previewing;
+
+    private Camera Cam() { return viewCamera != null ? viewCamera : Camera.main; }
+
+    /// <summary>True when dabs face the camera; false when they follow the surface normal.</summary>
+    public bool ScreenOriented()
+    {
+        return settings == null || settings.orientation == OrientationMode.Screen;
+    }
+
+    /// <summary>True when the decal box is projected along the surface normal (normal orientation).</summary>
+    public bool DabProjectsAlongNormal()
+    {
+        return !ScreenOriented();
+    }
+
+    private void Update()
+    {
+        bool dormant = paintInputBlocker != null && paintInputBlocker.ToolsDormant;
+        if (!brushActive || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
+        {
+            if (strokePainting) EndStroke();
+            return;
+        }
+        Vector2 raw = followBrush != null && followBrush.IsActive() ? followBrush.brushScreen : PointerInput.Position();
+        bool nav = orbitCamera != null && (orbitCamera.isRotating || orbitCamera.isRecentering || orbitCamera.paintSuppressedByNav);
+        if (PointerInput.WasPressedThisFrame() && !nav && !OverUI(raw))
+        {
+            RevertHoverPreview();
+            BeginStroke(raw);
+            DabAt(raw);
+        }
+        else if (strokePainting && PointerInput.IsPressed())
+        {
+            if (nav) { EndStroke(); return; }
+            smoothed = Vector2.Lerp(smoothed, raw, 1f - Mathf.Clamp(strokeSmoothing, 0f, 0.9f));
+            DabSegment(lastScreen, smoothed);
+        }
+        else if (strokePainting && PointerInput.WasReleasedThisFrame())
+        {
+            DabSegment(lastScreen, raw);
+            EndStroke();
+        }
+    }
+
+    private void BeginStroke(Vector2 start)
+    {
+        strokePainting = true;
+        lastScreen = smoothed = start;
+        leftover = 0f;
+        if (settings != null) settings.RollTileOffset();
+        if (orbitCamera != null) orbitCamera.blockInput = true;
+    }
+
+    private void EndStroke()
+    {
+        foreach (KeyValuePair<PaintManager, StrokeTarget> kv in stroke)
+        {
+            if (kv.Key != null && layerManager != null) layerManager.CommitActiveLayer(kv.Key, autoSeamFix);
+            if (kv.Value.snapshot != null) RenderTexture.ReleaseTemporary(kv.Value.snapshot);
+        }
+        stroke.Clear();
+        strokePainting = false;
+        if (orbitCamera != null) orbitCamera.blockInput = false;
+    }
+
+    /// <summary>Stamps dabs along a screen segment as one committed stroke.</summary>
+    public void StampScreenLine(Vector2 from, Vector2 to)
+    {
+        StampScreenLineByDensity(from, to, 1f);
+    }
+
+    /// <summary>Stamps a segment as one stroke; density multiplies the dab count (2 = twice as close).</summary>
+    public void StampScreenLineByDensity(Vector2 from, Vector2 to, float density)
+    {
+        StampScreenPolyline(new[] { from, to }, density, false);
+    }
+
+    /// <summary>Stamps a screen path as one committed stroke; closed adds the closing segment.</summary>
+    public void StampScreenPolyline(IList<Vector2> path, float density, bool closed)
+    {
+        if (path == null || path.Count == 0 || settings == null || Cam() == null) return;
+        if (strokePainting) EndStroke();
+        float saved = dabSpacingFraction;
+        dabSpacingFraction = saved / Mathf.Max(0.05f, density);
+        BeginStroke(path[0]);
+        DabAt(path[0]);
+        for (int i = 1; i < path.Count; i++) DabSegment(path[i - 1], path[i]);
+        if (closed && path.Count > 2) DabSegment(path[path.Count - 1], path[0]);
+        EndStroke();
+        dabSpacingFraction = saved;
+    }
+
+    /// <summary>Shows a single dab at screenPos on the layer until the next revert (owned by another tool).</summary>
+    public void ShowExternalHoverPreview(Vector2 screenPos)
+    {
+        if (strokePainting || settings == null || Cam() == null) return;
+        RevertHoverPreview();
+        previewing = true;
+        DabAt(screenPos);
+    }
+
+    public void ClearExternalPreview()
+    {
+        RevertHoverPreview();
+    }
+
+    /// <summary>Puts back the layer pixels a hover preview dab covered.</summary>
+    public void RevertHoverPreview()
+    {
+        if (!previewing) return;
+        previewing = false;
+        foreach (KeyValuePair<PaintManager, StrokeTarget> kv in stroke)
+        {
+            RenderTexture layer = layerManager != null ? layerManager.GetActiveLayerRenderTexture(kv.Key) : null;
+            if (layer != null && kv.Value.snapshot != null) Graphics.Blit(kv.Value.snapshot, layer);
+            if (kv.Value.snapshot != null) RenderTexture.ReleaseTemporary(kv.Value.snapshot);
+            if (kv.Key != null && kv.Key.Initialized) kv.Key.Render();
+        }
+        stroke.Clear();
+    }
+
+    private void DabSegment(Vector2 from, Vector2 to)
+    {
+        Vector2 d = to - from;
+        float dist = d.magnitude;
+        if (dist < 0.001f) return;
+        lastDirection = d / dist;
+        float step = Mathf.Max(1f, 2f * ScreenRadiusAt(to) * Mathf.Max(0.01f, dabSpacingFraction));
+        float t = step - leftover;
+        int guard = 0;
+        while (t <= dist && guard++ < 2048)
+        {
+            DabAt(from + lastDirection * t);
+            t += step;
+        }
+        leftover = dist - (t - step);
+        lastScreen = to;
+    }
+
+    private void DabAt(Vector2 screen)
+    {
+        lastScreen = screen;
+        if (PointerInput.StylusMode() && PointerInput.Pressure() < pressureThreshold) return;
+        Ray ray = Cam().ScreenPointToRay(screen);
+        RaycastHit hit;
+        if (!Raycast(ray, out hit)) return;
+        if (!StrokeDepthLock.Gate(depthLock, hit.point, settings.radius)) return;
+        float jitter = settings.rotationJitter > 0f ? Random.Range(-settings.rotationJitter, settings.rotationJitter) : 0f;
+        float follow = settings.followStroke ? Mathf.Atan2(lastDirection.x, lastDirection.y) * Mathf.Rad2Deg : 0f;
+        Quaternion rot = DabRotation(hit.normal, Cam().transform.forward, Cam().transform.up, follow + jitter);
+        PaintDab(hit, rot);
+        Ray mirrored;
+        if (symmetry != null && symmetry.CanMirror() && symmetry.TryMirrorRay(ray, out mirrored) && Raycast(mirrored, out RaycastHit mhit))
+        {
+            Vector3 mup = symmetry.MirrorDirection(Cam().transform.up);
+            PaintDab(mhit, DabRotation(mhit.normal, symmetry.MirrorDirection(Cam().transform.forward), mup, -(follow + jitter)));
+        }
+    }
+
+    private static Quaternion DabRotation(Vector3 normal, Vector3 viewForward, Vector3 viewUp, float extraDeg)
+    {
+        Vector3 forward = viewForward;
+        if (normal.sqrMagnitude > 1e-8f && Vector3.Dot(normal, viewForward) < 0f) forward = -normal;
+        return Quaternion.LookRotation(forward, viewUp) * Quaternion.AngleAxis(extraDeg, Vector3.forward);
+    }
+
+    private bool Raycast(Ray ray, out RaycastHit hit)
+    {
+        bool ok = paintEngine != null
+            ? paintEngine.PaintRaycast(ray, float.PositiveInfinity, OrientationGizmo.PaintRaycastMask(), out hit)
+            : Physics.Raycast(ray, out hit, float.PositiveInfinity, OrientationGizmo.PaintRaycastMask());
+        return ok && hit.collider != null && hit.triangleIndex >= 0;
+    }
+
+    /// <summary>Renders one dab into the hit manager's stroke scratch and composites the stroke onto its layer.</summary>
+    private void PaintDab(RaycastHit hit, Quaternion rotation)
+    {
+        PaintManager pm = ResolvePaintManager(hit);
+        if (pm == null || layerManager == null || decalBridge == null) return;
+        RenderTexture layer = layerManager.GetActiveLayerRenderTexture(pm);
+        if (layer == null) return;
+        StrokeTarget st;
+        if (!stroke.TryGetValue(pm, out st))
+        {
+            st = new StrokeTarget { snapshot = RenderTexture.GetTemporary(layer.descriptor) };
+            Graphics.Blit(layer, st.snapshot);
+            stroke[pm] = st;
+        }
+        RenderTexture scratch = decalBridge.RenderDecal(pm, hit.point, rotation, settings, layer, st.first);
+        st.first = false;
+        if (scratch == null) return;
+        if (compositeMaterial == null)
+        {
+            Shader sh = Shader.Find("Hidden/SMP/DecalStrokeComposite");
+            if (sh == null) return;
+            compositeMaterial = new Material(sh) { hideFlags = HideFlags.HideAndDontSave };
+        }
+        compositeMaterial.SetTexture("_StrokeTex", scratch);
+        compositeMaterial.SetFloat("_Opacity", Mathf.Clamp01(settings.opacity));
+        compositeMaterial.SetFloat("_TargetAlpha", Mathf.Clamp01(settings.targetAlpha));
+        compositeMaterial.SetFloat("_Erase", eraseMode ? 1f : 0f);
+        Graphics.Blit(st.snapshot, layer, compositeMaterial);
+        if (pm.Initialized) pm.Render();
+    }
+
+    private PaintManager ResolvePaintManager(RaycastHit hit)
+    {
+        if (paintEngine == null) return null;
+        GameObject go = hit.collider.gameObject;
+        Mesh mesh = hit.collider is MeshCollider mc ? mc.sharedMesh : null;
+        int submesh = 0;
+        if (mesh != null && mesh.subMeshCount > 1)
+        {
+            int idx = hit.triangleIndex * 3;
+            for (int s = 0; s < mesh.subMeshCount; s++)
+            {
+                UnityEngine.Rendering.SubMeshDescriptor d = mesh.GetSubMesh(s);
+                if (idx >= d.indexStart && idx < d.indexStart + d.indexCount) { submesh = s; break; }
+            }
+        }
+        PaintManager any = null;
+        foreach (PaintManager pm in paintEngine.activePaintManagers)
+        {
+            if (pm == null || !pm.Initialized || pm.gameObject != go) continue;
+            if (pm.SubMesh == submesh) { any = pm; break; }
+            if (any == null) any = pm;
+        }
+        return any != null && !paintEngine.IsPaintBlocked(any) ? any : null;
+    }
+
+    private float ScreenRadiusAt(Vector2 screen)
+    {
+        Camera cam = Cam();
+        RaycastHit hit;
+        if (settings == null || !Raycast(cam.ScreenPointToRay(screen), out hit)) return 8f;
+        Vector3 c = cam.WorldToScreenPoint(hit.point);
+        Vector3 e = cam.WorldToScreenPoint(hit.point + cam.transform.right * settings.radius);
+        return Mathf.Max(1f, Vector2.Distance(c, e));
+    }
+
+    private bool OverUI(Vector2 screen)
+    {
+        if (uiDocument == null || uiDocument.rootVisualElement == null || uiDocument.rootVisualElement.panel == null) return false;
+        IPanel panel = uiDocument.rootVisualElement.panel;
+        return panel.Pick(RuntimePanelUtils.ScreenToPanel(panel, new Vector2(screen.x, Screen.height - screen.y))) != null;
+    }
+
+    private void OnDisable()
+    {
+        RevertHoverPreview();
+        if (strokePainting) EndStroke();
+    }
+}

@@ -1,0 +1,7 @@
+/// <summary>Which input a viewport gate blocks: camera navigation, painting, or both.</summary>
+public enum ViewportGateScope
+{
+    Camera,
+    Paint,
+    Both,
+}
