@@ -42,7 +42,7 @@ public static class MeshGroupObjWriter
             if (remap.ContainsKey(v)) continue;
             remap[v] = remap.Count + 1;
             Vector3 p = toRootLocal.MultiplyPoint3x4(verts[v]);
-            sb.AppendFormat(ci, "v {0:0.######} {1:0.######} {2:0.######}\n", -p.x, p.y, p.z);
+            sb.AppendFormat(ci, "v {0:0.######} {1:0.######} {2:0.######}\n", 0f - p.x, p.y, p.z);
         }
         if (hasUv) foreach (KeyValuePair<int, int> kv in remap) sb.AppendFormat(ci, "vt {0:0.######} {1:0.######}\n", uvs[kv.Key].x, uvs[kv.Key].y);
         if (hasN)
@@ -50,7 +50,7 @@ public static class MeshGroupObjWriter
             foreach (KeyValuePair<int, int> kv in remap)
             {
                 Vector3 n = normalM.MultiplyVector(normals[kv.Key]).normalized;
-                sb.AppendFormat(ci, "vn {0:0.######} {1:0.######} {2:0.######}\n", -n.x, n.y, n.z);
+                sb.AppendFormat(ci, "vn {0:0.######} {1:0.######} {2:0.######}\n", 0f - n.x, n.y, n.z);
             }
         }
         sb.Append("usemtl ").Append(baseName).Append("\ns off\n");

@@ -16,8 +16,9 @@ public static class ObjFaceLines
         int converted = 0;
 
         // With no polygon sizes the mesh counts as triangulated and the rebuild is skipped.
+        int[] outSizes = null;
         int[] preserved = sizes != null
-            ? PolygonRebuilder.Rebuild(tris, sizes, out var outSizes, out splitFaces)
+            ? PolygonRebuilder.Rebuild(tris, sizes, out outSizes, out splitFaces)
             : null;
         // A null result means the rebuild gave up, so the raw triangles are written instead.
         if (preserved == null)

@@ -30,6 +30,7 @@ public class StampManager : MonoBehaviour
 
     // Original colour pixels of stamps turned into luminance masks, so they can be restored.
     private readonly Dictionary<Texture2D, Color32[]> colorOriginals = new Dictionary<Texture2D, Color32[]>();
+    private readonly Dictionary<Texture2D, bool> colorOriginalPreserve = new Dictionary<Texture2D, bool>();
     private Texture2D liveTip;
 
     /// <summary>Builds the built-in tips (soft round, hard round, square, speckle) when the library is empty.</summary>
@@ -145,6 +146,7 @@ public class StampManager : MonoBehaviour
         Texture2D t = stampTextures[index];
         Color32[] px = t.GetPixels32();
         colorOriginals[t] = (Color32[])px.Clone();
+        colorOriginalPreserve[t] = stampPreserveColor[index];
         for (int i = 0; i < px.Length; i++)
         {
             float l = (0.2126f * px[i].r + 0.7152f * px[i].g + 0.0722f * px[i].b) / 255f;
@@ -165,7 +167,8 @@ public class StampManager : MonoBehaviour
         t.SetPixels32(colorOriginals[t]);
         t.Apply();
         colorOriginals.Remove(t);
-        stampPreserveColor[index] = true;
+        stampPreserveColor[index] = colorOriginalPreserve[t];
+        colorOriginalPreserve.Remove(t);
         ApplyToSettings();
         return true;
     }

@@ -44,6 +44,9 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
+        /// <summary>Editor static flag; kept, nothing batches.</summary>
+        public bool isStatic { get; set; }
+
         public bool activeSelf => activeSelfValue;
 
         public bool activeInHierarchy
