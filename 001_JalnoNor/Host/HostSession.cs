@@ -86,9 +86,7 @@ namespace JalnoNor.Host
                     StandaloneFileBrowser.QueueAnswer(SplitPaths(rest));
                     return true;
                 case "drop":
-                    SplitPaths(rest);
-                    Output.WriteLine("[Host] drop is unavailable: no drag-and-drop receiver in this build yet");
-                    return false;
+                    return CWDragDropReceiver.Deliver(SplitPaths(rest));
                 case "frames":
                     EngineLoop.RunFrames(int.Parse(rest, CultureInfo.InvariantCulture));
                     return true;

@@ -12,6 +12,8 @@ namespace UnityEngine.UIElements
     /// <summary>Settings shared by the documents of one panel.</summary>
     public class PanelSettings : ScriptableObject
     {
+        /// <summary>Scale of the panel's UI; kept, nothing is drawn.</summary>
+        public float scale = 1f;
     }
 
     /// <summary>Shows a visual tree asset in a runtime panel; rootVisualElement holds the cloned tree.</summary>

@@ -1,0 +1,7 @@
+/// <summary>Which background a reference window keys out to transparent.</summary>
+public enum ReferenceKeyMode
+{
+    Off,
+    White,
+    Black
+}
