@@ -53,6 +53,7 @@ public class CS2WeaponCatalog : MonoBehaviour
 
     public CS2Weapon[] ToArray()
     {
+        Initialize();
         return weapons.ToArray();
     }
 

@@ -3,6 +3,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UIElements;
+using MeasureMode = UnityEngine.UIElements.VisualElement.MeasureMode;
 
 /// <summary>
 /// Floating-labels mode: while the pointer is over the left dock, a chip

@@ -257,9 +257,9 @@ public class GhostToolController : MonoBehaviour
         float surfaceDistance = hit.distance + radius * Mathf.Max(0f, band);
 
         if (BrushErases()) ghoster.EraseSphere(hit.point, radius, frontFacingOnly: true,
-                                               surfaceDistance: surfaceDistance);
+                                               maxCameraDist: surfaceDistance);
         else ghoster.MarkSphere(hit.point, radius, frontFacingOnly: true,
-                                surfaceDistance: surfaceDistance);
+                                maxCameraDist: surfaceDistance);
         return true;
     }
 

@@ -4,7 +4,6 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.UIElements;
 using TriLibCore.SFB;
-using JalnoNor.TriLib;
 
 /// <summary>
 /// The Head In A Jar panel, drawn in the same UIToolkit layer as every other window: a 330 px

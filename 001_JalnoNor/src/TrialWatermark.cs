@@ -9,12 +9,9 @@ public class TrialWatermark : MonoBehaviour
     [Tooltip("Says whether this copy is registered.")]
     public RegistrationManager registration;
 
-    [Tooltip("Text of the mark, repeated across the image.")]
-    public string text = "JALNONOR TRIAL";
-
-    [Tooltip("How strongly the mark shows, 0..1.")]
-    [Range(0f, 1f)]
-    public float strength = 0.45f;
+    // Fixed on purpose: the mark has no setting that could turn it down or off.
+    private const string text = "JALNONOR TRIAL";
+    private const float strength = 0.45f;
 
     // 5x7 glyphs, one row of 5 bits per byte, top row first.
     private static readonly string Letters = "JALNORTI";
