@@ -105,9 +105,9 @@ public class GrassExporter : MonoBehaviour
         sb.AppendLine("mtllib " + mtlName);
         sb.AppendLine("o " + materialName);
         foreach (Vector3 p in v)
-            sb.AppendLine(string.Format(ci, "v {0:0.######} {1:0.######} {2:0.######}", -p.x * scale, p.y * scale, p.z * scale));
+            sb.AppendLine(string.Format(ci, "v {0:0.######} {1:0.######} {2:0.######}", (0f - p.x) * scale + 0f, p.y * scale + 0f, p.z * scale + 0f));
         if (hasUv) foreach (Vector2 t in uv) sb.AppendLine(string.Format(ci, "vt {0:0.######} {1:0.######}", t.x, t.y));
-        if (hasN) foreach (Vector3 q in n) sb.AppendLine(string.Format(ci, "vn {0:0.####} {1:0.####} {2:0.####}", -q.x, q.y, q.z));
+        if (hasN) foreach (Vector3 q in n) sb.AppendLine(string.Format(ci, "vn {0:0.####} {1:0.####} {2:0.####}", 0f - q.x, q.y + 0f, q.z + 0f));
         sb.AppendLine("usemtl " + materialName);
         for (int i = 0; i + 2 < tris.Length; i += 3)
             sb.AppendLine("f " + Corner(tris[i] + 1, hasUv, hasN) + " " + Corner(tris[i + 2] + 1, hasUv, hasN) + " " + Corner(tris[i + 1] + 1, hasUv, hasN));

@@ -3,7 +3,8 @@ using UnityEngine;
 /// <summary>
 /// Turns a flat head photo into the label strip that, wrapped round the jar, shows the photo
 /// undistorted from the front: each strip pixel (an angle round the wall and a height) is traced
-/// to the flat picture plane through the jar's axis and takes the photo colour found there.
+/// from the viewer's eye (perspective from the viewing distance, optionally through the glass) to
+/// the flat picture plane through the jar's axis and takes the photo colour found there.
 /// </summary>
 public static class HeadJarWrapSolver
 {
@@ -14,13 +15,13 @@ public static class HeadJarWrapSolver
     {
         /// <summary>Width of the photo as it should appear in the jar, in millimetres.</summary>
         public float photoWidthMm = 80f;
-        /// <summary>Viewer's distance from the jar's axis, in millimetres.</summary>
+        /// <summary>Viewer's distance from the jar's axis, in millimetres; 0 means infinitely far (the flat stretch).</summary>
         public float viewDistanceMm = 1000f;
         /// <summary>Eye height above the middle of the label, in millimetres.</summary>
         public float eyeHeightOffsetMm = 150f;
         /// <summary>Flip left-right, for printing on film that goes inside the jar facing in.</summary>
         public bool mirrorForInwardPrint = true;
-        /// <summary>Trace with perspective from the viewing distance; off traces straight on (as from far away).</summary>
+        /// <summary>Bend the view through the glass wall (see <see cref="HeadJarOptics"/>).</summary>
         public bool useWallOptics;
     }
 
@@ -31,26 +32,36 @@ public static class HeadJarWrapSolver
         int w = Mathf.Clamp(Mathf.RoundToInt(jar.ArcLengthMm * PixelsPerMm), 8, 8192);
         int h = Mathf.Clamp(Mathf.RoundToInt(jar.usableHeightMm * PixelsPerMm), 8, 8192);
         float r = jar.RadiusMm;
-        float d = Mathf.Max(s.viewDistanceMm, r * 1.5f);
+        float d = HeadJarOptics.Distance(s.viewDistanceMm, r);
+        HeadJarOptics.Map glass = s.useWallOptics ? HeadJarOptics.Solve(jar, s.viewDistanceMm, 361) : null;
         float photoW = Mathf.Max(1f, s.photoWidthMm);
         float photoH = photoW * photo.height / photo.width;
         float arc = jar.labelArcDegrees * Mathf.Deg2Rad;
+        float eye = s.viewDistanceMm > 0f ? s.eyeHeightOffsetMm : 0f;
         Color32[] src = photo.GetPixels32();
         Color32[] dst = new Color32[w * h];
 
         for (int x = 0; x < w; x++)
         {
             float t = ((x + 0.5f) / w - 0.5f) * arc;
-            if (Mathf.Cos(t) <= (s.useWallOptics ? r / d : 0f)) continue;
-            float px = s.useWallOptics ? HeadJarOptics.ProjectX(r, d, t) : r * Mathf.Sin(t);
-            float scale = s.useWallOptics ? HeadJarOptics.DepthScale(r, d, t) : 1f;
+            float px;
+            if (glass != null)
+            {
+                px = glass.ApparentX(t * Mathf.Rad2Deg);
+                if (float.IsNaN(px)) continue;
+            }
+            else
+            {
+                if (Mathf.Cos(t) <= r / d) continue;
+                px = HeadJarOptics.ProjectX(r, d, t);
+            }
+            float scale = HeadJarOptics.DepthScale(r, d, t);
             float u = px / photoW + 0.5f;
             if (s.mirrorForInwardPrint) u = 1f - u;
             if (u < 0f || u >= 1f) continue;
             for (int y = 0; y < h; y++)
             {
                 float wallY = ((y + 0.5f) / h - 0.5f) * jar.usableHeightMm;
-                float eye = s.useWallOptics ? s.eyeHeightOffsetMm : 0f;
                 float py = eye + (wallY - eye) * scale;
                 float v = py / photoH + 0.5f;
                 if (v < 0f || v >= 1f) continue;

@@ -19,7 +19,6 @@ public class ImportHeightRulerController : MonoBehaviour
     public Color color = new Color(0.98f, 0.86f, 0.25f, 1f);
 
     GameObject model;
-    float authoredHeight;
     VisualElement rule;
     Label caption;
     float countdownStart = -1f;
@@ -28,7 +27,6 @@ public class ImportHeightRulerController : MonoBehaviour
     public void Show(GameObject target, float importedHeight)
     {
         model = target;
-        authoredHeight = importedHeight;
         countdownStart = -1f;
         if (!Build() || model == null || !(importedHeight > 0f))
         {

@@ -146,7 +146,7 @@ public class LowPolyMeshBuilder : MonoBehaviour
     }
 
     /// <summary>The loop without the points where it turns less than angleDegrees.</summary>
-    public static List<Vector3> Simplify(List<Vector3> loop, float angleDegrees)
+    private static List<Vector3> Simplify(List<Vector3> loop, float angleDegrees)
     {
         var ring = new List<Vector3>(loop);
         float cos = Mathf.Cos(angleDegrees * Mathf.Deg2Rad);
@@ -161,7 +161,7 @@ public class LowPolyMeshBuilder : MonoBehaviour
     }
 
     /// <summary>Ear-clips the ring in the plane of normal into triangles; false if it crosses itself.</summary>
-    public static bool Triangulate(List<Vector3> ring, Vector3 normal, List<int> triangles)
+    private static bool Triangulate(List<Vector3> ring, Vector3 normal, List<int> triangles)
     {
         triangles.Clear();
         if (ring.Count < 3) return false;

@@ -120,7 +120,7 @@ public class MeshAdjacency
         float extent = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
         if (extent <= 1e-6f) extent = 1f;
         float invCell = 1f / (extent * 1e-5f);
-        var welder = new Dictionary<long, int>(verts.Length);
+        var welder = new Dictionary<(long, long, long), int>(verts.Length);
         var ids = new int[verts.Length];
         count = 0;
         for (int i = 0; i < verts.Length; i++)
@@ -129,7 +129,7 @@ public class MeshAdjacency
             long qx = (long)Mathf.Round(v.x * invCell);
             long qy = (long)Mathf.Round(v.y * invCell);
             long qz = (long)Mathf.Round(v.z * invCell);
-            long key = qx * 73856093L ^ qy * 19349663L ^ qz * 83492791L;
+            var key = (qx, qy, qz);
             if (!welder.TryGetValue(key, out int id)) welder.Add(key, id = count++);
             ids[i] = id;
         }

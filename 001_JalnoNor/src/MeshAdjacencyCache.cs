@@ -23,8 +23,10 @@ public class MeshAdjacencyCache : MonoBehaviour
             rejectCount++;
             return null;
         }
+        long indices = 0;
+        for (int s = 0; s < mesh.subMeshCount; s++) if (mesh.GetTopology(s) == MeshTopology.Triangles) indices += mesh.GetIndexCount(s);
         if (byMesh.TryGetValue(mesh, out MeshAdjacency cached) && cached.vertices.Length == mesh.vertexCount
-            && cached.triangles.Length == mesh.triangles.Length)
+            && cached.triangles.Length == indices)
         {
             return cached;
         }

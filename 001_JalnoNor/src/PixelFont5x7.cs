@@ -23,8 +23,6 @@ public static class PixelFont5x7
         return Glyphs.TryGetValue(c, out string[] rows) ? rows : null;
     }
 
-    static readonly Dictionary<char, string[]> Glyphs = Build();
-
     // Each entry is a character followed by its seven rows.
     static readonly string[] Table =
     {
@@ -121,6 +119,9 @@ public static class PixelFont5x7
         "~", ".....", ".....", ".#...", "#.#.#", "...#.", ".....", ".....",
         "$", "..#..", ".####", "#.#..", ".###.", "..#.#", "####.", "..#..",
     };
+
+    // Declared after Table so Table is filled first.
+    static readonly Dictionary<char, string[]> Glyphs = Build();
 
     static Dictionary<char, string[]> Build()
     {

@@ -13,9 +13,6 @@ public class PolygonEdgeSet
     /// <summary>Polygons counted with CountPolygon.</summary>
     public int polygonCount { get; private set; }
 
-    /// <summary>Number of submeshes with an edge list.</summary>
-    public int submeshCount => submeshEdges.Count;
-
     /// <summary>Grows the per-submesh lists to at least count.</summary>
     public void EnsureSubmeshCount(int count)
     {

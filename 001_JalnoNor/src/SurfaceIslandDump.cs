@@ -583,7 +583,7 @@ public class SurfaceIslandDump : MonoBehaviour
 		// same grid point.
 		float invCell = 1f / (extent * 1e-5f);
 
-		var welder = new Dictionary<long, int>(count);
+		var welder = new Dictionary<(long, long, long), int>(count);
 		int next = 0;
 		for (int i = 0; i < count; i++)
 		{
@@ -591,11 +591,8 @@ public class SurfaceIslandDump : MonoBehaviour
 			long qx = (long)Mathf.Round(v.x * invCell);
 			long qy = (long)Mathf.Round(v.y * invCell);
 			long qz = (long)Mathf.Round(v.z * invCell);
-			// Spatial-hash key from the three quantized coordinates. Distinct cells can share a
-			// key, and two vertices that share one get the same weld id even when they are far
-			// apart, so this must stay identical to the rule the adjacency uses or the printed ids
-			// will not match its.
-			long key = qx * 73856093L ^ qy * 19349663L ^ qz * 83492791L;
+			// The cell itself is the key, as in the adjacency, so the printed ids match its ids.
+			var key = (qx, qy, qz);
 			if (!welder.TryGetValue(key, out int id)) { id = next++; welder.Add(key, id); }
 			welded[i] = id;
 		}

@@ -28,7 +28,8 @@ public class WireframeOverlay : MonoBehaviour
     private bool wireOn;
     private bool captureHidden;
     private Material lineMaterial;
-    private int builtFor = -1;
+    private bool needsRebuild;
+    private bool subscribed;
     private readonly List<GameObject> overlays = new List<GameObject>();
 
     public bool IsEnabled()
@@ -55,21 +56,30 @@ public class WireframeOverlay : MonoBehaviour
     private void SetEnabled(bool on)
     {
         wireOn = on;
-        builtFor = -1;
+        needsRebuild = on;
         ApplyVisibility();
         OnEnabledChanged?.Invoke(wireOn);
     }
 
     private void Update()
     {
-        if (!wireOn) return;
         if (paintEngine == null) paintEngine = FindObjectOfType<PaintEngine>();
         if (paintEngine == null) return;
-        int key = 17;
-        foreach (XDPaint.PaintManager pm in paintEngine.activePaintManagers) key = key * 31 + (pm != null ? pm.GetHashCode() : 0);
-        if (key == builtFor) return;
-        builtFor = key;
+        if (!subscribed)
+        {
+            subscribed = true;
+            paintEngine.OnPaintReady += () => needsRebuild = wireOn;
+            paintEngine.OnPaintCleared += Clear;
+        }
+        if (!needsRebuild) return;
+        needsRebuild = false;
         Rebuild();
+    }
+
+    private void Clear()
+    {
+        foreach (GameObject go in overlays) if (go != null) Destroy(go);
+        overlays.Clear();
     }
 
     private int CountPolygons()
@@ -87,8 +97,7 @@ public class WireframeOverlay : MonoBehaviour
 
     private void Rebuild()
     {
-        foreach (GameObject go in overlays) if (go != null) Destroy(go);
-        overlays.Clear();
+        Clear();
         foreach (XDPaint.PaintManager pm in paintEngine.activePaintManagers)
         {
             if (pm == null || pm.ObjectForPainting == null) continue;
@@ -161,7 +170,7 @@ public class WireframeOverlay : MonoBehaviour
 
     private void OnDestroy()
     {
-        foreach (GameObject go in overlays) if (go != null) Destroy(go);
+        Clear();
         if (lineMaterial != null) Destroy(lineMaterial);
     }
 }

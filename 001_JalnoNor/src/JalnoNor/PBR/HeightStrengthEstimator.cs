@@ -22,7 +22,7 @@ namespace JalnoNor.PBR
             if (height == null) { lastDecline = "no map"; return fallback; }
             Color32[] px;
             try { px = height.GetPixels32(); }
-            catch (UnityException e) { lastDecline = "unreadable: " + e.Message; return fallback; }
+            catch (System.Exception e) { lastDecline = "unreadable: " + e.Message; return fallback; }
             if (px == null || px.Length == 0) { lastDecline = "empty map"; return fallback; }
             int step = Mathf.Max(1, px.Length / 65536);
             double sum = 0, sq = 0; int n = 0;
