@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UIElements;
-using SFB;
 
 /// User Preferences page's default folders block: a shared Content Directory row above the five
 /// purposed rows (model imports, texture imports, model exports, texture exports, projects), each

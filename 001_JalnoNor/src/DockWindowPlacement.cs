@@ -1,4 +1,3 @@
-using JalnoNor.UI.MainMenu;
 using UnityEngine;
 using UnityEngine.UIElements;
 

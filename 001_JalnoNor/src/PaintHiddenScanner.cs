@@ -150,8 +150,10 @@ public class PaintHiddenScanner : MonoBehaviour
             tested++;
             for (int r = 0; r < hemi.Length; r++)
             {
+                // Cast from outside back toward the point: mesh colliders are hit on their front
+                // faces only, and the faces that hide a point face away from it.
                 Vector3 dir = toNormal * hemi[r];
-                if (!Physics.Raycast(origin, dir, out RaycastHit hit, rayLength, raycastMask, QueryTriggerInteraction.Ignore)) { seen++; break; }
+                if (!Physics.Raycast(origin + dir * rayLength, -dir, out RaycastHit hit, rayLength - offset, raycastMask, QueryTriggerInteraction.Ignore)) { seen++; break; }
             }
         }
         return seen;

@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// The reference model's fit: the automatic fit (normalised to the model height, grounded and
 /// centred) is captured as a baseline, and the user's scale, offset and yaw/pitch/roll are layered
-/// on top of it. Reset returns to the baseline.
+/// on top of it, about the fitted model's base centre. Reset returns to the baseline.
 /// </summary>
 public class ReferenceFit : MonoBehaviour
 {
@@ -17,6 +17,10 @@ public class ReferenceFit : MonoBehaviour
     public Vector3 basePosition { get; private set; }
     public Quaternion baseRotation { get; private set; }
     public Vector3 baseScale { get; private set; }
+
+    /// <summary>The fitted model's base centre: turning and scaling happen about it, so the reference stays in place.</summary>
+    Vector3 pivotWorld;
+    Vector3 pivotLocal;
 
     public float userScale = 1f;
     public Vector3 userOffset;
@@ -43,6 +47,9 @@ public class ReferenceFit : MonoBehaviour
         basePosition = t.position;
         baseRotation = t.rotation;
         baseScale = t.localScale;
+        Bounds b;
+        pivotWorld = ModelPlacement.TryRendererBounds(t.gameObject, out b) ? new Vector3(b.center.x, b.min.y, b.center.z) : t.position;
+        pivotLocal = t.InverseTransformPoint(pivotWorld);
         userScale = 1f;
         userOffset = Vector3.zero;
         userYaw = userPitch = userRoll = 0f;
@@ -62,7 +69,8 @@ public class ReferenceFit : MonoBehaviour
         userScale = Mathf.Clamp(userScale, 0.001f, 1000f);
         target.localScale = baseScale * userScale;
         target.rotation = Quaternion.Euler(userPitch, userYaw, userRoll) * baseRotation;
-        target.position = basePosition + userOffset;
+        target.position = basePosition;
+        target.position += pivotWorld + userOffset - target.TransformPoint(pivotLocal);
         if (OnFitChanged != null) OnFitChanged();
     }
 

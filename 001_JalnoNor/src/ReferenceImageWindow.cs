@@ -26,6 +26,7 @@ public class ReferenceImageWindow : MonoBehaviour
     public VisualElement root;
     public VisualElement image;
     public Label titleLabel;
+    public VisualElement menu;
 
     public float posX;
     public float posY;
@@ -136,9 +137,11 @@ public class ReferenceImageWindow : MonoBehaviour
         titleLabel.pickingMode = PickingMode.Ignore;
         titleLabel.style.flexGrow = 1f;
         header.Add(titleLabel);
+        header.Add(HeaderButton("ref-window-menu-btn", "=", "Options for this reference.", ToggleMenu));
         header.Add(HeaderButton("ref-window-overlay", "P", "Project this reference onto the model while painting.", ToggleOverlay));
         header.Add(HeaderButton("ref-window-fit", "Fit", "Fit the frame to the image and reset zoom, pan and rotation.", FitToImage));
-        header.Add(HeaderButton("ref-window-min", "_", "Hide this reference (it stays in the library).", () => { if (controller != null) controller.HideWindow(this); else SetHidden(true); }));
+        header.Add(HeaderButton("ref-window-min", "_", "Fold this reference down to its title strip (click again to unfold).", () => { minimized = !minimized; ApplyClamp(); }));
+        header.Add(HeaderButton("ref-window-hide", "H", "Hide this reference (it stays in the library).", () => { if (controller != null) controller.HideWindow(this); else SetHidden(true); }));
         header.Add(HeaderButton("ref-window-close", "X", "Close this reference.", () => { if (controller != null) controller.CloseWindow(this); else Dispose(); }));
 
         VisualElement grip = new VisualElement();
@@ -153,12 +156,98 @@ public class ReferenceImageWindow : MonoBehaviour
         grip.RegisterCallback<PointerUpEvent>(e => EndGrab(e, grip));
         root.Add(grip);
 
+        BuildMenu();
+
         root.RegisterCallback<PointerDownEvent>(e =>
         {
             BringToFront();
             if (controller != null) controller.SelectReferenceWindow(this);
         });
         RefreshImage();
+    }
+
+    /// <summary>The options list under the title strip: image modes, keying and the make-from actions.</summary>
+    void BuildMenu()
+    {
+        menu = new VisualElement { name = "ref-window-menu" };
+        menu.style.position = Position.Absolute;
+        menu.style.top = titleBarHeight;
+        menu.style.right = 0f;
+        menu.style.display = DisplayStyle.None;
+        menu.Add(HeaderButton("ref-window-tile", "Tile", "Repeat the image when it is projected or cloned from.", () => { tiled = !tiled; RefreshMenu(); }));
+        menu.Add(HeaderButton("ref-window-detail", "Detail", "Keep only the dark detail (lines, cracks, grain) below the threshold.", () => SetDetailMode(!detailMode)));
+        menu.Add(HeaderButton("ref-window-key-white", "Key White", "Make a white background transparent.", () => SetKeyMode(keyMode == ReferenceKeyMode.White ? ReferenceKeyMode.Off : ReferenceKeyMode.White)));
+        menu.Add(HeaderButton("ref-window-key-black", "Key Black", "Make a black background transparent.", () => SetKeyMode(keyMode == ReferenceKeyMode.Black ? ReferenceKeyMode.Off : ReferenceKeyMode.Black)));
+        Slider threshold = new Slider("Threshold", 0f, 1f);
+        threshold.name = "ref-window-threshold";
+        threshold.tooltip = "Detail threshold (detail mode) or how close to white/black is keyed out.";
+        threshold.SetValueWithoutNotify(detailThreshold);
+        threshold.RegisterValueChangedCallback(e =>
+        {
+            if (keyMode != ReferenceKeyMode.Off) SetKeyMode(keyMode, e.newValue);
+            else SetDetailMode(detailMode, e.newValue);
+        });
+        menu.Add(threshold);
+        menu.Add(HeaderButton("ref-window-clone", "Clone Source", "Let the clone stamp take its source from this reference.", () => { isCloneSource = !isCloneSource; RefreshMenu(); }));
+        menu.Add(HeaderButton("ref-window-decal", "Decal", "Stamp the whole reference onto the surface with a click.", () =>
+        {
+            if (controller == null) return;
+            if (controller.activeDecalWindow == this) controller.ClearActiveDecal();
+            else controller.SetActiveDecal(this);
+        }));
+        menu.Add(HeaderButton("ref-window-make-stamp", "Make Stamp", "Turn this image into a brush stamp.", () => { if (controller != null) controller.MakeStampFromWindow(this); }));
+        menu.Add(HeaderButton("ref-window-make-texture", "Make Texture", "Turn this image into a texture in the library.", () => { if (controller != null) controller.MakeTextureFromWindow(this); }));
+        root.Add(menu);
+        RefreshMenu();
+    }
+
+    void ToggleMenu()
+    {
+        if (menu == null) return;
+        bool open = menu.style.display.value == DisplayStyle.None;
+        menu.style.display = open ? DisplayStyle.Flex : DisplayStyle.None;
+        if (open) menu.BringToFront();
+    }
+
+    void RefreshMenu()
+    {
+        if (menu == null) return;
+        Mark("ref-window-tile", tiled);
+        Mark("ref-window-detail", detailMode);
+        Mark("ref-window-key-white", keyMode == ReferenceKeyMode.White);
+        Mark("ref-window-key-black", keyMode == ReferenceKeyMode.Black);
+        Mark("ref-window-clone", isCloneSource);
+    }
+
+    void Mark(string name, bool on)
+    {
+        VisualElement b = menu.Q(name);
+        if (b == null) return;
+        if (on) b.AddToClassList("ref-window-btn-on");
+        else b.RemoveFromClassList("ref-window-btn-on");
+    }
+
+    /// <summary>Detail mode shows (and projects) only what is darker than the threshold.</summary>
+    void SetDetailMode(bool on, float threshold = -1f)
+    {
+        detailMode = on;
+        if (threshold >= 0f) detailThreshold = Mathf.Clamp01(threshold);
+        if (on && detailExtractor != null) detailExtractor.MarkDirty();
+        RefreshImage();
+        RefreshMenu();
+    }
+
+    /// <summary>Keys a white or black background out of the image (Off puts the original pixels back).</summary>
+    void SetKeyMode(ReferenceKeyMode mode, float threshold = -1f)
+    {
+        keyMode = mode;
+        if (threshold >= 0f) keyThreshold = Mathf.Clamp01(threshold);
+        if (keyer != null)
+        {
+            if (mode == ReferenceKeyMode.Off) keyer.ApplyNow();
+            else keyer.MarkDirty();
+        }
+        RefreshMenu();
     }
 
     Button HeaderButton(string name, string text, string tip, System.Action onClick)
@@ -250,7 +339,8 @@ public class ReferenceImageWindow : MonoBehaviour
         root.style.left = posX;
         root.style.top = posY;
         root.style.width = width;
-        root.style.height = height;
+        root.style.height = minimized ? titleBarHeight : height;
+        if (image != null) image.style.display = minimized ? DisplayStyle.None : DisplayStyle.Flex;
         LayoutImage();
     }
 
@@ -388,13 +478,15 @@ public class ReferenceImageWindow : MonoBehaviour
         RefreshImage();
     }
 
-    /// <summary>Removes the window from the UI and frees what it built; the image itself belongs to the caller.</summary>
+    /// <summary>Removes the window from the UI and frees its image and everything built from it.</summary>
     public void Dispose()
     {
         if (root != null) root.RemoveFromHierarchy();
         root = null;
         if (pbrMaps != null) pbrMaps.Free();
         if (detailExtractor != null && detailExtractor.previewTexture != null) Destroy(detailExtractor.previewTexture);
+        if (texture != null) Destroy(texture);
+        texture = null;
         Destroy(gameObject);
     }
 }

@@ -99,7 +99,7 @@ public static class TexelAdjacencyBuilder
                 int jx = j % res, jy = j / res;
                 if (Mathf.Abs(jx - tx) <= 1 && Mathf.Abs(jy - ty) <= 1) continue;
                 if ((wpos[j] - self).sqrMagnitude < minStep) continue;
-                if (Vector3.Dot(wnrm[j], selfNormal) < 0.2f) continue;
+                if (Vector3.Dot(wnrm[j], selfNormal) < -0.3f) continue;
                 float d = (wpos[j] - target).sqrMagnitude;
                 if (d < bestD) { bestD = d; best = j; }
             }

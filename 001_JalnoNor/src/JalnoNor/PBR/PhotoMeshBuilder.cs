@@ -74,12 +74,15 @@ namespace JalnoNor.PBR
             if (lastRoot != null) lastRoot.transform.localScale = new Vector3(1f, 1f, GetEffectiveDepthScale());
         }
 
-        /// <summary>Grid size for the current photo and tessellation (0 x 0 with no photo).</summary>
-        void GridSize(out int gw, out int gh)
+        /// <summary>Longest edge the height map is worked out at, so the relief does not change with the tessellation.</summary>
+        const int MinHeightSize = 256;
+
+        /// <summary>Grid size with <paramref name="n"/> vertices along the photo's longer edge (0 x 0 with no photo).</summary>
+        void GridSize(int n, out int gw, out int gh)
         {
             gw = gh = 0;
             if (sourcePhoto == null) return;
-            int n = Mathf.Max(2, tessellation);
+            n = Mathf.Max(2, n);
             int w = sourcePhoto.width, h = sourcePhoto.height;
             gw = w >= h ? n : Mathf.Max(2, Mathf.RoundToInt(n * (float)w / h));
             gh = h >= w ? n : Mathf.Max(2, Mathf.RoundToInt(n * (float)h / w));
@@ -87,7 +90,7 @@ namespace JalnoNor.PBR
 
         public int PredictedVertexCount()
         {
-            GridSize(out int gw, out int gh);
+            GridSize(tessellation, out int gw, out int gh);
             return gw * gh;
         }
 
@@ -106,7 +109,7 @@ namespace JalnoNor.PBR
         {
             if (sourcePhoto == null) { Debug.LogWarning("[PhotoMesh] no photo to build from."); return; }
             if (parameters == null) parameters = PhotoParams.AppDefault();
-            GridSize(out int gw, out int gh);
+            GridSize(tessellation, out int gw, out int gh);
             float[] relief = Relief(gw, gh);
             Mesh mesh = BuildMesh(relief, gw, gh, (float)sourcePhoto.width / sourcePhoto.height);
 
@@ -133,17 +136,8 @@ namespace JalnoNor.PBR
         /// <summary>The relief (0..1 per grid vertex, row 0 at the bottom) from the photo's height map.</summary>
         float[] Relief(int gw, int gh)
         {
-            var img = new PhotoImageRGBA(gw, gh);
-            for (int y = 0; y < gh; y++)
-            for (int x = 0; x < gw; x++)
-            {
-                Color c = sourcePhoto.GetPixelBilinear(x / (gw - 1f), 1f - y / (gh - 1f));
-                int i = (y * gw + x) * 4;
-                img.data[i] = c.r; img.data[i + 1] = c.g; img.data[i + 2] = c.b; img.data[i + 3] = c.a;
-            }
-            PhotoImageGray depth = parameters.depthMap != null ? Resample(parameters.depthMap, gw, gh)
-                : depthModel != null ? depthModel.Infer(img, parameters.depth) : null;
-            PhotoImageGray height = PhotoHeight.GenerateHeight(img, parameters.height, PhotoMatte.SubjectMatte(img, parameters.matte), depth);
+            GridSize(Mathf.Max(tessellation, MinHeightSize), out int hw, out int hh);
+            PhotoImageGray height = Resample(HeightMap(hw, hh), gw, gh);
             float baseline = oneSidedRelief ? PhotoMeshBaseline.Measure(height) : PhotoMeshBaseline.Centred;
             if (invertHeight) baseline = oneSidedRelief ? 1f - MaxOf(height) : baseline;
             float bu = borderFlattenCells > 0 ? PhotoMeshBorderFlatten.WidthFromCells(borderFlattenCells, gw) : 0f;
@@ -159,6 +153,22 @@ namespace JalnoNor.PBR
                 z[y * gw + x] = r;
             }
             return z;
+        }
+
+        /// <summary>The photo's height map at <paramref name="gw"/> x <paramref name="gh"/> (top row first).</summary>
+        PhotoImageGray HeightMap(int gw, int gh)
+        {
+            var img = new PhotoImageRGBA(gw, gh);
+            for (int y = 0; y < gh; y++)
+            for (int x = 0; x < gw; x++)
+            {
+                Color c = sourcePhoto.GetPixelBilinear(x / (gw - 1f), 1f - y / (gh - 1f));
+                int i = (y * gw + x) * 4;
+                img.data[i] = c.r; img.data[i + 1] = c.g; img.data[i + 2] = c.b; img.data[i + 3] = c.a;
+            }
+            PhotoImageGray depth = parameters.depthMap != null ? Resample(parameters.depthMap, gw, gh)
+                : depthModel != null ? depthModel.Infer(img, parameters.depth) : null;
+            return PhotoHeight.GenerateHeight(img, parameters.height, PhotoMatte.SubjectMatte(img, parameters.matte), depth);
         }
 
         static float MaxOf(PhotoImageGray g)
