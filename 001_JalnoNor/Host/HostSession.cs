@@ -28,10 +28,7 @@ namespace JalnoNor.Host
         public void Start()
         {
             EngineLoop.Start();
-            // Looked up by name while TestSceneSetup waits on parts of the program that don't compile yet.
-            Type setup = Type.GetType("TestSceneSetup, JalnoNor");
-            if (setup == null) Debug.LogError("[Host] TestSceneSetup is not in this build yet");
-            else new GameObject("TestSceneSetup").AddComponent(setup);
+            new GameObject("TestSceneSetup").AddComponent<TestSceneSetup>();
             EngineLoop.RunFrames(FramesAfterAction);
         }
 
