@@ -26,6 +26,15 @@ public static class CS2FinishExporter
         return weapon != null ? weapon.objStem + "_finish" : "cs2_finish";
     }
 
+    /// <summary>The pattern as PNG bytes, marked like every other exported image while the copy is unregistered.</summary>
+    static byte[] EncodeMarked(Texture2D pattern)
+    {
+        Texture2D image = TrialWatermark.MarkedCopyIfTrial(pattern);
+        byte[] png = image.EncodeToPNG();
+        if (image != pattern) UnityEngine.Object.Destroy(image);
+        return png;
+    }
+
     public static Result Write(CS2FinishDefinition definition, Texture2D pattern, string dir, string stem)
     {
         Result result = new Result();
@@ -43,7 +52,7 @@ public static class CS2FinishExporter
             Directory.CreateDirectory(dir);
             if (withImage)
             {
-                byte[] png = pattern.EncodeToPNG();
+                byte[] png = EncodeMarked(pattern);
                 if (png == null || png.Length == 0)
                 {
                     result.message = "The pattern image could not be encoded. Nothing was written.";

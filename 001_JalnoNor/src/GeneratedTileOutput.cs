@@ -67,7 +67,9 @@ public static class GeneratedTileOutput
         ItemWithStream item = NativeDialogs.SaveFilePanel("Save PNG", "", defaultName, "png");
         if (item == null || !item.HasData) return false;
         string path = item.Name.EndsWith(".png", System.StringComparison.OrdinalIgnoreCase) ? item.Name : item.Name + ".png";
-        File.WriteAllBytes(path, tile.EncodeToPNG());
+        Texture2D marked = TrialWatermark.MarkedCopyIfTrial(tile);
+        File.WriteAllBytes(path, marked.EncodeToPNG());
+        if (marked != tile) UnityEngine.Object.Destroy(marked);
         Say(status, "Saved " + path);
         return true;
     }

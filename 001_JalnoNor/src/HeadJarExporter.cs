@@ -37,7 +37,9 @@ public class HeadJarExporter : MonoBehaviour
             for (int i = 0; i < sheet.pages.Count; i++)
             {
                 string file = sheet.pages.Count == 1 ? path : Path.Combine(dir, stem + "-" + (i + 1) + ".jpg");
-                File.WriteAllBytes(file, sheet.pages[i].EncodeToJPG(Mathf.Clamp(jpegQuality, 1, 100)));
+                Texture2D page = TrialWatermark.MarkedCopyIfTrial(sheet.pages[i]);
+                File.WriteAllBytes(file, page.EncodeToJPG(Mathf.Clamp(jpegQuality, 1, 100)));
+                if (page != sheet.pages[i]) UnityEngine.Object.Destroy(page);
             }
         }
         catch (Exception ex)

@@ -100,6 +100,12 @@ public class ModelImporter : MonoBehaviour
             {
                 case "obj":
                     model = FastObjImporter.Load(filePath, null, true, fastObjAxisConversion, importTextures);
+                    MeshFilter objMesh = model != null ? model.GetComponent<MeshFilter>() : null;
+                    if (objMesh != null && objMesh.sharedMesh.vertexCount == 0)
+                    {
+                        Destroy(model);
+                        model = null;
+                    }
                     if (model == null) error = "The OBJ file holds no readable geometry.";
                     break;
                 case "lwo":

@@ -23,6 +23,10 @@ public class ProjectManager : MonoBehaviour
     public ChannelLayerManager channelLayers;
     [Tooltip("Restores the non-colour channel stacks on open (optional).")]
     public ChannelLayerProjectIO channelLayerIO;
+    [Tooltip("The project's notes, saved and restored with it (optional).")]
+    public NotesStore notesStore;
+    [Tooltip("The project's ruler guides, saved and restored with it (optional).")]
+    public GuidesStore guidesStore;
 
     /// <summary>Name of the open project; "" when none.</summary>
     public string currentProjectName { get; private set; } = "";
@@ -245,6 +249,8 @@ public class ProjectManager : MonoBehaviour
             }
         }
 
+        if (notesStore != null) data.notes.AddRange(notesStore.items);
+        if (guidesStore != null) data.guides.AddRange(guidesStore.items);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -344,7 +350,9 @@ public class ProjectManager : MonoBehaviour
             return;
         }
         pending = new PendingOpen { dir = dir, filePath = filePath, name = name, data = data, baseNames = baseNames, model = model };
-        if (paintEngine != null && data.paintResolution > 0) paintEngine.paintResolutionOverride = data.paintResolution;
+        // The rebuilt model has no textures, so a "Source" save (0) reopens at its saved canvas size.
+        int size = data.paintResolution > 0 ? data.paintResolution : Mathf.Max(data.canvasWidth, data.canvasHeight);
+        if (paintEngine != null && size > 0) paintEngine.paintResolutionOverride = size;
         if (channelLayerIO != null) channelLayerIO.RegisterClaims(data);
         LwoContentSource.RememberProjectSource(data.sourceModelPath);
 
@@ -387,6 +395,8 @@ public class ProjectManager : MonoBehaviour
             paintEngine.SetBrushHardness(data.brushHardness);
             paintEngine.SetBrushOpacity(data.brushOpacity);
             paintEngine.ClearUndoHistory();
+            if (notesStore != null) notesStore.ReplaceAll(data.notes);
+            if (guidesStore != null) guidesStore.ReplaceAll(data.guides);
         }
         finally
         {

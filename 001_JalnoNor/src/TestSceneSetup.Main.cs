@@ -5,6 +5,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using JalnoNor.SpherePainter;
+using XDPaint.Core;
 
 /// <summary>
 /// The scene, built in code: the app and UI roots, the main UIDocument from Resources/PaintTool.uxml, the
@@ -133,6 +134,9 @@ public partial class TestSceneSetup : MonoBehaviour
         BuildCore();
         BuildComponents();
         TakeSharedReferences();
+        // The tutor and crash-report services are settings the scene carried; their hosts go through the host map.
+        Get<TutorClient>().tutorUrl = "https://tutor.jalnonor.example/ask";
+        Get<CrashReportUploader>().endpointUrl = "https://reports.jalnonor.example/crash";
 
         var paintEngine = Get<PaintEngine>();
         var layerManager = Get<LayerManager>();
@@ -163,6 +167,7 @@ public partial class TestSceneSetup : MonoBehaviour
         uiObj.SetActive(true);
         originGridRenderer = FindGridRenderer();
         InitializePanels();
+        RegisterTools();
     }
 
     void Start()
@@ -214,6 +219,7 @@ public partial class TestSceneSetup : MonoBehaviour
     /// <summary>Every other controller, panel and helper of the scene, one of each (generated from the sources).</summary>
     void BuildComponents()
     {
+        Backend<AOSeamDilator>(); Backend<HemisphereTracer>(); Backend<HemisphereTraceCache>(); Backend<MeshBakeRasterizer>();
         Backend<AbrImporter>(); Backend<AiIterationArchive>(); Backend<AiToolsGate>(); Backend<AirbrushSettings>();
         Backend<AlbedoCaptureRig>(); Backend<AlsavanMeasurement>(); Backend<AlsavanScaledExporter>();
         Backend<AnimationFileLoader>(); Backend<AnimationPoseLocker>(); Backend<AnimationRigMatcher>();
@@ -231,27 +237,27 @@ public partial class TestSceneSetup : MonoBehaviour
         Backend<DecalCompositor>(); Backend<DecalManager>(); Backend<DecalSettings>(); Backend<DepthCaptureRig>();
         Backend<DetailNormalExtractor>(); Backend<DirtBaker>(); Backend<DragDropRouter>();
         Backend<ExportDirtyTracker>(); Backend<JalnoNor.Export.ExportPlanRunner>();
-        Backend<JalnoNor.Export.ExportTargetSettings>(); Backend<FeatureRegistry>();
+        Backend<JalnoNor.Export.ExportTargetSettings>(); Backend<FbxSceneExporter>(); Backend<FeatureRegistry>();
         Backend<FeatureRevealHighlighter>(); Backend<FileCommands>(); Backend<FrameStallLogger>();
         Backend<GhostPaintStore>(); Backend<JalnoNor.Gltf.GlbExportRunner>();
         Backend<JalnoNor.Gltf.GlbSceneExporter>(); Backend<GradientManager>(); Backend<GuidesFab>();
         Backend<GuidesStore>(); Backend<HeadJarCylinder>(); Backend<HeadJarExporter>();
-        Backend<HeadJarSheetBuilder>(); Backend<HeadPhotoPrep>(); Backend<HiddenLayerPaintGate>();
-        Backend<HiddenLayerReveal>(); Backend<HoverInfoProbe>(); Backend<IdealTexelCalibrator>();
-        Backend<IdealTexelScanner>(); Backend<IdealTexelsPainter>(); Backend<ImageCacheManager>();
-        Backend<ImageLoadAlert>(); Backend<ImportRouter>(); Backend<ImportedPbrChannelSeeder>();
-        Backend<ImportedPbrMapCapture>(); Backend<ImportedPbrViewActivator>(); Backend<JoystickInputGate>();
-        Backend<KeyboardShortcuts>(); Backend<LODResolver>(); Backend<LayerColorAdjuster>();
-        Backend<LayerGroups>(); Backend<LayeredTextureExporter>(); Backend<LibraryApplier>();
-        Backend<LiveRegionsStore>(); Backend<LoadProfiler>(); Backend<LowPolyBrushTool>();
+        Backend<HeadJarSheetBuilder>(); Backend<HeadPhotoPrep>(); Backend<JalnoNor.PBR.HeightStrengthEstimator>();
+        Backend<HiddenLayerPaintGate>(); Backend<HiddenLayerReveal>(); Backend<HoverInfoProbe>();
+        Backend<IdealTexelCalibrator>(); Backend<IdealTexelScanner>(); Backend<IdealTexelsPainter>();
+        Backend<ImageCacheManager>(); Backend<ImageLoadAlert>(); Backend<ImportRouter>();
+        Backend<ImportedPbrChannelSeeder>(); Backend<ImportedPbrMapCapture>(); Backend<ImportedPbrViewActivator>();
+        Backend<JoystickInputGate>(); Backend<KeyboardShortcuts>(); Backend<LODResolver>();
+        Backend<LayerColorAdjuster>(); Backend<LayerGroups>(); Backend<LayeredTextureExporter>();
+        Backend<LibraryApplier>(); Backend<LiveRegionsStore>(); Backend<LoadProfiler>();
         Backend<LwoContentAnnouncer>(); Backend<LwoHiddenLayerApplier>(); Backend<MaterialBrushIndicator>();
         Backend<MaterialBrushRelease>(); Backend<MaterialBucketFill>(); Backend<MaterialFolderImporter>();
         Backend<MaterialMissingChannels>(); Backend<MaterialSmoothnessReset>(); Backend<MaterialStrokeCoverage>();
-        Backend<MaterialSwatchActions>(); Backend<MaterialTriplanarBaker>(); Backend<MegascansSuffixMap>();
-        Backend<MeshAdjacencyCache>(); Backend<MeshBaseColorReset>(); Backend<MeshComponentResolver>();
-        Backend<MeshDiagnostics>(); Backend<MeshGhoster>(); Backend<MeshGroupAssignment>();
-        Backend<MeshGroupExportBaker>(); Backend<MeshGroupExporter>(); Backend<MeshGroupKeepUVBaker>();
-        Backend<MeshGroupUVOverlapCheck>(); Backend<MeshGroupViewportHighlight>();
+        Backend<MaterialSwatchActions>(); Backend<MaterialTriplanarBaker>(); Backend<MeasureState>();
+        Backend<MegascansSuffixMap>(); Backend<MeshAdjacencyCache>(); Backend<MeshBaseColorReset>();
+        Backend<MeshComponentResolver>(); Backend<MeshDiagnostics>(); Backend<MeshGhoster>();
+        Backend<MeshGroupAssignment>(); Backend<MeshGroupExportBaker>(); Backend<MeshGroupExporter>();
+        Backend<MeshGroupKeepUVBaker>(); Backend<MeshGroupUVOverlapCheck>(); Backend<MeshGroupViewportHighlight>();
         Backend<MeshGroupViewportPicker>(); Backend<MeshNormalFixer>(); Backend<MeshNormalFlipper>();
         Backend<MeshNormalSmoother>(); Backend<MeshSkinRemapper>();
         Backend<JalnoNor.PatternMaker.MirrorTileMaker>(); Backend<ModelFileWatcher>(); Backend<ModelPaintAudit>();
@@ -265,13 +271,13 @@ public partial class TestSceneSetup : MonoBehaviour
         Backend<PaintHiddenScanner>(); Backend<PaintIssueScanner>(); Backend<PaintMask>();
         Backend<PaintTexelDensityScanner>(); Backend<PaintUnlitScanner>(); Backend<PaintUnpaintedScanner>();
         Backend<PaintUseLog>(); Backend<JalnoNor.PatternMaker.PatchSynthSeamMaker>();
-        Backend<JalnoNor.PatternMaker.PatternMakerManager>(); Backend<JalnoNor.PBR.PbrChannelComposite>();
+        Backend<JalnoNor.PatternMaker.PatternMakerManager>();
+        Backend<JalnoNor.PatternMaker.ProceduralPatternMaker>(); Backend<JalnoNor.PBR.PbrChannelComposite>();
         Backend<JalnoNor.PBR.PbrChannelExpansion>(); Backend<JalnoNor.PBR.PbrChannelTracer>();
-        Backend<PbrDisplayDefault>(); Backend<PbrDisplayTonemap>(); Backend<PbrExporter>();
-        Backend<PbrPaintMode>(); Backend<JalnoNor.PBR.PbrStudioEnvironment>();
-        Backend<JalnoNor.PBR.PbrVerifyChart>(); Backend<PbrViewCascade>(); Backend<PersonalLibrary>();
-        Backend<JalnoNor.PBR.PhotoDepthModel>(); Backend<PhotoMeshAutoPbr>();
-        Backend<JalnoNor.PBR.PhotoMeshBuilder>(); Backend<PhotoMeshCameraHold>();
+        Backend<PbrDisplayDefault>(); Backend<PbrDisplayTonemap>(); Backend<PbrExporter>(); Backend<PbrPaintMode>();
+        Backend<JalnoNor.PBR.PbrStudioEnvironment>(); Backend<JalnoNor.PBR.PbrVerifyChart>();
+        Backend<PbrViewCascade>(); Backend<PersonalLibrary>(); Backend<JalnoNor.PBR.PhotoDepthModel>();
+        Backend<PhotoMeshAutoPbr>(); Backend<JalnoNor.PBR.PhotoMeshBuilder>(); Backend<PhotoMeshCameraHold>();
         Backend<JalnoNor.PBR.PhotoMeshFaceSaver>(); Backend<PhotoMeshFolderNavigator>();
         Backend<JalnoNor.PBR.PhotoMeshSolidifier>(); Backend<PlainFillChannels>(); Backend<PlainStrokeChannels>();
         Backend<ProjectAutosave>(); Backend<QuickTextureBrushHandoff>(); Backend<QuickTextureMatchPhase>();
@@ -300,9 +306,9 @@ public partial class TestSceneSetup : MonoBehaviour
         Backend<VertexColorInitializer>(); Backend<ViewportBrushSliders>(); Backend<ViewportKeyboardNavigation>();
         Backend<ViewportStateBorder>(); Backend<WebcamFeed>(); Backend<WireframeBaker>(); Backend<XDPaintWarmup>();
 
-        Ui<AiToolsSettingsPanel>(); Ui<AirbrushController>(); Ui<AirbrushSettingsPanel>();
-        Ui<AlsavanImageWindow>(); Ui<AlsavanModelPickController>(); Ui<AlsavanOptionBar>();
-        Ui<AnimationTransportPanel>(); Ui<AppMenuButton>(); Ui<ArtCriticController>(); Ui<ArtCriticOverlay>();
+        Ui<AiToolsSettingsPanel>(); Ui<AirbrushController>(); Ui<AirbrushSettingsPanel>(); Ui<AlsavanImageWindow>();
+        Ui<AlsavanModelPickController>(); Ui<AlsavanOptionBar>(); Ui<AnimationTransportPanel>();
+        Ui<AppMenuButton>(); Ui<CWMenuBarController>(); Ui<ArtCriticController>(); Ui<ArtCriticOverlay>();
         Ui<ArtCriticWindow>(); Ui<AutoScaleSettingsPanel>(); Ui<AutoSelectSettingsPanel>();
         Ui<AutoSwatchController>(); Ui<BakeProgressDialogController>(); Ui<BaseMaterialPanel>();
         Ui<BevelNormalBakerController>(); Ui<BlendPreviewWindow>(); Ui<BlurBrushController>();
@@ -324,10 +330,10 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<EraserLassoController>(); Ui<EraserOptionBar>(); Ui<ExportButtonTint>(); Ui<ExportFormatsWindow>();
         Ui<ExportMenu>(); Ui<ExportSettingsPanel>(); Ui<ExportWindow>(); Ui<ExportWindowController>();
         Ui<EyedropperController>(); Ui<EyedropperCursorOverlay>(); Ui<EyedropperModeBar>();
-        Ui<FaceToolController>(); Ui<FaceViewCursorOverlay>(); Ui<FaceViewNormalController>();
-        Ui<FbxExportPanel>(); Ui<FeatureSearchWindow>(); Ui<FileInfoWindowController>();
-        Ui<FocusMeshToolController>(); Ui<FocusToolbarController>(); Ui<FontController>(); Ui<GemOptionBar>();
-        Ui<GemToolController>(); Ui<GhostOutlineButton>(); Ui<GizmoSettingsPanel>(); Ui<GlassPresetPanel>();
+        Ui<FaceToolController>(); Ui<FaceViewCursorOverlay>(); Ui<FaceViewNormalController>(); Ui<FbxExportPanel>();
+        Ui<FeatureSearchWindow>(); Ui<FileInfoWindowController>(); Ui<FocusMeshToolController>();
+        Ui<FocusToolbarController>(); Ui<FontController>(); Ui<GemOptionBar>(); Ui<GemToolController>();
+        Ui<GhostOutlineButton>(); Ui<GizmoSettingsPanel>(); Ui<GlassPresetPanel>();
         Ui<GlassPresetWindowController>(); Ui<GlowBrushController>(); Ui<GlowCursorOverlay>(); Ui<GlowOptionBar>();
         Ui<GradientBackdropController>(); Ui<GradientPanel>(); Ui<GrimeSettingsPanel>(); Ui<GuidesController>();
         Ui<GuidesOptionBar>(); Ui<GuidesOverlay>(); Ui<HeadJarController>(); Ui<HeadJarWindowController>();
@@ -388,12 +394,13 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<JalnoNor.TextureFactory.TextureFactoryController>(); Ui<JalnoNor.TextureFactory.TextureFactoryWindow>();
         Ui<TexturesPanel>(); Ui<TopToolbarIcons>(); Ui<TutorWindowController>(); Ui<TutorialController>();
         Ui<UICursorManager>(); Ui<UIScaleSettingsPanel>(); Ui<UIThemeController>(); Ui<UITintPanel>();
-        Ui<UVCombineController>(); Ui<UVPreviewController>(); Ui<UVSeamOverlay>(); Ui<UVSeamSettingsPanel>();
-        Ui<UVTransferController>(); Ui<UVUnwrapController>(); Ui<ViewOptionsMenu>(); Ui<ViewportFabRowAligner>();
-        Ui<ViewportGuideSettingsPanel>(); Ui<ViewportOverlayToggles>(); Ui<ViewportRectController>();
-        Ui<ViewportRotationController>(); Ui<VisualDetailsSettingsPanel>(); Ui<WearSettingsPanel>();
-        Ui<WearToolController>(); Ui<WebcamWindowController>(); Ui<WelcomeWindowController>();
-        Ui<WireframeConfirmDialogController>(); Ui<WireframeOverlay>(); Ui<WireframeSettingsPanel>();
+        Ui<ColorWheel>(); Ui<UVCombineController>(); Ui<UVPreviewController>(); Ui<UVSeamOverlay>();
+        Ui<UVSeamSettingsPanel>(); Ui<UVTransferController>(); Ui<UVUnwrapController>(); Ui<ViewOptionsMenu>();
+        Ui<ViewportFabRowAligner>(); Ui<ViewportGuideSettingsPanel>(); Ui<ViewportOverlayToggles>();
+        Ui<ViewportRectController>(); Ui<ViewportRotationController>(); Ui<VisualDetailsSettingsPanel>();
+        Ui<WearSettingsPanel>(); Ui<WearToolController>(); Ui<WebcamWindowController>();
+        Ui<WelcomeWindowController>(); Ui<WireframeConfirmDialogController>(); Ui<WireframeOverlay>();
+        Ui<WireframeSettingsPanel>();
     }
 
     /// <summary>The scene objects the SetupCut* methods read from fields.</summary>
@@ -700,6 +707,47 @@ public partial class TestSceneSetup : MonoBehaviour
     }
 
     /// <summary>
+    /// The tools the tool bar switches, under the ids the panels select and the option bars watch. The brush,
+    /// the eyedropper and the option-bar-only tools have no switch of their own; the eraser is the engine's
+    /// erase mode.
+    /// </summary>
+    void RegisterTools()
+    {
+        ToolsPanel tools = Get<ToolsPanel>();
+        PaintEngine engine = Get<PaintEngine>();
+        foreach (string id in new[] { "brush", "eyedropper", "alsavan", "idealtexels", "light", "calibrate" })
+            tools.RegisterTool(id, null);
+        tools.RegisterTool("eraser", on => engine.SetTool(on ? PaintTool.Erase : PaintTool.Brush));
+        tools.RegisterTool("blur", Get<BlurBrushController>().SetActive);
+        tools.RegisterTool("smudge", Get<SmudgeBrushController>().SetActive);
+        tools.RegisterTool("sharpen", Get<SharpenBrushController>().SetActive);
+        tools.RegisterTool("streak", Get<StreakBrushController>().SetActive);
+        tools.RegisterTool("regionfill", Get<RegionFillController>().SetActive);
+        tools.RegisterTool("connectedselect", Get<ConnectedSelectController>().SetActive);
+        tools.RegisterTool("guides", Get<GuidesController>().SetActive);
+        tools.RegisterTool("notes", Get<NotesController>().SetActive);
+        tools.RegisterTool("diagnostic", Get<DiagnosticToolController>().SetActive);
+        tools.RegisterTool("nanobanana", Get<NanoBananaBrushController>().SetActive);
+        tools.RegisterTool("quicktexture", Get<QuickTextureController>().SetActive);
+        tools.RegisterTool("spray", Get<SprayCanController>().SetActive);
+        tools.RegisterTool("line", Get<LineToolController>().SetActive);
+        tools.RegisterTool("stamp", Get<StampToolController>().SetActive);
+        tools.RegisterTool("text", Get<TextDecalToolController>().SetActive);
+        tools.RegisterTool("mirror", Get<MirrorBrushController>().SetActive);
+        tools.RegisterTool("glow", Get<GlowBrushController>().SetActive);
+        tools.RegisterTool("gem", Get<GemToolController>().SetActive);
+        tools.RegisterTool("dodgeburn", Get<DodgeBurnBrushController>().SetActive);
+        tools.RegisterTool("wear", Get<WearToolController>().SetActive);
+        tools.RegisterTool("bump", Get<BumpToolController>().SetActive);
+        tools.RegisterTool("dirt", Get<DirtToolController>().SetActive);
+        tools.RegisterTool("sand", Get<SandingToolController>().SetActive);
+        tools.RegisterTool("seedfill", Get<SeedFillController>().SetActive);
+        tools.RegisterTool("faceview", Get<FaceViewNormalController>().SetActive);
+        tools.RegisterTool("edgenormal", Get<EdgeNormalToolController>().SetActive);
+        tools.RegisterTool("focus", Get<FocusToolbarController>().SetActive);
+    }
+
+    /// <summary>
     /// The references the scene's inspector held: each public field of a component type from this program (or a
     /// UIDocument or Camera) that is still empty gets the scene's instance of that type.
     /// </summary>
@@ -714,7 +762,7 @@ public partial class TestSceneSetup : MonoBehaviour
             foreach (FieldInfo f in mb.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
                 Type t = f.FieldType;
-                if (f.IsInitOnly || f.IsNotSerialized || !typeof(Component).IsAssignableFrom(t)) continue;
+                if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || !typeof(Component).IsAssignableFrom(t)) continue;
                 if (t.Assembly != own && t != typeof(UIDocument) && t != typeof(Camera)) continue;
                 if (f.GetValue(mb) is UnityEngine.Object current && current != null) continue;
                 if (!byType.TryGetValue(t, out Component value))

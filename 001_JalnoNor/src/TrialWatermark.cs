@@ -33,6 +33,20 @@ public class TrialWatermark : MonoBehaviour
         return registration == null || !registration.IsRegistered();
     }
 
+    /// <summary>
+    /// For exporters without a TrialWatermark reference: a marked copy of tex while the scene's TrialWatermark
+    /// says this copy is unregistered, else tex itself. The caller destroys a copy it was given.
+    /// </summary>
+    public static Texture2D MarkedCopyIfTrial(Texture2D tex)
+    {
+        TrialWatermark mark = FindObjectOfType<TrialWatermark>(true);
+        if (tex == null || mark == null || !mark.ShouldWatermark()) return tex;
+        var copy = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false);
+        copy.SetPixels32(tex.GetPixels32());
+        mark.ApplyWatermark(copy);
+        return copy;
+    }
+
     /// <summary>Marks the texture only when ShouldWatermark says so.</summary>
     public void ApplyIfTrial(Texture2D tex)
     {

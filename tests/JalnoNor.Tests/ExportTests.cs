@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using JalnoNor.Export;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace JalnoNor.Tests
+{
+    /// <summary>Mesh files and texture sets written by the export plan runner, read back.</summary>
+    public class ExportTests
+    {
+        /// <summary>The unit cube of ImportTests with a UV square on every face: 20 (v, vt) pairs.</summary>
+        internal const string UvCubeObj = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv 0 0 1\nv 1 0 1\nv 1 1 1\nv 0 1 1\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\n"
+            + "usemtl Red\nf 1/1 2/2 3/3 4/4\nf 5/1 8/2 7/3 6/4\nf 1/1 5/2 6/3 2/4\nusemtl Blue\nf 4/1 3/2 7/3 8/4\nf 1/1 4/2 8/3 5/4\nf 2/1 6/2 7/3 3/4\n";
+
+        /// <summary>Starts an export and runs frames until it reports; the summary, or null when it did not start.</summary>
+        internal static string Export(ProgramRun run, ExportPlan plan)
+        {
+            string result = null;
+            if (!ProgramRun.Find<ExportPlanRunner>().Run(plan, (ok, message) => result = (ok ? "ok: " : "failed: ") + message)) return null;
+            for (int i = 0; i < 20 && result == null; i++) run.Do("frames 5");
+            return result;
+        }
+
+        /// <summary>Length of the first "Vertices" array of a binary FBX, in vertices.</summary>
+        static int FbxVertexCount(byte[] b)
+        {
+            byte[] key = Encoding.ASCII.GetBytes("Verticesd");
+            for (int i = 0; i + key.Length + 4 <= b.Length; i++)
+                if (b.AsSpan(i, key.Length).SequenceEqual(key)) return BitConverter.ToInt32(b, i + key.Length) / 3;
+            return -1;
+        }
+
+        /// <summary>The colour most texels of the image file hold.</summary>
+        internal static Color32 MainColour(string file)
+        {
+            Texture2D t = ImageFileLoader.Load(file);
+            Assert.True(t != null, file + ": " + ImageFileLoader.LastError);
+            return t.GetPixels32().GroupBy(c => c).OrderByDescending(g => g.Count()).First().Key;
+        }
+
+        internal static Texture2D Solid(Color c)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+            t.SetPixels(Enumerable.Repeat(c, 16).ToArray());
+            t.Apply();
+            return t;
+        }
+
+        [Fact]
+        public void PaintedModelWrittenAsObjGlbAndFbxReadsBackWithItsVertexCounts()
+        {
+            using var run = new ProgramRun();
+            ProgramRun.Find<PaintEngine>().paintResolutionOverride = 64;
+            string obj = Path.Combine(run.DataPath, "cube.obj");
+            File.WriteAllText(obj, UvCubeObj);
+            Assert.True(run.Do("drop " + obj, "frames 10"));
+            ProgramRun.Find<LayerManager>().AddLayerWithTexture("Red", Solid(Color.red), false);
+            Mesh mesh = ProgramRun.Find<ModelImporter>().currentModel.GetComponent<MeshFilter>().sharedMesh;
+            // OBJ and GLB write one part per submesh with the vertices its triangles use; FBX writes the mesh whole.
+            int perPart = Enumerable.Range(0, mesh.subMeshCount).Sum(s => mesh.GetTriangles(s).Distinct().Count());
+            string dir(string f) => Path.Combine(run.DataPath, "out-" + f);
+
+            foreach (var (format, textures, naming) in new[] { (MeshExportFormat.Obj, TextureFileFormat.Tga, NamingConvention.Diffuse), (MeshExportFormat.Glb, TextureFileFormat.Png, NamingConvention.BaseColor) })
+            {
+                var plan = new ExportPlan { meshFormat = format, format = textures, naming = naming, folder = dir(format.ToString()), stem = "Crate" };
+                Assert.StartsWith("ok", Export(run, plan));
+            }
+            Assert.StartsWith("ok", Export(run, new ExportPlan { meshFormat = MeshExportFormat.Fbx, exportTextures = false, folder = dir("Fbx"), stem = "Crate" }));
+
+            GameObject objBack = FastObjImporter.Load(Path.Combine(dir("Obj"), "Crate.obj"));
+            Assert.Equal((perPart, 2), (objBack.GetComponent<MeshFilter>().sharedMesh.vertexCount, objBack.GetComponent<MeshFilter>().sharedMesh.subMeshCount));
+            var glb = SharpGLTF.Schema2.ModelRoot.Load(Path.Combine(dir("Glb"), "Crate.glb"));
+            Assert.Equal(perPart, glb.LogicalMeshes.SelectMany(m => m.Primitives).Sum(p => p.GetVertexAccessor("POSITION").Count));
+            string fbx = Path.Combine(dir("Fbx"), "Crate.fbx");
+            Assert.True(FbxFileProbe.Probe(fbx, out bool binary, out int version, out _, out string detail), detail);
+            Assert.True(binary && version >= 7000, detail);
+            Assert.Equal(mesh.vertexCount, FbxVertexCount(File.ReadAllBytes(fbx)));
+
+            Assert.Contains("map_Kd Crate_FastOBJ_Red_diffuse.tga", File.ReadAllText(Path.Combine(dir("Obj"), "Crate.mtl")));
+            foreach (string file in new[] { "Obj/Crate_FastOBJ_Red_diffuse.tga", "Obj/Crate_FastOBJ_Blue_diffuse.tga", "Glb/Crate_FastOBJ_Red_BaseColor.png", "Glb/Crate_FastOBJ_Blue_BaseColor.png" })
+                Assert.Equal(new Color32(255, 0, 0, 255), MainColour(Path.Combine(run.DataPath, "out-" + file)));
+        }
+
+        [Fact]
+        public void ExportPlanIsRefusedWithoutAFormatAFolderOrAModel()
+        {
+            using var run = new ProgramRun();
+            var runner = ProgramRun.Find<ExportPlanRunner>();
+            var status = JalnoNor.Host.HostSession.MainRoot().Q<Label>("status-label");
+            string folder = Path.Combine(run.DataPath, "out");
+
+            Assert.False(runner.Run(new ExportPlan { meshFormat = MeshExportFormat.None, exportTextures = false, folder = folder }, null));
+            Assert.StartsWith("Nothing to export", status.text);
+            Assert.False(runner.Run(new ExportPlan { meshFormat = MeshExportFormat.Obj, folder = "" }, null));
+            Assert.Equal("Pick a destination first.", status.text);
+            Assert.False(runner.Run(new ExportPlan { meshFormat = MeshExportFormat.Obj, folder = folder }, null));
+            Assert.Equal("Load a model first.", status.text);
+            Assert.False(runner.isRunning);
+            Assert.False(Directory.Exists(folder));
+        }
+
+        [Theory]
+        [InlineData("Chair", "_Seat_albedo", "Mesh", "Chair_Seat_albedo")]
+        [InlineData("_", "_Seat_albedo", "Chair", "Seat_albedo")]
+        [InlineData("_", "_albedo", "Chair", "Chair_albedo")]
+        [InlineData("", "_albedo", "Chair", "Texture_albedo")]
+        public void ExportFileNamesFollowTheStemOrTheMeshNames(string stem, string suffix, string mesh, string expected)
+        {
+            Assert.Equal(expected, ExportFileNamer.Compose(stem, suffix, mesh));
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalnoNor.Host;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace JalnoNor.Tests
+{
+    public class ProjectTests
+    {
+        static T ByText<T>(VisualElement root, string text) where T : TextElement =>
+            root.Query<T>().ToList().FirstOrDefault(e => e.text == text);
+
+        [Fact]
+        public void ASetting_IsReadBackAfterARestart()
+        {
+            using var run = new ProgramRun();
+            Assert.False(ProgramRun.Find<DecalSettings>().followStroke);
+            Assert.True(run.Do("set stamp-follow true"));
+
+            // Restart on a copy of the settings file, so they come from disk.
+            string again = Path.Combine(run.DataPath, "again");
+            Directory.CreateDirectory(again);
+            File.Copy(PlayerPrefs.FilePath, Path.Combine(again, "prefs.json"));
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", again);
+            EngineLoop.Reset();
+            new HostSession { Output = TextWriter.Null }.Start();
+
+            Assert.True(ProgramRun.Find<DecalSettings>().followStroke);
+        }
+
+        [Fact]
+        public void AProjectWithAPaintedLayer_IsSavedListedAndOpenedWithTheSamePixels()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            LayerManager layers = ProgramRun.Find<LayerManager>();
+            layers.RenameLayer(layers.AddLayer(), "Rust");
+            TestModel.FillRed(layers, engine, TestModel.Tris(engine, 0, firstOnly: true));
+            Color[] painted = TestModel.Pixels(layers, 1, 0);
+            string file = Path.Combine(run.DataPath, "Crate.mpaintz");
+
+            Assert.True(run.Do("pick " + file, "click project-save-btn"));
+            Assert.True(File.Exists(file));
+            ProgramRun.Find<AppManager>().ClearScene();
+            Assert.Equal(0, engine.GetSubmeshCount());
+
+            Assert.True(run.Do("click projects-btn"));
+            VisualElement root = HostSession.MainRoot();
+            Label row = ByText<Label>(root, "Crate");
+            Assert.NotNull(row);
+            Assert.True(UserActions.Click(row.parent));
+            Assert.True(UserActions.Click(ByText<Button>(root, "Open")));
+            run.Do("frames 30");
+
+            Assert.Equal(2, engine.GetSubmeshCount());
+            Assert.Equal("Rust", layers.GetLayerName(1));
+            Assert.Equal(painted, TestModel.Pixels(layers, 1, 0));
+            Assert.Equal("Crate", ProgramRun.Find<ProjectManager>().currentProjectName);
+        }
+
+        [Fact]
+        public void OpeningAMissingProject_ReportsItAndKeepsTheScene()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            ProjectManager projects = ProgramRun.Find<ProjectManager>();
+            var results = new List<(bool, string)>();
+            projects.OnResult += (ok, msg) => results.Add((ok, msg));
+
+            projects.LoadProjectFromFile(Path.Combine(run.DataPath, "Gone.mpaintz"));
+
+            Assert.Equal((false, "'Gone' was not found. It may have been moved or deleted."), Assert.Single(results));
+            Assert.Equal(2, engine.GetSubmeshCount());
+        }
+
+        [Fact]
+        public void SavingAnEmptyScene_IsRefused()
+        {
+            using var run = new ProgramRun();
+            string file = Path.Combine(run.DataPath, "Empty.mpaintz");
+            Assert.False(ProgramRun.Find<ProjectManager>().SaveProjectToFile(file));
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void TheEyedropperButton_MakesItTheCurrentTool()
+        {
+            using var run = new ProgramRun();
+            ToolsPanel tools = ProgramRun.Find<ToolsPanel>();
+            Assert.Equal("brush", tools.CurrentTool);
+
+            Assert.True(run.Do("click color-fab", "click color-eyedrop-btn"));
+
+            Assert.Equal("eyedropper", tools.CurrentTool);
+            Assert.True(tools.EyedropperActive);
+        }
+
+        [Fact]
+        public void ChoosingATool_SwitchesThePreviousOffAndMarksOnlyItsButton()
+        {
+            using var run = new ProgramRun();
+            ToolsPanel tools = ProgramRun.Find<ToolsPanel>();
+            var calls = new List<string>();
+            tools.RegisterTool("refs", on => calls.Add("refs " + on));
+            tools.RegisterTool("blur", on => calls.Add("blur " + on));
+            Button refsBtn = HostSession.MainRoot().Q<Button>("refs-tool-btn");
+
+            Assert.True(run.Do("click refs-tool-btn"));
+            Assert.Equal("refs", tools.CurrentTool);
+            Assert.True(refsBtn.ClassListContains(ToolsPanel.ActiveClass));
+            tools.Select("refs");
+            tools.SelectBlur();
+
+            Assert.Equal(new[] { "refs True", "refs False", "blur True" }, calls);
+            Assert.False(refsBtn.ClassListContains(ToolsPanel.ActiveClass));
+        }
+    }
+}

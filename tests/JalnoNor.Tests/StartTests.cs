@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using JalnoNor.Host;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace JalnoNor.Tests
+{
+    /// <summary>The start: the host builds the program, its panels are up, and a model opened from the UI loads.</summary>
+    public class StartTests
+    {
+        [Fact]
+        public void HostEntryStartsProgramWithMainPanelsAndNoError()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "jalnonor-start-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+            string script = Path.Combine(dir, "start.txt");
+            File.WriteAllLines(script, new[] { "frames 10", "quit" });
+            EngineLoop.Reset();
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { script }));
+                VisualElement root = HostSession.MainRoot();
+                Assert.Equal("State: Empty", root.Q<Label>("status-label").text);
+                Assert.IsType<CollapsibleSection>(root.Q("section-layers"));
+                Assert.NotNull(root.Q<Button>("tb-export-btn"));
+                Assert.True(root.Q<Button>("brush-tool-btn").ClassListContains(ToolsPanel.ActiveClass));
+            }
+            finally
+            {
+                EngineLoop.Reset();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void PickedObjOpenedFromMeshPanelIsReportedOnStatusBar()
+        {
+            using var run = new ProgramRun();
+            Directory.CreateDirectory(run.DataPath);
+            string obj = Path.Combine(run.DataPath, "strip.obj");
+            File.WriteAllLines(obj, new[]
+            {
+                "v 0 0 0", "v 1 0 0", "v 2 0 0", "v 0 1 0", "v 1 1 0", "v 2 1 0",
+                "vt 0 0", "vt 0.5 0", "vt 1 0", "vt 0 1", "vt 0.5 1", "vt 1 1",
+                "f 1/1 2/2 5/5 4/4", "f 2/2 3/3 6/6 5/5",
+            });
+
+            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+
+            VisualElement root = HostSession.MainRoot();
+            AppManager app = ProgramRun.Find<AppManager>();
+            Assert.Equal("strip", app.currentModelName);
+            Assert.Equal(4, app.currentModelPolyCount);
+            Assert.Equal(6, app.modelImporter.currentModel.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount);
+            Assert.Equal("strip  -  4 tris", root.Q<Label>("model-name-label").text);
+            Assert.Equal("Model ready to paint.", root.Q<Label>("status-label").text);
+            Assert.Equal(0, Debug.ErrorCount);
+        }
+    }
+}
