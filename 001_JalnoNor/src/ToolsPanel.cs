@@ -53,7 +53,7 @@ public class ToolsPanel : MonoBehaviour
             {
                 if (b.name == null || !b.name.EndsWith(ButtonSuffix, StringComparison.Ordinal)) return;
                 string id = b.name.Substring(0, b.name.Length - ButtonSuffix.Length);
-                b.clicked += () => Select(id);
+                if (tools.ContainsKey(id)) b.clicked += () => Select(id);
             });
         }
         if (string.IsNullOrEmpty(CurrentTool) && !string.IsNullOrEmpty(startTool)) Select(startTool);

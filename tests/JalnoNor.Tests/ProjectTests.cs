@@ -105,18 +105,18 @@ namespace JalnoNor.Tests
             using var run = new ProgramRun();
             ToolsPanel tools = ProgramRun.Find<ToolsPanel>();
             var calls = new List<string>();
-            tools.RegisterTool("refs", on => calls.Add("refs " + on));
+            tools.RegisterTool("smudge", on => calls.Add("smudge " + on));
             tools.RegisterTool("blur", on => calls.Add("blur " + on));
-            Button refsBtn = HostSession.MainRoot().Q<Button>("refs-tool-btn");
+            Button smudgeBtn = HostSession.MainRoot().Q<Button>("smudge-tool-btn");
 
-            Assert.True(run.Do("click refs-tool-btn"));
-            Assert.Equal("refs", tools.CurrentTool);
-            Assert.True(refsBtn.ClassListContains(ToolsPanel.ActiveClass));
-            tools.Select("refs");
+            Assert.True(run.Do("click smudge-tool-btn"));
+            Assert.Equal("smudge", tools.CurrentTool);
+            Assert.True(smudgeBtn.ClassListContains(ToolsPanel.ActiveClass));
+            tools.Select("smudge");
             tools.SelectBlur();
 
-            Assert.Equal(new[] { "refs True", "refs False", "blur True" }, calls);
-            Assert.False(refsBtn.ClassListContains(ToolsPanel.ActiveClass));
+            Assert.Equal(new[] { "smudge True", "smudge False", "blur True" }, calls);
+            Assert.False(smudgeBtn.ClassListContains(ToolsPanel.ActiveClass));
         }
     }
 }
