@@ -131,6 +131,7 @@ namespace JalnoNor.Host
             }
             if (isKey) Keyboard.current?.Press(key);
             if (isCode) Input.PressKey(code);
+            if (isCode) UserActions.Key(code);
             EngineLoop.Frame();
             if (isKey) Keyboard.current?.Release(key);
             if (isCode) Input.ReleaseKey(code);
