@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.RenderTexture and friends): render targets keep float RGBA pixels on the CPU; no GPU.
 using System;
+using System.Collections.Generic;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
@@ -192,7 +193,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Drawing calls. Blits copy pixels on the CPU; a material's shader is not run; mesh draws are no-ops.</summary>
+    /// <summary>Drawing calls. Blits copy pixels on the CPU; a material's shader is not run (only a plain copy shader copies); mesh draws are no-ops.</summary>
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => Copy(source, dest, new Vector2(1f, 1f), new Vector2(0f, 0f));
@@ -201,7 +202,10 @@ namespace UnityEngine
 
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, mat, -1);
 
-        /// <summary>Through a material: copies the source (or the material's main texture when source is null) without the shader's effect.</summary>
+        /// <summary>
+        /// Through a material: a plain copy shader copies the source (or the material's main texture when source
+        /// is null); any other shader is not run here, so the target stays as it was.
+        /// </summary>
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass)
         {
             if (source is null && mat != null)
@@ -212,8 +216,14 @@ namespace UnityEngine
             {
                 mat.SetTexture("_MainTex", source);
             }
-            Copy(source, dest, new Vector2(1f, 1f), new Vector2(0f, 0f));
+            if (mat == null || (mat.shader != null && CopyShaders.Contains(mat.shader.name)))
+            {
+                Copy(source, dest, new Vector2(1f, 1f), new Vector2(0f, 0f));
+            }
         }
+
+        /// <summary>Shaders that only draw their main texture, so a blit through them is a copy.</summary>
+        private static readonly HashSet<string> CopyShaders = new HashSet<string> { "Hidden/BlitCopy", "Unlit/Texture", "Unlit/Transparent" };
 
         /// <summary>Copies source into dest (null dest is the screen: nothing kept), bilinear-resampled when sizes differ.</summary>
         private static void Copy(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
