@@ -1,6 +1,7 @@
 // Stand-in for the Paint in 3D asset's components (CwPaintDecal, CwPaintableMesh, CwPaintableTexture,
-// CwPaintableMeshTexture): values are kept and textures are real RenderTextures; decal hits draw nothing
-// (Paint in 3D draws them on the GPU).
+// CwPaintableMeshTexture): values are kept and textures are real RenderTextures; a decal hit is painted on the
+// CPU into the texels whose surface point lies in the decal's volume.
+using System;
 using System.Collections.Generic;
 using PaintCore;
 using UnityEngine;
@@ -104,7 +105,7 @@ namespace PaintIn3D
             Current = null;
         }
 
-        /// <summary>Runs the queued paint commands; decal hits queue none here.</summary>
+        /// <summary>Runs the queued paint commands; decal hits are painted at once here, so none are queued.</summary>
         public void ExecuteCommands(bool sendNotifications, bool doSelected)
         {
         }
@@ -170,7 +171,7 @@ namespace PaintIn3D
         }
     }
 
-    /// <summary>Paints a decal where a hit lands; the settings are kept, the GPU drawing is not done here.</summary>
+    /// <summary>Paints a decal where a hit lands, into its target texture (or every texture of its target model).</summary>
     public class CwPaintDecal : MonoBehaviour
     {
         public Color Color { get; set; } = Color.white;
@@ -194,9 +195,197 @@ namespace PaintIn3D
         public bool FindMask { get; set; }
         public bool FindDepthMask { get; set; }
 
-        /// <summary>Would paint one decal at the hit on the GPU; draws nothing here.</summary>
+        /// <summary>
+        /// Paints one decal: a box at <paramref name="position"/> turned by <paramref name="rotation"/> and
+        /// <see cref="Angle"/>, Radius x Scale in size (x stretched by the texture's aspect), projected along its
+        /// forward axis. Every texel of the target whose surface point lies in the box takes Color x Texture,
+        /// its alpha times Opacity, the Shape channel, the depth falloff (Hardness) and the normal cut-off,
+        /// blended by BlendMode.
+        /// </summary>
         public void HandleHitPoint(bool preview, int priority, float pressure, int seed, Vector3 position, Quaternion rotation)
         {
+            List<CwPaintableTexture> targets = new List<CwPaintableTexture>();
+            if (TargetTexture != null)
+            {
+                targets.Add(TargetTexture);
+            }
+            else if (TargetModel != null)
+            {
+                targets.AddRange(TargetModel.GetComponents<CwPaintableMeshTexture>());
+            }
+            Texture look = Shape != null ? Shape : Texture;
+            float aspect = look != null && look.height > 0 ? (float)look.width / look.height : 1f;
+            Vector3 size = new Vector3(Scale.x * Radius * aspect, Scale.y * Radius, Scale.z * Radius);
+            Matrix4x4 toDecal = Matrix4x4.TRS(position, rotation * Quaternion.AngleAxis(Angle, Vector3.forward), size).inverse;
+            Vector3 towards = -(rotation * Vector3.forward);
+            Texture2D texture = Readable(Texture), shape = Readable(Shape);
+            foreach (CwPaintableTexture target in targets)
+            {
+                if (target != null && target.Activated)
+                {
+                    Paint(target, toDecal, towards, texture, shape, Mathf.Clamp01(pressure));
+                }
+            }
+            if (texture != null && texture != Texture)
+            {
+                UnityEngine.Object.DestroyImmediate(texture);
+            }
+            if (shape != null && shape != Shape)
+            {
+                UnityEngine.Object.DestroyImmediate(shape);
+            }
         }
+
+        private void Paint(CwPaintableTexture target, Matrix4x4 toDecal, Vector3 towards, Texture2D texture, Texture2D shape, float pressure)
+        {
+            Mesh mesh = PaintedMesh(target.gameObject);
+            int submesh = target.Slot != null ? target.Slot.Index : 0;
+            if (mesh == null || submesh < 0 || submesh >= mesh.subMeshCount || mesh.uv == null || mesh.uv.Length != mesh.vertexCount)
+            {
+                return;
+            }
+            RenderTexture rt = target.Current;
+            int w = rt.width, h = rt.height;
+            Texture2D buffer = new Texture2D(w, h, TextureFormat.RGBAFloat, false, true);
+            RenderTexture prev = RenderTexture.active;
+            RenderTexture.active = rt;
+            buffer.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+            RenderTexture.active = prev;
+            Color[] px = buffer.GetPixels();
+
+            Matrix4x4 toWorld = target.transform.localToWorldMatrix;
+            Vector3[] pos = mesh.vertices;
+            Vector2[] uv = mesh.uv;
+            int[] tris = mesh.GetTriangles(submesh);
+            bool changed = false;
+            for (int t = 0; t + 2 < tris.Length; t += 3)
+            {
+                Vector3 wa = toWorld.MultiplyPoint3x4(pos[tris[t]]), wb = toWorld.MultiplyPoint3x4(pos[tris[t + 1]]), wc = toWorld.MultiplyPoint3x4(pos[tris[t + 2]]);
+                if (!Touches(toDecal, wa, wb, wc))
+                {
+                    continue;
+                }
+                Vector3 normal = Vector3.Cross(wb - wa, wc - wa).normalized;
+                float cut = NormalCut(Vector3.Dot(normal, towards));
+                if (cut <= 0f)
+                {
+                    continue;
+                }
+                Vector2 a = new Vector2(uv[tris[t]].x * w, uv[tris[t]].y * h), b = new Vector2(uv[tris[t + 1]].x * w, uv[tris[t + 1]].y * h);
+                Vector2 c = new Vector2(uv[tris[t + 2]].x * w, uv[tris[t + 2]].y * h);
+                float area = Cross(b - a, c - a);
+                if (Mathf.Abs(area) < 1e-12f)
+                {
+                    continue;
+                }
+                int x0 = Math.Max(0, (int)Mathf.Floor(Mathf.Min(a.x, Mathf.Min(b.x, c.x))));
+                int x1 = Math.Min(w - 1, (int)Mathf.Ceil(Mathf.Max(a.x, Mathf.Max(b.x, c.x))));
+                int y0 = Math.Max(0, (int)Mathf.Floor(Mathf.Min(a.y, Mathf.Min(b.y, c.y))));
+                int y1 = Math.Min(h - 1, (int)Mathf.Ceil(Mathf.Max(a.y, Mathf.Max(b.y, c.y))));
+                for (int y = y0; y <= y1; y++)
+                {
+                    for (int x = x0; x <= x1; x++)
+                    {
+                        Vector2 p = new Vector2(x + 0.5f, y + 0.5f);
+                        float u = Cross(c - b, p - b) / area, v = Cross(a - c, p - c) / area, k = 1f - u - v;
+                        if (u < -1e-5f || v < -1e-5f || k < -1e-5f)
+                        {
+                            continue;
+                        }
+                        Vector3 local = toDecal.MultiplyPoint3x4(wa * u + wb * v + wc * k);
+                        if (Mathf.Abs(local.x) > 1f || Mathf.Abs(local.y) > 1f || Mathf.Abs(local.z) > 1f)
+                        {
+                            continue;
+                        }
+                        Vector2 d = new Vector2(local.x * 0.5f + 0.5f, local.y * 0.5f + 0.5f);
+                        Color paint = Color * (texture != null ? texture.GetPixelBilinear(d.x, d.y) : Color.white);
+                        paint.a *= Opacity * pressure * cut * Mathf.Clamp01((1f - Mathf.Abs(local.z)) / Mathf.Max(0.1f, 1f - Hardness));
+                        if (shape != null)
+                        {
+                            paint.a *= shape.GetPixelBilinear(d.x, d.y)[(int)ShapeChannel];
+                        }
+                        if (paint.a > 0f)
+                        {
+                            px[y * w + x] = Blend(px[y * w + x], paint);
+                            changed = true;
+                        }
+                    }
+                }
+            }
+            if (changed)
+            {
+                buffer.SetPixels(px);
+                buffer.Apply(false);
+                Graphics.Blit(buffer, rt);
+            }
+            UnityEngine.Object.DestroyImmediate(buffer);
+        }
+
+        /// <summary>Weight of a surface facing the decal by <paramref name="facing"/> (1 head-on, -1 away) under NormalFront/Back/Fade.</summary>
+        private float NormalCut(float facing)
+        {
+            float inside = facing >= 0f ? facing - (1f - NormalFront) : NormalBack + facing;
+            return NormalFade > 0f ? Mathf.Clamp01(inside / NormalFade + 1f) : (inside >= 0f ? 1f : 0f);
+        }
+
+        /// <summary>The paint over one texel: alpha-blended, or the larger value per channel; only the channels BlendMode writes.</summary>
+        private Color Blend(Color dst, Color src)
+        {
+            Color result;
+            if (BlendMode.Index == CwBlendMode.MAXIMUM)
+            {
+                result = new Color(Mathf.Max(dst.r, src.r), Mathf.Max(dst.g, src.g), Mathf.Max(dst.b, src.b), Mathf.Max(dst.a, src.a));
+            }
+            else
+            {
+                float a = src.a + dst.a * (1f - src.a);
+                result = a > 0f ? (src * src.a + dst * (dst.a * (1f - src.a))) / a : dst;
+                result.a = a;
+            }
+            Vector4 ch = BlendMode.Channels;
+            return new Color(Mathf.Lerp(dst.r, result.r, ch.x), Mathf.Lerp(dst.g, result.g, ch.y), Mathf.Lerp(dst.b, result.b, ch.z), Mathf.Lerp(dst.a, result.a, ch.w));
+        }
+
+        /// <summary>False when the triangle lies wholly on one outer side of the decal box.</summary>
+        private static bool Touches(Matrix4x4 toDecal, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 la = toDecal.MultiplyPoint3x4(a), lb = toDecal.MultiplyPoint3x4(b), lc = toDecal.MultiplyPoint3x4(c);
+            for (int i = 0; i < 3; i++)
+            {
+                if ((la[i] > 1f && lb[i] > 1f && lc[i] > 1f) || (la[i] < -1f && lb[i] < -1f && lc[i] < -1f))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>The mesh the object shows: a skinned mesh in its current pose, else the filter's mesh.</summary>
+        private static Mesh PaintedMesh(GameObject go)
+        {
+            SkinnedMeshRenderer skinned = go.GetComponent<SkinnedMeshRenderer>();
+            if (skinned != null && skinned.sharedMesh != null)
+            {
+                Mesh posed = new Mesh();
+                skinned.BakeMesh(posed);
+                return posed;
+            }
+            MeshFilter filter = go.GetComponent<MeshFilter>();
+            return filter != null ? filter.sharedMesh : null;
+        }
+
+        /// <summary>The texture itself when it is a Texture2D, else a readable copy of its pixels (null for none).</summary>
+        private static Texture2D Readable(Texture source)
+        {
+            if (source == null || source is Texture2D)
+            {
+                return source as Texture2D;
+            }
+            Texture2D copy = new Texture2D(source.width, source.height, TextureFormat.RGBAFloat, false, true);
+            Graphics.CopyTexture(source, copy);
+            return copy;
+        }
+
+        private static float Cross(Vector2 a, Vector2 b) => a.x * b.y - a.y * b.x;
     }
 }
