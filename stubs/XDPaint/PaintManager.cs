@@ -1,18 +1,24 @@
-// Stand-in for the XDPaint package (XDPaint.PaintManager): layers of RenderTextures composited on the CPU; no GPU strokes.
+// Stand-in for the XDPaint package (XDPaint.PaintManager): layers of RenderTextures composited on the CPU; brush
+// strokes from the scene's InputController stamped on the CPU.
 using System;
 using UnityEngine;
+using XDPaint.Controllers;
+using XDPaint.Controllers.InputData;
 using XDPaint.Core;
 using XDPaint.Core.Layers;
 using XDPaint.Core.Materials;
 using XDPaint.States;
 using XDPaint.Tools;
+using XDPaint.Tools.Raycast.Data;
 
 namespace XDPaint
 {
     /// <summary>
     /// Paints one sub-mesh of <see cref="ObjectForPainting"/>. Init makes the layer stack at the canvas
     /// size (the source texture's size, else the material's default size); Render composites the enabled
-    /// layers bottom to top with their blend mode and opacity into the result texture.
+    /// layers bottom to top with their blend mode and opacity into the result texture. While the manager shows
+    /// its result on a renderer, a press and drag of the InputController over its sub-mesh paints a stroke with
+    /// the brush into the active layer (one undo state on release).
     /// </summary>
     public class PaintManager : MonoBehaviour
     {
@@ -53,8 +59,12 @@ namespace XDPaint
             StatesController.Recording = true;
 
             result = Pixels.NewTarget(width, height, "ResultRT");
-            PaintObject = new PaintObject();
+            PaintObject = new PaintObject(this);
             Material.Show(result);
+            InputController input = InputController.Ensure();
+            input.OnMouseDown += OnPointer;
+            input.OnMouseButton += OnPointer;
+            input.OnMouseUp += OnPointerUp;
             Initialized = true;
             Render();
         }
@@ -105,6 +115,12 @@ namespace XDPaint
         {
             if (!Initialized) return;
             Initialized = false;
+            if (InputController.Instance != null)
+            {
+                InputController.Instance.OnMouseDown -= OnPointer;
+                InputController.Instance.OnMouseButton -= OnPointer;
+                InputController.Instance.OnMouseUp -= OnPointerUp;
+            }
             Material.Dispose();
             layers.Dispose();
             layers = null;
@@ -113,6 +129,52 @@ namespace XDPaint
             Brush.Dispose();
             StatesController = null;
             PaintObject = null;
+        }
+
+        /// <summary>A pointer press or hold: stamps the brush where the pointer's ray meets the painted sub-mesh.</summary>
+        private void OnPointer(int fingerId, Vector3 screenPosition, float pressure)
+        {
+            if (!IsActive() || !Material.Shown) return;
+            Ray ray = GetRay(screenPosition);
+            if (!HitOwnSurface(ray, out RaycastHit hit)) return;
+            RaycastData data = new RaycastData(new Tools.Raycast.Triangle { Id = hit.triangleIndex }) { UVHit = hit.textureCoord };
+            PaintObject.DrawPoint(new InputData(ray, screenPosition, pressure, InputSource.Mouse, fingerId), data);
+            PaintObject.Flush();
+            Render();
+        }
+
+        /// <summary>The pointer's release: ends the stroke and saves the active layer as one undo state.</summary>
+        private void OnPointerUp(int fingerId, Vector3 screenPosition)
+        {
+            if (!Initialized || !PaintObject.IsPainting) return;
+            PaintObject.FinishPainting(fingerId);
+            layers.ActiveLayer?.SaveState();
+            Render();
+        }
+
+        /// <summary>True when the ray's first hit is this manager's sub-mesh of the painted object.</summary>
+        internal bool HitOwnSurface(Ray ray, out RaycastHit hit)
+        {
+            if (!Physics.Raycast(ray, out hit) || hit.collider == null || hit.collider.gameObject != ObjectForPainting) return false;
+            Mesh mesh = hit.collider is MeshCollider mc && mc.sharedMesh != null ? mc.sharedMesh : PaintedMesh();
+            if (mesh == null || mesh.subMeshCount <= 1) return SubMesh == 0;
+            int index = hit.triangleIndex * 3;
+            for (int s = 0; s < mesh.subMeshCount; s++)
+            {
+                UnityEngine.Rendering.SubMeshDescriptor d = mesh.GetSubMesh(s);
+                if (index >= d.indexStart && index < d.indexStart + d.indexCount) return s == SubMesh;
+            }
+            return false;
+        }
+
+        /// <summary>The mesh of the painted object (a skinned mesh's shared mesh).</summary>
+        internal Mesh PaintedMesh()
+        {
+            if (ObjectForPainting == null) return null;
+            SkinnedMeshRenderer skinned = ObjectForPainting.GetComponent<SkinnedMeshRenderer>();
+            if (skinned != null) return skinned.sharedMesh;
+            MeshFilter filter = ObjectForPainting.GetComponent<MeshFilter>();
+            return filter != null ? filter.sharedMesh : null;
         }
 
         private Color[] Composite()

@@ -9,11 +9,18 @@ namespace XDPaint.Core
         /// <summary>All pixels of the texture, bottom row first.</summary>
         public static Color[] Read(RenderTexture rt)
         {
-            Texture2D tex = new Texture2D(rt.width, rt.height, TextureFormat.RGBAFloat, false);
-            Graphics.CopyTexture(rt, tex);
+            Texture2D tex = ReadTexture(rt);
             Color[] px = tex.GetPixels();
             Object.DestroyImmediate(tex);
             return px;
+        }
+
+        /// <summary>A new readable texture (owned by the caller) with the pixels of <paramref name="source"/>.</summary>
+        public static Texture2D ReadTexture(Texture source)
+        {
+            Texture2D tex = new Texture2D(source.width, source.height, TextureFormat.RGBAFloat, false);
+            Graphics.CopyTexture(source, tex);
+            return tex;
         }
 
         /// <summary>Replaces the pixels of the texture with <paramref name="px"/> (same size).</summary>

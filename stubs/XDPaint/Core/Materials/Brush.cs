@@ -1,4 +1,4 @@
-// Stand-in for the XDPaint package (PaintManager.Brush): brush values are kept; nothing is drawn with them.
+// Stand-in for the XDPaint package (PaintManager.Brush): the brush values and shape the paint object stamps with.
 using System.Linq;
 using UnityEngine;
 

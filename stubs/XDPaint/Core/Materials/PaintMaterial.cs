@@ -24,6 +24,9 @@ namespace XDPaint.Core.Materials
         /// <summary>Canvas height used when the source material has no texture.</summary>
         public int DefaultTextureHeight { get; set; } = 2048;
 
+        /// <summary>True while a renderer shows the result (the copy of the source material is on it).</summary>
+        internal bool Shown => paintedMaterial != null;
+
         internal void Init(Renderer target, int subMesh)
         {
             renderer = target;

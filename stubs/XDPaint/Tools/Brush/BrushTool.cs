@@ -3,7 +3,7 @@ using XDPaint.Tools.Image.Base;
 
 namespace XDPaint.Tools.Brush
 {
-    /// <summary>The brush tool; its strokes are not drawn by this stand-in.</summary>
+    /// <summary>The brush tool; its settings say whether a stroke's points are joined by lines.</summary>
     internal sealed class BrushTool : BasePaintTool
     {
     }
