@@ -6,9 +6,11 @@ using XDPaint;
 /// <summary>
 /// The main decal brush. A press on the model starts a stroke; every dab is placed along the
 /// pointer path with DecalSettings (radius, angle, jitter, orientation, tip texture), rendered
-/// through DecalBridge into the manager's stroke scratch and composited over the stroke-start
-/// snapshot of the active layer. With symmetry on, each dab is repeated at the hit of the view ray
-/// mirrored across the symmetry plane. Release commits each touched layer once (one undo step).
+/// through DecalBridge in the engine's brush colour into the manager's stroke scratch and
+/// composited over the stroke-start snapshot of the active layer. While the Bump tool is active the
+/// dabs go in its grey into its Height or Normal channel instead. With symmetry on, each dab is
+/// repeated at the hit of the view ray mirrored across the symmetry plane. Release commits each
+/// touched layer once (one undo step).
 /// </summary>
 public class DecalBrushController : MonoBehaviour
 {
@@ -32,6 +34,8 @@ public class DecalBrushController : MonoBehaviour
     public BrushAngleCutoff brushAngle;
     [Tooltip("Island mask that keeps dabs on the connected surface under the hit.")]
     public SurfaceIslandMask surfaceIsland;
+    [Tooltip("While its tool is active the brush paints its grey into its channel, its step as the opacity.")]
+    public BumpToolController bumpTool;
 
     [Header("State")]
     public bool brushActive;
@@ -63,8 +67,8 @@ public class DecalBrushController : MonoBehaviour
     }
 
     private readonly Dictionary<PaintManager, StrokeTarget> stroke = new Dictionary<PaintManager, StrokeTarget>();
-    private Material compositeMaterial;
     private bool strokePainting;
+    private bool externalStroke;
     private Vector2 lastScreen;
     private Vector2 smoothed;
     private Vector2 lastDirection = Vector2.up;
@@ -85,12 +89,14 @@ public class DecalBrushController : MonoBehaviour
         return !ScreenOriented();
     }
 
+    private bool BumpActive => bumpTool != null && bumpTool.IsActive;
+
     private void Update()
     {
         bool dormant = paintInputBlocker != null && paintInputBlocker.ToolsDormant;
-        if (!brushActive || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
+        if (!(brushActive || BumpActive) || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
         {
-            if (strokePainting) EndStroke();
+            if (strokePainting && !externalStroke) EndStroke();
             return;
         }
         Vector2 raw = followBrush != null && followBrush.IsActive() ? followBrush.brushScreen : PointerInput.Position();
@@ -132,7 +138,29 @@ public class DecalBrushController : MonoBehaviour
         }
         stroke.Clear();
         strokePainting = false;
+        externalStroke = false;
         if (orbitCamera != null) orbitCamera.blockInput = false;
+    }
+
+    /// <summary>Starts a stroke that another tool (the airbrush) feeds dab by dab through DabExternal.</summary>
+    public void BeginExternalStroke(Vector2 screen)
+    {
+        RevertHoverPreview();
+        if (strokePainting) EndStroke();
+        BeginStroke(screen);
+        externalStroke = true;
+    }
+
+    /// <summary>One dab of the external stroke at a screen point.</summary>
+    public void DabExternal(Vector2 screen)
+    {
+        if (externalStroke) DabAt(screen);
+    }
+
+    /// <summary>Commits the external stroke (one undo step).</summary>
+    public void EndExternalStroke()
+    {
+        if (externalStroke) EndStroke();
     }
 
     /// <summary>Stamps dabs along a screen segment as one committed stroke.</summary>
@@ -249,30 +277,54 @@ public class DecalBrushController : MonoBehaviour
     {
         PaintManager pm = ResolvePaintManager(hit);
         if (pm == null || layerManager == null || decalBridge == null) return;
-        RenderTexture layer = layerManager.GetActiveLayerRenderTexture(pm);
+        bool bump = BumpActive;
+        PaintManager target = bump ? paintEngine.EnsureChannelManager(pm, bumpTool.Channel) : pm;
+        RenderTexture layer = layerManager.GetActiveLayerRenderTexture(target);
         if (layer == null) return;
         StrokeTarget st;
-        if (!stroke.TryGetValue(pm, out st))
+        if (!stroke.TryGetValue(target, out st))
         {
             st = new StrokeTarget { snapshot = RenderTexture.GetTemporary(layer.descriptor) };
             Graphics.Blit(layer, st.snapshot);
-            stroke[pm] = st;
+            stroke[target] = st;
         }
+        decalBridge.useDabColorOverride = true;
+        decalBridge.dabColorOverride = bump ? bumpTool.GreyColor : paintEngine.brushColor;
         RenderTexture scratch = decalBridge.RenderDecal(pm, hit.point, rotation, settings, layer, st.first);
         st.first = false;
         if (scratch == null) return;
-        if (compositeMaterial == null)
+        float opacity = bump ? bumpTool.step : settings.opacity;
+        CompositeStroke(st.snapshot, scratch, layer, Mathf.Clamp01(opacity), Mathf.Clamp01(settings.targetAlpha), eraseMode && !bump);
+        if (target.Initialized) target.Render();
+    }
+
+    /// <summary>
+    /// The layer becomes the snapshot with the stroke over it: the stroke's alpha times the opacity drives
+    /// the texel's alpha towards targetAlpha (towards 0 when erasing) and, painting, brings in the stroke colour.
+    /// </summary>
+    private static void CompositeStroke(RenderTexture snapshot, RenderTexture strokeTex, RenderTexture layer, float opacity, float targetAlpha, bool erase)
+    {
+        Texture2D below = PaintEngine.ReadBack(snapshot), over = PaintEngine.ReadBack(strokeTex);
+        Color[] px = below.GetPixels(), s = over.GetPixels();
+        for (int i = 0; i < px.Length; i++)
         {
-            Shader sh = Shader.Find("Hidden/SMP/DecalStrokeComposite");
-            if (sh == null) return;
-            compositeMaterial = new Material(sh) { hideFlags = HideFlags.HideAndDontSave };
+            float k = Mathf.Clamp01(s[i].a * opacity);
+            if (k <= 0f) continue;
+            Color d = px[i];
+            float a = Mathf.Lerp(d.a, erase ? 0f : targetAlpha, k);
+            if (!erase)
+            {
+                float wd = d.a * (1f - k);
+                d = (s[i] * k + d * wd) / (k + wd);
+            }
+            d.a = a;
+            px[i] = d;
         }
-        compositeMaterial.SetTexture("_StrokeTex", scratch);
-        compositeMaterial.SetFloat("_Opacity", Mathf.Clamp01(settings.opacity));
-        compositeMaterial.SetFloat("_TargetAlpha", Mathf.Clamp01(settings.targetAlpha));
-        compositeMaterial.SetFloat("_Erase", eraseMode ? 1f : 0f);
-        Graphics.Blit(st.snapshot, layer, compositeMaterial);
-        if (pm.Initialized) pm.Render();
+        below.SetPixels(px);
+        below.Apply();
+        Graphics.Blit(below, layer);
+        Destroy(below);
+        Destroy(over);
     }
 
     private PaintManager ResolvePaintManager(RaycastHit hit)
