@@ -707,17 +707,31 @@ public partial class TestSceneSetup : MonoBehaviour
     }
 
     /// <summary>
-    /// The tools the tool bar switches, under the ids the panels select and the option bars watch. The brush,
-    /// the eyedropper and the option-bar-only tools have no switch of their own; the eraser is the engine's
-    /// erase mode.
+    /// The tools the tool bar switches, under the ids the panels select and the option bars watch. The brush
+    /// and the eraser switch the decal brush (the eraser in its erase mode, with the engine's erase tool), the
+    /// bump tool paints through it too; the eyedropper and the option-bar-only tools have no switch of their own.
     /// </summary>
     void RegisterTools()
     {
         ToolsPanel tools = Get<ToolsPanel>();
         PaintEngine engine = Get<PaintEngine>();
-        foreach (string id in new[] { "brush", "eyedropper", "alsavan", "idealtexels", "light", "calibrate" })
+        DecalBrushController brush = Get<DecalBrushController>();
+        PaintInputBlocker blocker = Get<PaintInputBlocker>();
+        void SwitchBrush(bool on, bool erase)
+        {
+            brush.brushActive = on;
+            brush.eraseMode = on && erase;
+            blocker.decalBrushActive = on;
+        }
+        foreach (string id in new[] { "eyedropper", "alsavan", "idealtexels", "light", "calibrate" })
             tools.RegisterTool(id, null);
-        tools.RegisterTool("eraser", on => engine.SetTool(on ? PaintTool.Erase : PaintTool.Brush));
+        tools.RegisterTool("brush", on => SwitchBrush(on, false));
+        tools.RegisterTool("eraser", on =>
+        {
+            engine.SetTool(on ? PaintTool.Erase : PaintTool.Brush);
+            SwitchBrush(on, true);
+        });
+        tools.RegisterTool("airbrush", Get<AirbrushController>().SetActive);
         tools.RegisterTool("blur", Get<BlurBrushController>().SetActive);
         tools.RegisterTool("smudge", Get<SmudgeBrushController>().SetActive);
         tools.RegisterTool("sharpen", Get<SharpenBrushController>().SetActive);
@@ -738,7 +752,11 @@ public partial class TestSceneSetup : MonoBehaviour
         tools.RegisterTool("gem", Get<GemToolController>().SetActive);
         tools.RegisterTool("dodgeburn", Get<DodgeBurnBrushController>().SetActive);
         tools.RegisterTool("wear", Get<WearToolController>().SetActive);
-        tools.RegisterTool("bump", Get<BumpToolController>().SetActive);
+        tools.RegisterTool("bump", on =>
+        {
+            Get<BumpToolController>().SetActive(on);
+            blocker.decalBrushActive = on;
+        });
         tools.RegisterTool("dirt", Get<DirtToolController>().SetActive);
         tools.RegisterTool("sand", Get<SandingToolController>().SetActive);
         tools.RegisterTool("seedfill", Get<SeedFillController>().SetActive);
