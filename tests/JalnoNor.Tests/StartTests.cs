@@ -59,5 +59,28 @@ namespace JalnoNor.Tests
             Assert.Equal("Model ready to paint.", root.Q<Label>("status-label").text);
             Assert.Equal(0, Debug.ErrorCount);
         }
+
+        [Fact]
+        public void DragChordAndButtonByTextReachTheProgram()
+        {
+            using var run = new ProgramRun();
+            Directory.CreateDirectory(run.DataPath);
+            string obj = Path.Combine(run.DataPath, "quad.obj");
+            File.WriteAllLines(obj, new[] { "v -1 -1 0", "v 1 -1 0", "v 1 1 0", "v -1 1 0", "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1", "f 1/1 2/2 3/3 4/4" });
+            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+
+            Vector3 before = Camera.main.transform.position;
+            Assert.True(run.Do("drag 150 540 350 540"));
+            Assert.NotEqual(before, Camera.main.transform.position);
+
+            var log = new StringWriter();
+            run.Session.Output = log;
+            Assert.True(run.Do("key ctrl+e", "set \"Keep saving to this file\" false", "click Cancel"), log.ToString());
+
+            string png = Path.Combine(run.DataPath, "tex.png");
+            Assert.True(run.Do("click tb-export-btn", "pick " + png, "click \"export-window/Export...\""), log.ToString());
+            Assert.True(File.Exists(Path.Combine(run.DataPath, "tex_albedo.png")));
+            Assert.Equal(0, Debug.ErrorCount);
+        }
     }
 }
