@@ -246,11 +246,7 @@ namespace PaintIn3D
             }
             RenderTexture rt = target.Current;
             int w = rt.width, h = rt.height;
-            Texture2D buffer = new Texture2D(w, h, TextureFormat.RGBAFloat, false, true);
-            RenderTexture prev = RenderTexture.active;
-            RenderTexture.active = rt;
-            buffer.ReadPixels(new Rect(0, 0, w, h), 0, 0);
-            RenderTexture.active = prev;
+            Texture2D buffer = Readable(rt);
             Color[] px = buffer.GetPixels();
 
             Matrix4x4 toWorld = target.transform.localToWorldMatrix;
@@ -271,46 +267,26 @@ namespace PaintIn3D
                 {
                     continue;
                 }
-                Vector2 a = new Vector2(uv[tris[t]].x * w, uv[tris[t]].y * h), b = new Vector2(uv[tris[t + 1]].x * w, uv[tris[t + 1]].y * h);
-                Vector2 c = new Vector2(uv[tris[t + 2]].x * w, uv[tris[t + 2]].y * h);
-                float area = Cross(b - a, c - a);
-                if (Mathf.Abs(area) < 1e-12f)
+                CwDilate.RasterizeUV(uv[tris[t]], uv[tris[t + 1]], uv[tris[t + 2]], w, h, (i, u, v, k) =>
                 {
-                    continue;
-                }
-                int x0 = Math.Max(0, (int)Mathf.Floor(Mathf.Min(a.x, Mathf.Min(b.x, c.x))));
-                int x1 = Math.Min(w - 1, (int)Mathf.Ceil(Mathf.Max(a.x, Mathf.Max(b.x, c.x))));
-                int y0 = Math.Max(0, (int)Mathf.Floor(Mathf.Min(a.y, Mathf.Min(b.y, c.y))));
-                int y1 = Math.Min(h - 1, (int)Mathf.Ceil(Mathf.Max(a.y, Mathf.Max(b.y, c.y))));
-                for (int y = y0; y <= y1; y++)
-                {
-                    for (int x = x0; x <= x1; x++)
+                    Vector3 local = toDecal.MultiplyPoint3x4(wa * u + wb * v + wc * k);
+                    if (Mathf.Abs(local.x) > 1f || Mathf.Abs(local.y) > 1f || Mathf.Abs(local.z) > 1f)
                     {
-                        Vector2 p = new Vector2(x + 0.5f, y + 0.5f);
-                        float u = Cross(c - b, p - b) / area, v = Cross(a - c, p - c) / area, k = 1f - u - v;
-                        if (u < -1e-5f || v < -1e-5f || k < -1e-5f)
-                        {
-                            continue;
-                        }
-                        Vector3 local = toDecal.MultiplyPoint3x4(wa * u + wb * v + wc * k);
-                        if (Mathf.Abs(local.x) > 1f || Mathf.Abs(local.y) > 1f || Mathf.Abs(local.z) > 1f)
-                        {
-                            continue;
-                        }
-                        Vector2 d = new Vector2(local.x * 0.5f + 0.5f, local.y * 0.5f + 0.5f);
-                        Color paint = Color * (texture != null ? texture.GetPixelBilinear(d.x, d.y) : Color.white);
-                        paint.a *= Opacity * pressure * cut * Mathf.Clamp01((1f - Mathf.Abs(local.z)) / Mathf.Max(0.1f, 1f - Hardness));
-                        if (shape != null)
-                        {
-                            paint.a *= shape.GetPixelBilinear(d.x, d.y)[(int)ShapeChannel];
-                        }
-                        if (paint.a > 0f)
-                        {
-                            px[y * w + x] = Blend(px[y * w + x], paint);
-                            changed = true;
-                        }
+                        return;
                     }
-                }
+                    Vector2 d = new Vector2(local.x * 0.5f + 0.5f, local.y * 0.5f + 0.5f);
+                    Color paint = Color * (texture != null ? texture.GetPixelBilinear(d.x, d.y) : Color.white);
+                    paint.a *= Opacity * pressure * cut * Mathf.Clamp01((1f - Mathf.Abs(local.z)) / Mathf.Max(0.1f, 1f - Hardness));
+                    if (shape != null)
+                    {
+                        paint.a *= shape.GetPixelBilinear(d.x, d.y)[(int)ShapeChannel];
+                    }
+                    if (paint.a > 0f)
+                    {
+                        px[i] = Blend(px[i], paint);
+                        changed = true;
+                    }
+                });
             }
             if (changed)
             {
@@ -385,7 +361,5 @@ namespace PaintIn3D
             Graphics.CopyTexture(source, copy);
             return copy;
         }
-
-        private static float Cross(Vector2 a, Vector2 b) => a.x * b.y - a.y * b.x;
     }
 }
