@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using SharpGLTF.Schema2;
 using TriLibCore.General;
 using UnityEngine;
@@ -28,7 +29,8 @@ namespace TriLibCore
         private readonly Dictionary<GNode, GameObject> objects = new Dictionary<GNode, GameObject>();
         private readonly Dictionary<int, Mesh> meshes = new Dictionary<int, Mesh>();
         private readonly Dictionary<int, Material> materials = new Dictionary<int, Material>();
-        private readonly Dictionary<int, Texture2D> textures = new Dictionary<int, Texture2D>();
+        private readonly Dictionary<(int, bool), Texture2D> textures = new Dictionary<(int, bool), Texture2D>();
+        private readonly Dictionary<Texture2D, Texture2D> metallicGloss = new Dictionary<Texture2D, Texture2D>();
         private Material defaultMaterial;
 
         private GltfModelBuilder(ModelRoot model, AssetLoaderOptions options)
@@ -66,7 +68,46 @@ namespace TriLibCore
             {
                 builder.AddLegacyClips(root);
             }
+            if (options.ImportMeshes)
+            {
+                AddLodGroups(root.transform);
+            }
             return root;
+        }
+
+        /// <summary>
+        /// As the engine's importers do: children named NAME_LOD0, NAME_LOD1, ... become the levels of an LODGroup on
+        /// their parent, in the order of their numbers, each level holding the renderers under its children.
+        /// </summary>
+        private static void AddLodGroups(Transform parent)
+        {
+            SortedDictionary<int, List<Renderer>> levels = new SortedDictionary<int, List<Renderer>>();
+            for (int i = 0; i < parent.childCount; i++)
+            {
+                Transform child = parent.GetChild(i);
+                AddLodGroups(child);
+                Match match = Regex.Match(child.name, @"_LOD(\d+)$", RegexOptions.IgnoreCase);
+                if (!match.Success)
+                {
+                    continue;
+                }
+                int level = int.Parse(match.Groups[1].Value);
+                if (!levels.TryGetValue(level, out List<Renderer> renderers))
+                {
+                    levels[level] = renderers = new List<Renderer>();
+                }
+                renderers.AddRange(child.GetComponentsInChildren<Renderer>(true));
+            }
+            if (levels.Count == 0)
+            {
+                return;
+            }
+            List<LOD> lods = new List<LOD>();
+            foreach (List<Renderer> renderers in levels.Values)
+            {
+                lods.Add(new LOD(Mathf.Pow(0.5f, lods.Count + 1), renderers.ToArray()));
+            }
+            parent.gameObject.AddComponent<LODGroup>().SetLODs(lods.ToArray());
         }
 
         private void CreateNode(GNode node, Transform parent)
@@ -232,7 +273,11 @@ namespace TriLibCore
             };
         }
 
-        /// <summary>A URP Lit material with the base colour factor and base colour texture.</summary>
+        /// <summary>
+        /// A URP Lit material with the glTF factors and maps where Unity's importers put them: base colour in _BaseMap,
+        /// metallic-roughness in _MetallicGlossMap (metal in R, smoothness = 1 - roughness in A; G and B keep glTF's
+        /// roughness and metal), normal in _BumpMap, occlusion in _OcclusionMap, emission in _EmissionMap.
+        /// </summary>
         private Material MaterialFor(GMaterial source)
         {
             if (source == null || !options.ImportMaterials)
@@ -252,22 +297,91 @@ namespace TriLibCore
             {
                 NVector4 f = baseColor.Value.Color;
                 mat.color = new Color(f.X, f.Y, f.Z, f.W);
-                if (options.ImportTextures && baseColor.Value.Texture != null)
+                Texture2D tex = MapOf(baseColor, false);
+                if (tex != null)
                 {
-                    Texture2D tex = TextureFor(baseColor.Value.Texture);
-                    if (tex != null)
-                    {
-                        mat.mainTexture = tex;
-                    }
+                    mat.mainTexture = tex;
+                }
+            }
+            MaterialChannel? metalRough = source.FindChannel("MetallicRoughness");
+            if (metalRough.HasValue)
+            {
+                mat.SetFloat("_Metallic", metalRough.Value.GetFactor("MetallicFactor"));
+                mat.SetFloat("_Smoothness", 1f - metalRough.Value.GetFactor("RoughnessFactor"));
+                Texture2D tex = MetallicGlossOf(MapOf(metalRough, true));
+                if (tex != null)
+                {
+                    mat.SetTexture("_MetallicGlossMap", tex);
+                    mat.EnableKeyword("_METALLICSPECGLOSSMAP");
+                }
+            }
+            MaterialChannel? normal = source.FindChannel("Normal");
+            Texture2D normalMap = MapOf(normal, true);
+            if (normalMap != null)
+            {
+                mat.SetTexture("_BumpMap", normalMap);
+                mat.SetFloat("_BumpScale", normal.Value.GetFactor("NormalScale"));
+                mat.EnableKeyword("_NORMALMAP");
+            }
+            MaterialChannel? occlusion = source.FindChannel("Occlusion");
+            Texture2D occlusionMap = MapOf(occlusion, true);
+            if (occlusionMap != null)
+            {
+                mat.SetTexture("_OcclusionMap", occlusionMap);
+                mat.SetFloat("_OcclusionStrength", occlusion.Value.GetFactor("OcclusionStrength"));
+                mat.EnableKeyword("_OCCLUSIONMAP");
+            }
+            MaterialChannel? emissive = source.FindChannel("Emissive");
+            if (emissive.HasValue)
+            {
+                NVector4 e = emissive.Value.Color * emissive.Value.GetFactor("EmissiveStrength");
+                Texture2D emissionMap = MapOf(emissive, false);
+                mat.SetColor("_EmissionColor", new Color(e.X, e.Y, e.Z, 1f));
+                if (emissionMap != null)
+                {
+                    mat.SetTexture("_EmissionMap", emissionMap);
+                }
+                if (emissionMap != null || e.X > 0f || e.Y > 0f || e.Z > 0f)
+                {
+                    mat.EnableKeyword("_EMISSION");
                 }
             }
             materials[source.LogicalIndex] = mat;
             return mat;
         }
 
-        private Texture2D TextureFor(SharpGLTF.Schema2.Texture source)
+        /// <summary>The channel's texture when textures are imported; linear for data maps, sRGB for colours.</summary>
+        private Texture2D MapOf(MaterialChannel? channel, bool linear)
         {
-            if (textures.TryGetValue(source.LogicalIndex, out Texture2D cached))
+            return options.ImportTextures && channel.HasValue && channel.Value.Texture != null ? TextureFor(channel.Value.Texture, linear) : null;
+        }
+
+        /// <summary>glTF's metallic-roughness map (roughness G, metal B) with metal also in R and smoothness in A.</summary>
+        private Texture2D MetallicGlossOf(Texture2D metalRough)
+        {
+            if (metalRough == null)
+            {
+                return null;
+            }
+            if (metallicGloss.TryGetValue(metalRough, out Texture2D cached))
+            {
+                return cached;
+            }
+            Color[] px = metalRough.GetPixels();
+            for (int i = 0; i < px.Length; i++)
+            {
+                px[i] = new Color(px[i].b, px[i].g, px[i].b, 1f - px[i].g);
+            }
+            Texture2D tex = new Texture2D(metalRough.width, metalRough.height, TextureFormat.RGBA32, true, true) { name = metalRough.name };
+            tex.SetPixels(px);
+            tex.Apply();
+            metallicGloss[metalRough] = tex;
+            return tex;
+        }
+
+        private Texture2D TextureFor(SharpGLTF.Schema2.Texture source, bool linear)
+        {
+            if (textures.TryGetValue((source.LogicalIndex, linear), out Texture2D cached))
             {
                 return cached;
             }
@@ -275,7 +389,7 @@ namespace TriLibCore
             Texture2D tex = null;
             if (image != null && !image.Content.IsEmpty)
             {
-                tex = new Texture2D(2, 2);
+                tex = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear);
                 if (tex.LoadImage(image.Content.Content.ToArray()))
                 {
                     tex.name = string.IsNullOrEmpty(image.Name) ? "Texture" + image.LogicalIndex : image.Name;
@@ -286,7 +400,7 @@ namespace TriLibCore
                     tex = null;
                 }
             }
-            textures[source.LogicalIndex] = tex;
+            textures[(source.LogicalIndex, linear)] = tex;
             return tex;
         }
 
