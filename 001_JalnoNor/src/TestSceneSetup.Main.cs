@@ -403,7 +403,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<WireframeSettingsPanel>();
     }
 
-    /// <summary>The scene objects the SetupCut* methods read from fields.</summary>
+    /// <summary>The scene objects the SetupCut* methods read from fields, the app's LOD resolver among them.</summary>
     void TakeSharedReferences()
     {
         layeredExporter = Get<LayeredTextureExporter>();
@@ -419,6 +419,7 @@ public partial class TestSceneSetup : MonoBehaviour
         skyboxViewportGuide = Get<SkyboxViewportGuide>();
         viewportToggles = Get<ViewportOverlayToggles>();
         projectionController = Get<ProjectionController>();
+        appManager.lodResolver = Get<LODResolver>();
     }
 
     /// <summary>

@@ -330,9 +330,13 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Levels of detail of a model; nothing here sets levels, so there are none.</summary>
+    /// <summary>Levels of detail of a model: the levels it was given, highest detail first.</summary>
     public class LODGroup : Component
     {
-        public LOD[] GetLODs() => new LOD[0];
+        private LOD[] _lods = new LOD[0];
+
+        public LOD[] GetLODs() => (LOD[])_lods.Clone();
+
+        public void SetLODs(LOD[] lods) => _lods = lods != null ? (LOD[])lods.Clone() : new LOD[0];
     }
 }
