@@ -21,7 +21,7 @@ using NVector4 = System.Numerics.Vector4;
 
 namespace TriLibCore
 {
-    /// <summary>Turns one glTF model into GameObjects, meshes, materials, textures and legacy clips.</summary>
+    /// <summary>Turns one glTF model into GameObjects, meshes, materials, textures, LOD groups and legacy clips.</summary>
     internal sealed class GltfModelBuilder
     {
         private readonly ModelRoot model;

@@ -32,7 +32,7 @@ namespace JalnoNor.Tests
             Assert.True(ProgramRun.Find<ChannelLayerManager>().AddImageLayerUndoable(0, channel, "Paint", ExportTests.Solid(value)) >= 0);
         }
 
-        static string[] Missing(VisualElement list) =>
+        internal static string[] Missing(VisualElement list) =>
             list.Query<VisualElement>(className: "pbr-channel-row").ToList()
                 .Where(r => r.Q<Label>(className: "pbr-channel-empty").style.display.value == DisplayStyle.Flex)
                 .Select(r => r.Q<Label>(className: "pbr-channel-name").text).ToArray();

@@ -1,0 +1,142 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using JalnoNor.Host;
+using JalnoNor.PBR;
+using SharpGLTF.Schema2;
+using UnityEngine;
+using UnityEngine.UIElements;
+using XDPaint;
+using Xunit;
+using Mesh = UnityEngine.Mesh;
+
+namespace JalnoNor.Tests
+{
+    /// <summary>glTF models the tests write: their maps seed the paint channels, LOD nodes give levels, Rebuild UVs unwraps them.</summary>
+    public class ModelLoaderTests
+    {
+        /// <summary>Runs frames until the condition holds (work on other threads) or 20 s pass.</summary>
+        static bool Until(ProgramRun run, Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (clock.Elapsed > TimeSpan.FromSeconds(20)) return false;
+                run.Do("frames 1");
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        static Color32 FirstTexel(RenderTexture rt)
+        {
+            RenderTexture previous = RenderTexture.active;
+            RenderTexture.active = rt;
+            var t = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false, true);
+            t.ReadPixels(new Rect(0, 0, rt.width, rt.height), 0, 0);
+            RenderTexture.active = previous;
+            return t.GetPixel(0, 0);
+        }
+
+        [Fact]
+        public void GltfWithANormalMapSeedsTheNormalChannelFromIt()
+        {
+            using var run = new ProgramRun();
+            string glb = Path.Combine(run.DataPath, "panel.glb");
+            var model = ModelRoot.CreateModel();
+            var mat = GltfModels.Material(model, "Painted",
+                ("BaseColor", GltfModels.Png(model, "base", new Color32(200, 50, 50, 255))),
+                ("MetallicRoughness", GltfModels.Png(model, "metalrough", new Color32(0, 64, 204, 255))),
+                ("Normal", GltfModels.Png(model, "normal", new Color32(180, 128, 230, 255))),
+                ("Occlusion", GltfModels.Png(model, "occlusion", new Color32(128, 128, 128, 255))));
+            model.UseScene("Scene").CreateNode("Panel").Mesh = GltfModels.Quad(model, "Panel", mat);
+            GltfModels.Save(model, glb);
+
+            Assert.True(run.Do("drop " + glb, "frames 90"));
+
+            Assert.DoesNotContain("Normal", PbrTests.Missing(HostSession.MainRoot().Q("pbr-channel-list")));
+            var engine = ProgramRun.Find<PaintEngine>();
+            PaintManager normal = engine.ChannelManagerFor(engine.GetPaintManagerByIndex(0), PaintChannel.Normal);
+            Assert.NotNull(normal);
+            Color32 texel = FirstTexel(normal.LayersController.Layers[0].RenderTexture);
+            Assert.True(Math.Abs(texel.r - 180) <= 2 && Math.Abs(texel.g - 128) <= 2 && Math.Abs(texel.b - 230) <= 2, texel.ToString());
+            Assert.Equal("This model brought its own PBR maps (4 channels). Turned on for you: PBR Display on.",
+                HostSession.MainRoot().Q<Label>("status-label").text);
+        }
+
+        [Fact]
+        public void ModelWithTwoLodNodesShowsTwoLevelsAndBakesTheLowOneFromTheHighOne()
+        {
+            using var run = new ProgramRun();
+            string glb = Path.Combine(run.DataPath, "ball.glb");
+            var model = ModelRoot.CreateModel();
+            var mat = GltfModels.Material(model, "Ball");
+            Node ball = model.UseScene("Scene").CreateNode("Ball");
+            ball.CreateNode("Ball_LOD1").Mesh = GltfModels.Sphere(model, "Low", 1f, 6, 8, mat);
+            ball.CreateNode("Ball_LOD0").Mesh = GltfModels.Sphere(model, "High", 1f, 24, 32, mat);
+            GltfModels.Save(model, glb);
+
+            Assert.True(run.Do("drop " + glb, "frames 30"));
+            VisualElement root = HostSession.MainRoot();
+            var levels = root.Q<DropdownField>("mesh-lod-dropdown");
+            Assert.Equal(new[] { "LOD0 (high)", "LOD1 (low)" }, levels.choices);
+            Assert.Equal(DisplayStyle.Flex, root.Q("mesh-lod-row").style.display.value);
+
+            Assert.True(run.Do("set mesh-lod-dropdown LOD1 (low)", "frames 5"));
+            Assert.Equal("Baking from LOD0 (high) (1,472 triangles).", root.Q<Label>("hpbake-status").text);
+            var bake = ProgramRun.Find<MeshBakeManager>();
+            bake.resolution = 32;
+            Assert.True(run.Do("click hpbake-bake-btn"));
+            Assert.True(Until(run, () => !bake.isBaking));
+
+            Assert.Equal("Normal map baked onto 1 submesh.", root.Q<Label>("status-label").text);
+            var baker = ProgramRun.Find<NormalMapBaker>();
+            Assert.True(baker.lastTexelsEncoded > 500 && baker.lastTexelsMissed < baker.lastTexelsEncoded / 100, baker.lastTexelsEncoded + " / " + baker.lastTexelsMissed);
+        }
+
+        /// <summary>True when the two UV triangles' insides meet (no edge of either separates them).</summary>
+        static bool Overlap(Vector2[] a, Vector2[] b)
+        {
+            foreach (var (p, q) in new[] { (a, b), (b, a) })
+                for (int i = 0; i < 3; i++)
+                {
+                    Vector2 e = p[(i + 1) % 3] - p[i], axis = new Vector2(-e.y, e.x).normalized;
+                    float pMin = p.Min(v => Vector2.Dot(v, axis)), pMax = p.Max(v => Vector2.Dot(v, axis));
+                    float qMin = q.Min(v => Vector2.Dot(v, axis)), qMax = q.Max(v => Vector2.Dot(v, axis));
+                    if (pMax <= qMin + 1e-6f || qMax <= pMin + 1e-6f) return false;
+                }
+            return true;
+        }
+
+        [Fact]
+        public void RebuildUvsGivesAModelUvsInsideTheSquareWithNoTwoTrianglesOverlapping()
+        {
+            using var run = new ProgramRun();
+            string glb = Path.Combine(run.DataPath, "ball.glb"), saved = Path.Combine(run.DataPath, "ball_uv.obj");
+            var model = ModelRoot.CreateModel();
+            model.UseScene("Scene").CreateNode("Ball").Mesh = GltfModels.Sphere(model, "Ball", 1f, 12, 16, GltfModels.Material(model, "Ball"));
+            GltfModels.Save(model, glb);
+            var unwrap = ProgramRun.Find<UVUnwrapBaker>();
+
+            Assert.True(run.Do("drop " + glb, "frames 10", "click mesh-tools-btn", "click mesh-tools-uvrebuildnox-btn", "pick " + saved));
+            Button proceed = HostSession.MainRoot().Query<Button>().ToList().First(b => b.text == "Continue...");
+            Assert.True(UserActions.Click(proceed));
+            Assert.True(Until(run, () => !unwrap.isRunning));
+            run.Do("frames 5");
+
+            var importer = ProgramRun.Find<ModelImporter>();
+            Assert.Equal(saved, importer.currentFilePath);
+            Mesh mesh = importer.currentModel.GetComponentsInChildren<MeshFilter>().Single().sharedMesh;
+            Vector2[] uv = mesh.uv;
+            Assert.All(uv, p => Assert.True(p.x >= 0 && p.x <= 1 && p.y >= 0 && p.y <= 1, p.ToString()));
+            int[] tris = Enumerable.Range(0, mesh.subMeshCount).SelectMany(s => mesh.GetTriangles(s)).ToArray();
+            Assert.Equal(12 * 16 * 2 - 2 * 16, tris.Length / 3);
+            Vector2[][] faces = Enumerable.Range(0, tris.Length / 3).Select(f => new[] { uv[tris[3 * f]], uv[tris[3 * f + 1]], uv[tris[3 * f + 2]] }).ToArray();
+            for (int a = 0; a < faces.Length; a++)
+                for (int b = a + 1; b < faces.Length; b++)
+                    Assert.False(Overlap(faces[a], faces[b]), "triangles " + a + " and " + b + " overlap");
+        }
+    }
+}
