@@ -315,22 +315,8 @@ namespace TriLibCore
                     mat.EnableKeyword("_METALLICSPECGLOSSMAP");
                 }
             }
-            MaterialChannel? normal = source.FindChannel("Normal");
-            Texture2D normalMap = MapOf(normal, true);
-            if (normalMap != null)
-            {
-                mat.SetTexture("_BumpMap", normalMap);
-                mat.SetFloat("_BumpScale", normal.Value.GetFactor("NormalScale"));
-                mat.EnableKeyword("_NORMALMAP");
-            }
-            MaterialChannel? occlusion = source.FindChannel("Occlusion");
-            Texture2D occlusionMap = MapOf(occlusion, true);
-            if (occlusionMap != null)
-            {
-                mat.SetTexture("_OcclusionMap", occlusionMap);
-                mat.SetFloat("_OcclusionStrength", occlusion.Value.GetFactor("OcclusionStrength"));
-                mat.EnableKeyword("_OCCLUSIONMAP");
-            }
+            SetDataMap(mat, source.FindChannel("Normal"), "NormalScale", "_BumpMap", "_BumpScale", "_NORMALMAP");
+            SetDataMap(mat, source.FindChannel("Occlusion"), "OcclusionStrength", "_OcclusionMap", "_OcclusionStrength", "_OCCLUSIONMAP");
             MaterialChannel? emissive = source.FindChannel("Emissive");
             if (emissive.HasValue)
             {
@@ -348,6 +334,18 @@ namespace TriLibCore
             }
             materials[source.LogicalIndex] = mat;
             return mat;
+        }
+
+        /// <summary>Puts the channel's map (linear data) in the texture property, with its factor and keyword, when it has one.</summary>
+        private void SetDataMap(Material mat, MaterialChannel? channel, string factor, string texture, string scale, string keyword)
+        {
+            Texture2D map = MapOf(channel, true);
+            if (map != null)
+            {
+                mat.SetTexture(texture, map);
+                mat.SetFloat(scale, channel.Value.GetFactor(factor));
+                mat.EnableKeyword(keyword);
+            }
         }
 
         /// <summary>The channel's texture when textures are imported; linear for data maps, sRGB for colours.</summary>

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using JalnoNor.Host;
 using JalnoNor.PBR;
 using SharpGLTF.Schema2;
@@ -17,19 +15,6 @@ namespace JalnoNor.Tests
     /// <summary>glTF models the tests write: their maps seed the paint channels, LOD nodes give levels, Rebuild UVs unwraps them.</summary>
     public class ModelLoaderTests
     {
-        /// <summary>Runs frames until the condition holds (work on other threads) or 20 s pass.</summary>
-        static bool Until(ProgramRun run, Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.Elapsed > TimeSpan.FromSeconds(20)) return false;
-                run.Do("frames 1");
-                Thread.Sleep(10);
-            }
-            return true;
-        }
-
         static Color32 FirstTexel(RenderTexture rt)
         {
             RenderTexture previous = RenderTexture.active;
@@ -89,7 +74,7 @@ namespace JalnoNor.Tests
             var bake = ProgramRun.Find<MeshBakeManager>();
             bake.resolution = 32;
             Assert.True(run.Do("click hpbake-bake-btn"));
-            Assert.True(Until(run, () => !bake.isBaking));
+            Assert.True(ServicesTests.Until(run, () => !bake.isBaking));
 
             Assert.Equal("Normal map baked onto 1 submesh.", root.Q<Label>("status-label").text);
             var baker = ProgramRun.Find<NormalMapBaker>();
@@ -123,7 +108,7 @@ namespace JalnoNor.Tests
             Assert.True(run.Do("drop " + glb, "frames 10", "click mesh-tools-btn", "click mesh-tools-uvrebuildnox-btn", "pick " + saved));
             Button proceed = HostSession.MainRoot().Query<Button>().ToList().First(b => b.text == "Continue...");
             Assert.True(UserActions.Click(proceed));
-            Assert.True(Until(run, () => !unwrap.isRunning));
+            Assert.True(ServicesTests.Until(run, () => !unwrap.isRunning));
             run.Do("frames 5");
 
             var importer = ProgramRun.Find<ModelImporter>();

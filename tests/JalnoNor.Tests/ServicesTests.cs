@@ -72,7 +72,7 @@ namespace JalnoNor.Tests
         }
 
         /// <summary>Runs frames until the condition holds (requests finish on other threads) or 20 s pass.</summary>
-        static bool Until(ProgramRun run, Func<bool> done)
+        internal static bool Until(ProgramRun run, Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
