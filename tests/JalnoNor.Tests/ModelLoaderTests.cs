@@ -105,9 +105,7 @@ namespace JalnoNor.Tests
             GltfModels.Save(model, glb);
             var unwrap = ProgramRun.Find<UVUnwrapBaker>();
 
-            Assert.True(run.Do("drop " + glb, "frames 10", "click mesh-tools-btn", "click mesh-tools-uvrebuildnox-btn", "pick " + saved));
-            Button proceed = HostSession.MainRoot().Query<Button>().ToList().First(b => b.text == "Continue...");
-            Assert.True(UserActions.Click(proceed));
+            Assert.True(run.Do("drop " + glb, "frames 10", "click mesh-tools-btn", "click mesh-tools-uvrebuildnox-btn", "pick " + saved, "click Continue..."));
             Assert.True(ServicesTests.Until(run, () => !unwrap.isRunning));
             run.Do("frames 5");
 
