@@ -175,6 +175,7 @@ public partial class TestSceneSetup : MonoBehaviour
         var modelImporter = Get<ModelImporter>();
         if (!string.IsNullOrWhiteSpace(fastObjPath)) StartCoroutine(LoadFastObjAfterDelay(modelImporter));
         if (!string.IsNullOrWhiteSpace(lwoTestPath)) StartCoroutine(LoadLwoAfterDelay(modelImporter));
+        Get<UpdateChecker>().StartupCheck();
     }
 
     /// <summary>
@@ -396,6 +397,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<UICursorManager>(); Ui<UIScaleSettingsPanel>(); Ui<UIThemeController>(); Ui<UITintPanel>();
         Ui<ColorWheel>(); Ui<UVCombineController>(); Ui<UVPreviewController>(); Ui<UVSeamOverlay>();
         Ui<UVSeamSettingsPanel>(); Ui<UVTransferController>(); Ui<UVUnwrapController>(); Ui<ViewOptionsMenu>();
+        Ui<UpdateSettingsPanel>();
         Ui<ViewportFabRowAligner>(); Ui<ViewportGuideSettingsPanel>(); Ui<ViewportOverlayToggles>();
         Ui<ViewportRectController>(); Ui<ViewportRotationController>(); Ui<VisualDetailsSettingsPanel>();
         Ui<WearSettingsPanel>(); Ui<WearToolController>(); Ui<WebcamWindowController>();
@@ -688,6 +690,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<UVSeamOverlay>().Initialize(Get<PaintEngine>());
         Get<UVSeamSettingsPanel>().Initialize(doc, Get<UVSeamOverlay>());
         Get<UVTransferController>().Initialize(doc, appManager, Get<UVTransferBaker>(), Get<ModelImporter>());
+        Get<UpdateSettingsPanel>().Initialize(doc, Get<UpdateChecker>());
         Get<UVUnwrapController>().Initialize(doc, appManager, Get<UVUnwrapBaker>(), Get<UVTransferBaker>(), Get<LayeredTextureExporter>(), Get<ModelImporter>());
         Get<VertexColorInitializer>().Initialize(Get<ModelImporter>());
         Get<ViewOptionsMenu>().Initialize(doc);

@@ -146,12 +146,31 @@ namespace JalnoNor.Tests
             MapHosts(online);
             using var run = new ProgramRun();
             var checker = ProgramRun.Find<UpdateChecker>();
-            checker.CheckNow(true);
+            Assert.True(run.Do("click settings-mode-btn"));
+            UserActions.Click(HostSession.MainRoot().Q("section-update").Q(className: "collapsible-header"));
+            Assert.True(run.Do("click update-check-btn"));
             Assert.True(Until(run, () => checker.hasResult));
+            Assert.True(checker.lastCheckWasUserInitiated);
             Assert.StartsWith(said, checker.StatusLine());
             VisualElement root = HostSession.MainRoot();
             Assert.Equal(online, root.Q("welcome-update-row").style.display.value == DisplayStyle.Flex);
             if (online) Assert.Equal("JalnoNor 99.1 is available. Faster brushes.", root.Q<Label>("welcome-update-label").text);
+        }
+
+        [Fact]
+        public void UpdateCheckAtStartReadsTheManifestAndTheWelcomeWindowTellsOfIt()
+        {
+            services.Put("updates.example/latest.txt", "version = 99.3\nnotes = Quicker bakes.\n");
+            MapHosts(true);
+            using var run = new ProgramRun();
+            var checker = ProgramRun.Find<UpdateChecker>();
+            run.Do("frames 240");
+            Assert.True(Until(run, () => checker.hasResult));
+
+            Assert.False(checker.lastCheckWasUserInitiated);
+            VisualElement root = HostSession.MainRoot();
+            Assert.Equal("JalnoNor 99.3 is available. Quicker bakes.", root.Q<Label>("welcome-update-label").text);
+            Assert.StartsWith("JalnoNor 99.3 is available (you have ", root.Q<Label>("status-label").text);
         }
     }
 }
