@@ -475,7 +475,6 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<CanvasResizeConfirmDialog>().Initialize(doc);
         Get<CanvasResolutionPanel>().Initialize(doc);
         Get<CanvasResolutionWindow>().Initialize(doc);
-        Get<ChannelLayersPanel>().Initialize(doc);
         Get<ChannelMaskRow>().Initialize(doc);
         Get<ChannelWriteMask>().Initialize();
         Get<ClayPreviewController>().Initialize();
@@ -607,6 +606,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<PaletteLabPanel>().Initialize(doc, Get<PaintEngine>(), Get<ColorFavoritesController>());
         Get<JalnoNor.SpherePainter.PanoramaFitDialog>().Initialize(doc);
         Get<PbrChannelsPanel>().Initialize(doc);
+        Get<ChannelLayersPanel>().Initialize(doc);
         Get<PbrDisplayDefault>().Initialize();
         Get<PbrExportDialogController>().Initialize(doc);
         Get<PbrModeButton>().Initialize(doc);

@@ -74,6 +74,26 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void ClickingAPaintedChannelOpensItsLayerListUnderTheRow()
+        {
+            using var run = new ProgramRun();
+            LoadQuad(run);
+            Paint(PaintChannel.Metallic, new Color(0.8f, 0.8f, 0.8f));
+            run.Do("frames 5");
+            VisualElement row = HostSession.MainRoot().Q("pbr-channel-list").Query<VisualElement>(className: "pbr-channel-row").ToList()
+                .Single(r => r.Q<Label>(className: "pbr-channel-name").text == "Metallic");
+
+            Assert.True(UserActions.Click(row));
+            run.Do("frames 2");
+
+            VisualElement layers = row.parent.Q(className: "channel-layer-list");
+            Assert.NotNull(layers);
+            Assert.Equal(DisplayStyle.Flex, layers.style.display.value);
+            Assert.Equal("Metallic layers", layers.Q<Label>(className: "channel-layer-title").text);
+            Assert.Equal(new[] { "Paint", "Metallic" }, layers.Query<Label>(className: "layer-name").ToList().Select(l => l.text));
+        }
+
+        [Fact]
         public void PbrSetPlanNamesUnpaintedChannelsAndAddsOptionalMapsOnlyOncePainted()
         {
             using var run = new ProgramRun();
