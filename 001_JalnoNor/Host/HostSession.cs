@@ -24,22 +24,24 @@ namespace JalnoNor.Host
         /// <summary>Where dump and the host's own messages go.</summary>
         public TextWriter Output = Console.Out;
 
-        /// <summary>Starts the loop and builds the program; runs a few frames so every Start has run.</summary>
+        /// <summary>Starts the loop and builds the program (the scene's content, built again when the scene reloads); runs a few frames so every Start has run.</summary>
         public void Start()
         {
             EngineLoop.Start();
-            new GameObject("TestSceneSetup").AddComponent<TestSceneSetup>();
+            UnityEngine.SceneManagement.SceneManager.SetContent(() => new GameObject("TestSceneSetup").AddComponent<TestSceneSetup>());
             EngineLoop.RunFrames(FramesAfterAction);
         }
 
-        /// <summary>Runs the actions in order; stops at quit. False when an action failed.</summary>
+        /// <summary>
+        /// Runs the actions in order; stops once the program quit (a quit action it let through, or its own
+        /// Exit). False when an action failed.
+        /// </summary>
         public bool Run(IEnumerable<string> lines)
         {
             foreach (string raw in lines)
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
-                if (line == "quit") break;
                 bool ok;
                 try { ok = Do(line); }
                 catch (Exception ex)
@@ -52,6 +54,7 @@ namespace JalnoNor.Host
                     FailedActions++;
                     Output.WriteLine("[Host] action failed: " + line);
                 }
+                if (Application.QuitRequested) break;
                 EngineLoop.RunFrames(FramesAfterAction);
             }
             return FailedActions == 0;
@@ -86,6 +89,11 @@ namespace JalnoNor.Host
                     return CWDragDropReceiver.Deliver(SplitPaths(rest));
                 case "frames":
                     EngineLoop.RunFrames(int.Parse(rest, CultureInfo.InvariantCulture));
+                    return true;
+                case "quit":
+                    // As closing the window: the program may hold the quit back to ask first.
+                    Application.Quit();
+                    if (!Application.QuitRequested) Output.WriteLine("[Host] the program held the quit back");
                     return true;
                 case "dump":
                 {

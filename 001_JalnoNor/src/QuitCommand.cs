@@ -23,6 +23,9 @@ public class QuitCommand : MonoBehaviour
 
     public string lastQuitReason = "";
 
+    [Tooltip("Owns Application.wantsToQuit; told when the quit is decided, so it lets that quit through.")]
+    public QuitHandler quitHandler;
+
     VisualElement appRoot;
 
     /// <summary>
@@ -89,6 +92,7 @@ public class QuitCommand : MonoBehaviour
     /// </summary>
     void QuitNow()
     {
-        Application.Quit();
+        if (quitHandler != null) quitHandler.ConfirmQuit();
+        else Application.Quit();
     }
 }

@@ -306,6 +306,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Backend<UnitDisplay>(); Backend<UpdateChecker>(); Backend<UvOverlapDetector>();
         Backend<VertexColorInitializer>(); Backend<ViewportBrushSliders>(); Backend<ViewportKeyboardNavigation>();
         Backend<ViewportStateBorder>(); Backend<WebcamFeed>(); Backend<WireframeBaker>(); Backend<XDPaintWarmup>();
+        Backend<QuitHandler>();
 
         Ui<AiToolsSettingsPanel>(); Ui<AirbrushController>(); Ui<AirbrushSettingsPanel>(); Ui<AlsavanImageWindow>();
         Ui<AlsavanModelPickController>(); Ui<AlsavanOptionBar>(); Ui<AnimationTransportPanel>();

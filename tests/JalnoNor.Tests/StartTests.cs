@@ -27,6 +27,7 @@ namespace JalnoNor.Tests
                 Assert.IsType<CollapsibleSection>(root.Q("section-layers"));
                 Assert.NotNull(root.Q<Button>("tb-export-btn"));
                 Assert.True(root.Q<Button>("brush-tool-btn").ClassListContains(ToolsPanel.ActiveClass));
+                Assert.True(Application.QuitRequested, "with nothing unsaved the quit goes through");
             }
             finally
             {
@@ -57,6 +58,45 @@ namespace JalnoNor.Tests
             Assert.Equal(6, app.modelImporter.currentModel.GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount);
             Assert.Equal("strip  -  4 tris", root.Q<Label>("model-name-label").text);
             Assert.Equal("Model ready to paint.", root.Q<Label>("status-label").text);
+            Assert.Equal(0, Debug.ErrorCount);
+        }
+
+        static Button ButtonText(string text) =>
+            HostSession.MainRoot().Query<Button>().ToList().FindLast(b => b.text == text);
+
+        [Fact]
+        public void ClosingWithUnsavedPaintAsksAndQuitsOnlyWhenConfirmed()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            Assert.True(TestModel.FillRed(ProgramRun.Find<LayerManager>(), engine, TestModel.Tris(engine, 0)));
+
+            Assert.True(run.Do("quit"));
+            Assert.False(Application.QuitRequested);
+            Assert.True(UserActions.Click(ButtonText("Cancel")));
+            Assert.Null(ButtonText("Quit Without Saving"));
+            Assert.False(Application.QuitRequested);
+
+            Assert.True(run.Do("quit"));
+            Assert.True(UserActions.Click(ButtonText("Quit Without Saving")));
+            Assert.True(Application.QuitRequested);
+        }
+
+        [Fact]
+        public void ResetPreferencesReloadsIntoAWorkingProgramWithTheDefaults()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("set stamp-follow true"));
+            Assert.True(run.Do("click reset-prefs-btn"));
+            Assert.True(UserActions.Click(ButtonText("Reset")));
+            run.Do("frames 5");
+
+            Assert.False(ProgramRun.Find<DecalSettings>().followStroke);
+            Assert.Equal("State: Empty", HostSession.MainRoot().Q<Label>("status-label").text);
+            PaintEngine engine = TestModel.Load(run);
+            Assert.Equal(2, engine.GetSubmeshCount());
+            Assert.Equal("strip", ProgramRun.Find<AppManager>().currentModelName);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<TestSceneSetup>());
             Assert.Equal(0, Debug.ErrorCount);
         }
     }

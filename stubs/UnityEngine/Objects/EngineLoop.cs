@@ -175,7 +175,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and clears the loop, the clock and the logged error count.</summary>
+        /// <summary>Destroys every object and clears the loop, the clock, a recorded quit and the logged error count.</summary>
         public static void Reset()
         {
             foreach (GameObject go in GameObject.Live())
@@ -189,7 +189,8 @@ namespace UnityEngine
             invokes.Clear();
             pendingDestroys.Clear();
             afterSceneLoad.Clear();
-            SceneManager.ClearPendingLoad();
+            SceneManager.Reset();
+            Application.QuitRequested = false;
             started = false;
             FrameCount = 0;
             Time.ResetClock();

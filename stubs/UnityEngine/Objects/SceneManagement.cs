@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.SceneManagement): one scene built in code; LoadScene tears it down and raises sceneLoaded.
+// Stand-in for the Unity engine (UnityEngine.SceneManagement): one scene built in code; LoadScene tears it down, builds it again and raises sceneLoaded.
 using System;
 using System.Collections.Generic;
 
@@ -60,10 +60,15 @@ namespace UnityEngine.SceneManagement
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     }
 
-    /// <summary>Scene loading. LoadScene takes effect at the end of the frame: the scene's objects (not DontDestroyOnLoad ones) are destroyed, then sceneLoaded is raised so the host can build the scene again.</summary>
+    /// <summary>
+    /// Scene loading. The scene's content is what the host builds (<see cref="SetContent"/>), the part a scene file
+    /// plays in the engine. LoadScene takes effect at the end of the frame: the scene's objects (not DontDestroyOnLoad
+    /// ones) are destroyed, the content is built again (Awake and OnEnable run), then sceneLoaded is raised.
+    /// </summary>
     public static class SceneManager
     {
         private static bool loadPending;
+        private static Action content;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
@@ -95,7 +100,19 @@ namespace UnityEngine.SceneManagement
             loadPending = true;
         }
 
-        internal static void ClearPendingLoad() => loadPending = false;
+        /// <summary>The host: builds the scene's content now and again on each load of the scene.</summary>
+        public static void SetContent(Action build)
+        {
+            content = build;
+            build?.Invoke();
+        }
+
+        /// <summary>Forgets a pending load and the scene's content.</summary>
+        internal static void Reset()
+        {
+            loadPending = false;
+            content = null;
+        }
 
         /// <summary>Carries out a LoadScene call made during the frame.</summary>
         internal static void RunPendingLoad()
@@ -107,6 +124,7 @@ namespace UnityEngine.SceneManagement
                 if (!go.destroyed && go.transform.parent == null && !go.keepOnLoad) go.DestroyNow();
             }
             sceneUnloaded?.Invoke(Scene.Main);
+            content?.Invoke();
             sceneLoaded?.Invoke(Scene.Main, LoadSceneMode.Single);
         }
     }
