@@ -27,6 +27,10 @@ public class ProjectManager : MonoBehaviour
     public NotesStore notesStore;
     [Tooltip("The project's ruler guides, saved and restored with it (optional).")]
     public GuidesStore guidesStore;
+    [Tooltip("The project's saved camera views, saved and restored with it (optional).")]
+    public SavedViewStore savedViews;
+    [Tooltip("The project's colour favourites (the Auto group too), saved and restored with it (optional).")]
+    public ColorFavoritesController colorFavorites;
 
     /// <summary>Name of the open project; "" when none.</summary>
     public string currentProjectName { get; private set; } = "";
@@ -251,6 +255,8 @@ public class ProjectManager : MonoBehaviour
 
         if (notesStore != null) data.notes.AddRange(notesStore.items);
         if (guidesStore != null) data.guides.AddRange(guidesStore.items);
+        if (savedViews != null) data.savedViews.AddRange(savedViews.SnapshotForSave());
+        if (colorFavorites != null) data.favorites.AddRange(colorFavorites.favorites);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -397,6 +403,8 @@ public class ProjectManager : MonoBehaviour
             paintEngine.ClearUndoHistory();
             if (notesStore != null) notesStore.ReplaceAll(data.notes);
             if (guidesStore != null) guidesStore.ReplaceAll(data.guides);
+            if (savedViews != null) savedViews.LoadFrom(data.savedViews);
+            if (colorFavorites != null) colorFavorites.ReplaceAll(data.favorites);
         }
         finally
         {

@@ -481,6 +481,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<ClayPreviewController>().Initialize();
         Get<ColliderBakeDialogController>().Initialize(doc, Get<StatusBarController>());
         Get<ColorSwatchController>().Initialize(doc, Get<PaintEngine>(), Get<StampManager>());
+        Get<ColorFavoritesController>().Initialize(doc);
         Get<ConnectedSelectController>().Initialize();
         Get<ConsoleWindowController>().Initialize(doc, Get<ConsoleLogBuffer>());
         Get<CrashReportPrompt>().Initialize(doc);

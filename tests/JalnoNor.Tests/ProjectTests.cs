@@ -63,6 +63,39 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void AReopenedProject_HasItsCameraViewsAndAutoSwatches()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            TestModel.FillRed(ProgramRun.Find<LayerManager>(), engine, TestModel.Tris(engine, 0));
+            Assert.True(run.Do("click camera-btn", "click color-autoswatch-btn"));
+            SavedCameraView saved = Assert.Single(ProgramRun.Find<SavedViewStore>().views);
+            List<Color> swatches = ProgramRun.Find<ColorFavoritesController>().favorites.Select(f => f.color).ToList();
+            Assert.Contains(Color.red, swatches);
+            string file = Path.Combine(run.DataPath, "Crate.mpaintz");
+            Assert.True(run.Do("pick " + file, "click project-save-btn"));
+
+            // A fresh start on the same settings, then the project opened from the Projects panel.
+            EngineLoop.Reset();
+            run.Session.Start();
+            Assert.Empty(ProgramRun.Find<SavedViewStore>().views);
+            Assert.True(run.Do("click projects-btn"));
+            VisualElement root = HostSession.MainRoot();
+            Assert.True(UserActions.Click(ByText<Label>(root, "Crate").parent));
+            Assert.True(UserActions.Click(ByText<Button>(root, "Open")));
+            run.Do("frames 30");
+
+            SavedCameraView view = Assert.Single(ProgramRun.Find<SavedViewStore>().views);
+            Assert.Equal((saved.slot, saved.distance, saved.yaw, saved.pitch), (view.slot, view.distance, view.yaw, view.pitch));
+            var favourites = ProgramRun.Find<ColorFavoritesController>().favorites;
+            Assert.Equal(swatches, favourites.Select(f => f.color));
+            Assert.All(favourites, f => Assert.True(f.isAuto));
+            VisualElement strip = root.Q(ColorFavoritesController.StripName);
+            Assert.Equal(swatches.Count, strip.Query<Button>(className: "color-favorite-auto").ToList().Count);
+            Assert.Equal("Auto", strip.Q<Label>().text);
+        }
+
+        [Fact]
         public void OpeningAMissingProject_ReportsItAndKeepsTheScene()
         {
             using var run = new ProgramRun();
