@@ -94,6 +94,21 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void PolytoriaStarterOpensTheShippedAvatarWithItsPartsAndLayers()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click tb-new-btn", "click np-polytoria-btn", "frames 30"));
+
+            var avatar = ProgramRun.Find<PolytoriaAvatarController>();
+            Assert.True(avatar.IsPolytoriaAvatarLoaded());
+            foreach (PolytoriaTemplateMap.Part part in new[] { PolytoriaTemplateMap.Part.Head, PolytoriaTemplateMap.Part.Torso,
+                PolytoriaTemplateMap.Part.LeftArm, PolytoriaTemplateMap.Part.RightArm, PolytoriaTemplateMap.Part.LeftLeg, PolytoriaTemplateMap.Part.RightLeg })
+                Assert.True(avatar.GetPartSubmeshIndex(part) >= 0, part.ToString());
+            Assert.True(ProgramRun.Find<LayerManager>().FindLayerByName("Paint") >= 0);
+            Assert.StartsWith("Polytoria avatar ready.", HostSession.MainRoot().Q<Label>("status-label").text);
+        }
+
+        [Fact]
         public void ScrubbingTheWalkClipPosesTheRig()
         {
             using var run = new ProgramRun();

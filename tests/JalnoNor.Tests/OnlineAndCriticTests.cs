@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using JalnoNor.Host;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -73,6 +74,24 @@ namespace JalnoNor.Tests
                 Environment.SetEnvironmentVariable("UNITY_HOST_MAP", null);
                 http.Stop();
             }
+        }
+
+        [Fact]
+        public void TutorWithNoNetworkAnswersFromTheShippedManual()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click tutor-button"));
+            VisualElement window = HostSession.MainRoot().Q("tutor-window");
+            UserActions.SetValue(window.Q<TextField>(), "How do I export my textures?");
+            Assert.True(run.Do("click tutor-send-btn"));
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            string Transcript() => string.Join("\n", window.Q("tutor-transcript").Query<Label>().ToList().Select(l => l.text));
+            while (!Transcript().Contains("From the manual:") && clock.Elapsed < TimeSpan.FromSeconds(20)) run.Do("frames 2");
+
+            string said = Transcript();
+            Assert.Contains("From the manual:", said);
+            Assert.Contains("Or take the finished work", said);
+            Assert.Contains("Export writes out just the results", said);
         }
 
         [Fact]

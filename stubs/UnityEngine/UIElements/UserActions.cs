@@ -12,18 +12,19 @@ namespace UnityEngine.UIElements
         /// <summary>
         /// Presses and releases the mouse pointer on the element's centre (PointerDown, PointerUp to the capturing
         /// element if any, then ClickEvent), so Button.clicked fires and a Toggle flips. False when the element is
-        /// disabled or not displayed.
+        /// disabled or not displayed when clicked (a button that disables itself on the click was clickable).
         /// </summary>
         public static bool Click(VisualElement e)
         {
             if (e == null) throw new ArgumentNullException(nameof(e));
+            bool clickable = e.enabledInHierarchy && e.IsDisplayed();
             Vector2 pos = e.worldBound.center;
             int id = PointerId.mousePointerId;
             using (PointerDownEvent down = PointerDownEvent.Make(pos, id, 0, 1, 1)) Dispatcher.Dispatch(down, e);
             VisualElement upTarget = e.panel is Panel p && p.captures.TryGetValue(id, out VisualElement c) ? c : e;
             using (PointerUpEvent up = PointerUpEvent.Make(pos, id, 0, 0, 1)) Dispatcher.Dispatch(up, upTarget);
             using (ClickEvent click = ClickEvent.Make(pos, id, 0, 0, 1)) Dispatcher.Dispatch(click, e);
-            return e.enabledInHierarchy && e.IsDisplayed();
+            return clickable;
         }
 
         /// <summary>Presses and releases a key: KeyDownEvent and KeyUpEvent to each panel's focused element, else to the panel's root.</summary>
