@@ -146,9 +146,7 @@ namespace JalnoNor.Tests
             MapHosts(online);
             using var run = new ProgramRun();
             var checker = ProgramRun.Find<UpdateChecker>();
-            Assert.True(run.Do("click settings-mode-btn"));
-            UserActions.Click(HostSession.MainRoot().Q("section-update").Q(className: "collapsible-header"));
-            Assert.True(run.Do("click update-check-btn"));
+            Assert.True(run.Do("click settings-mode-btn", "click section-update/Update", "click \"Check Now\""));
             Assert.True(Until(run, () => checker.hasResult));
             Assert.True(checker.lastCheckWasUserInitiated);
             Assert.StartsWith(said, checker.StatusLine());

@@ -61,9 +61,6 @@ namespace JalnoNor.Tests
             Assert.Equal(0, Debug.ErrorCount);
         }
 
-        static Button ButtonText(string text) =>
-            HostSession.MainRoot().Query<Button>().ToList().FindLast(b => b.text == text);
-
         [Fact]
         public void ClosingWithUnsavedPaintAsksAndQuitsOnlyWhenConfirmed()
         {
@@ -71,14 +68,13 @@ namespace JalnoNor.Tests
             PaintEngine engine = TestModel.Load(run);
             Assert.True(TestModel.FillRed(ProgramRun.Find<LayerManager>(), engine, TestModel.Tris(engine, 0)));
 
-            Assert.True(run.Do("quit"));
+            Assert.True(run.Do("quit", "click Cancel"));
             Assert.False(Application.QuitRequested);
-            Assert.True(UserActions.Click(ButtonText("Cancel")));
-            Assert.Null(ButtonText("Quit Without Saving"));
-            Assert.False(Application.QuitRequested);
+            Assert.Null(UserActions.FindByText(null, "Quit Without Saving"));
 
             Assert.True(run.Do("quit"));
-            Assert.True(UserActions.Click(ButtonText("Quit Without Saving")));
+            Assert.False(Application.QuitRequested);
+            Assert.True(run.Do("click \"Quit Without Saving\""));
             Assert.True(Application.QuitRequested);
         }
 
@@ -86,10 +82,7 @@ namespace JalnoNor.Tests
         public void ResetPreferencesReloadsIntoAWorkingProgramWithTheDefaults()
         {
             using var run = new ProgramRun();
-            Assert.True(run.Do("set stamp-follow true"));
-            Assert.True(run.Do("click reset-prefs-btn"));
-            Assert.True(UserActions.Click(ButtonText("Reset")));
-            run.Do("frames 5");
+            Assert.True(run.Do("set stamp-follow true", "click reset-prefs-btn", "click Reset", "frames 5"));
 
             Assert.False(ProgramRun.Find<DecalSettings>().followStroke);
             Assert.Equal("State: Empty", HostSession.MainRoot().Q<Label>("status-label").text);
@@ -97,6 +90,29 @@ namespace JalnoNor.Tests
             Assert.Equal(2, engine.GetSubmeshCount());
             Assert.Equal("strip", ProgramRun.Find<AppManager>().currentModelName);
             Assert.Single(UnityEngine.Object.FindObjectsOfType<TestSceneSetup>());
+            Assert.Equal(0, Debug.ErrorCount);
+        }
+
+        [Fact]
+        public void DragChordAndButtonByTextReachTheProgram()
+        {
+            using var run = new ProgramRun();
+            Directory.CreateDirectory(run.DataPath);
+            string obj = Path.Combine(run.DataPath, "quad.obj");
+            File.WriteAllLines(obj, new[] { "v -1 -1 0", "v 1 -1 0", "v 1 1 0", "v -1 1 0", "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1", "f 1/1 2/2 3/3 4/4" });
+            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+
+            Vector3 before = Camera.main.transform.position;
+            Assert.True(run.Do("drag 150 540 350 540"));
+            Assert.NotEqual(before, Camera.main.transform.position);
+
+            var log = new StringWriter();
+            run.Session.Output = log;
+            Assert.True(run.Do("key ctrl+e", "set \"Keep saving to this file\" false", "click Cancel"), log.ToString());
+
+            string png = Path.Combine(run.DataPath, "tex.png");
+            Assert.True(run.Do("click tb-export-btn", "pick " + png, "click \"export-window/Export...\""), log.ToString());
+            Assert.True(File.Exists(Path.Combine(run.DataPath, "tex_albedo.png")));
             Assert.Equal(0, Debug.ErrorCount);
         }
     }
