@@ -175,6 +175,7 @@ public partial class TestSceneSetup : MonoBehaviour
         var modelImporter = Get<ModelImporter>();
         if (!string.IsNullOrWhiteSpace(fastObjPath)) StartCoroutine(LoadFastObjAfterDelay(modelImporter));
         if (!string.IsNullOrWhiteSpace(lwoTestPath)) StartCoroutine(LoadLwoAfterDelay(modelImporter));
+        Get<UpdateChecker>().StartupCheck();
     }
 
     /// <summary>
@@ -305,6 +306,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Backend<UnitDisplay>(); Backend<UpdateChecker>(); Backend<UvOverlapDetector>();
         Backend<VertexColorInitializer>(); Backend<ViewportBrushSliders>(); Backend<ViewportKeyboardNavigation>();
         Backend<ViewportStateBorder>(); Backend<WebcamFeed>(); Backend<WireframeBaker>(); Backend<XDPaintWarmup>();
+        Backend<QuitHandler>();
 
         Ui<AiToolsSettingsPanel>(); Ui<AirbrushController>(); Ui<AirbrushSettingsPanel>(); Ui<AlsavanImageWindow>();
         Ui<AlsavanModelPickController>(); Ui<AlsavanOptionBar>(); Ui<AnimationTransportPanel>();
@@ -396,6 +398,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<UICursorManager>(); Ui<UIScaleSettingsPanel>(); Ui<UIThemeController>(); Ui<UITintPanel>();
         Ui<ColorWheel>(); Ui<UVCombineController>(); Ui<UVPreviewController>(); Ui<UVSeamOverlay>();
         Ui<UVSeamSettingsPanel>(); Ui<UVTransferController>(); Ui<UVUnwrapController>(); Ui<ViewOptionsMenu>();
+        Ui<UpdateSettingsPanel>();
         Ui<ViewportFabRowAligner>(); Ui<ViewportGuideSettingsPanel>(); Ui<ViewportOverlayToggles>();
         Ui<ViewportRectController>(); Ui<ViewportRotationController>(); Ui<VisualDetailsSettingsPanel>();
         Ui<WearSettingsPanel>(); Ui<WearToolController>(); Ui<WebcamWindowController>();
@@ -474,12 +477,12 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<CanvasResizeConfirmDialog>().Initialize(doc);
         Get<CanvasResolutionPanel>().Initialize(doc);
         Get<CanvasResolutionWindow>().Initialize(doc);
-        Get<ChannelLayersPanel>().Initialize(doc);
         Get<ChannelMaskRow>().Initialize(doc);
         Get<ChannelWriteMask>().Initialize();
         Get<ClayPreviewController>().Initialize();
         Get<ColliderBakeDialogController>().Initialize(doc, Get<StatusBarController>());
         Get<ColorSwatchController>().Initialize(doc, Get<PaintEngine>(), Get<StampManager>());
+        Get<ColorFavoritesController>().Initialize(doc);
         Get<ConnectedSelectController>().Initialize();
         Get<ConsoleWindowController>().Initialize(doc, Get<ConsoleLogBuffer>());
         Get<CrashReportPrompt>().Initialize(doc);
@@ -606,6 +609,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<PaletteLabPanel>().Initialize(doc, Get<PaintEngine>(), Get<ColorFavoritesController>());
         Get<JalnoNor.SpherePainter.PanoramaFitDialog>().Initialize(doc);
         Get<PbrChannelsPanel>().Initialize(doc);
+        Get<ChannelLayersPanel>().Initialize(doc);
         Get<PbrDisplayDefault>().Initialize();
         Get<PbrExportDialogController>().Initialize(doc);
         Get<PbrModeButton>().Initialize(doc);
@@ -689,6 +693,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<UVSeamOverlay>().Initialize(Get<PaintEngine>());
         Get<UVSeamSettingsPanel>().Initialize(doc, Get<UVSeamOverlay>());
         Get<UVTransferController>().Initialize(doc, appManager, Get<UVTransferBaker>(), Get<ModelImporter>());
+        Get<UpdateSettingsPanel>().Initialize(doc, Get<UpdateChecker>());
         Get<UVUnwrapController>().Initialize(doc, appManager, Get<UVUnwrapBaker>(), Get<UVTransferBaker>(), Get<LayeredTextureExporter>(), Get<ModelImporter>());
         Get<VertexColorInitializer>().Initialize(Get<ModelImporter>());
         Get<ViewOptionsMenu>().Initialize(doc);
