@@ -159,9 +159,10 @@ namespace UnityEngine.UIElements
         private float ClampW(float w, float basis) => Clamp(w, B.minW, B.maxW, basis);
         private float ClampH(float h, float basis) => Clamp(h, B.minH, B.maxH, basis);
 
+        /// <summary>Holds a size within its min and max; a percent max counts only once the parent's size is known.</summary>
         private static float Clamp(float v, StyleLength min, StyleLength max, float basis)
         {
-            if (TryPx(max, basis, out float mx)) v = Math.Min(v, mx);
+            if (TryPx(max, basis, out float mx) && (basis > 0f || max.value.unit != LengthUnit.Percent)) v = Math.Min(v, mx);
             if (TryPx(min, basis, out float mn)) v = Math.Max(v, mn);
             return Math.Max(0f, v);
         }

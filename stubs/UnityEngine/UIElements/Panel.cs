@@ -113,12 +113,16 @@ namespace UnityEngine.UIElements
                 if (kv.Value == e) PointerCaptureHelper.ReleasePointer(e, kv.Key);
         }
 
-        /// <summary>The topmost element under <paramref name="point"/> that is displayed, visible and picks by position.</summary>
+        /// <summary>
+        /// The topmost element under <paramref name="point"/> that is displayed, visible and picks by position, outside
+        /// what an overflow-hidden ancestor clips.
+        /// </summary>
         public VisualElement Pick(Vector2 point) => Pick(visualTree, point);
 
         private static VisualElement Pick(VisualElement e, Vector2 point)
         {
             if (e.style.display.value == DisplayStyle.None || !e.visible) return null;
+            if (e.style.overflow.value == Overflow.Hidden && !e.worldBound.Contains(point)) return null;
             List<VisualElement> kids = e.HierarchyChildren;
             for (int i = kids.Count - 1; i >= 0; i--)
             {
