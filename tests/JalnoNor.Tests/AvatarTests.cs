@@ -75,9 +75,10 @@ namespace JalnoNor.Tests
             string dir = TempDir();
             using var run = new ProgramRun();
             ProgramRun.Find<RobloxAvatarController>().forcedResolution = 256;
-            Assert.True(run.Do("click np-roblox-btn", "frames 5"));
+            Assert.True(run.Do("click tb-new-btn", "click np-roblox-btn", "frames 5"));
             Paint("Paint", name => Solid(8, 8, (x, y) => PartColours[RobloxTemplateMap.PartForSubmeshName(name)]));
 
+            ProgramRun.Find<UVPreviewController>().Show();
             Assert.True(run.Do("click uv-roblox-btn"));
             run.Do("pick " + Path.Combine(dir, "shirt.png"));
             Assert.True(UserActions.Click(ButtonText("Shirt")));
@@ -98,7 +99,7 @@ namespace JalnoNor.Tests
         {
             using var run = new ProgramRun();
             ProgramRun.Find<RobloxAvatarController>().forcedResolution = 64;
-            Assert.True(run.Do("click np-roblox-btn", "frames 5"));
+            Assert.True(run.Do("click tb-new-btn", "click np-roblox-btn", "frames 5"));
             var animation = ProgramRun.Find<ModelAnimationController>();
             Assert.Equal("Walk", animation.ClipName(animation.currentClipIndex));
             Transform rightArm = ProgramRun.Find<RobloxAvatarController>().PartTransform(RobloxTemplateMap.Part.RightArm);
@@ -123,7 +124,7 @@ namespace JalnoNor.Tests
             using var run = new ProgramRun();
             // A paint size already chosen, so the card opens at 256 without asking.
             ProgramRun.Find<PaintEngine>().paintResolutionOverride = 256;
-            Assert.True(run.Do("click np-grass-btn", "frames 5"));
+            Assert.True(run.Do("click tb-new-btn", "click np-grass-btn", "frames 5"));
             // One blade: an opaque green strip up the middle of the card.
             var green = new Color32(40, 160, 40, 255);
             Paint("Paint", _ => Solid(64, 64, (x, y) => x >= 28 && x < 36 ? green : new Color32(0, 0, 0, 0)));

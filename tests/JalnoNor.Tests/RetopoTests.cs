@@ -155,7 +155,7 @@ namespace JalnoNor.Tests
         {
             using var run = new ProgramRun();
             ProgramRun.Find<PaintEngine>().paintResolutionOverride = 128;
-            Assert.True(run.Do("click np-box-btn", "frames 10", "click nbevel-btn"));
+            Assert.True(run.Do("click tb-new-btn", "click np-box-btn", "frames 10", "click nbevel-btn"));
 
             var baker = ProgramRun.Find<BevelNormalBaker>();
             Assert.Equal(1, baker.lastSubmeshesBaked);

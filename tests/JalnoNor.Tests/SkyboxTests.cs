@@ -67,9 +67,9 @@ namespace JalnoNor.Tests
                     pano.SetPixel(x, y, ColourOf(PanoDirection((x + 0.5f) / 512, (y + 0.5f) / 256)));
             File.WriteAllBytes(Path.Combine(dir, "sky.png"), pano.EncodeToPNG());
 
-            Assert.True(run.Do("click np-skybox-btn"));
+            Assert.True(run.Do("click tb-new-btn", "click np-skybox-btn"));
             Assert.True(UserActions.Click(ButtonText("Roblox")));
-            Assert.True(run.Do("frames 5", "pick " + Path.Combine(dir, "sky.png"), "click sky-layer-import-btn",
+            Assert.True(run.Do("frames 5", "click skybox-settings-btn", "pick " + Path.Combine(dir, "sky.png"), "click sky-layer-import-btn",
                 "pick " + Path.Combine(dir, "out.png"), "click sky-export-btn"));
 
             // Roblox's names in face order: Up, Dn, Ft (-Z), Bk (+Z), Lf (-X), Rt (+X).
@@ -158,7 +158,7 @@ namespace JalnoNor.Tests
             WriteBlankPng(path, 10000, 4000);
             using var run = new ProgramRun();
 
-            Assert.True(run.Do("pick " + path, "click np-spherical-btn"));
+            Assert.True(run.Do("pick " + path, "click tb-new-btn", "click np-spherical-btn"));
 
             var dialog = ProgramRun.Find<PanoramaFitDialog>();
             Assert.True(dialog.IsShowing);

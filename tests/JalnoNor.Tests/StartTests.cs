@@ -36,7 +36,7 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
-        public void PickedObjOpenedFromMeshPanelIsReportedOnStatusBar()
+        public void PickedObjOpenedFromImportWindowIsReportedOnStatusBar()
         {
             using var run = new ProgramRun();
             Directory.CreateDirectory(run.DataPath);
@@ -48,7 +48,7 @@ namespace JalnoNor.Tests
                 "f 1/1 2/2 5/5 4/4", "f 2/2 3/3 6/6 5/5",
             });
 
-            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+            Assert.True(run.Do("click mesh-btn", "pick " + obj, "click import-card-model", "frames 20"));
 
             VisualElement root = HostSession.MainRoot();
             AppManager app = ProgramRun.Find<AppManager>();
@@ -67,7 +67,7 @@ namespace JalnoNor.Tests
             Directory.CreateDirectory(run.DataPath);
             string obj = Path.Combine(run.DataPath, "quad.obj");
             File.WriteAllLines(obj, new[] { "v -1 -1 0", "v 1 -1 0", "v 1 1 0", "v -1 1 0", "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1", "f 1/1 2/2 3/3 4/4" });
-            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+            Assert.True(run.Do("click mesh-btn", "pick " + obj, "click import-card-model", "frames 20"));
 
             Vector3 before = Camera.main.transform.position;
             Assert.True(run.Do("drag 150 540 350 540"));
@@ -81,6 +81,33 @@ namespace JalnoNor.Tests
             Assert.True(run.Do("click tb-export-btn", "pick " + png, "click \"export-window/Export...\""), log.ToString());
             Assert.True(File.Exists(Path.Combine(run.DataPath, "tex_albedo.png")));
             Assert.Equal(0, Debug.ErrorCount);
+        }
+
+        [Fact]
+        public void WithAModelLoadedTheViewportCentreIsFreeAndAWindowShowsItsContentOnlyWhenOpen()
+        {
+            using var run = new ProgramRun();
+            Directory.CreateDirectory(run.DataPath);
+            string obj = Path.Combine(run.DataPath, "tri.obj");
+            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 0 1\nf 1/1 2/2 3/3\n");
+            Assert.True(run.Do("click mesh-btn", "pick " + obj, "click import-card-model", "frames 20"));
+
+            VisualElement root = HostSession.MainRoot();
+            Rect viewport = root.Q("viewport-overlay").worldBound;
+            Assert.True(viewport.width > 0f && viewport.height > 0f);
+            Assert.Null(root.panel.Pick(viewport.center));
+
+            Button box = root.Q<Button>("np-box-btn");
+            Assert.False(Within(root.panel.Pick(box.worldBound.center), box));
+            Assert.True(run.Do("click tb-new-btn"));
+            Assert.True(Within(root.panel.Pick(box.worldBound.center), box));
+        }
+
+        static bool Within(VisualElement e, VisualElement ancestor)
+        {
+            for (; e != null; e = e.parent)
+                if (e == ancestor) return true;
+            return false;
         }
     }
 }
