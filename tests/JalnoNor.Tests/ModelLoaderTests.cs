@@ -73,7 +73,7 @@ namespace JalnoNor.Tests
             Assert.Equal("Baking from LOD0 (high) (1,472 triangles).", root.Q<Label>("hpbake-status").text);
             var bake = ProgramRun.Find<MeshBakeManager>();
             bake.resolution = 32;
-            Assert.True(run.Do("click hpbake-bake-btn"));
+            Assert.True(run.Do("click meshes-mode-btn", "click section-hpbake/Hpbake", "click hpbake-bake-btn"));
             Assert.True(ServicesTests.Until(run, () => !bake.isBaking));
 
             Assert.Equal("Normal map baked onto 1 submesh.", root.Q<Label>("status-label").text);
