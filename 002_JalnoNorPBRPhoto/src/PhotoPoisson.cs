@@ -10,7 +10,7 @@ namespace JalnoNor.PBR.Photo
     ///     H[x+1] - 2H[x] + H[x-1]
     ///   + H[y+1] - 2H[y] + H[y-1] = gx[x] - gx[x-1] + gy[y] - gy[y-1]
     ///
-    /// The borders use reflected (Neumann) boundaries. The result is shifted to a fixed mean
+    /// The borders are zero-flux (Neumann): nothing flows across them. The result is shifted to a fixed mean
     /// height, which is what makes the solution unique.
     ///
     /// The solver itself is a matrix-free geometric multigrid V-cycle -- red-black Gauss-Seidel
@@ -62,11 +62,11 @@ namespace JalnoNor.PBR.Photo
             {
                 for (int x = 0; x < w; x++)
                 {
-                    // At x = 0 or y = 0 the backward difference uses the pixel itself, so the
-                    // border term is just the zero flux from outside.
-                    int xl = x > 0 ? x - 1 : 0;
-                    int yl = y > 0 ? y - 1 : 0;
-                    div[y * w + x] = (gx.data[y * w + x] - gx.data[y * w + xl]) + (gy.data[y * w + x] - gy.data[yl * w + x]);
+                    // No flux crosses the border: none enters at x = 0 or y = 0 and none leaves at
+                    // x = w - 1 or y = h - 1, the same zero-flux rule Smooth and Residual use.
+                    double fxl = x > 0 ? gx.data[y * w + x - 1] : 0, fxr = x < w - 1 ? gx.data[y * w + x] : 0;
+                    double fyl = y > 0 ? gy.data[(y - 1) * w + x] : 0, fyr = y < h - 1 ? gy.data[y * w + x] : 0;
+                    div[y * w + x] = (fxr - fxl) + (fyr - fyl);
                 }
             }
             return div;
@@ -74,7 +74,7 @@ namespace JalnoNor.PBR.Photo
 
         // ---- Multigrid V-cycle --------------------------------------------------
         //
-        // Solves the system A u = f where A is the five-point Laplacian with Neumann (reflect)
+        // Solves the system A u = f where A is the five-point Laplacian with Neumann (zero-flux)
         // boundaries. Every piece of the hierarchy (smoothing, residual, restriction,
         // prolongation) uses the same boundary handling.
 
@@ -111,8 +111,7 @@ namespace JalnoNor.PBR.Photo
         /// residual.</summary>
         private static void Smooth(double[] u, double[] f, int w, int h, int iterations)
         {
-            // The reflected stencil needs a neighbor at index 1 or w - 2, which does not exist on
-            // a one-pixel axis.
+            // A one-pixel axis is left as it is, as Residual returns zero there.
             if (w < 2 || h < 2) return;
             for (int it = 0; it < iterations; it++)
             {
@@ -126,11 +125,10 @@ namespace JalnoNor.PBR.Photo
                         int start = ((y + colour) & 1);
                         for (int x = start; x < w; x += 2)
                         {
-                            // Reflection mirrors across the border pixel: the missing left
-                            // neighbor of x = 0 is x = 1, and the missing right neighbor of x = w
-                            // - 1 is x = w - 2.
-                            int xl = x > 0 ? x - 1 : 1, xr = x < w - 1 ? x + 1 : w - 2;
-                            int yu = y > 0 ? y - 1 : 1, yd = y < h - 1 ? y + 1 : h - 2;
+                            // Zero flux across the border: the missing neighbor of x = 0 or
+                            // x = w - 1 is the pixel itself, so that side adds no difference.
+                            int xl = x > 0 ? x - 1 : 0, xr = x < w - 1 ? x + 1 : w - 1;
+                            int yu = y > 0 ? y - 1 : 0, yd = y < h - 1 ? y + 1 : h - 1;
                             // Solving (sum of 4 neighbors - 4u) = f for u gives this
                             // quarter-weighted update.
                             u[y * w + x] = 0.25 * (u[y * w + xl] + u[y * w + xr] + u[yu * w + x] + u[yd * w + x] - f[y * w + x]);
@@ -140,7 +138,7 @@ namespace JalnoNor.PBR.Photo
             }
         }
 
-        /// <summary>Residual r = f - (L u), with the same reflected stencil as Smooth. Grids
+        /// <summary>Residual r = f - (L u), with the same zero-flux stencil as Smooth. Grids
         /// narrower than 2 pixels on either axis return all-zero.</summary>
         private static double[] Residual(double[] u, double[] f, int w, int h)
         {
@@ -150,8 +148,8 @@ namespace JalnoNor.PBR.Photo
             {
                 for (int x = 0; x < w; x++)
                 {
-                    int xl = x > 0 ? x - 1 : 1, xr = x < w - 1 ? x + 1 : w - 2;
-                    int yu = y > 0 ? y - 1 : 1, yd = y < h - 1 ? y + 1 : h - 2;
+                    int xl = x > 0 ? x - 1 : 0, xr = x < w - 1 ? x + 1 : w - 1;
+                    int yu = y > 0 ? y - 1 : 0, yd = y < h - 1 ? y + 1 : h - 1;
                     double lap = u[y * w + xl] + u[y * w + xr] + u[yu * w + x] + u[yd * w + x] - 4.0 * u[y * w + x];
                     r[y * w + x] = f[y * w + x] - lap;
                 }

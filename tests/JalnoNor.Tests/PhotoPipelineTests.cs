@@ -242,6 +242,22 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void Poisson_IntegratesTheGradientOfAParaboloidBackToIt()
+        {
+            var bowl = new PhotoImageGray(40, 28);
+            for (int y = 0; y < 28; y++)
+                for (int x = 0; x < 40; x++)
+                    bowl.data[y * 40 + x] = ((x - 17.5f) * (x - 17.5f) + (y - 12f) * (y - 12f)) / 800f;
+
+            PhotoGradientField g = PhotoPoisson.Gradient(bowl);
+            PhotoImageGray back = PhotoPoisson.Integrate(g.gx, g.gy);
+
+            Assert.True(PhotoDepthProbe.Correlation(bowl, back) > 0.999);
+            double offset = back.data.Average() - bowl.data.Average();
+            Assert.True(Enumerable.Range(0, bowl.data.Length).All(i => Math.Abs(back.data[i] - offset - bowl.data[i]) < 0.02));
+        }
+
+        [Fact]
         public void Toksvig_RaisesRoughnessOnlyWhereNormalsDisagree()
         {
             var rough = new PhotoImageGray(8, 8);
