@@ -485,7 +485,7 @@ public class DirtBaker : MonoBehaviour
 	// scaled by the amount.
 	public float DirtAlpha(float cavity, float convex, Vector3 worldPos, float grainFreq)
 	{
-		float shape = Mathf.Max(Mathf.Pow(Mathf.Clamp01(cavity), Mathf.Max(0.01f, tightness)), 1f - Mathf.Clamp01(convex));
+		float shape = Mathf.Pow(Mathf.Clamp01(cavity), Mathf.Max(0.01f, tightness)) * (1f - Mathf.Clamp01(convex));
 
 		float n = GrungeNoise(worldPos * grainFreq);
 		float noiseMask = Mathf.Lerp(1f, n, Mathf.Clamp01(grunge));
