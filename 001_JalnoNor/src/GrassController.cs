@@ -85,8 +85,8 @@ public class GrassController : MonoBehaviour
         }
         pendingSetup = true;
         grassLoaded = false;
-        cardRoot = root;
         appManager.LoadRebuiltModel(root, "");
+        cardRoot = root;
     }
 
     private void HandlePaintReady()

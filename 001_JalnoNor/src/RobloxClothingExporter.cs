@@ -95,7 +95,7 @@ public class RobloxClothingExporter : MonoBehaviour
             output.SetPixels32(block);
             output.Apply();
 
-            textureExporter.ExportSingleTexture(output, tshirtFileName);
+            if (!textureExporter.ExportSingleTexture(output, tshirtFileName, "", "Save Texture", false)) return;
             Report("T-Shirt exported (" + size + "x" + size + ", the torso's front face). Upload "
                  + "it as a T-Shirt at create.roblox.com.", false);
         }
@@ -162,7 +162,7 @@ public class RobloxClothingExporter : MonoBehaviour
             canvas.SetPixels32(block);
             canvas.Apply();
 
-            textureExporter.ExportSingleTexture(canvas, fileName);
+            if (!textureExporter.ExportSingleTexture(canvas, fileName, "", "Save Texture", false)) return;
             Report(label + " exported (" + width + "x" + height + ", " + exported + " parts). "
                  + "NOTE: the torso is included in BOTH the Shirt and the Pants. Upload at "
                  + "create.roblox.com (10 Robux per 2D item, then moderation).", false);
