@@ -7,7 +7,7 @@ using XDPaint;
 /// <summary>
 /// Bakes the scene lighting into the active layer ("Bake Max Quality"): per texel the ambient light plus
 /// every enabled light (Lambert, with soft ray-traced shadows against the model's colliders) multiplies the
-/// layer's colour. Supersampling traces at a multiple of the layer size and averages down; colour math runs
+/// composite of the visible layers, which replaces the active layer. Supersampling traces at a multiple of the layer size and averages down; colour math runs
 /// in linear or gamma space as chosen.
 /// </summary>
 public class LightingBaker : MonoBehaviour
@@ -120,7 +120,7 @@ public class LightingBaker : MonoBehaviour
                 light = reduced;
             }
 
-            Texture2D existing = layerManager.ReadLayerTexture(layerIndex, i, res, res);
+            Texture2D existing = pm.GetResultTexture(true);
             Color[] px = existing != null ? existing.GetPixels() : new Color[res * res];
             if (existing != null) Destroy(existing);
             for (int t = 0; t < res * res; t++)

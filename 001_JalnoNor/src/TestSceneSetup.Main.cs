@@ -201,13 +201,20 @@ public partial class TestSceneSetup : MonoBehaviour
         uiRoot = NewModuleObject("Panels", uiObj.transform).transform;
     }
 
-    /// <summary>The camera (tagged MainCamera, with the orbit camera) and the managers the rest hangs from.</summary>
+    /// <summary>The camera (tagged MainCamera, with the orbit camera), the key Directional Light and the managers
+    /// the rest hangs from.</summary>
     void BuildCore()
     {
         GameObject camObj = NewModuleObject("Main Camera", appObj.transform);
         camObj.tag = "MainCamera";
         mainCamera = camObj.AddComponent<Camera>();
         orbitCam = camObj.AddComponent<OrbitCamera>();
+        // The scene's key light: the light tool, the Lighting panel and the lighting bake find it by its type.
+        GameObject sun = new GameObject("Directional Light");
+        sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+        Light keyLight = sun.AddComponent<Light>();
+        keyLight.type = LightType.Directional;
+        keyLight.shadows = LightShadows.Soft;
 
         appManager = AddBackend<AppManager>();
         Backend<PaintEngine>(); Backend<LayerManager>(); Backend<ModelImporter>(); Backend<TextureExporter>();
