@@ -7,8 +7,8 @@ using XDPaint;
 /// <summary>
 /// Bakes the scene lighting into the active layer ("Bake Max Quality"): per texel the ambient light plus
 /// every enabled light (Lambert, with soft ray-traced shadows against the model's colliders) multiplies the
-/// composite of the visible layers, which replaces the active layer. Supersampling traces at a multiple of the layer size and averages down; colour math runs
-/// in linear or gamma space as chosen.
+/// composite of the visible layers, which replaces the active layer. Supersampling traces at a multiple of the
+/// layer size and averages down; colour math runs in linear or gamma space as chosen.
 /// </summary>
 public class LightingBaker : MonoBehaviour
 {
