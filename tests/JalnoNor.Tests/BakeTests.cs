@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using JalnoNor.Host;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace JalnoNor.Tests
@@ -86,13 +84,8 @@ namespace JalnoNor.Tests
             File.WriteAllText(obj, SlabWithBump());
             ProgramRun.Find<PaintEngine>().paintResolutionOverride = 96;
             ProgramRun.Find<DirtBaker>().cavityResolution = 96;
-            Assert.True(run.Do("drop " + obj, "frames 10", "click dirt-tool-btn", "frames 2"));
-
-            // Both buttons hide or disable themselves when clicked, so Click reports them as not shown.
-            UserActions.Click(ButtonText("Initialize Dirt"));
-            Assert.True(run.Do("frames 5"));
-            UserActions.Click(ButtonText("Dirt All"));
-            Assert.True(run.Do("frames 5"));
+            Assert.True(run.Do("drop " + obj, "frames 10", "click dirt-tool-btn", "click \"Initialize Dirt\"", "frames 5",
+                               "click \"Dirt All\"", "frames 5"));
 
             var layers = ProgramRun.Find<LayerManager>();
             Texture2D dirt = layers.ReadLayerTexture(layers.GetActiveLayerIndex(), 0, 0, 0);
@@ -100,8 +93,6 @@ namespace JalnoNor.Tests
             // The default Dig and falloff leave a light film in the crease; the open slab gets none.
             Assert.True(crease > 0.04f && open < 0.01f, "crease " + crease + ", open slab " + open);
         }
-
-        static Button ButtonText(string text) => HostSession.MainRoot().Query<Button>().ToList().First(b => b.text == text);
 
         static GameObject Piece(string name, Vector3[] vertices, Vector2[] uv)
         {
