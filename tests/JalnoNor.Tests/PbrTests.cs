@@ -79,7 +79,7 @@ namespace JalnoNor.Tests
             using var run = new ProgramRun();
             LoadQuad(run);
             Paint(PaintChannel.Metallic, new Color(0.8f, 0.8f, 0.8f));
-            run.Do("frames 5");
+            Assert.True(run.Do("click section-pbr/Pbr"));
             VisualElement row = HostSession.MainRoot().Q("pbr-channel-list").Query<VisualElement>(className: "pbr-channel-row").ToList()
                 .Single(r => r.Q<Label>(className: "pbr-channel-name").text == "Metallic");
 

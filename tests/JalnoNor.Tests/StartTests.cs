@@ -82,7 +82,8 @@ namespace JalnoNor.Tests
         public void ResetPreferencesReloadsIntoAWorkingProgramWithTheDefaults()
         {
             using var run = new ProgramRun();
-            Assert.True(run.Do("set stamp-follow true", "click reset-prefs-btn", "click Reset", "frames 5"));
+            Assert.True(run.Do("click section-stamps/Stamps", "click stamp-open-btn", "set stamp-follow true",
+                "click settings-mode-btn", "click section-reset/Reset", "click reset-prefs-btn", "click Reset", "frames 5"));
 
             Assert.False(ProgramRun.Find<DecalSettings>().followStroke);
             Assert.Equal("State: Empty", HostSession.MainRoot().Q<Label>("status-label").text);
