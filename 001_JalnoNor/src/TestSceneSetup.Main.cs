@@ -168,6 +168,7 @@ public partial class TestSceneSetup : MonoBehaviour
         originGridRenderer = FindGridRenderer();
         InitializePanels();
         RegisterTools();
+        RegisterFeatures();
     }
 
     void Start()

@@ -66,6 +66,12 @@ public class ToolsPanel : MonoBehaviour
         tools[id] = setActive;
     }
 
+    /// <summary>True when a tool is registered under <paramref name="id"/>.</summary>
+    public bool HasTool(string id)
+    {
+        return id != null && tools.ContainsKey(id);
+    }
+
     /// <summary>Makes <paramref name="id"/> the current tool. Selecting the current tool again does nothing.</summary>
     public void Select(string id)
     {
