@@ -294,12 +294,6 @@ public partial class TestSceneSetup
         PaintListWindowController paintList = Get<PaintListWindowController>();
         Add("Paint List", "Every real paint picked and painted with this session, to copy or save.", "paints used shopping list log real paints csv",
             "Real Paints", () => paintList.SetOpen(!paintList.isOpen), null, null);
-        UndoJournal journal = Get<UndoJournal>();
-        Add("Undo Across Textures", "Takes back the last action on every texture it touched.", "undo back revert journal", "Edit",
-            () => say(journal.UndoStep() ? "Undone." : "Nothing to undo."), null, null);
-        Add("Redo Across Textures", "Puts back the last undone action on every texture it touched.", "redo again journal", "Edit",
-            () => say(journal.RedoStep() ? "Redone." : "Nothing to redo."), null, null);
-
         MaterialOverlapSelfTest overlap = Get<MaterialOverlapSelfTest>();
         Add("Material Overlap Self-Test", "Paints two crossing material strokes on a square and checks the crossing; writes PNGs.",
             "self test check material overlap diagnostics", "Diagnostics", overlap.RunNow, null, null);
