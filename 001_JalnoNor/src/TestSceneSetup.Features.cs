@@ -173,8 +173,8 @@ public partial class TestSceneSetup
     }
 
     /// <summary>
-    /// The retopology tool and the low-poly brush as tool bar tools: selecting one turns it on (with its
-    /// option bar and the loaded model), selecting another turns it off.
+    /// The retopology tool and the low-poly brush as tool bar tools: selecting one turns it on (the
+    /// retopology tool with its option bar, the brush on the loaded model), selecting another turns it off.
     /// </summary>
     void RegisterRetopoAndLowPolyTools(ToolsPanel tools)
     {
@@ -184,7 +184,6 @@ public partial class TestSceneSetup
         ModelImporter importer = Get<ModelImporter>();
         tools.RegisterTool("retopo", on =>
         {
-            if (on && retopo.overlay != null && importer.currentModel != null) retopo.overlay.modelRoot = importer.currentModel.transform;
             retopo.toolActive = on;
             retopoBar.SetVisible(on);
             if (!on && modes != null) modes.CloseRetopoOptions();

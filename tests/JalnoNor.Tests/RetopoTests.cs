@@ -22,7 +22,8 @@ namespace JalnoNor.Tests
             ProgramRun.Find<PaintEngine>().paintResolutionOverride = 256;
             Assert.True(run.Do("drop " + Path.Combine(dir, "wall.obj"), "frames 10"));
             var tool = ProgramRun.Find<RetopoToolController>();
-            tool.toolActive = true;
+            Assert.True(run.Do(FeatureCatalogueTests.Search("retopology tool")));
+            Assert.True(tool.toolActive);
             tool.SetQuadMode(true);
 
             Bounds wall = ProgramRun.Find<AppManager>().modelImporter.currentModel.GetComponentInChildren<Renderer>().bounds;
@@ -39,8 +40,8 @@ namespace JalnoNor.Tests
             }
             Assert.Equal((4, 1), (tool.builder.VertexCount, tool.builder.FaceCount));
 
-            run.Do("pick " + Path.Combine(dir, "retopo.obj"));
-            ProgramRun.Find<RetopoExporter>().ExportObj();
+            Assert.True(run.Do("pick " + Path.Combine(dir, "retopo.obj")));
+            Assert.True(run.Do(FeatureCatalogueTests.Search("export retopology")));
 
             string[] lines = File.ReadAllLines(Path.Combine(dir, "retopo.obj"));
             Directory.Delete(dir, true);
