@@ -32,7 +32,7 @@ namespace JalnoNor.Tests
             Assert.True(ProgramRun.Find<ChannelLayerManager>().AddImageLayerUndoable(0, channel, "Paint", ExportTests.Solid(value)) >= 0);
         }
 
-        static string[] Missing(VisualElement list) =>
+        internal static string[] Missing(VisualElement list) =>
             list.Query<VisualElement>(className: "pbr-channel-row").ToList()
                 .Where(r => r.Q<Label>(className: "pbr-channel-empty").style.display.value == DisplayStyle.Flex)
                 .Select(r => r.Q<Label>(className: "pbr-channel-name").text).ToArray();
@@ -71,6 +71,26 @@ namespace JalnoNor.Tests
             Map(unity, "_normal", 183, 100, 239, 255);
             Map(unity, "_metallic", 204, 255, 0, 179);      // metallic, occlusion, -, smoothness
             Assert.False(File.Exists(Path.Combine(unity, "Crate_height.png")), "an unpainted optional channel writes no map");
+        }
+
+        [Fact]
+        public void ClickingAPaintedChannelOpensItsLayerListUnderTheRow()
+        {
+            using var run = new ProgramRun();
+            LoadQuad(run);
+            Paint(PaintChannel.Metallic, new Color(0.8f, 0.8f, 0.8f));
+            run.Do("frames 5");
+            VisualElement row = HostSession.MainRoot().Q("pbr-channel-list").Query<VisualElement>(className: "pbr-channel-row").ToList()
+                .Single(r => r.Q<Label>(className: "pbr-channel-name").text == "Metallic");
+
+            Assert.True(UserActions.Click(row));
+            run.Do("frames 2");
+
+            VisualElement layers = row.parent.Q(className: "channel-layer-list");
+            Assert.NotNull(layers);
+            Assert.Equal(DisplayStyle.Flex, layers.style.display.value);
+            Assert.Equal("Metallic layers", layers.Q<Label>(className: "channel-layer-title").text);
+            Assert.Equal(new[] { "Paint", "Metallic" }, layers.Query<Label>(className: "layer-name").ToList().Select(l => l.text));
         }
 
         [Fact]
