@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -27,7 +28,7 @@ namespace JalnoNor.Tests
         {
             using var run = new ProgramRun();
 
-            Assert.True(run.Do("click feature-search-button", "set feature-search-field nano banana"));
+            Assert.True(run.Do("key ctrl+k", "set feature-search-field nano banana"));
             Assert.Empty(Q("feature-search-panel").Q<ScrollView>().contentContainer.Children());
             Assert.True(run.Do("set feature-search-field texture factory"));
             Label top = Q("feature-search-panel").Q<ScrollView>().Q<Label>();
@@ -62,12 +63,14 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
-        public void AMapBakedFromTheFinderIsTakenBackAndPutBackByUndoAndRedo()
+        public void ABakeFromTheFinderIsCreditedToThePickedPaintAndUndoAndRedoStepItThroughTheJournal()
         {
             using var run = new ProgramRun();
             TestModel.Load(run);
             LayerManager layers = ProgramRun.Find<LayerManager>();
+            string csv = Path.Combine(run.DataPath, "paints.csv");
 
+            Assert.True(run.Do("click paint-picker-btn", "click \"Placeholder Basic W1 White  #FFFFFF\""));
             Assert.True(run.Do(Search("bake position map")));
             run.Do("frames 20");
             int index = layers.FindLayerByName("Position");
@@ -76,12 +79,37 @@ namespace JalnoNor.Tests
             // The bake writes one submesh a frame, the last one (1) as the newest step.
             Color baked = TestModel.Pixels(layers, index, 1)[centre];
             Assert.True(baked.r + baked.g + baked.b > 0.1f, "the position map colours the strip");
+            Assert.True(run.Do("click \"Paint List (1)\"", "pick " + csv, "click paint-list-save-btn"));
+            Assert.Matches("Placeholder,Basic,W1,White,#FFFFFF,[1-9][0-9]*,yes", File.ReadAllLines(csv)[1]);
 
             Assert.True(run.Do(Search("undo")));
             Assert.All(TestModel.Pixels(layers, index, 1), c => Assert.Equal(0f, c.r + c.g + c.b));
             Assert.Single(ProgramRun.Find<UndoJournal>().redoEntries);
             Assert.True(run.Do(Search("redo")));
             Assert.Equal(baked, TestModel.Pixels(layers, index, 1)[centre]);
+        }
+
+        [Fact]
+        public void ATextureFactoryTileFillsALayerAndTheRobloxSetTakesItsNormalAndRoughnessFromThatColour()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            string set = Path.Combine(run.DataPath, "set.png");
+
+            Assert.True(run.Do(Search("texture factory")));
+            Assert.True(run.Do("click texturefactory-window/To Layer"));
+            Assert.True(ProgramRun.Find<LayerManager>().FindLayerByName("Clouds") >= 0);
+            Assert.True(run.Do(Search("export pbr texture set")));
+            Assert.True(run.Do("pick " + set, "click \"Roblox - SurfaceAppearance (4 maps)\"", "frames 5"));
+
+            foreach (string map in new[] { "normal", "roughness" })
+            {
+                string file = Path.Combine(run.DataPath, "set_FastOBJ_Red_" + map + ".png");
+                Assert.True(File.Exists(file), file);
+                var tex = new Texture2D(2, 2);
+                Assert.True(tex.LoadImage(File.ReadAllBytes(file)));
+                Assert.True(tex.GetPixels32().Select(p => p.r).Distinct().Count() > 4, map + " follows the clouds, not one flat value");
+            }
         }
     }
 }
