@@ -76,6 +76,24 @@ namespace JalnoNor.Tests
             Assert.True(At(thickness.lastBakedTextures[1], BumpTop).r > 0.9f, "the bump is thicker than the reach");
         }
 
+        [Fact]
+        public void DirtAllDirtiesTheCreaseAtTheBumpsFootAndLeavesTheOpenSlabClean()
+        {
+            using var run = new ProgramRun();
+            string obj = Path.Combine(run.DataPath, "slab.obj");
+            File.WriteAllText(obj, SlabWithBump());
+            ProgramRun.Find<PaintEngine>().paintResolutionOverride = 96;
+            ProgramRun.Find<DirtBaker>().cavityResolution = 96;
+            Assert.True(run.Do("drop " + obj, "frames 10", "click dirt-tool-btn", "click \"Initialize Dirt\"", "frames 5",
+                               "click \"Dirt All\"", "frames 5"));
+
+            var layers = ProgramRun.Find<LayerManager>();
+            Texture2D dirt = layers.ReadLayerTexture(layers.GetActiveLayerIndex(), 0, 0, 0);
+            float crease = At(dirt, SlabTop(0.3f, 0f)).a, open = At(dirt, SlabTop(-0.6f, -0.6f)).a;
+            // The default Dig and falloff leave a light film in the crease; the open slab gets none.
+            Assert.True(crease > 0.04f && open < 0.01f, "crease " + crease + ", open slab " + open);
+        }
+
         static GameObject Piece(string name, Vector3[] vertices, Vector2[] uv)
         {
             var mesh = new Mesh { vertices = vertices, uv = uv, triangles = Enumerable.Range(0, vertices.Length).ToArray() };
