@@ -168,6 +168,7 @@ public partial class TestSceneSetup : MonoBehaviour
         originGridRenderer = FindGridRenderer();
         InitializePanels();
         RegisterTools();
+        RegisterFeatures();
     }
 
     void Start()
@@ -175,6 +176,7 @@ public partial class TestSceneSetup : MonoBehaviour
         var modelImporter = Get<ModelImporter>();
         if (!string.IsNullOrWhiteSpace(fastObjPath)) StartCoroutine(LoadFastObjAfterDelay(modelImporter));
         if (!string.IsNullOrWhiteSpace(lwoTestPath)) StartCoroutine(LoadLwoAfterDelay(modelImporter));
+        Get<UpdateChecker>().StartupCheck();
     }
 
     /// <summary>
@@ -201,13 +203,20 @@ public partial class TestSceneSetup : MonoBehaviour
         uiRoot = NewModuleObject("Panels", uiObj.transform).transform;
     }
 
-    /// <summary>The camera (tagged MainCamera, with the orbit camera) and the managers the rest hangs from.</summary>
+    /// <summary>The camera (tagged MainCamera, with the orbit camera), the key Directional Light and the managers
+    /// the rest hangs from.</summary>
     void BuildCore()
     {
         GameObject camObj = NewModuleObject("Main Camera", appObj.transform);
         camObj.tag = "MainCamera";
         mainCamera = camObj.AddComponent<Camera>();
         orbitCam = camObj.AddComponent<OrbitCamera>();
+        // The scene's key light: the light tool, the Lighting panel and the lighting bake find it by its type.
+        GameObject sun = new GameObject("Directional Light");
+        sun.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+        Light keyLight = sun.AddComponent<Light>();
+        keyLight.type = LightType.Directional;
+        keyLight.shadows = LightShadows.Soft;
 
         appManager = AddBackend<AppManager>();
         Backend<PaintEngine>(); Backend<LayerManager>(); Backend<ModelImporter>(); Backend<TextureExporter>();
@@ -305,6 +314,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Backend<UnitDisplay>(); Backend<UpdateChecker>(); Backend<UvOverlapDetector>();
         Backend<VertexColorInitializer>(); Backend<ViewportBrushSliders>(); Backend<ViewportKeyboardNavigation>();
         Backend<ViewportStateBorder>(); Backend<WebcamFeed>(); Backend<WireframeBaker>(); Backend<XDPaintWarmup>();
+        Backend<QuitHandler>();
 
         Ui<AiToolsSettingsPanel>(); Ui<AirbrushController>(); Ui<AirbrushSettingsPanel>(); Ui<AlsavanImageWindow>();
         Ui<AlsavanModelPickController>(); Ui<AlsavanOptionBar>(); Ui<AnimationTransportPanel>();
@@ -396,6 +406,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<UICursorManager>(); Ui<UIScaleSettingsPanel>(); Ui<UIThemeController>(); Ui<UITintPanel>();
         Ui<ColorWheel>(); Ui<UVCombineController>(); Ui<UVPreviewController>(); Ui<UVSeamOverlay>();
         Ui<UVSeamSettingsPanel>(); Ui<UVTransferController>(); Ui<UVUnwrapController>(); Ui<ViewOptionsMenu>();
+        Ui<UpdateSettingsPanel>();
         Ui<ViewportFabRowAligner>(); Ui<ViewportGuideSettingsPanel>(); Ui<ViewportOverlayToggles>();
         Ui<ViewportRectController>(); Ui<ViewportRotationController>(); Ui<VisualDetailsSettingsPanel>();
         Ui<WearSettingsPanel>(); Ui<WearToolController>(); Ui<WebcamWindowController>();
@@ -403,7 +414,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Ui<WireframeSettingsPanel>();
     }
 
-    /// <summary>The scene objects the SetupCut* methods read from fields.</summary>
+    /// <summary>The scene objects the SetupCut* methods read from fields, the app's LOD resolver among them.</summary>
     void TakeSharedReferences()
     {
         layeredExporter = Get<LayeredTextureExporter>();
@@ -419,6 +430,7 @@ public partial class TestSceneSetup : MonoBehaviour
         skyboxViewportGuide = Get<SkyboxViewportGuide>();
         viewportToggles = Get<ViewportOverlayToggles>();
         projectionController = Get<ProjectionController>();
+        appManager.lodResolver = Get<LODResolver>();
     }
 
     /// <summary>
@@ -473,12 +485,12 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<CanvasResizeConfirmDialog>().Initialize(doc);
         Get<CanvasResolutionPanel>().Initialize(doc);
         Get<CanvasResolutionWindow>().Initialize(doc);
-        Get<ChannelLayersPanel>().Initialize(doc);
         Get<ChannelMaskRow>().Initialize(doc);
         Get<ChannelWriteMask>().Initialize();
         Get<ClayPreviewController>().Initialize();
         Get<ColliderBakeDialogController>().Initialize(doc, Get<StatusBarController>());
         Get<ColorSwatchController>().Initialize(doc, Get<PaintEngine>(), Get<StampManager>());
+        Get<ColorFavoritesController>().Initialize(doc);
         Get<ConnectedSelectController>().Initialize();
         Get<ConsoleWindowController>().Initialize(doc, Get<ConsoleLogBuffer>());
         Get<CrashReportPrompt>().Initialize(doc);
@@ -605,6 +617,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<PaletteLabPanel>().Initialize(doc, Get<PaintEngine>(), Get<ColorFavoritesController>());
         Get<JalnoNor.SpherePainter.PanoramaFitDialog>().Initialize(doc);
         Get<PbrChannelsPanel>().Initialize(doc);
+        Get<ChannelLayersPanel>().Initialize(doc);
         Get<PbrDisplayDefault>().Initialize();
         Get<PbrExportDialogController>().Initialize(doc);
         Get<PbrModeButton>().Initialize(doc);
@@ -688,6 +701,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<UVSeamOverlay>().Initialize(Get<PaintEngine>());
         Get<UVSeamSettingsPanel>().Initialize(doc, Get<UVSeamOverlay>());
         Get<UVTransferController>().Initialize(doc, appManager, Get<UVTransferBaker>(), Get<ModelImporter>());
+        Get<UpdateSettingsPanel>().Initialize(doc, Get<UpdateChecker>());
         Get<UVUnwrapController>().Initialize(doc, appManager, Get<UVUnwrapBaker>(), Get<UVTransferBaker>(), Get<LayeredTextureExporter>(), Get<ModelImporter>());
         Get<VertexColorInitializer>().Initialize(Get<ModelImporter>());
         Get<ViewOptionsMenu>().Initialize(doc);

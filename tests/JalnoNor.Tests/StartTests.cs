@@ -27,6 +27,7 @@ namespace JalnoNor.Tests
                 Assert.IsType<CollapsibleSection>(root.Q("section-layers"));
                 Assert.NotNull(root.Q<Button>("tb-export-btn"));
                 Assert.True(root.Q<Button>("brush-tool-btn").ClassListContains(ToolsPanel.ActiveClass));
+                Assert.True(Application.QuitRequested, "with nothing unsaved the quit goes through");
             }
             finally
             {
@@ -36,7 +37,7 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
-        public void PickedObjOpenedFromMeshPanelIsReportedOnStatusBar()
+        public void PickedObjOpenedFromImportWindowIsReportedOnStatusBar()
         {
             using var run = new ProgramRun();
             Directory.CreateDirectory(run.DataPath);
@@ -48,7 +49,7 @@ namespace JalnoNor.Tests
                 "f 1/1 2/2 5/5 4/4", "f 2/2 3/3 6/6 5/5",
             });
 
-            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+            Assert.True(run.Do("click mesh-btn", "pick " + obj, "click import-card-model", "frames 20"));
 
             VisualElement root = HostSession.MainRoot();
             AppManager app = ProgramRun.Find<AppManager>();
@@ -61,13 +62,46 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void ClosingWithUnsavedPaintAsksAndQuitsOnlyWhenConfirmed()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            Assert.True(TestModel.FillRed(ProgramRun.Find<LayerManager>(), engine, TestModel.Tris(engine, 0)));
+
+            Assert.True(run.Do("quit", "click Cancel"));
+            Assert.False(Application.QuitRequested);
+            Assert.Null(UserActions.FindByText(null, "Quit Without Saving"));
+
+            Assert.True(run.Do("quit"));
+            Assert.False(Application.QuitRequested);
+            Assert.True(run.Do("click \"Quit Without Saving\""));
+            Assert.True(Application.QuitRequested);
+        }
+
+        [Fact]
+        public void ResetPreferencesReloadsIntoAWorkingProgramWithTheDefaults()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click section-stamps/Stamps", "click stamp-open-btn", "set stamp-follow true",
+                "click settings-mode-btn", "click section-reset/Reset", "click reset-prefs-btn", "click Reset", "frames 5"));
+
+            Assert.False(ProgramRun.Find<DecalSettings>().followStroke);
+            Assert.Equal("State: Empty", HostSession.MainRoot().Q<Label>("status-label").text);
+            PaintEngine engine = TestModel.Load(run);
+            Assert.Equal(2, engine.GetSubmeshCount());
+            Assert.Equal("strip", ProgramRun.Find<AppManager>().currentModelName);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<TestSceneSetup>());
+            Assert.Equal(0, Debug.ErrorCount);
+        }
+
+        [Fact]
         public void DragChordAndButtonByTextReachTheProgram()
         {
             using var run = new ProgramRun();
             Directory.CreateDirectory(run.DataPath);
             string obj = Path.Combine(run.DataPath, "quad.obj");
             File.WriteAllLines(obj, new[] { "v -1 -1 0", "v 1 -1 0", "v 1 1 0", "v -1 1 0", "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1", "f 1/1 2/2 3/3 4/4" });
-            Assert.True(run.Do("pick " + obj, "click mesh-import-btn", "frames 20"));
+            Assert.True(run.Do("click mesh-btn", "pick " + obj, "click import-card-model", "frames 20"));
 
             Vector3 before = Camera.main.transform.position;
             Assert.True(run.Do("drag 150 540 350 540"));
@@ -81,6 +115,33 @@ namespace JalnoNor.Tests
             Assert.True(run.Do("click tb-export-btn", "pick " + png, "click \"export-window/Export...\""), log.ToString());
             Assert.True(File.Exists(Path.Combine(run.DataPath, "tex_albedo.png")));
             Assert.Equal(0, Debug.ErrorCount);
+        }
+
+        [Fact]
+        public void WithAModelLoadedTheViewportCentreIsFreeAndAWindowShowsItsContentOnlyWhenOpen()
+        {
+            using var run = new ProgramRun();
+            Directory.CreateDirectory(run.DataPath);
+            string obj = Path.Combine(run.DataPath, "tri.obj");
+            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 0 1\nf 1/1 2/2 3/3\n");
+            Assert.True(run.Do("click mesh-btn", "pick " + obj, "click import-card-model", "frames 20"));
+
+            VisualElement root = HostSession.MainRoot();
+            Rect viewport = root.Q("viewport-overlay").worldBound;
+            Assert.True(viewport.width > 0f && viewport.height > 0f);
+            Assert.Null(root.panel.Pick(viewport.center));
+
+            Button box = root.Q<Button>("np-box-btn");
+            Assert.False(Within(root.panel.Pick(box.worldBound.center), box));
+            Assert.True(run.Do("click tb-new-btn"));
+            Assert.True(Within(root.panel.Pick(box.worldBound.center), box));
+        }
+
+        static bool Within(VisualElement e, VisualElement ancestor)
+        {
+            for (; e != null; e = e.parent)
+                if (e == ancestor) return true;
+            return false;
         }
     }
 }
