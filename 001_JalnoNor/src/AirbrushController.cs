@@ -1,10 +1,10 @@
 using UnityEngine;
 
 /// <summary>
-/// The Airbrush tool; its settings bar shows while the tool is active. A press on the model starts one
-/// stroke of the brush and, while held, lays dabs at the pointer at the settings' Rate, each with the Flow
-/// as its colour's alpha and the Softness as its edge, so holding still builds the coat up; release
-/// commits the stroke (one undo step).
+/// The Airbrush tool; its settings bar shows while the tool is active. A press on the model (elsewhere
+/// it is the camera's) starts one stroke of the brush and, while held, lays dabs at the pointer at the
+/// settings' Rate, each with the Flow as its colour's alpha and the Softness as its edge, so holding
+/// still builds the coat up; release commits the stroke (one undo step).
 /// </summary>
 public class AirbrushController : MonoBehaviour
 {
@@ -48,8 +48,7 @@ public class AirbrushController : MonoBehaviour
         Vector2 pointer = PointerInput.Position();
         if (!holding)
         {
-            if (!PointerInput.WasPressedThisFrame() || blocked) return;
-            decalBrush.BeginExternalStroke(pointer);
+            if (!PointerInput.WasPressedThisFrame() || blocked || !decalBrush.BeginExternalStroke(pointer)) return;
             holding = true;
             dabsDue = 1f;
         }

@@ -4,13 +4,13 @@ using UnityEngine.UIElements;
 using XDPaint;
 
 /// <summary>
-/// The main decal brush. A press on the model starts a stroke; every dab is placed along the
-/// pointer path with DecalSettings (radius, angle, jitter, orientation, tip texture), rendered
-/// through DecalBridge in the engine's brush colour into the manager's stroke scratch and
-/// composited over the stroke-start snapshot of the active layer. While the Bump tool is active the
-/// dabs go in its grey into its Height or Normal channel instead. With symmetry on, each dab is
-/// repeated at the hit of the view ray mirrored across the symmetry plane. Release commits each
-/// touched layer once (one undo step).
+/// The main decal brush. A press on the model starts a stroke (elsewhere the press is the camera's,
+/// as OrbitCamera expects); every dab is placed along the pointer path with DecalSettings (radius,
+/// angle, jitter, orientation, tip texture), rendered through DecalBridge in the engine's brush colour
+/// into the manager's stroke scratch and composited over the stroke-start snapshot of the active
+/// layer. While the Bump tool is active the dabs go in its grey into its Height or Normal channel
+/// instead. With symmetry on, each dab is repeated at the hit of the view ray mirrored across the
+/// symmetry plane. Release commits each touched layer once (one undo step).
 /// </summary>
 public class DecalBrushController : MonoBehaviour
 {
@@ -101,7 +101,7 @@ public class DecalBrushController : MonoBehaviour
         }
         Vector2 raw = followBrush != null && followBrush.IsActive() ? followBrush.brushScreen : PointerInput.Position();
         bool nav = orbitCamera != null && (orbitCamera.isRotating || orbitCamera.isRecentering || orbitCamera.paintSuppressedByNav);
-        if (PointerInput.WasPressedThisFrame() && !nav && !OverUI(raw))
+        if (PointerInput.WasPressedThisFrame() && !nav && !OverUI(raw) && Raycast(Cam().ScreenPointToRay(raw), out RaycastHit _))
         {
             RevertHoverPreview();
             BeginStroke(raw);
@@ -142,13 +142,18 @@ public class DecalBrushController : MonoBehaviour
         if (orbitCamera != null) orbitCamera.blockInput = false;
     }
 
-    /// <summary>Starts a stroke that another tool (the airbrush) feeds dab by dab through DabExternal.</summary>
-    public void BeginExternalStroke(Vector2 screen)
+    /// <summary>
+    /// Starts a stroke that another tool (the airbrush) feeds dab by dab through DabExternal; false, and no
+    /// stroke, when the point is off the model (the press is the camera's).
+    /// </summary>
+    public bool BeginExternalStroke(Vector2 screen)
     {
+        if (settings == null || Cam() == null || !Raycast(Cam().ScreenPointToRay(screen), out RaycastHit _)) return false;
         RevertHoverPreview();
         if (strokePainting) EndStroke();
         BeginStroke(screen);
         externalStroke = true;
+        return true;
     }
 
     /// <summary>One dab of the external stroke at a screen point.</summary>
