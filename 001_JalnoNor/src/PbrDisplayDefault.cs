@@ -141,7 +141,9 @@ public class PbrDisplayDefault : MonoBehaviour
     void HandleLayersChanged()
     {
         // A channel stack appearing may be what makes the model's PBR
-        // display worth turning on.
+        // display worth turning on. While a new model's decision is pending
+        // it is left to that decision, next frame.
+        if (decidePending) return;
         Evaluate();
     }
 
