@@ -137,6 +137,8 @@ public partial class TestSceneSetup : MonoBehaviour
         // The tutor and crash-report services are settings the scene carried; their hosts go through the host map.
         Get<TutorClient>().tutorUrl = "https://tutor.jalnonor.example/ask";
         Get<CrashReportUploader>().endpointUrl = "https://reports.jalnonor.example/crash";
+        // The text decal font the scene carried: TextMesh Pro's default font asset.
+        Get<TextDecalWindowController>().font = TMPro.TMP_Settings.defaultFontAsset;
 
         var paintEngine = Get<PaintEngine>();
         var layerManager = Get<LayerManager>();
@@ -723,7 +725,8 @@ public partial class TestSceneSetup : MonoBehaviour
     /// <summary>
     /// The tools the tool bar switches, under the ids the panels select and the option bars watch. The brush
     /// and the eraser switch the decal brush (the eraser in its erase mode, with the engine's erase tool), the
-    /// bump tool paints through it too; the eyedropper and the option-bar-only tools have no switch of their own.
+    /// bump tool paints through it too; the light tool switches the lighting controls; the eyedropper and the
+    /// option-bar-only tools have no switch of their own.
     /// </summary>
     void RegisterTools()
     {
@@ -737,8 +740,14 @@ public partial class TestSceneSetup : MonoBehaviour
             brush.eraseMode = on && erase;
             blocker.decalBrushActive = on;
         }
-        foreach (string id in new[] { "eyedropper", "alsavan", "idealtexels", "light", "calibrate" })
+        foreach (string id in new[] { "eyedropper", "alsavan", "idealtexels", "calibrate" })
             tools.RegisterTool(id, null);
+        ModeController modes = Get<ModeController>();
+        tools.RegisterTool("light", on =>
+        {
+            if (on) modes.ActivateLightingControls();
+            else modes.DeactivateLightingControls(returnToPaint: true);
+        });
         tools.RegisterTool("brush", on => SwitchBrush(on, false));
         tools.RegisterTool("eraser", on =>
         {

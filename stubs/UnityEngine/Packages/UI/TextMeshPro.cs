@@ -21,6 +21,26 @@ namespace TMPro
     {
     }
 
+    /// <summary>TextMesh Pro's project settings: the default font asset the package ships.</summary>
+    public class TMP_Settings : ScriptableObject
+    {
+        static TMP_FontAsset s_DefaultFontAsset;
+
+        /// <summary>The font text components fall back to ("LiberationSans SDF").</summary>
+        public static TMP_FontAsset defaultFontAsset
+        {
+            get
+            {
+                if (s_DefaultFontAsset == null)
+                {
+                    s_DefaultFontAsset = CreateInstance<TMP_FontAsset>();
+                    s_DefaultFontAsset.name = "LiberationSans SDF";
+                }
+                return s_DefaultFontAsset;
+            }
+        }
+    }
+
     /// <summary>Base of the TextMesh Pro text components.</summary>
     public class TMP_Text : MonoBehaviour
     {
