@@ -615,7 +615,7 @@ public class BrushBuilderPanel : MonoBehaviour
             {
                 return;
             }
-            int idx = stampManager.AddImageStampFromTexture(encoded, "Built Brush", false);
+            int idx = stampManager.AddImageStampFromTexture(encoded, "Built Brush", false, true);
             if (stampsPanel != null)
             {
                 stampsPanel.RefreshAndSelect(idx);

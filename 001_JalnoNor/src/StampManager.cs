@@ -4,9 +4,9 @@ using TriLibCore.SFB;
 using UnityEngine;
 
 /// <summary>
-/// The stamp (brush tip) library: built-in tips plus imported image and .abr tips, the active
-/// stamp, and the per-stamp colour / luminance-mask state. Selecting a stamp hands its texture
-/// to DecalSettings, which every dab reads.
+/// The stamp (brush tip) library: built-in tips, the tips saved to the library folder, imported
+/// image and .abr tips, the active stamp, and the per-stamp colour / luminance-mask state.
+/// Selecting a stamp hands its texture to DecalSettings, which every dab reads.
 /// </summary>
 public class StampManager : MonoBehaviour
 {
@@ -16,8 +16,10 @@ public class StampManager : MonoBehaviour
     public PaintEngine paintEngine;
     [Tooltip("Size of the generated built-in tips, pixels.")]
     public int builtInSize = 128;
+    [Tooltip("Folder under Application.persistentDataPath where tips saved to the library are written and read.")]
+    public string libraryFolderName = "Brushes";
 
-    /// <summary>Every stamp texture, built-in first, then imported ones in import order.</summary>
+    /// <summary>Every stamp texture, built-in first, then the saved tips, then imported ones in import order.</summary>
     public List<Texture2D> stampTextures = new List<Texture2D>();
     /// <summary>Per stamp: paint with the image's own colours instead of tinting its shape.</summary>
     public List<bool> stampPreserveColor = new List<bool>();
@@ -33,7 +35,16 @@ public class StampManager : MonoBehaviour
     private readonly Dictionary<Texture2D, bool> colorOriginalPreserve = new Dictionary<Texture2D, bool>();
     private Texture2D liveTip;
 
-    /// <summary>Builds the built-in tips (soft round, hard round, square, speckle) when the library is empty.</summary>
+    /// <summary>The folder saved tips are written to.</summary>
+    public string LibraryFolder
+    {
+        get { return Path.Combine(Application.persistentDataPath, libraryFolderName); }
+    }
+
+    /// <summary>
+    /// Builds the built-in tips (soft round, hard round, square, speckle) and reads the tips saved in
+    /// the library folder, when the library is empty.
+    /// </summary>
     public void LoadStampTextures()
     {
         if (stampTextures.Count > 0) return;
@@ -43,6 +54,13 @@ public class StampManager : MonoBehaviour
         AddBuiltIn("Square", n, (x, y) => Mathf.Abs(x) <= 0.9f && Mathf.Abs(y) <= 0.9f ? 1f : 0f);
         System.Random rng = new System.Random(7);
         AddBuiltIn("Speckle", n, (x, y) => x * x + y * y <= 1f && rng.NextDouble() < 0.25 ? 1f : 0f);
+        foreach (string file in ImageFileExtensions.FilesIn(LibraryFolder))
+        {
+            Texture2D tex = ImageFileLoader.Load(file);
+            if (tex == null) continue;
+            AddImageStampFromTexture(tex, Path.GetFileNameWithoutExtension(file), false);
+            Destroy(tex);
+        }
     }
 
     private void AddBuiltIn(string name, int n, System.Func<float, float, float> coverage)
@@ -65,9 +83,10 @@ public class StampManager : MonoBehaviour
 
     /// <summary>
     /// Adds a copy of source (the caller may destroy its texture) as a new stamp and returns its
-    /// index, or -1 when source is null or unreadable.
+    /// index, or -1 when source is null or unreadable. With saveToLibraryFolder the copy is also
+    /// written as a PNG to the library folder so it is there next time.
     /// </summary>
-    public int AddImageStampFromTexture(Texture2D source, string stampName, bool preserveColor)
+    public int AddImageStampFromTexture(Texture2D source, string stampName, bool preserveColor, bool saveToLibraryFolder = false)
     {
         if (source == null) return -1;
         Color32[] px;
@@ -85,7 +104,25 @@ public class StampManager : MonoBehaviour
         stampTextures.Add(copy);
         stampPreserveColor.Add(preserveColor);
         Debug.Log("[StampManager] Added stamp '" + copy.name + "' (" + copy.width + "x" + copy.height + ") at " + (stampTextures.Count - 1) + ".");
+        if (saveToLibraryFolder) Save(copy);
         return stampTextures.Count - 1;
+    }
+
+    private void Save(Texture2D texture)
+    {
+        try
+        {
+            Directory.CreateDirectory(LibraryFolder);
+            string safe = string.Join("_", texture.name.Split(Path.GetInvalidFileNameChars()));
+            string path = Path.Combine(LibraryFolder, safe + ".png");
+            for (int n = 2; File.Exists(path); n++) path = Path.Combine(LibraryFolder, safe + " " + n + ".png");
+            File.WriteAllBytes(path, texture.EncodeToPNG());
+            Debug.Log("[StampManager] Saved " + path);
+        }
+        catch (System.Exception e)
+        {
+            Debug.LogWarning("[StampManager] Could not save " + texture.name + ": " + e.Message);
+        }
     }
 
     /// <summary>Makes stamp index the active tip and hands it to the brush settings.</summary>
@@ -139,21 +176,21 @@ public class StampManager : MonoBehaviour
         return Valid(index) && colorOriginals.ContainsKey(stampTextures[index]);
     }
 
-    /// <summary>Turns a colour stamp into a white tip whose alpha is the image's luminance × alpha.</summary>
+    /// <summary>
+    /// Turns a colour stamp into a white tip whose alpha is LuminanceAlpha's mask of the image (the
+    /// mark direction taken from its border).
+    /// </summary>
     public bool ConvertToLuminanceMask(int index)
     {
         if (!Valid(index) || IsLuminanceMask(index)) return false;
         Texture2D t = stampTextures[index];
-        Color32[] px = t.GetPixels32();
-        colorOriginals[t] = (Color32[])px.Clone();
+        Texture2D mask = LuminanceAlpha.BuildMaskAuto(t, t.name);
+        if (mask == null) return false;
+        colorOriginals[t] = t.GetPixels32();
         colorOriginalPreserve[t] = stampPreserveColor[index];
-        for (int i = 0; i < px.Length; i++)
-        {
-            float l = (0.2126f * px[i].r + 0.7152f * px[i].g + 0.0722f * px[i].b) / 255f;
-            px[i] = new Color32(255, 255, 255, (byte)Mathf.RoundToInt(l * px[i].a));
-        }
-        t.SetPixels32(px);
+        t.SetPixels32(mask.GetPixels32());
         t.Apply();
+        Destroy(mask);
         stampPreserveColor[index] = false;
         ApplyToSettings();
         return true;
