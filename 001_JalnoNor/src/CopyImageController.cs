@@ -37,7 +37,9 @@ public class CopyImageController : MonoBehaviour
 
     private static void Copy(Texture2D tex, string what)
     {
-        if (CWClipboardBridge.TrySetImage(tex)) Debug.Log("[CopyImage] Copied the " + what + " (" + tex.width + " x " + tex.height + ").");
+        Texture2D marked = TrialWatermark.MarkedCopyIfTrial(tex);
+        if (CWClipboardBridge.TrySetImage(marked)) Debug.Log("[CopyImage] Copied the " + what + " (" + tex.width + " x " + tex.height + ").");
         else Debug.LogWarning("[CopyImage] The clipboard did not take the " + what + ".");
+        if (marked != tex) Destroy(marked);
     }
 }
