@@ -80,7 +80,10 @@ namespace JalnoNor.Tests
             Assert.False(CWClipboardBridge.TryGetFilePaths(out _), "an image replaces the copied files");
             Assert.True(CWClipboardBridge.TryGetImageTexture(out Texture2D image));
             Assert.Equal((64, 64), (image.width, image.height));
-            Assert.All(image.GetPixels32(), p => Assert.Equal(new Color32(0, 0, 255, 255), p));
+            // Unregistered, the copy carries the trial mark (its shadow darkens the blue).
+            Color32[] px = image.GetPixels32();
+            Assert.Equal(new Color32(0, 0, 255, 255), px.GroupBy(p => p).OrderByDescending(g => g.Count()).First().Key);
+            Assert.Contains(Color32.Lerp(new Color32(0, 0, 255, 255), new Color32(0, 0, 0, 255), 0.45f), px);
             Assert.True(CWClipboardBridge.TryGetImagePng(out byte[] png));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4));
             Assert.False(Item(menu.BuildDefaultMenus()[1].items, "Paste Image as Reference").disabled);
