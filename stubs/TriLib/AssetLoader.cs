@@ -1,5 +1,6 @@
 // Stand-in for TriLib's model loader (TriLibCore.AssetLoader and its context and option types):
-// glTF/GLB files are read through SharpGLTF; any other format reports the error callback.
+// glTF/GLB files are read through SharpGLTF; FBX, STL, PLY, DAE and 3MF by this stand-in's own readers; any other
+// format reports the error callback.
 using System;
 using System.IO;
 using TriLibCore.General;
@@ -114,11 +115,14 @@ namespace TriLibCore
                     throw new FileNotFoundException("The model file could not be found: " + path, path);
                 }
                 string ext = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
-                if (ext != "gltf" && ext != "glb")
+                if (ext == "gltf" || ext == "glb")
                 {
-                    throw new NotSupportedException("No reader for ." + ext + " models in this build; it reads glTF (.gltf, .glb).");
+                    context.RootGameObject = GltfModelBuilder.Build(path, context.Options, wrapperGameObject);
                 }
-                context.RootGameObject = GltfModelBuilder.Build(path, context.Options, wrapperGameObject);
+                else
+                {
+                    context.RootGameObject = ModelBuilder.Build(ReadOther(path, ext), path, context.Options, wrapperGameObject);
+                }
                 onProgress?.Invoke(context, 1f);
             }
             catch (Exception e)
@@ -137,6 +141,20 @@ namespace TriLibCore
             onLoad?.Invoke(context);
             onMaterialsLoad?.Invoke(context);
             return context;
+        }
+
+        /// <summary>The model of a format other than glTF, read by this build's own reader for it.</summary>
+        private static ModelData ReadOther(string path, string ext)
+        {
+            switch (ext)
+            {
+                case "fbx": return FbxReader.Read(path);
+                case "stl": return StlReader.Read(path);
+                case "ply": return PlyReader.Read(path);
+                case "dae": return DaeReader.Read(path);
+                case "3mf": return ThreeMfReader.Read(path);
+                default: throw new NotSupportedException("No reader for ." + ext + " models in this build; it reads glTF, GLB, FBX, STL, PLY, DAE and 3MF.");
+            }
         }
     }
 }

@@ -79,7 +79,7 @@ namespace TriLibCore
         /// As the engine's importers do: children named NAME_LOD0, NAME_LOD1, ... become the levels of an LODGroup on
         /// their parent, in the order of their numbers, each level holding the renderers under its children.
         /// </summary>
-        private static void AddLodGroups(Transform parent)
+        internal static void AddLodGroups(Transform parent)
         {
             SortedDictionary<int, List<Renderer>> levels = new SortedDictionary<int, List<Renderer>>();
             for (int i = 0; i < parent.childCount; i++)
