@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
+using JalnoNor.Host;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace JalnoNor.Tests
@@ -124,6 +126,19 @@ namespace JalnoNor.Tests
 
             Assert.False(TestModel.FillRed(layers, engine, TestModel.Tris(engine, 0)));
             Assert.All(TestModel.Pixels(layers, layers.GetActiveLayerIndex(), 0), c => Assert.NotEqual(Color.red, c));
+        }
+
+        [Fact]
+        public void BlendPreviewClick_CommitsTheModeAndTheWindowStaysOpen()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            LayerManager layers = ProgramRun.Find<LayerManager>();
+
+            Assert.True(run.Do("click section-layers/Layers", "click \"Preview every blend mode...\"", "click Multiply"));
+            Assert.Equal("Mul", HostSession.MainRoot().Q<Button>(className: "layer-blend-btn").text);
+            Assert.True(run.Do("click Screen"));
+            Assert.Equal(XDPaint.Core.BlendingMode.Screen, layers.GetLayerBlendingMode(0));
         }
     }
 }
