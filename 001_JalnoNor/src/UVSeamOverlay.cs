@@ -273,11 +273,11 @@ public class UVSeamOverlay : MonoBehaviour
         // The cell size is weld; positions within one cell share an id, but neighbours across a
         // cell boundary do not.
         float inv = 1f / weld;
-        var keyToId = new Dictionary<long, int>();
+        var keyToId = new Dictionary<(long, long, long), int>();
         int[] posId = new int[verts.Length];
         for (int i = 0; i < verts.Length; i++)
         {
-            long key = QuantizeKey(verts[i], inv);
+            var key = QuantizeKey(verts[i], inv);
             if (!keyToId.TryGetValue(key, out int id))
             {
                 // Ids are handed out in order of first appearance, so they are dense and fit the
@@ -290,13 +290,12 @@ public class UVSeamOverlay : MonoBehaviour
         return posId;
     }
 
-    private static long QuantizeKey(Vector3 v, float inv)
+    private static (long, long, long) QuantizeKey(Vector3 v, float inv)
     {
         long kx = (long)Mathf.Round(v.x * inv);
         long ky = (long)Mathf.Round(v.y * inv);
         long kz = (long)Mathf.Round(v.z * inv);
-        // The key is a hash and can collide, merging two distinct positions into one id.
-        return ((kx * 73856093L * 19349663L) ^ ky) * 83492791L ^ kz;
+        return (kx, ky, kz);
     }
 
     private struct EdgeRecord

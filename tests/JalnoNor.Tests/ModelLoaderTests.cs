@@ -109,5 +109,25 @@ namespace JalnoNor.Tests
                 for (int b = a + 1; b < faces.Length; b++)
                     Assert.False(Overlap(faces[a], faces[b]), "triangles " + a + " and " + b + " overlap");
         }
+
+        [Fact]
+        public void UvSeamsOfACubeWhoseFacesEachHaveTheirOwnUvCellAreAllItsEdges()
+        {
+            using var run = new ProgramRun();
+            // The two-material cube centred on the origin, face k in UV cell k of six along u: each submesh's three
+            // faces have 10 edges.
+            string vt = string.Concat(Enumerable.Range(0, 24).Select(i => $"vt {(i / 4 + (i % 4 == 1 || i % 4 == 2 ? 0.9f : 0.1f)) / 6f} {(i % 4 >= 2 ? 0.9f : 0.1f)}\n"));
+            int n = 0;
+            string faces = string.Join("\n", ImportTests.CubeObj.Substring(ImportTests.CubeObj.IndexOf('u')).Split('\n')
+                .Select(l => l.StartsWith("f ") ? "f " + string.Join(" ", l.Substring(2).Split(' ').Select(v => v + "/" + ++n)) : l));
+            string obj = Path.Combine(run.DataPath, "cube.obj");
+            File.WriteAllText(obj, "v -1 -1 -1\nv 1 -1 -1\nv 1 1 -1\nv -1 1 -1\nv -1 -1 1\nv 1 -1 1\nv 1 1 1\nv -1 1 1\n" + vt + faces);
+
+            Assert.True(run.Do("drop " + obj, "frames 10", "click settings-mode-btn", "click \"section-visual-details/Visual Details\"",
+                "click uvseams-seg/On", "frames 2"));
+            int[] seams = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name == "UVSeamOverlay")
+                .Select(f => f.sharedMesh.GetIndices(0).Length / 2).ToArray();
+            Assert.Equal(new[] { 10, 10 }, seams);
+        }
     }
 }
