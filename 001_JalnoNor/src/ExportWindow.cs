@@ -74,6 +74,8 @@ public class ExportWindow : MonoBehaviour
     bool dragging;
     int  dragPointerId = -1;
     bool userMoved, wantCenter = true, built;
+    /// <summary>The model name SeedFromLink last put in the stem.</summary>
+    string seededStem;
 
     // ---------------------------------------------------------------------
     // Construction
@@ -143,8 +145,9 @@ public class ExportWindow : MonoBehaviour
             string remembered = FolderRouter.AsFolder(UserPreferences.GetExportWindowFolder());
             if (!string.IsNullOrEmpty(remembered)) plan.folder = remembered;
         }
-        // The stem falls back to the model name, which is itself "Texture" when no model is named.
-        if (string.IsNullOrEmpty(plan.stem)) plan.stem = ModelName();
+        // The stem falls back to the model name, which is itself "Texture" when no model is named; a
+        // stem still holding the name seeded earlier follows the model loaded since.
+        if (string.IsNullOrEmpty(plan.stem) || plan.stem == seededStem) plan.stem = seededStem = ModelName();
     }
 
     public void Open()

@@ -258,7 +258,12 @@ public class ExportWindowDestination
 			// "robot", becomes "robot.fbx" when ext is "fbx".
 			string path = SaveFileExtension.Ensure(savedFile.Name, ext);
 			owner.plan.folder = Path.GetDirectoryName(path);
-			owner.plan.stem = Path.GetFileNameWithoutExtension(path);
+			// The offered name is the stem plus the planned suffix; a chosen name ending in that
+			// suffix keeps it once.
+			string stemPart = TextureExporter.SanitizeFilename(owner.plan.stem);
+			string suffix = defaultName.StartsWith(stemPart) ? defaultName.Substring(stemPart.Length) : "";
+			string picked = Path.GetFileNameWithoutExtension(path);
+			owner.plan.stem = picked.EndsWith(suffix) ? picked.Substring(0, picked.Length - suffix.Length) : picked;
 			// Sync pushes the new stem into the field without firing its callback, then one
 			// Refresh redraws.
 			Sync();

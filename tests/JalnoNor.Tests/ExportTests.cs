@@ -103,6 +103,28 @@ namespace JalnoNor.Tests
             Assert.False(Directory.Exists(folder));
         }
 
+        [Fact]
+        public void ExportWindowNamesFilesAfterTheLoadedModel_AndBrowsesOfferedNameIsTheFileWritten()
+        {
+            using var run = new ProgramRun();
+            ProgramRun.Find<PaintEngine>().paintResolutionOverride = 64;
+            string outDir = Path.Combine(run.DataPath, "out");
+            Directory.CreateDirectory(outDir);
+            foreach (string name in new[] { "robot", "ball" })
+                File.WriteAllText(Path.Combine(run.DataPath, name + ".obj"), "v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 0 1\nf 1/1 2/2 3/3\n");
+            Label Files() => JalnoNor.Host.HostSession.MainRoot().Q("export-window").Query<Label>().ToList().Find(l => l.text.StartsWith("Writes"));
+
+            Assert.True(run.Do("drop " + Path.Combine(run.DataPath, "robot.obj"), "frames 10", "click tb-export-btn"));
+            Assert.Equal("Writes 1 file: robot_albedo.png", Files().text);
+            Assert.True(run.Do("pick " + Path.Combine(outDir, "robot_albedo.png"), "click export-window/Browse...", "click export-window/Export"));
+            Assert.True(ServicesTests.Until(run, () => File.Exists(Path.Combine(outDir, "robot_albedo.png"))));
+
+            Assert.True(run.Do("drop " + Path.Combine(run.DataPath, "ball.obj"), "frames 10", "click tb-export-btn", "click \"PBR set\"", "click export-window/Export"));
+            Assert.True(ServicesTests.Until(run, () => File.Exists(Path.Combine(outDir, "ball_normal.png"))));
+            Assert.Equal(new[] { "ball_albedo.png", "ball_metallic.png", "ball_normal.png", "ball_smoothness.png", "robot_albedo.png" },
+                Directory.GetFiles(outDir).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+        }
+
         [Theory]
         [InlineData("Chair", "_Seat_albedo", "Mesh", "Chair_Seat_albedo")]
         [InlineData("_", "_Seat_albedo", "Chair", "Seat_albedo")]
