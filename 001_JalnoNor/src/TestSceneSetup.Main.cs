@@ -509,6 +509,8 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<EraseCursorOverlay>().Initialize(doc);
         Get<EraserLassoController>().Initialize(doc);
         Get<EraserOptionBar>().Initialize(doc);
+        // Before TopToolbarIcons, whose Clickable replaces the import handler the mesh panel adds to mesh-btn.
+        Get<MeshPanelController>().Initialize(doc, appManager);
         Get<TopToolbarIcons>().Initialize(doc);
         Get<ExportButtonTint>().Initialize(doc);
         Get<ExportFormatsWindow>().Initialize(doc);
@@ -583,7 +585,6 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<MeshDiagnosisWindowController>().Initialize(doc, appManager, Get<MeshDiagnostics>());
         Get<MeshFileSectionController>().Initialize(doc);
         Get<MeshGroupExportWindow>().Initialize(doc, appManager, Get<PaintEngine>(), Get<MeshGroupAssignment>(), Get<MeshGroupExporter>(), Get<MeshGroupViewportPicker>(), Get<MeshGroupViewportHighlight>(), Get<PaintInputBlocker>(), Get<SubmeshVisibilityController>());
-        Get<MeshPanelController>().Initialize(doc, appManager);
         Get<MeshRebuildWindowController>().Initialize(doc, Get<PaintEngine>(), Get<MeshGroupAssignment>());
         Get<MeshToolsWindowController>().Initialize(doc, appManager, Get<BevelNormalBakerController>(), Get<UVTransferController>(), Get<UVUnwrapController>(), Get<UVCombineController>(), Get<MeshGroupExportWindow>(), Get<ModelReloadController>());
         Get<MirrorCursorOverlay>().Initialize(doc);

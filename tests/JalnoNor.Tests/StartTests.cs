@@ -37,6 +37,18 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void ToolbarImportButtonOpensTheImportWindowAndNoFileDialog()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("pick model.obj", "click mesh-btn"));
+            int unanswered = TriLibCore.SFB.StandaloneFileBrowser.PendingAnswers;
+            TriLibCore.SFB.StandaloneFileBrowser.ClearAnswers();
+
+            Assert.Equal(1, unanswered);
+            Assert.Equal(DisplayStyle.Flex, HostSession.MainRoot().Q("import-window").style.display.value);
+        }
+
+        [Fact]
         public void PickedObjOpenedFromImportWindowIsReportedOnStatusBar()
         {
             using var run = new ProgramRun();
