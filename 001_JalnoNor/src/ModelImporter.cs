@@ -227,8 +227,8 @@ public class ModelImporter : MonoBehaviour
     }
 
     /// <summary>
-    /// A one-unit square facing -Z (toward the front camera) of cells x cells quads, UVs over 0..1,
-    /// with a MeshCollider on the same mesh.
+    /// A one-unit square facing +Z (toward OrbitCamera.SetFrontView, U running left to right there) of
+    /// cells x cells quads, UVs over 0..1, with a MeshCollider on the same mesh.
     /// </summary>
     private static GameObject BuildGrid(string name, int cells)
     {
@@ -242,8 +242,8 @@ public class ModelImporter : MonoBehaviour
             {
                 int i = y * side + x;
                 uvs[i] = new Vector2((float)x / cells, (float)y / cells);
-                verts[i] = new Vector3(uvs[i].x - 0.5f, uvs[i].y - 0.5f, 0f);
-                normals[i] = Vector3.back;
+                verts[i] = new Vector3(0.5f - uvs[i].x, uvs[i].y - 0.5f, 0f);
+                normals[i] = Vector3.forward;
             }
         }
         var tris = new int[cells * cells * 6];
