@@ -94,6 +94,22 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void LoadOnAnEmptyChannel_MakesItsFirstLayerFromTheImage()
+        {
+            using var run = new ProgramRun();
+            LoadQuad(run);
+            string png = Path.Combine(run.DataPath, "rough.png");
+            File.WriteAllBytes(png, ExportTests.Solid(new Color(0.2f, 0.2f, 0.2f)).EncodeToPNG());
+
+            Assert.True(run.Do("click section-pbr/Pbr", "click Roughness", "pick " + png, "click Load..."));
+
+            var engine = ProgramRun.Find<PaintEngine>();
+            XDPaint.PaintManager rough = engine.ChannelManagerFor(engine.GetPaintManagerByIndex(0), PaintChannel.Rough);
+            Assert.Equal(new[] { "rough.png" }, rough.LayersController.Layers.Select(l => l.Name));
+            Assert.Equal(51, ((Color32)PaintEngine.ReadBack(rough.LayersController.Layers[0].RenderTexture).GetPixel(32, 32)).r);
+        }
+
+        [Fact]
         public void PbrSetPlanNamesUnpaintedChannelsAndAddsOptionalMapsOnlyOncePainted()
         {
             using var run = new ProgramRun();

@@ -27,8 +27,8 @@ namespace JalnoNor.PBR
 
         /// <summary>
         /// Loads <paramref name="path"/> as a layer named after the file on channel <paramref name="ch"/>
-        /// of the selected submesh; <paramref name="invert"/> turns gloss into roughness and
-        /// <paramref name="flipGreen"/> a DirectX normal into OpenGL.
+        /// of the selected submesh (its base layer when the channel has none yet); <paramref name="invert"/>
+        /// turns gloss into roughness and <paramref name="flipGreen"/> a DirectX normal into OpenGL.
         /// </summary>
         public bool LoadFile(string path, PaintChannel ch, bool invert, bool flipGreen)
         {
@@ -53,7 +53,15 @@ namespace JalnoNor.PBR
                 tex.SetPixels32(px);
                 tex.Apply(false);
             }
-            int layer = channelLayers.AddImageLayerUndoable(positional, ch, MegascansSuffixMap.FileNameOf(path), tex);
+            string name = MegascansSuffixMap.FileNameOf(path);
+            int layer;
+            // A channel with nothing in it yet has no manager to stack onto: the image becomes its base layer.
+            if (!channelLayers.HasStack(positional, ch) && channelLayers.paintEngine.EnsureChannelManager(channelLayers.AlbedoManagerFor(positional), ch, tex) != null)
+            {
+                layer = 0;
+                channelLayers.RenameLayer(positional, ch, layer, name);
+            }
+            else layer = channelLayers.AddImageLayerUndoable(positional, ch, name, tex);
             Destroy(tex);
             if (layer < 0) { Debug.LogWarning("[ChannelMapFileLoader] " + ch + " of submesh " + positional + " took no layer."); return false; }
             Debug.Log("[ChannelMapFileLoader] " + path + " -> submesh " + positional + " " + ch + " layer " + layer);
