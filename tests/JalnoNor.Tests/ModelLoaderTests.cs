@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using JalnoNor.Export;
 using JalnoNor.Host;
 using JalnoNor.PBR;
 using SharpGLTF.Schema2;
@@ -67,6 +68,29 @@ namespace JalnoNor.Tests
             Assert.Equal("Normal map baked onto 1 submesh.", root.Q<Label>("status-label").text);
             var baker = ProgramRun.Find<NormalMapBaker>();
             Assert.True(baker.lastTexelsEncoded > 500 && baker.lastTexelsMissed < baker.lastTexelsEncoded / 100, baker.lastTexelsEncoded + " / " + baker.lastTexelsMissed);
+        }
+
+        [Fact]
+        public void OnlyTheShownLodLevelIsPaintedAndExported()
+        {
+            using var run = new ProgramRun();
+            string glb = Path.Combine(run.DataPath, "sign.glb"), dir = Path.Combine(run.DataPath, "out");
+            var model = ModelRoot.CreateModel();
+            var mat = GltfModels.Material(model, "Sign");
+            Node sign = model.UseScene("Scene").CreateNode("Sign");
+            sign.CreateNode("Sign_LOD0").Mesh = GltfModels.Sphere(model, "High", 1f, 6, 8, mat);
+            sign.CreateNode("Sign_LOD1").Mesh = GltfModels.Quad(model, "Low", mat);
+            GltfModels.Save(model, glb);
+            var engine = ProgramRun.Find<PaintEngine>();
+            engine.paintResolutionOverride = 64;
+
+            Assert.True(run.Do("drop " + glb, "frames 10"));
+            Assert.Equal(new[] { "Sign_LOD0" }, engine.activePaintManagers.Select(pm => pm.ObjectForPainting.name));
+            Assert.True(run.Do("set mesh-lod-dropdown LOD1 (low)", "frames 10"));
+            Assert.Equal(new[] { "Sign_LOD1" }, engine.activePaintManagers.Select(pm => pm.ObjectForPainting.name));
+
+            Assert.StartsWith("ok", ExportTests.Export(run, new ExportPlan { meshFormat = MeshExportFormat.Obj, exportTextures = false, folder = dir, stem = "Sign" }));
+            Assert.Equal(4, File.ReadAllLines(Path.Combine(dir, "Sign.obj")).Count(l => l.StartsWith("v ")));
         }
 
         /// <summary>True when the two UV triangles' insides meet (no edge of either separates them).</summary>
