@@ -11,7 +11,7 @@ namespace JalnoNor.Host
 {
     /// <summary>
     /// Plays the engine's part: starts the loop with a GameObject holding TestSceneSetup, then runs a user's
-    /// actions one a line (click, set, key, mouse, press, release, drag, scroll, pick, drop, frames, dump, quit;
+    /// actions one a line (click, set, key, type, mouse, press, release, drag, scroll, pick, drop, frames, dump, quit;
     /// # starts a comment).
     /// </summary>
     public class HostSession
@@ -82,6 +82,9 @@ namespace JalnoNor.Host
                 }
                 case "key":
                     return PressKey(rest);
+                case "type":
+                    foreach (char c in Unquote(rest)) UserActions.Key(KeyCode.None, c);
+                    return true;
                 case "mouse":
                 {
                     float[] p = Numbers(rest);

@@ -36,7 +36,7 @@ namespace JalnoNor.Tests
         public void Dispose()
         {
             server.Dispose();
-            Directory.Delete(Root, true);
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
         }
     }
 
@@ -63,7 +63,7 @@ namespace JalnoNor.Tests
         {
             string to = "=127.0.0.1:" + (online ? services.Port : FreePort()) + ";";
             Environment.SetEnvironmentVariable("UNITY_HOST_MAP", "www.store-host.example" + to + "updates.example" + to
-                + "api.polyhaven.com" + to + "dl.polyhaven.org" + to + "ambientcg.com" + to);
+                + "api.polyhaven.com" + to + "dl.polyhaven.org" + to + "ambientcg.com" + to + "tutor.jalnonor.example" + to);
         }
 
         public void Dispose()
@@ -135,6 +135,23 @@ namespace JalnoNor.Tests
             UserActions.Click(root.Q("online-apply-btn"));
             Assert.True(Until(run, () => footer.text.StartsWith("Test Rock is ready")), footer.text);
             Assert.True(ProgramRun.Find<OnlineMaterialDownloader>().IsCached(catalog.assets[0], "1K"));
+        }
+
+        [Fact]
+        public void TutorQuestionTypedIntoItsFieldIsAnsweredByTheService()
+        {
+            MapHosts(true);
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click tutor-button"));
+            VisualElement window = HostSession.MainRoot().Q("tutor-window");
+            Vector2 field = window.Q<TextField>().worldBound.center;
+            Assert.True(run.Do(FormattableString.Invariant($"mouse {field.x} {Screen.height - field.y}"), "press", "release",
+                "type \"How do I bake AO?\"", "key Return"));
+            string Transcript() => string.Join("\n", window.Q("tutor-transcript").Query<Label>().ToList().ConvertAll(l => l.text));
+
+            Assert.True(Until(run, () => Transcript().Contains("This is the local tutor stand-in")), Transcript());
+            Assert.Contains("How do I bake AO?", Transcript());
+            Assert.Equal("", window.Q<TextField>().value);
         }
 
         [Theory]

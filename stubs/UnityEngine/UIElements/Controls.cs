@@ -384,6 +384,13 @@ namespace UnityEngine.UIElements
             this.isPasswordField = isPasswordField;
             this.maskChar = maskChar;
             SetValueWithoutNotify(string.Empty);
+            RegisterCallback<KeyDownEvent>(TypeCharacter);
+        }
+
+        /// <summary>A key's printable character, sent to the focused field, goes at the end of its text (no caret is kept).</summary>
+        private void TypeCharacter(KeyDownEvent evt)
+        {
+            if (!isReadOnly && !char.IsControl(evt.character)) value += evt.character;
         }
 
         public string text { get => value; set => this.value = value; }

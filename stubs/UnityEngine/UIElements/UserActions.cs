@@ -16,20 +16,28 @@ namespace UnityEngine.UIElements
 
         /// <summary>
         /// Presses and releases the mouse pointer on the element's centre (PointerDown, PointerUp to the capturing
-        /// element if any, then ClickEvent), so Button.clicked fires and a Toggle flips. False when the element is
-        /// disabled or not displayed before the click.
+        /// element if any, then ClickEvent), so Button.clicked fires and a Toggle flips; the press gives a field the focus.
+        /// Refused (false, no event sent) when the element is disabled or not displayed.
         /// </summary>
         public static bool Click(VisualElement e)
         {
             if (e == null) throw new ArgumentNullException(nameof(e));
-            bool clickable = e.enabledInHierarchy && e.IsDisplayed();
+            if (!e.enabledInHierarchy || !e.IsDisplayed()) return false;
             Vector2 pos = e.worldBound.center;
             int id = PointerId.mousePointerId;
             using (PointerDownEvent down = PointerDownEvent.Make(pos, id, 0, 1, 1)) Dispatcher.Dispatch(down, e);
+            FocusOnPress(e);
             VisualElement upTarget = e.panel is Panel p && p.captures.TryGetValue(id, out VisualElement c) ? c : e;
             using (PointerUpEvent up = PointerUpEvent.Make(pos, id, 0, 0, 1)) Dispatcher.Dispatch(up, upTarget);
             using (ClickEvent click = ClickEvent.Make(pos, id, 0, 0, 1)) Dispatcher.Dispatch(click, e);
-            return clickable;
+            return true;
+        }
+
+        /// <summary>A press gives the focus to the pressed element, or the nearest ancestor, that can take it.</summary>
+        private static void FocusOnPress(VisualElement e)
+        {
+            for (; e != null; e = e.parent)
+                if (e.canGrabFocus) { e.Focus(); return; }
         }
 
         /// <summary>Presses and releases a key: KeyDownEvent and KeyUpEvent to each panel's focused element, else to the panel's root.</summary>
@@ -123,6 +131,7 @@ namespace UnityEngine.UIElements
                 pressTargets[button] = target;
                 if (target != null)
                     using (PointerDownEvent e = PointerDownEvent.Make(pos, id, button, pressedButtons, 1)) Dispatcher.Dispatch(e, target);
+                FocusOnPress(target);
                 return;
             }
             pressedButtons &= ~(1 << button);
