@@ -77,32 +77,32 @@ namespace TriLibCore.SFB
 
         public static IList<ItemWithStream> OpenFilePanel(string title, string directory, string extension, bool multiselect)
         {
-            return Open("Open file", title, multiselect);
+            return Open("Open file", title, directory, multiselect);
         }
 
         public static IList<ItemWithStream> OpenFilePanel(string title, string directory, ExtensionFilter[] extensions, bool multiselect)
         {
-            return Open("Open file", title, multiselect);
+            return Open("Open file", title, directory, multiselect);
         }
 
         public static IList<ItemWithStream> OpenFolderPanel(string title, string directory, bool multiselect)
         {
-            return Open("Open folder", title, multiselect);
+            return Open("Open folder", title, directory, multiselect);
         }
 
         public static ItemWithStream SaveFilePanel(string title, string directory, string defaultName, string extension)
         {
-            return Save(title);
+            return Save(title, directory);
         }
 
         public static ItemWithStream SaveFilePanel(string title, string directory, string defaultName, ExtensionFilter[] extensions)
         {
-            return Save(title);
+            return Save(title, directory);
         }
 
-        private static IList<ItemWithStream> Open(string kind, string title, bool multiselect)
+        private static IList<ItemWithStream> Open(string kind, string title, string directory, bool multiselect)
         {
-            string[] paths = Next(kind, title);
+            string[] paths = Next(kind, title, directory);
             List<ItemWithStream> items = new List<ItemWithStream>();
             foreach (string path in paths)
             {
@@ -118,20 +118,20 @@ namespace TriLibCore.SFB
             return items;
         }
 
-        private static ItemWithStream Save(string title)
+        private static ItemWithStream Save(string title, string directory)
         {
-            string[] paths = Next("Save file", title);
+            string[] paths = Next("Save file", title, directory);
             return paths.Length > 0 && !string.IsNullOrEmpty(paths[0]) ? new ItemWithStream { Name = paths[0] } : null;
         }
 
-        private static string[] Next(string kind, string title)
+        private static string[] Next(string kind, string title, string directory)
         {
             string[] paths;
             lock (Answers)
             {
                 paths = Answers.Count > 0 ? Answers.Dequeue() : new string[0];
             }
-            Debug.Log("[StandaloneFileBrowser] " + kind + " dialog '" + title + "': " +
+            Debug.Log("[StandaloneFileBrowser] " + kind + " dialog '" + title + "' in '" + directory + "': " +
                       (paths.Length == 0 ? "cancelled" : string.Join(", ", paths)));
             return paths;
         }
