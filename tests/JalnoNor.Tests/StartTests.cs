@@ -137,6 +137,25 @@ namespace JalnoNor.Tests
             Assert.True(Within(root.panel.Pick(box.worldBound.center), box));
         }
 
+        [Fact]
+        public void StyleSheetHidesAClosedPopoverAndGivesTheCaptureWindowItsRegion()
+        {
+            using var run = new ProgramRun();
+            VisualElement root = HostSession.MainRoot();
+            Assert.True(run.Do("click section-refs/Refs", "click refs-tool-btn", "click capture-window/Test"));
+            Texture2D captured = ProgramRun.Find<CaptureRefWindow>().capturedTexture;
+            // The 360 x 308 window less its side, title and bottom bars; the capture leaves out one more row.
+            Assert.Equal((332, 263), (captured.width, captured.height));
+            Assert.Equal(DisplayStyle.Flex, root.Q("capture-window-tile").style.display.value);
+
+            Assert.True(run.Do("click color-fab"));
+            Assert.Equal(DisplayStyle.Flex, root.Q("color-popover").resolvedStyle.display);
+            Assert.True(run.Do("click \"Close the paint color window\""));
+            Assert.Equal(DisplayStyle.None, root.Q("color-popover").resolvedStyle.display);
+            Assert.False(run.Do("click color-eyedrop-btn"));
+            Assert.True(root.Q("brush-tool-btn").ClassListContains(ToolsPanel.ActiveClass));
+        }
+
         static bool Within(VisualElement e, VisualElement ancestor)
         {
             for (; e != null; e = e.parent)

@@ -1,10 +1,12 @@
 // Stand-in for the Unity engine (UnityEngine.UIElements UIDocument, PanelSettings, VisualTreeAsset): documents put their
-// root into a runtime panel; UXML files are read with System.Xml into element trees; USS files are not read.
+// root into a runtime panel; UXML files are read with System.Xml into element trees; of the USS files they name, the
+// single-class rules are read.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace UnityEngine.UIElements
@@ -97,9 +99,10 @@ namespace UnityEngine.UIElements
         private XElement document;
         private string directory;
 
-        /// <summary>Reads a .uxml file; null when it cannot be read or parsed.</summary>
+        /// <summary>Reads a .uxml file; null when it cannot be read or parsed, or is another asset (a .uss beside it).</summary>
         internal static VisualTreeAsset LoadFromFile(string fullPath)
         {
+            if (!fullPath.EndsWith(".uxml", StringComparison.OrdinalIgnoreCase)) return null;
             try
             {
                 XDocument x = XDocument.Load(fullPath);
@@ -137,7 +140,11 @@ namespace UnityEngine.UIElements
         private VisualElement Build(XElement x, Dictionary<string, string> templates)
         {
             string tag = x.Name.LocalName;
-            if (tag == "Style") return null;
+            if (tag == "Style")
+            {
+                LoadStyleSheet(Path.Combine(directory ?? "", (string)x.Attribute("src") ?? ""));
+                return null;
+            }
             if (tag == "Template")
             {
                 string src = (string)x.Attribute("src") ?? (string)x.Attribute("path");
@@ -182,6 +189,32 @@ namespace UnityEngine.UIElements
                 if (c != null) e.Add(c);
             }
             return e;
+        }
+
+        /// <summary>Reads the `.class { prop: value; }` rules of a .uss file into the class rules every element's style reads.</summary>
+        private static void LoadStyleSheet(string path)
+        {
+            if (!File.Exists(path))
+            {
+                Debug.LogError("[VisualTreeAsset] Cannot read " + path);
+                return;
+            }
+            string css = Regex.Replace(File.ReadAllText(path), @"/\*.*?\*/", "", RegexOptions.Singleline);
+            foreach (string block in css.Split('}'))
+            {
+                int open = block.IndexOf('{');
+                string selector = open < 0 ? "" : block.Substring(0, open).Trim();
+                if (!selector.StartsWith(".")) continue;
+                var rule = new Dictionary<string, object>();
+                foreach (string decl in block.Substring(open + 1).Split(';'))
+                {
+                    int colon = decl.IndexOf(':');
+                    PropertyInfo p = colon < 0 ? null : typeof(IStyle).GetProperty(Camel(decl.Substring(0, colon).Trim()));
+                    object v = p == null ? null : StyleValue(p.PropertyType, decl.Substring(colon + 1).Trim());
+                    if (v != null) rule[p.Name] = v;
+                }
+                InlineStyle.classRules[selector.Substring(1)] = rule;
+            }
         }
 
         private static int Rank(XAttribute a) => a.Name.LocalName switch { "choices" => 0, "index" => 2, "value" => 3, _ => 1 };

@@ -317,9 +317,15 @@ namespace UnityEngine.UIElements
         StyleList<TimeValue> transitionDuration { get; set; }
     }
 
-    /// <summary>Inline style storage: set values are kept by property name; StyleKeyword.Null clears one.</summary>
+    /// <summary>
+    /// Inline style storage: set values are kept by property name; StyleKeyword.Null clears one. A property not set inline
+    /// reads the value a style-sheet rule of one of the element's classes gives it (the stand-in has no separate computed style).
+    /// </summary>
     internal sealed class InlineStyle : IStyle
     {
+        /// <summary>The `.class { ... }` rules of the style sheets the documents name: class, then property name to value.</summary>
+        internal static readonly Dictionary<string, Dictionary<string, object>> classRules = new Dictionary<string, Dictionary<string, object>>();
+
         private readonly VisualElement owner;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(ReferenceEqualityComparer.Instance);
 
@@ -328,7 +334,8 @@ namespace UnityEngine.UIElements
         /// <summary>Keys are the property names the compiler passes (interned literals), so they compare by reference.</summary>
         private T Get<T>(Func<StyleKeyword, T> unset, [CallerMemberName] string name = null)
         {
-            return values.Count != 0 && values.TryGetValue(name, out object v) ? (T)v : unset(StyleKeyword.Null);
+            if (values.Count != 0 && values.TryGetValue(name, out object v)) return (T)v;
+            return classRules.Count != 0 && owner.ClassRuleValue(name) is T r ? r : unset(StyleKeyword.Null);
         }
 
         private void Set(object v, StyleKeyword keyword, [CallerMemberName] string name = null)

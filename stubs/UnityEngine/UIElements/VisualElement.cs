@@ -334,9 +334,22 @@ namespace UnityEngine.UIElements
         {
             if (string.IsNullOrEmpty(className) || classes.Contains(className)) return;
             classes.Add(className);
+            if (InlineStyle.classRules.ContainsKey(className)) OnStyleChanged(className);
         }
 
-        public void RemoveFromClassList(string className) => classes.Remove(className);
+        public void RemoveFromClassList(string className)
+        {
+            if (classes.Remove(className) && InlineStyle.classRules.ContainsKey(className)) OnStyleChanged(className);
+        }
+
+        /// <summary>The value a style-sheet rule of one of the element's classes gives the style property, else null.</summary>
+        internal object ClassRuleValue(string property)
+        {
+            foreach (string c in classes)
+                if (InlineStyle.classRules.TryGetValue(c, out Dictionary<string, object> rule) && rule.TryGetValue(property, out object v)) return v;
+            return null;
+        }
+
         public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public void ClearClassList() => classes.Clear();
         public bool ClassListContains(string cls) => classes.Contains(cls);
