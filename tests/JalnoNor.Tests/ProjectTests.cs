@@ -68,7 +68,7 @@ namespace JalnoNor.Tests
             using var run = new ProgramRun();
             PaintEngine engine = TestModel.Load(run);
             TestModel.FillRed(ProgramRun.Find<LayerManager>(), engine, TestModel.Tris(engine, 0));
-            Assert.True(run.Do("click camera-btn", "click color-autoswatch-btn"));
+            Assert.True(run.Do("click camera-btn", "click color-fab", "click color-autoswatch-btn"));
             SavedCameraView saved = Assert.Single(ProgramRun.Find<SavedViewStore>().views);
             List<Color> swatches = ProgramRun.Find<ColorFavoritesController>().favorites.Select(f => f.color).ToList();
             Assert.Contains(Color.red, swatches);
