@@ -9,9 +9,9 @@ public static class ImagePlaneFactory
         float aspect = image.height > 0 ? (float)image.width / image.height : 1f;
         float hw = aspect * 0.5f;
         Mesh mesh = new Mesh { name = objectName + " plane" };
-        mesh.vertices = new[] { new Vector3(-hw, 0f, 0f), new Vector3(hw, 0f, 0f), new Vector3(hw, 1f, 0f), new Vector3(-hw, 1f, 0f) };
+        mesh.vertices = new[] { new Vector3(hw, 0f, 0f), new Vector3(-hw, 0f, 0f), new Vector3(-hw, 1f, 0f), new Vector3(hw, 1f, 0f) };
         mesh.uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) };
-        // Faces the default camera, which looks along +Z.
+        // Faces +Z, toward OrbitCamera.SetFrontView, with U running left to right there.
         mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
         mesh.RecalculateNormals();
         mesh.RecalculateBounds();
