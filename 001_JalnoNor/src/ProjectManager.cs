@@ -8,9 +8,9 @@ using XDPaint.Core;
 /// <summary>
 /// Saves and opens projects. A project is a folder holding the manifest (project.smp, see
 /// <see cref="ProjectData"/>), one OBJ per submesh and one PNG per layer and submesh (plus the
-/// PBR channel stacks); it is packed into one .mpaintz/.mpaint file, or kept as a folder (a
-/// project.smp path, or the in-app store of older builds). Keeps the open project's name, file
-/// and dirty state and reports every outcome through <see cref="OnResult"/>.
+/// PBR channel stacks and the parts' transparency masks); it is packed into one .mpaintz/.mpaint
+/// file, or kept as a folder (a project.smp path, or the in-app store of older builds). Keeps the
+/// open project's name, file and dirty state and reports every outcome through <see cref="OnResult"/>.
 /// </summary>
 public class ProjectManager : MonoBehaviour
 {
@@ -23,6 +23,8 @@ public class ProjectManager : MonoBehaviour
     public ChannelLayerManager channelLayers;
     [Tooltip("Restores the non-colour channel stacks on open (optional).")]
     public ChannelLayerProjectIO channelLayerIO;
+    [Tooltip("The parts' transparency masks, saved and restored with the project (optional).")]
+    public TransparencyMask transparencyMask;
     [Tooltip("The project's notes, saved and restored with it (optional).")]
     public NotesStore notesStore;
     [Tooltip("The project's ruler guides, saved and restored with it (optional).")]
@@ -205,6 +207,8 @@ public class ProjectManager : MonoBehaviour
             if (part != null && !data.meshNames.Contains(part.name)) data.meshNames.Add(part.name);
             Matrix4x4 toRootLocal = root != null && part != null ? root.worldToLocalMatrix * part.localToWorldMatrix : Matrix4x4.identity;
             ProjectMeshIO.WriteSubmeshObj(mesh, submesh, toRootLocal, ProjectPaths.SubmeshObjPathNamed(dir, baseName));
+            if (transparencyMask != null && transparencyMask.HasMask(s))
+                WritePng(transparencyMask.ReadLiveMask(s), ProjectPaths.TransMaskPngPathNamed(dir, baseName));
         }
 
         if (layerManager != null)
@@ -395,6 +399,7 @@ public class ProjectManager : MonoBehaviour
         try
         {
             RestoreLayers(open);
+            RestoreTransparency(open);
             if (channelLayerIO != null) channelLayerIO.Restore(open.dir, data, open.baseNames, paintEngine.GetSubmeshCount());
             paintEngine.SetBrushColor(data.brushColor);
             paintEngine.SetBrushSize(data.brushSize);
@@ -453,6 +458,20 @@ public class ProjectManager : MonoBehaviour
         if (layerManager.GetLayerCount() > 0)
             layerManager.SetActiveLayer(Mathf.Clamp(open.data.activeLayer, 0, layerManager.GetLayerCount() - 1));
         layerManager.RenderAll();
+    }
+
+    /// <summary>Puts back the transparency masks the project holds.</summary>
+    private void RestoreTransparency(PendingOpen open)
+    {
+        if (transparencyMask == null) return;
+        for (int s = 0; s < paintEngine.GetSubmeshCount() && s < open.baseNames.Count; s++)
+        {
+            string png = ProjectPaths.TransMaskPngPathNamed(open.dir, open.baseNames[s]);
+            if (!File.Exists(png)) continue;
+            Texture2D mask = ImageFileLoader.Load(png, true, false);
+            transparencyMask.SetLiveMask(s, mask);
+            if (mask != null) Destroy(mask);
+        }
     }
 
     // ------------------------------------------------------------------

@@ -43,6 +43,19 @@ public class TransparencyMaskHistory : MonoBehaviour
         index = -1;
     }
 
+    /// <summary>
+    /// A model's mask history ends with its paint (the masks are dropped with it).
+    /// </summary>
+    private void Start()
+    {
+        if (paintEngine != null) paintEngine.OnPaintCleared += Reset;
+    }
+
+    private void OnDestroy()
+    {
+        if (paintEngine != null) paintEngine.OnPaintCleared -= Reset;
+    }
+
     public void CaptureBaselineIfEmpty()
     {
         if (states.Count > 0) return;
