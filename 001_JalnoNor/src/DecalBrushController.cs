@@ -2,15 +2,21 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using XDPaint;
+using JalnoNor.PBR;
 
 /// <summary>
 /// The main decal brush. A press on the model starts a stroke (elsewhere the press is the camera's,
 /// as OrbitCamera expects); every dab is placed along the pointer path with DecalSettings (radius,
 /// angle, jitter, orientation, tip texture), rendered through DecalBridge in the engine's brush colour
-/// into the manager's stroke scratch and composited over the stroke-start snapshot of the active
-/// layer. While the Bump tool is active the dabs go in its grey into its Height or Normal channel
-/// instead. With symmetry on, each dab is repeated at the hit of the view ray mirrored across the
-/// symmetry plane. Release commits each touched layer once (one undo step).
+/// into the manager's stroke scratch and composited over the stroke-start snapshot of each layer it
+/// writes: the albedo's active layer when the channel write mask lets colour through, and the PBR
+/// channels PlainStrokeChannels fans the stroke out to, in their values (an erasing stroke flattens
+/// those through BumpEraseFlatten); with the Opacity chip on, the albedo's alpha and the part's
+/// TransparencyMask go towards the goal opacity. While the Bump tool is active the dabs go in its grey
+/// into its Height or Normal channel instead; while the Wear tool is active, its preset's values into
+/// the channels it writes; with a material armed, each channel's stencil. With symmetry on, each dab
+/// is repeated at the hit of the view ray mirrored across the symmetry plane. Release commits each
+/// touched layer once (one undo step, the mask's with it).
 /// </summary>
 public class DecalBrushController : MonoBehaviour
 {
@@ -36,6 +42,19 @@ public class DecalBrushController : MonoBehaviour
     public SurfaceIslandMask surfaceIsland;
     [Tooltip("While its tool is active the brush paints its grey into its channel, its step as the opacity.")]
     public BumpToolController bumpTool;
+    [Tooltip("While its tool is active the brush paints its preset's values into the channels it writes.")]
+    public WearToolController wearTool;
+    [Tooltip("With a material armed the brush stamps its stencils instead of the brush colour.")]
+    public MaterialBrushController materialBrush;
+    [Tooltip("The channel write mask and the PBR channel values a plain stroke writes.")]
+    public PlainStrokeChannels plainStroke;
+    [Tooltip("Whether erasing a PBR channel flattens it to its neutral value.")]
+    public BumpEraseFlatten eraseFlatten;
+    [Tooltip("Per-part see-through mask a stroke under the goal opacity moves.")]
+    public TransparencyMask transparencyMask;
+    public TransparencyMaskHistory transparencyHistory;
+    [Tooltip("Selects the channel layer linked to the active albedo layer before a channel is written.")]
+    public ChannelGroupTargeting channelTargeting;
 
     [Header("State")]
     public bool brushActive;
@@ -63,10 +82,14 @@ public class DecalBrushController : MonoBehaviour
     private class StrokeTarget
     {
         public RenderTexture snapshot;
-        public bool first = true;
     }
 
     private readonly Dictionary<PaintManager, StrokeTarget> stroke = new Dictionary<PaintManager, StrokeTarget>();
+    /// <summary>Managers whose stroke scratch this stroke has cleared and drawn into.</summary>
+    private readonly HashSet<PaintManager> scratchStarted = new HashSet<PaintManager>();
+    /// <summary>Each touched part's transparency mask as the stroke found it.</summary>
+    private readonly Dictionary<int, Texture2D> maskBefore = new Dictionary<int, Texture2D>();
+    private readonly List<PaintChannel> fanOut = new List<PaintChannel>();
     private bool strokePainting;
     private bool externalStroke;
     private Vector2 lastScreen;
@@ -90,11 +113,18 @@ public class DecalBrushController : MonoBehaviour
     }
 
     private bool BumpActive => bumpTool != null && bumpTool.IsActive;
+    private bool WearActive => wearTool != null && wearTool.IsActive;
+
+    /// <summary>True when the channel write mask lets the stroke write the channel (no mask: every channel).</summary>
+    private bool Writes(PaintChannel ch)
+    {
+        return plainStroke == null || plainStroke.writeMask == null || plainStroke.writeMask.IsWriting(ch);
+    }
 
     private void Update()
     {
         bool dormant = paintInputBlocker != null && paintInputBlocker.ToolsDormant;
-        if (!(brushActive || BumpActive) || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
+        if (!(brushActive || BumpActive || WearActive) || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
         {
             if (strokePainting && !externalStroke) EndStroke();
             return;
@@ -137,6 +167,10 @@ public class DecalBrushController : MonoBehaviour
             if (kv.Value.snapshot != null) RenderTexture.ReleaseTemporary(kv.Value.snapshot);
         }
         stroke.Clear();
+        scratchStarted.Clear();
+        if (maskBefore.Count > 0 && transparencyHistory != null) transparencyHistory.PushState();
+        foreach (Texture2D before in maskBefore.Values) Destroy(before);
+        maskBefore.Clear();
         strokePainting = false;
         externalStroke = false;
         if (orbitCamera != null) orbitCamera.blockInput = false;
@@ -222,6 +256,7 @@ public class DecalBrushController : MonoBehaviour
             if (kv.Key != null && kv.Key.Initialized) kv.Key.Render();
         }
         stroke.Clear();
+        scratchStarted.Clear();
     }
 
     private void DabSegment(Vector2 from, Vector2 to)
@@ -277,37 +312,116 @@ public class DecalBrushController : MonoBehaviour
         return ok && hit.collider != null && hit.triangleIndex >= 0;
     }
 
-    /// <summary>Renders one dab into the hit manager's stroke scratch and composites the stroke onto its layer.</summary>
+    /// <summary>Renders one dab into the hit manager's stroke scratch and composites the stroke onto each layer the dab writes.</summary>
     private void PaintDab(RaycastHit hit, Quaternion rotation)
     {
         PaintManager pm = ResolvePaintManager(hit);
         if (pm == null || layerManager == null || decalBridge == null) return;
+        RenderTexture albedo = layerManager.GetActiveLayerRenderTexture(pm);
+        if (albedo == null) return;
         bool bump = BumpActive;
-        PaintManager target = bump ? paintEngine.EnsureChannelManager(pm, bumpTool.Channel) : pm;
-        RenderTexture layer = layerManager.GetActiveLayerRenderTexture(target);
-        if (layer == null) return;
+        decalBridge.useDabColorOverride = true;
+        decalBridge.dabColorOverride = bump ? bumpTool.GreyColor : paintEngine.brushColor;
+        RenderTexture scratch = decalBridge.RenderDecal(pm, hit.point, rotation, settings, albedo, scratchStarted.Add(pm));
+        if (scratch == null) return;
+        float opacity = Mathf.Clamp01(settings.opacity);
+        float goal = Writes(PaintChannel.Opacity) ? Mathf.Clamp01(settings.targetAlpha) : 1f;
+        if (bump)
+        {
+            WriteDab(pm, bumpTool.Channel, scratch, Mathf.Clamp01(bumpTool.step), Mathf.Clamp01(settings.targetAlpha), false, null, null);
+            return;
+        }
+        if (WearActive)
+        {
+            WearToolPreset preset = wearTool.preset;
+            if (preset.Writes(PaintChannel.Albedo))
+                WriteDab(pm, PaintChannel.Albedo, scratch, opacity, 1f, false, preset.ColorFor(PaintChannel.Albedo, wearTool.compensateColorSpace), null);
+            foreach (PaintChannel ch in preset.FanOutChannels(fanOut))
+                WriteDab(pm, ch, scratch, opacity, 1f, false, preset.ColorFor(ch, wearTool.compensateColorSpace), null);
+            return;
+        }
+        if (!eraseMode && materialBrush != null && materialBrush.IsActive)
+        {
+            Texture2D albedoStencil = materialBrush.StencilFor(pm, PaintChannel.Albedo);
+            if (albedoStencil != null)
+            {
+                materialBrush.NoteStrokeCredit();
+                WriteDab(pm, PaintChannel.Albedo, scratch, opacity, goal, false, null, albedoStencil);
+            }
+            foreach (PaintChannel ch in materialBrush.StrokeChannels())
+            {
+                Texture2D stencil = materialBrush.StencilFor(pm, ch);
+                if (stencil != null) WriteDab(pm, ch, scratch, opacity, 1f, false, null, stencil);
+            }
+        }
+        else
+        {
+            if (Writes(PaintChannel.Albedo)) WriteDab(pm, PaintChannel.Albedo, scratch, opacity, goal, eraseMode, null, null);
+            bool flatten = eraseMode && eraseFlatten != null && eraseFlatten.ShouldFlatten();
+            if (plainStroke != null && plainStroke.WillFanOut())
+                foreach (PaintChannel ch in plainStroke.FanOutChannels(pm, fanOut))
+                    WriteDab(pm, ch, scratch, opacity, 1f, eraseMode && !flatten, flatten ? eraseFlatten.FlatColorFor(ch) : plainStroke.ColorFor(ch), null);
+        }
+        if (!eraseMode) StrokeTransparency(pm, scratch, opacity, goal);
+    }
+
+    /// <summary>
+    /// Composites the stroke onto the active layer of the part's channel (made on first need), from the
+    /// layer as the stroke found it; the colour brought in is <paramref name="fill"/>, else the stencil's
+    /// texel, else the stroke's own.
+    /// </summary>
+    private void WriteDab(PaintManager pm, PaintChannel ch, RenderTexture scratch, float opacity, float targetAlpha, bool erase, Color? fill, Texture2D stencil)
+    {
+        PaintManager target = paintEngine.EnsureChannelManager(pm, ch);
+        if (target == null) return;
         StrokeTarget st;
         if (!stroke.TryGetValue(target, out st))
         {
-            st = new StrokeTarget { snapshot = RenderTexture.GetTemporary(layer.descriptor) };
-            Graphics.Blit(layer, st.snapshot);
+            if (channelTargeting != null) channelTargeting.TargetChannel(pm, ch);
+            RenderTexture start = layerManager.GetActiveLayerRenderTexture(target);
+            if (start == null) return;
+            st = new StrokeTarget { snapshot = RenderTexture.GetTemporary(start.descriptor) };
+            Graphics.Blit(start, st.snapshot);
             stroke[target] = st;
         }
-        decalBridge.useDabColorOverride = true;
-        decalBridge.dabColorOverride = bump ? bumpTool.GreyColor : paintEngine.brushColor;
-        RenderTexture scratch = decalBridge.RenderDecal(pm, hit.point, rotation, settings, layer, st.first);
-        st.first = false;
-        if (scratch == null) return;
-        float opacity = bump ? bumpTool.step : settings.opacity;
-        CompositeStroke(st.snapshot, scratch, layer, Mathf.Clamp01(opacity), Mathf.Clamp01(settings.targetAlpha), eraseMode && !bump);
+        RenderTexture layer = layerManager.GetActiveLayerRenderTexture(target);
+        CompositeStroke(st.snapshot, scratch, layer, opacity, targetAlpha, erase, fill, stencil);
         if (target.Initialized) target.Render();
     }
 
     /// <summary>
-    /// The layer becomes the snapshot with the stroke over it: the stroke's alpha times the opacity drives
-    /// the texel's alpha towards targetAlpha (towards 0 when erasing) and, painting, brings in the stroke colour.
+    /// With the goal opacity below 1 (or the part already see-through), moves the part's transparency mask
+    /// under the stroke from where the stroke found it towards the goal; the mask history gets its
+    /// baseline before the first change.
     /// </summary>
-    private static void CompositeStroke(RenderTexture snapshot, RenderTexture strokeTex, RenderTexture layer, float opacity, float targetAlpha, bool erase)
+    private void StrokeTransparency(PaintManager pm, RenderTexture scratch, float opacity, float goal)
+    {
+        if (transparencyMask == null || previewing || !Writes(PaintChannel.Opacity)) return;
+        int index = transparencyMask.IndexOfManager(pm);
+        if (index < 0 || (goal >= 1f && !transparencyMask.ShouldApply(index))) return;
+        Texture2D before;
+        if (!maskBefore.TryGetValue(index, out before))
+        {
+            if (transparencyHistory != null) transparencyHistory.CaptureBaselineIfEmpty();
+            before = transparencyMask.ReadLiveMask(index);
+            maskBefore[index] = before;
+        }
+        Texture2D over = PaintEngine.ReadBack(scratch);
+        Color[] m = before.GetPixels(), s = over.GetPixels();
+        for (int i = 0; i < m.Length; i++) m[i].a = Mathf.Lerp(m[i].a, goal, Mathf.Clamp01(s[i].a * opacity));
+        over.SetPixels(m);
+        over.Apply();
+        transparencyMask.SetLiveMask(index, over);
+        Destroy(over);
+    }
+
+    /// <summary>
+    /// The layer becomes the snapshot with the stroke over it: the stroke's alpha times the opacity drives
+    /// the texel's alpha towards targetAlpha (towards 0 when erasing) and, painting, brings in the stroke colour
+    /// (or <paramref name="fill"/>, or the stencil's texel).
+    /// </summary>
+    private static void CompositeStroke(RenderTexture snapshot, RenderTexture strokeTex, RenderTexture layer, float opacity, float targetAlpha, bool erase,
+        Color? fill, Texture2D stencil)
     {
         Texture2D below = PaintEngine.ReadBack(snapshot), over = PaintEngine.ReadBack(strokeTex);
         Color[] px = below.GetPixels(), s = over.GetPixels();
@@ -319,8 +433,9 @@ public class DecalBrushController : MonoBehaviour
             float a = Mathf.Lerp(d.a, erase ? 0f : targetAlpha, k);
             if (!erase)
             {
+                Color c = fill ?? (stencil != null ? stencil.GetPixel(i % below.width, i / below.width) : s[i]);
                 float wd = d.a * (1f - k);
-                d = (s[i] * k + d * wd) / (k + wd);
+                d = (c * k + d * wd) / (k + wd);
             }
             d.a = a;
             px[i] = d;

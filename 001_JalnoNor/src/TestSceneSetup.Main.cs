@@ -723,7 +723,7 @@ public partial class TestSceneSetup : MonoBehaviour
     /// <summary>
     /// The tools the tool bar switches, under the ids the panels select and the option bars watch. The brush
     /// and the eraser switch the decal brush (the eraser in its erase mode, with the engine's erase tool), the
-    /// bump tool paints through it too; the eyedropper and the option-bar-only tools have no switch of their own.
+    /// bump and wear tools paint through it too; the eyedropper and the option-bar-only tools have no switch of their own.
     /// </summary>
     void RegisterTools()
     {
@@ -765,7 +765,11 @@ public partial class TestSceneSetup : MonoBehaviour
         tools.RegisterTool("glow", Get<GlowBrushController>().SetActive);
         tools.RegisterTool("gem", Get<GemToolController>().SetActive);
         tools.RegisterTool("dodgeburn", Get<DodgeBurnBrushController>().SetActive);
-        tools.RegisterTool("wear", Get<WearToolController>().SetActive);
+        tools.RegisterTool("wear", on =>
+        {
+            Get<WearToolController>().SetActive(on);
+            blocker.decalBrushActive = on;
+        });
         tools.RegisterTool("bump", on =>
         {
             Get<BumpToolController>().SetActive(on);
