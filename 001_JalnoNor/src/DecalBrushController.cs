@@ -133,7 +133,11 @@ public class DecalBrushController : MonoBehaviour
     {
         foreach (KeyValuePair<PaintManager, StrokeTarget> kv in stroke)
         {
-            if (kv.Key != null && layerManager != null) layerManager.CommitActiveLayer(kv.Key, autoSeamFix);
+            if (kv.Key != null && layerManager != null)
+            {
+                if (layerManager.paintMask != null) layerManager.paintMask.RestoreMasked(kv.Key, kv.Value.snapshot, layerManager.GetActiveLayerRenderTexture(kv.Key));
+                layerManager.CommitActiveLayer(kv.Key, autoSeamFix);
+            }
             if (kv.Value.snapshot != null) RenderTexture.ReleaseTemporary(kv.Value.snapshot);
         }
         stroke.Clear();
