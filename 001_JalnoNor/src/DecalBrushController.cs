@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using XDPaint;
+using XDPaint.Controllers;
 
 /// <summary>
 /// The main decal brush. A press on the model starts a stroke (elsewhere the press is the camera's,
@@ -91,9 +92,16 @@ public class DecalBrushController : MonoBehaviour
 
     private bool BumpActive => bumpTool != null && bumpTool.IsActive;
 
+    /// <summary>
+    /// True while another part (a projecting reference, the lighting gizmo) has taken XDPaint's InputController
+    /// from the blocker and switched painting off through it.
+    /// </summary>
+    private bool InputHeldOff => paintInputBlocker != null && paintInputBlocker.blockingSuppressed
+        && InputController.Instance != null && !InputController.Instance.enabled;
+
     private void Update()
     {
-        bool dormant = paintInputBlocker != null && paintInputBlocker.ToolsDormant;
+        bool dormant = paintInputBlocker != null && (paintInputBlocker.ToolsDormant || InputHeldOff);
         if (!(brushActive || BumpActive) || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
         {
             if (strokePainting && !externalStroke) EndStroke();
