@@ -340,8 +340,8 @@ public class DecalBrushController : MonoBehaviour
         below.SetPixels(px);
         below.Apply();
         Graphics.Blit(below, layer);
-        Destroy(below);
-        Destroy(over);
+        DestroyImmediate(below);
+        DestroyImmediate(over);
     }
 
     private PaintManager ResolvePaintManager(RaycastHit hit)
