@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using XDPaint;
 using JalnoNor.PBR;
+using XDPaint.Controllers;
 
 /// <summary>
 /// The main decal brush. A press on the model starts a stroke (elsewhere the press is the camera's,
@@ -121,9 +122,16 @@ public class DecalBrushController : MonoBehaviour
         return plainStroke == null || plainStroke.writeMask == null || plainStroke.writeMask.IsWriting(ch);
     }
 
+    /// <summary>
+    /// True while another part (a projecting reference, the lighting gizmo) has taken XDPaint's InputController
+    /// from the blocker and switched painting off through it.
+    /// </summary>
+    private bool InputHeldOff => paintInputBlocker != null && paintInputBlocker.blockingSuppressed
+        && InputController.Instance != null && !InputController.Instance.enabled;
+
     private void Update()
     {
-        bool dormant = paintInputBlocker != null && paintInputBlocker.ToolsDormant;
+        bool dormant = paintInputBlocker != null && (paintInputBlocker.ToolsDormant || InputHeldOff);
         if (!(brushActive || BumpActive || WearActive) || dormant || settings == null || Cam() == null || !PointerInput.HasDevice())
         {
             if (strokePainting && !externalStroke) EndStroke();
@@ -163,7 +171,11 @@ public class DecalBrushController : MonoBehaviour
     {
         foreach (KeyValuePair<PaintManager, StrokeTarget> kv in stroke)
         {
-            if (kv.Key != null && layerManager != null) layerManager.CommitActiveLayer(kv.Key, autoSeamFix);
+            if (kv.Key != null && layerManager != null)
+            {
+                if (layerManager.paintMask != null) layerManager.paintMask.RestoreMasked(kv.Key, kv.Value.snapshot, layerManager.GetActiveLayerRenderTexture(kv.Key));
+                layerManager.CommitActiveLayer(kv.Key, autoSeamFix);
+            }
             if (kv.Value.snapshot != null) RenderTexture.ReleaseTemporary(kv.Value.snapshot);
         }
         stroke.Clear();
@@ -412,7 +424,7 @@ public class DecalBrushController : MonoBehaviour
         over.SetPixels(m);
         over.Apply();
         transparencyMask.SetLiveMask(index, over);
-        Destroy(over);
+        DestroyImmediate(over);
     }
 
     /// <summary>
@@ -443,8 +455,8 @@ public class DecalBrushController : MonoBehaviour
         below.SetPixels(px);
         below.Apply();
         Graphics.Blit(below, layer);
-        Destroy(below);
-        Destroy(over);
+        DestroyImmediate(below);
+        DestroyImmediate(over);
     }
 
     private PaintManager ResolvePaintManager(RaycastHit hit)
