@@ -50,7 +50,7 @@ namespace JalnoNor.Tests
             PaintEngine engine = TestModel.Load(run);
             TransparencyMask mask = ProgramRun.Find<TransparencyMask>();
             string file = Path.Combine(run.DataPath, "Pane.mpaintz");
-            Assert.True(run.Do("set size-slider 0.1", "click color-pbr-btn", "click glass-btn", "click \"Dirty Glass\"", Across));
+            Assert.True(run.Do("set size-slider 0.1", "click color-fab", "click color-pbr-btn", "click glass-btn", "click \"Dirty Glass\"", Across));
 
             Assert.Equal(0.45f, mask.ReadLiveMask(0).GetPixelBilinear(0.5f, 0.5f).a, 2);
             Assert.Equal(1f, mask.ReadLiveMask(0).GetPixelBilinear(0.5f, 0.1f).a, 2);
