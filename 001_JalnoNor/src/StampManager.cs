@@ -104,25 +104,8 @@ public class StampManager : MonoBehaviour
         stampTextures.Add(copy);
         stampPreserveColor.Add(preserveColor);
         Debug.Log("[StampManager] Added stamp '" + copy.name + "' (" + copy.width + "x" + copy.height + ") at " + (stampTextures.Count - 1) + ".");
-        if (saveToLibraryFolder) Save(copy);
+        if (saveToLibraryFolder) TextureLibraryManager.SavePng(LibraryFolder, copy);
         return stampTextures.Count - 1;
-    }
-
-    private void Save(Texture2D texture)
-    {
-        try
-        {
-            Directory.CreateDirectory(LibraryFolder);
-            string safe = string.Join("_", texture.name.Split(Path.GetInvalidFileNameChars()));
-            string path = Path.Combine(LibraryFolder, safe + ".png");
-            for (int n = 2; File.Exists(path); n++) path = Path.Combine(LibraryFolder, safe + " " + n + ".png");
-            File.WriteAllBytes(path, texture.EncodeToPNG());
-            Debug.Log("[StampManager] Saved " + path);
-        }
-        catch (System.Exception e)
-        {
-            Debug.LogWarning("[StampManager] Could not save " + texture.name + ": " + e.Message);
-        }
     }
 
     /// <summary>Makes stamp index the active tip and hands it to the brush settings.</summary>

@@ -83,7 +83,7 @@ public class TextureLibraryManager : MonoBehaviour
         copy.name = string.IsNullOrEmpty(textureName) ? "Texture" : textureName;
         copy.wrapMode = TextureWrapMode.Repeat;
         textures.Add(copy);
-        if (saveToLibraryFolder) Save(copy);
+        if (saveToLibraryFolder) SavePng(LibraryFolder, copy);
         return textures.Count - 1;
     }
 
@@ -113,14 +113,15 @@ public class TextureLibraryManager : MonoBehaviour
             : selectedIndex >= 0 && selectedIndex < textures.Count ? textures[selectedIndex] : null;
     }
 
-    private void Save(Texture2D texture)
+    /// <summary>Writes the texture as a PNG named after it into folder, numbering the name when taken.</summary>
+    internal static void SavePng(string folder, Texture2D texture)
     {
         try
         {
-            Directory.CreateDirectory(LibraryFolder);
+            Directory.CreateDirectory(folder);
             string safe = string.Join("_", texture.name.Split(Path.GetInvalidFileNameChars()));
-            string path = Path.Combine(LibraryFolder, safe + ".png");
-            for (int n = 2; File.Exists(path); n++) path = Path.Combine(LibraryFolder, safe + " " + n + ".png");
+            string path = Path.Combine(folder, safe + ".png");
+            for (int n = 2; File.Exists(path); n++) path = Path.Combine(folder, safe + " " + n + ".png");
             File.WriteAllBytes(path, texture.EncodeToPNG());
             Debug.Log("[TextureLibraryManager] Saved " + path);
         }
