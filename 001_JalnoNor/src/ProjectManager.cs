@@ -12,7 +12,7 @@ using XDPaint.Core;
 /// file, or kept as a folder (a project.smp path, or the in-app store of older builds). Keeps the
 /// open project's name, file and dirty state and reports every outcome through <see cref="OnResult"/>.
 /// </summary>
-public class ProjectManager : MonoBehaviour
+public partial class ProjectManager : MonoBehaviour
 {
     [Header("References")]
     public AppManager appManager;
