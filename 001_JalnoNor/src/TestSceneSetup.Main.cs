@@ -168,7 +168,10 @@ public partial class TestSceneSetup : MonoBehaviour
         appObj.SetActive(true);
         uiObj.SetActive(true);
         originGridRenderer = FindGridRenderer();
+        // The seam settings panel saves its Off as it starts, so the remembered seam setting is read before.
+        bool seamsSaved = UserPreferences.GetUVSeamOverlay(false);
         InitializePanels();
+        ApplySavedSettings(seamsSaved);
         RegisterTools();
         RegisterFeatures();
     }
@@ -721,6 +724,27 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<WelcomeWindowController>().Initialize(doc, Get<UIScaleSettingsPanel>());
         Get<WireframeConfirmDialogController>().Initialize(doc);
         Get<WireframeSettingsPanel>().Initialize(doc, Get<WireframeOverlay>());
+    }
+
+    /// <summary>
+    /// Puts back the settings the parts save whenever the user changes them (their Initialize starts them at the
+    /// defaults): the orthographic view, the seam overlay, the photo mesh's cut stretched triangles and the
+    /// symmetry, each through the part that shows it, so its button or toggle shows it too.
+    /// </summary>
+    void ApplySavedSettings(bool seamsOn)
+    {
+        orbitCam.SetProjection(UserPreferences.GetOrthographic(false));
+        projectionController.SyncActiveState();
+        Get<UVSeamOverlay>().SetEnabled(seamsOn);
+        var photoMesh = Get<JalnoNor.PBR.PhotoMeshBuilder>();
+        photoMesh.cutStretchedTriangles = UserPreferences.GetPhotoMeshCutStretched(photoMesh.cutStretchedTriangles);
+        Get<PhotoMeshSidebarPanel>().Refresh();
+        // The toolbar saves the axis as X 0, Z 1, Y 2.
+        int axisCode = UserPreferences.GetSymmetryAxis(0);
+        SymmetrySettings.Axis axis = axisCode == 1 ? SymmetrySettings.Axis.Z : (axisCode == 2 ? SymmetrySettings.Axis.Y : SymmetrySettings.Axis.X);
+        bool symmetryOn = UserPreferences.GetSymmetryEnabled(false);
+        Get<StampToolController>().SetMirrorHorizontalAxis(symmetryOn && axis == SymmetrySettings.Axis.Y);
+        Get<SymmetrySettings>().SetEnabledAxis(symmetryOn, axis);
     }
 
     /// <summary>

@@ -21,15 +21,42 @@ namespace JalnoNor.Tests
             Assert.False(ProgramRun.Find<DecalSettings>().followStroke);
             Assert.True(run.Do("set stamp-follow true"));
 
-            // Restart on a copy of the settings file, so they come from disk.
+            Restart(run);
+
+            Assert.True(ProgramRun.Find<DecalSettings>().followStroke);
+        }
+
+        /// <summary>Starts the program again on a copy of the settings file, so they come from disk.</summary>
+        static void Restart(ProgramRun run)
+        {
             string again = Path.Combine(run.DataPath, "again");
             Directory.CreateDirectory(again);
             File.Copy(PlayerPrefs.FilePath, Path.Combine(again, "prefs.json"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", again);
             EngineLoop.Reset();
             new HostSession { Output = TextWriter.Null }.Start();
+        }
 
-            Assert.True(ProgramRun.Find<DecalSettings>().followStroke);
+        [Fact]
+        public void TheViewSeamsCutStretchedAndSymmetry_ComeBackAfterARestart()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click ortho-btn", "click settings-mode-btn", "click \"section-visual-details/Visual Details\"",
+                "click uvseams-seg/On", "set photomesh-cutstretch-toggle true", "click paint-mode-btn", "click symmetry-toolbar-seg/Z"));
+
+            Restart(run);
+
+            VisualElement root = HostSession.MainRoot();
+            Assert.True(ProgramRun.Find<OrbitCamera>().orthographic);
+            Assert.True(root.Q("ortho-btn").ClassListContains("accent-on-fill-image"));
+            Assert.True(ProgramRun.Find<UVSeamOverlay>().IsEnabled());
+            Assert.Equal("On", root.Q("uvseams-seg").Q(null, "seg-btn-active").Q<Label>().text);
+            Assert.True(ProgramRun.Find<JalnoNor.PBR.PhotoMeshBuilder>().cutStretchedTriangles);
+            Assert.True(root.Q<Toggle>("photomesh-cutstretch-toggle").value);
+            SymmetrySettings symmetry = ProgramRun.Find<SymmetrySettings>();
+            Assert.True(symmetry.enabled);
+            Assert.Equal(SymmetrySettings.Axis.Z, symmetry.axis);
+            Assert.Equal("Z", root.Q("symmetry-toolbar-seg").Q(null, "seg-btn-active").Q<Label>().text);
         }
 
         [Fact]
