@@ -27,6 +27,8 @@ public class ToolsPanel : MonoBehaviour
     public MultiverseBrushController multiverseBrush;
     [Tooltip("Preview of the multiverse brush under the cursor.")]
     public MultiverseHoverOverlay multiverseHover;
+    [Tooltip("Reference images; picking a tool ends a projecting one.")]
+    public ReferenceImageController referenceImages;
 
     /// <summary>Id of the current tool; "" before the first selection.</summary>
     public string CurrentTool { get; private set; } = "";
@@ -72,9 +74,11 @@ public class ToolsPanel : MonoBehaviour
         return id != null && tools.ContainsKey(id);
     }
 
-    /// <summary>Makes <paramref name="id"/> the current tool. Selecting the current tool again does nothing.</summary>
+    /// <summary>Makes <paramref name="id"/> the current tool and ends a projecting reference (unless the reference
+    /// is the one selecting the brush). Selecting the current tool again changes nothing else.</summary>
     public void Select(string id)
     {
+        if (referenceImages != null) referenceImages.ReleaseReferenceForManualPaint();
         if (string.IsNullOrEmpty(id) || id == CurrentTool) return;
         string previous = CurrentTool;
         if (tools.TryGetValue(previous, out Action<bool> off) && off != null) off(false);
