@@ -571,6 +571,7 @@ public partial class TestSceneSetup : MonoBehaviour
         Get<LicenseSettingsPanel>().Initialize(doc, Get<RegistrationManager>());
         Get<LightOptionBar>().Initialize(doc, Get<ToolsPanel>(), Get<PaintEngine>(), Get<LightingPanel>());
         Get<LightingPanel>().Initialize(doc);
+        Get<LightingPanel>().SyncFromScene(null);
         Get<LineCursorOverlay>().Initialize(doc);
         Get<LineSettingsPanel>().Initialize(doc, Get<LineToolController>());
         Get<LineToolController>().Initialize(doc, Get<PaintEngine>(), appManager, Get<PaintInputBlocker>());

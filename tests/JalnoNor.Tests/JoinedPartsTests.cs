@@ -42,6 +42,17 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void TheLightingTab_ShowsTheKeyLightFromTheStart()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click lighting-mode-btn"));
+
+            VisualElement root = HostSession.MainRoot();
+            Assert.Equal(1f, root.Q<Slider>("light-brightness-slider").value);
+            Assert.Equal("1.00", root.Q<Label>("light-brightness-value").text);
+        }
+
+        [Fact]
         public void ATextStampIsMadeWithTheDefaultFont()
         {
             using var run = new ProgramRun();
