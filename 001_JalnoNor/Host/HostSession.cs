@@ -11,8 +11,8 @@ namespace JalnoNor.Host
 {
     /// <summary>
     /// Plays the engine's part: starts the loop with a GameObject holding TestSceneSetup, then runs a user's
-    /// actions one a line (click, set, key, type, mouse, press, release, drag, scroll, pick, drop, frames, dump, quit;
-    /// # starts a comment).
+    /// actions one a line (click, set, key, keydown, keyup, type, mouse, press, release, drag, scroll, pick, drop, frames,
+    /// dump, quit; # starts a comment).
     /// </summary>
     public class HostSession
     {
@@ -82,6 +82,9 @@ namespace JalnoNor.Host
                 }
                 case "key":
                     return PressKey(rest);
+                case "keydown":
+                case "keyup":
+                    return HoldKey(rest, verb == "keydown");
                 case "type":
                     foreach (char c in Unquote(rest)) UserActions.Key(KeyCode.None, c);
                     return true;
@@ -190,16 +193,7 @@ namespace JalnoNor.Host
                         return false;
                 }
             }
-            string name = parts[parts.Length - 1].Trim();
-            bool digit = name.Length == 1 && char.IsDigit(name[0]);
-            bool named = digit || name.Length > 0 && char.IsLetter(name[0]);
-            bool isKey = Enum.TryParse(digit ? "Digit" + name : name, true, out Key key) && named;
-            bool isCode = Enum.TryParse(digit ? "Alpha" + name : name, true, out KeyCode code) && named;
-            if (!isKey && !isCode)
-            {
-                Output.WriteLine("[Host] unknown key '" + name + "'");
-                return false;
-            }
+            if (!ParseKey(parts[parts.Length - 1].Trim(), out Key key, out bool isKey, out KeyCode code, out bool isCode)) return false;
             foreach ((Key k, KeyCode c) in mods) { Keyboard.current?.Press(k); Input.PressKey(c); }
             if (isKey) Keyboard.current?.Press(key);
             if (isCode) Input.PressKey(code);
@@ -210,6 +204,41 @@ namespace JalnoNor.Host
             foreach ((Key k, KeyCode c) in mods) { Keyboard.current?.Release(k); Input.ReleaseKey(c); }
             EngineLoop.Frame();
             return true;
+        }
+
+        /// <summary>
+        /// Holds a key down (or lets it go) in the Input System and the legacy Input until the matching keyup; ctrl,
+        /// shift, alt and cmd hold the left one.
+        /// </summary>
+        private bool HoldKey(string name, bool down)
+        {
+            Key key;
+            KeyCode code;
+            bool isKey = true, isCode = true;
+            switch (name.ToLowerInvariant())
+            {
+                case "ctrl": key = Key.LeftCtrl; code = KeyCode.LeftControl; break;
+                case "shift": key = Key.LeftShift; code = KeyCode.LeftShift; break;
+                case "alt": key = Key.LeftAlt; code = KeyCode.LeftAlt; break;
+                case "cmd": key = Key.LeftMeta; code = KeyCode.LeftCommand; break;
+                default:
+                    if (!ParseKey(name, out key, out isKey, out code, out isCode)) return false;
+                    break;
+            }
+            if (isKey) { if (down) Keyboard.current?.Press(key); else Keyboard.current?.Release(key); }
+            if (isCode) { if (down) Input.PressKey(code); else Input.ReleaseKey(code); }
+            return true;
+        }
+
+        /// <summary>The Input System key and legacy KeyCode of a name (either enum's name, or a digit); false (and said) when neither.</summary>
+        private bool ParseKey(string name, out Key key, out bool isKey, out KeyCode code, out bool isCode)
+        {
+            bool digit = name.Length == 1 && char.IsDigit(name[0]);
+            bool named = digit || name.Length > 0 && char.IsLetter(name[0]);
+            isKey = Enum.TryParse(digit ? "Digit" + name : name, true, out key) && named;
+            isCode = Enum.TryParse(digit ? "Alpha" + name : name, true, out code) && named;
+            if (!isKey && !isCode) Output.WriteLine("[Host] unknown key '" + name + "'");
+            return isKey || isCode;
         }
 
         /// <summary>Moves the pointer to screen pixels (origin bottom-left) in the legacy Input, the Input System's mouse and the UI.</summary>
