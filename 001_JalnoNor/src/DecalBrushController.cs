@@ -397,6 +397,7 @@ public class DecalBrushController : MonoBehaviour
             stroke[target] = st;
         }
         RenderTexture layer = layerManager.GetActiveLayerRenderTexture(target);
+        if (fill.HasValue) fill = paintEngine.PaintColorFor(target, fill.Value);
         CompositeStroke(st.snapshot, scratch, layer, opacity, targetAlpha, erase, fill, stencil);
         if (target.Initialized) target.Render();
     }

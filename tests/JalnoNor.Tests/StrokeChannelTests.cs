@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using JalnoNor.PBR;
 using UnityEngine;
 using Xunit;
@@ -36,8 +37,8 @@ namespace JalnoNor.Tests
                 "click channel-mask-tog-ao", "click channel-mask-tog-height", "click channel-mask-rough", "set channel-mask-slider 0.3",
                 "click channel-mask-metallic", "set channel-mask-slider 0.8", "click \"section-brush-settings/Brush Settings\"", "set size-slider 0.1", Across));
 
-            Assert.Equal(Mathf.LinearToGammaSpace(0.3f), Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
-            Assert.Equal(Mathf.LinearToGammaSpace(0.8f), Channel(engine, PaintChannel.Metallic, 0.25f, 0.5f).Value.r, 2);
+            Assert.Equal(0.3f, Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
+            Assert.Equal(0.8f, Channel(engine, PaintChannel.Metallic, 0.25f, 0.5f).Value.r, 2);
             Assert.Equal(0.5f, Channel(engine, PaintChannel.Rough, 0.5f, 0.1f).Value.r, 2);
             Assert.Null(Channel(engine, PaintChannel.Height, 0.5f, 0.5f));
             Assert.Equal(Color.white, Albedo(engine, 0.5f, 0.5f));
@@ -54,7 +55,7 @@ namespace JalnoNor.Tests
 
             Assert.Equal(0.45f, mask.ReadLiveMask(0).GetPixelBilinear(0.5f, 0.5f).a, 2);
             Assert.Equal(1f, mask.ReadLiveMask(0).GetPixelBilinear(0.5f, 0.1f).a, 2);
-            Assert.Equal(Mathf.LinearToGammaSpace(0.45f), Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
+            Assert.Equal(0.45f, Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
             Assert.True(run.Do("pick " + file, "click project-save-btn", "key ctrl+z"));
             Assert.Equal(1f, mask.ReadLiveMask(0).GetPixelBilinear(0.5f, 0.5f).a, 2);
             Assert.Equal(Color.white, Albedo(engine, 0.5f, 0.5f));
@@ -74,10 +75,34 @@ namespace JalnoNor.Tests
                 "set channel-mask-slider 1", "click \"section-brush-settings/Brush Settings\"", "set size-slider 0.1", Across,
                 "click eraser-tool-btn", "drag " + At(0.5f, 0.1f) + " " + At(0.5f, 0.9f)));
 
-            Color flat = ProgramRun.Find<BumpEraseFlatten>().FlatColorFor(PaintChannel.Height);
-            Assert.Equal(flat.r, Channel(engine, PaintChannel.Height, 0.5f, 0.5f).Value.r, 2);
+            Assert.Equal(0.5f, Channel(engine, PaintChannel.Height, 0.5f, 0.5f).Value.r, 2);
             Assert.Equal(1f, Channel(engine, PaintChannel.Height, 0.25f, 0.5f).Value.r, 2);
             Assert.Equal(Color.white, Albedo(engine, 0.5f, 0.5f));
+        }
+
+        [Fact]
+        public void ChannelStrokeThenFlatteningEraseAcrossAnUntouchedPart_TheSavedChannelsHoldTheAskedValues()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            string file = Path.Combine(run.DataPath, "Values.mpaintz");
+            Assert.True(run.Do("click section-layers/Layers", "click channel-mask-tog-albedo", "click channel-mask-tog-normal",
+                "click channel-mask-tog-metallic", "click channel-mask-tog-ao", "click channel-mask-rough", "set channel-mask-slider 0.15",
+                "click \"section-brush-settings/Brush Settings\"", "set size-slider 0.1", Across,
+                "click eraser-tool-btn", "drag " + At(0.5f, 0.1f) + " " + At(0.5f, 0.9f), "pick " + file, "click project-save-btn"));
+
+            using ZipArchive zip = ZipFile.OpenRead(file);
+            Color32 Saved(string entry, float u, float v)
+            {
+                using var bytes = new MemoryStream();
+                zip.GetEntry(entry).Open().CopyTo(bytes);
+                var png = new Texture2D(2, 2);
+                Assert.True(png.LoadImage(bytes.ToArray()));
+                return png.GetPixelBilinear(u, v);
+            }
+            Assert.Equal(38, Saved("submesh0_rough_layer1.png", 0.25f, 0.5f).r);
+            Assert.Equal(128, Saved("submesh0_rough_layer1.png", 0.5f, 0.25f).r);
+            Assert.Equal(128, Saved("submesh0_height_layer1.png", 0.5f, 0.25f).r);
         }
 
         [Fact]
@@ -88,7 +113,7 @@ namespace JalnoNor.Tests
             Assert.True(run.Do("set size-slider 0.1", "click wear-tool-btn", Across));
 
             Assert.Equal(1f, Channel(engine, PaintChannel.Metallic, 0.5f, 0.5f).Value.r, 2);
-            Assert.Equal(Mathf.LinearToGammaSpace(0.25f), Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
+            Assert.Equal(0.25f, Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
             Assert.Equal(Color.white, Albedo(engine, 0.5f, 0.5f));
         }
 
