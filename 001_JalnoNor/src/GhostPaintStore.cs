@@ -160,7 +160,7 @@ public class GhostPaintStore : MonoBehaviour
                         cur.Clear();
                     }
                 }
-                else cur.Add(raw);
+                else if (raw.Length > 0) cur.Add(raw);
             }
             // A final block without a closing "---" is still kept.
             if (cur.Count > 0) ghosts.Add(GhostPaintData.ParseBlock(cur));
