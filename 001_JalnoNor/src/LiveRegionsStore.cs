@@ -23,6 +23,14 @@ public class LiveRegionsStore : MonoBehaviour
         if (OnChanged != null) OnChanged();
     }
 
+    /// <summary>Takes the live regions of a loaded project.</summary>
+    public void ReplaceAll(List<LiveRegionData> list)
+    {
+        items.Clear();
+        items.AddRange(list);
+        if (OnChanged != null) OnChanged();
+    }
+
     /// <summary>False (and nothing raised) when the region is not in the store.</summary>
     public bool Remove(LiveRegionData d)
     {

@@ -226,6 +226,46 @@ public class PaintMask : MonoBehaviour
         if (slot >= 0 && slot < slots.Count) slots.RemoveAt(slot);
     }
 
+    /// <summary>One submesh's tape as a readable texture (alpha = taped): the live tape, or with
+    /// <paramref name="slot"/> that stored slot's. Null when there is none.</summary>
+    public Texture2D ReadMaskTexture(int positional, int slot = -1)
+    {
+        RenderTexture rt = GetMaskRTByIndex(positional);
+        if (rt == null || slot >= slots.Count) return null;
+        Color[] px = slot < 0 ? Read(rt) : positional < slots[slot].Length ? slots[slot][positional] : null;
+        if (px == null || px.Length != rt.width * rt.height) return null;
+        Texture2D tex = new Texture2D(rt.width, rt.height, TextureFormat.RGBA32, false);
+        tex.SetPixels(px);
+        tex.Apply(false);
+        return tex;
+    }
+
+    /// <summary>Puts saved tape back: the live tape and the stored slots, each one texture per
+    /// submesh (a missing or wrong-size one leaves that submesh untaped). The tape history starts
+    /// again from here.</summary>
+    public void RestoreSaved(Texture2D[] live, List<Texture2D[]> stored)
+    {
+        EnsureMasks();
+        slots.Clear();
+        foreach (Texture2D[] slot in stored) slots.Add(PixelsOf(slot));
+        Restore(PixelsOf(live));
+        history.Clear();
+        historyPos = -1;
+        PushTapeHistory();
+    }
+
+    private Color[][] PixelsOf(Texture2D[] textures)
+    {
+        Color[][] all = new Color[masks.Count][];
+        for (int i = 0; i < masks.Count; i++)
+        {
+            Texture2D t = i < textures.Length ? textures[i] : null;
+            bool fits = t != null && t.width == masks[i].width && t.height == masks[i].height;
+            all[i] = fits ? t.GetPixels() : new Color[masks[i].width * masks[i].height];
+        }
+        return all;
+    }
+
     /// <summary>Puts the taped texels of <paramref name="target"/> back from <paramref name="snapshot"/>.</summary>
     public void RestoreMasked(PaintManager pm, RenderTexture snapshot, RenderTexture target)
     {

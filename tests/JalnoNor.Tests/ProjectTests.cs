@@ -151,5 +151,54 @@ namespace JalnoNor.Tests
             Assert.Equal(new[] { "smudge True", "smudge False", "blur True" }, calls);
             Assert.False(smudgeBtn.ClassListContains(ToolsPanel.ActiveClass));
         }
+
+        [Fact]
+        public void AReopenedProject_HasItsJarsPaintsUsedLiveRegionsTextureTapeAndGhosts()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            string At(float x, float y)
+            {
+                Vector3 s = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0f));
+                return Mathf.RoundToInt(s.x) + " " + Mathf.RoundToInt(s.y);
+            }
+            string png = Path.Combine(run.DataPath, "front.png");
+            var front = new Texture2D(8, 8, TextureFormat.RGBA32, false);
+            front.SetPixel(2, 3, Color.red);
+            File.WriteAllBytes(png, front.EncodeToPNG());
+            TextureLibraryManager library = ProgramRun.Find<TextureLibraryManager>();
+            ProgramRun.Find<TexturesPanel>().RefreshAndSelect(library.AddTextureFromTexture(new Texture2D(4, 4), "Burlap", true));
+            Assert.True(run.Do("click paint-picker-btn", "click \"Placeholder Basic G1 Grey\"", "click paint-picker-window/Jar", "click paint-picker-header/X"));
+            Assert.True(run.Do(FeatureCatalogueTests.Search("masking tape")));
+            Assert.True(run.Do("click \"Edit Mask: Off\"", "click regionfill-tool-btn", "click region-fill-modes/Region", "click region-fill-modes/Rectangle",
+                "drag " + At(0.2f, 0.2f) + " " + At(0.6f, 0.7f), "click \"Fill the region\"", "click region-fill-titlebar/X",
+                "click \"Store Tape\"", "click \"Invert Tape\"", "click \"Edit Mask: On\""));
+            Assert.True(run.Do("pick " + png, "key ctrl+r", "click ref-window-overlay", "click regionfill-tool-btn", "drag 300 300 400 420", "click region-fill-titlebar/X"));
+            Assert.True(run.Do("click ghost-tool-btn", "click ghost-options/Flip", "click ghost-options/...", "click Save", "click x"));
+            PaintMask tape = ProgramRun.Find<PaintMask>();
+            Color32[] live = tape.ReadMaskTexture(0).GetPixels32(), slot = tape.ReadMaskTexture(0, 0).GetPixels32();
+            Assert.NotEqual(live, slot);
+            string file = Path.Combine(run.DataPath, "Shelf.mpaintz");
+            Assert.True(run.Do("pick " + file, "key ctrl+shift+s"));
+
+            EngineLoop.Reset();
+            run.Session.Start();
+            Assert.True(run.Do("pick " + file, "key ctrl+o", "frames 30"));
+
+            JarSwatch jar = Assert.Single(ProgramRun.Find<JarSwatchController>().jars);
+            Assert.Equal("Grey", jar.paintName);
+            Assert.Equal(24f, jar.element.style.left.value.value, 1);
+            Assert.Equal("Placeholder Basic G1 Grey", Assert.Single(ProgramRun.Find<PaintUseLog>().entries).DisplayName());
+            List<LiveRegionData> regions = ProgramRun.Find<LiveRegionsStore>().items;
+            Assert.Equal(new[] { LiveRegionData.FillType.Solid, LiveRegionData.FillType.Overlay }, regions.Select(r => r.fillType));
+            Assert.Equal(Color.red, regions[1].overlayImage.GetPixel(2, 3));
+            library = ProgramRun.Find<TextureLibraryManager>();
+            Assert.Equal("Burlap", library.textures[library.selectedIndex].name);
+            tape = ProgramRun.Find<PaintMask>();
+            Assert.Equal(1, tape.MaskSlotCount);
+            Assert.Equal(live, tape.ReadMaskTexture(0).GetPixels32());
+            Assert.Equal(slot, tape.ReadMaskTexture(0, 0).GetPixels32());
+            Assert.Equal(new[] { "Ghost 1" }, ProgramRun.Find<GhostPaintStore>().ListNames());
+        }
     }
 }
