@@ -261,6 +261,7 @@ public partial class ProjectManager : MonoBehaviour
         if (guidesStore != null) data.guides.AddRange(guidesStore.items);
         if (savedViews != null) data.savedViews.AddRange(savedViews.SnapshotForSave());
         if (colorFavorites != null) data.favorites.AddRange(colorFavorites.favorites);
+        WriteReferences(data, dir);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -410,6 +411,7 @@ public partial class ProjectManager : MonoBehaviour
             if (guidesStore != null) guidesStore.ReplaceAll(data.guides);
             if (savedViews != null) savedViews.LoadFrom(data.savedViews);
             if (colorFavorites != null) colorFavorites.ReplaceAll(data.favorites);
+            RestoreReferences(open.dir, data);
         }
         finally
         {

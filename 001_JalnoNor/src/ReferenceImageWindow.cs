@@ -228,7 +228,7 @@ public class ReferenceImageWindow : MonoBehaviour
     }
 
     /// <summary>Detail mode shows (and projects) only what is darker than the threshold.</summary>
-    void SetDetailMode(bool on, float threshold = -1f)
+    public void SetDetailMode(bool on, float threshold = -1f)
     {
         detailMode = on;
         if (threshold >= 0f) detailThreshold = Mathf.Clamp01(threshold);

@@ -151,5 +151,44 @@ namespace JalnoNor.Tests
             Assert.Equal(new[] { "smudge True", "smudge False", "blur True" }, calls);
             Assert.False(smudgeBtn.ClassListContains(ToolsPanel.ActiveClass));
         }
+
+        [Fact]
+        public void AReopenedProject_HasItsReferenceWindowAndFittedReferenceMesh()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            var picture = new Texture2D(8, 4, TextureFormat.RGBA32, false);
+            for (int i = 0; i < 32; i++) picture.SetPixel(i % 8, i / 8, new Color32((byte)(i * 8), 40, 200, 255));
+            string png = Path.Combine(run.DataPath, "ref.png"), stl = Path.Combine(run.DataPath, "cone.stl");
+            File.WriteAllBytes(png, picture.EncodeToPNG());
+            File.WriteAllText(stl, "solid c\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 1 0 0\nvertex 0 2 0\nendloop\nendfacet\nendsolid c\n");
+            string file = Path.Combine(run.DataPath, "Refs.mpaintz");
+            Assert.True(run.Do("key ctrl+k", "set feature-search-field \"Reference Mesh\"", "key Return", "frames 3",
+                "pick " + stl, "click reference-load-btn",
+                "click reference-scale-field", "set reference-scale-field 1.5", "key Return",
+                "click reference-yaw-field", "set reference-yaw-field 30", "key Return", "click reference-show-toggle",
+                "pick " + png, "key ctrl+r", "drag 750 607 650 507 5", "mouse 800 430", "scroll 1", "click ref-window-overlay",
+                "pick " + file, "key ctrl+shift+s"));
+            ReferenceImageWindow saved = ProgramRun.Find<ReferenceImageController>().activeOverlayWindow;
+            var frame = (saved.posX, saved.posY, saved.width, saved.height, saved.zoom);
+            Assert.Equal((500f, 514f, 1.1f), (frame.posX, frame.posY, frame.zoom));
+            Transform fitted = ProgramRun.Find<ReferenceMeshLoader>().root.transform;
+            var pose = (fitted.position, fitted.rotation.eulerAngles, fitted.localScale);
+
+            EngineLoop.Reset();
+            run.Session.Start();
+            Assert.True(run.Do("pick " + file, "key ctrl+o", "frames 30"));
+
+            ReferenceImageController refs = ProgramRun.Find<ReferenceImageController>();
+            ReferenceImageWindow win = Assert.Single(refs.windows);
+            Assert.Equal(frame, (win.posX, win.posY, win.width, win.height, win.zoom));
+            Assert.Same(win, refs.activeOverlayWindow);
+            Assert.Equal(picture.GetPixels32(), win.texture.GetPixels32());
+            ReferenceMeshLoader loader = ProgramRun.Find<ReferenceMeshLoader>();
+            Assert.Equal(stl, loader.filePath);
+            Assert.Equal((1.5f, 30f), (loader.fit.userScale, loader.fit.userYaw));
+            Assert.False(loader.ghost.IsVisible());
+            Assert.Equal(pose, (loader.root.transform.position, loader.root.transform.rotation.eulerAngles, loader.root.transform.localScale));
+        }
     }
 }
