@@ -262,6 +262,7 @@ public partial class ProjectManager : MonoBehaviour
         if (savedViews != null) data.savedViews.AddRange(savedViews.SnapshotForSave());
         if (colorFavorites != null) data.favorites.AddRange(colorFavorites.favorites);
         WriteShelvesAndTape(dir, data);
+        WriteReferences(data, dir);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -412,6 +413,7 @@ public partial class ProjectManager : MonoBehaviour
             if (savedViews != null) savedViews.LoadFrom(data.savedViews);
             if (colorFavorites != null) colorFavorites.ReplaceAll(data.favorites);
             RestoreShelvesAndTape(open);
+            RestoreReferences(open.dir, data);
         }
         finally
         {
