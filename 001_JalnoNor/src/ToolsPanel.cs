@@ -27,7 +27,7 @@ public class ToolsPanel : MonoBehaviour
     public MultiverseBrushController multiverseBrush;
     [Tooltip("Preview of the multiverse brush under the cursor.")]
     public MultiverseHoverOverlay multiverseHover;
-    [Tooltip("Reference images; picking a tool ends a projecting one.")]
+    [Tooltip("Reference images; picking a tool other than region fill ends a projecting one.")]
     public ReferenceImageController referenceImages;
 
     /// <summary>Id of the current tool; "" before the first selection.</summary>
@@ -75,10 +75,11 @@ public class ToolsPanel : MonoBehaviour
     }
 
     /// <summary>Makes <paramref name="id"/> the current tool and ends a projecting reference (unless the reference
-    /// is the one selecting the brush). Selecting the current tool again changes nothing else.</summary>
+    /// is the one selecting the brush, or region fill, which fills with it). Selecting the current tool again
+    /// changes nothing else.</summary>
     public void Select(string id)
     {
-        if (referenceImages != null) referenceImages.ReleaseReferenceForManualPaint();
+        if (referenceImages != null && id != "regionfill") referenceImages.ReleaseReferenceForManualPaint();
         if (string.IsNullOrEmpty(id) || id == CurrentTool) return;
         string previous = CurrentTool;
         if (tools.TryGetValue(previous, out Action<bool> off) && off != null) off(false);
