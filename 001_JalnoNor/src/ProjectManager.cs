@@ -100,13 +100,16 @@ public partial class ProjectManager : MonoBehaviour
         assetsDirty = true;
     }
 
-    /// <summary>Forgets the open project, so the scene cannot be saved over it by accident.</summary>
+    /// <summary>Forgets the open project, so the scene cannot be saved over it by accident, and its export link
+    /// and credits, so a new model does not export over the last one's file.</summary>
     public void ClearCurrentProject()
     {
         currentProjectName = "";
         currentProjectFilePath = "";
         assetsDirty = false;
         layerStateDirty = false;
+        if (exportLink != null) exportLink.ClearForNewSession();
+        if (onlineCredits != null) onlineCredits.Clear();
     }
 
     // ------------------------------------------------------------------
@@ -261,6 +264,7 @@ public partial class ProjectManager : MonoBehaviour
         if (guidesStore != null) data.guides.AddRange(guidesStore.items);
         if (savedViews != null) data.savedViews.AddRange(savedViews.SnapshotForSave());
         if (colorFavorites != null) data.favorites.AddRange(colorFavorites.favorites);
+        WriteSessionState(data);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -410,6 +414,7 @@ public partial class ProjectManager : MonoBehaviour
             if (guidesStore != null) guidesStore.ReplaceAll(data.guides);
             if (savedViews != null) savedViews.LoadFrom(data.savedViews);
             if (colorFavorites != null) colorFavorites.ReplaceAll(data.favorites);
+            RestoreSessionState(data);
         }
         finally
         {

@@ -151,5 +151,59 @@ namespace JalnoNor.Tests
             Assert.Equal(new[] { "smudge True", "smudge False", "blur True" }, calls);
             Assert.False(smudgeBtn.ClassListContains(ToolsPanel.ActiveClass));
         }
+
+        [Fact]
+        public void AReopenedProject_KeepsItsExportLinkSymmetryViewCreditsAndScales()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            string png = Path.Combine(run.DataPath, "tex.png");
+            string file = Path.Combine(run.DataPath, "Linked.mpaintz");
+            ProgramRun.Find<OnlineMaterialCredits>().Add(new OnlineMaterialCredit { provider = "Poly Haven", assetId = "red_bricks", title = "Red Bricks" });
+            Assert.True(run.Do("pick " + png, "key ctrl+e", "click Export...", "click symmetry-toolbar-seg/Z",
+                "click calibrate-tool-btn", "frames 2", "set measure-mm-field 100", "click measure-calibrate-card/Save",
+                "click idealtexels-tool-btn", "set ideal-texel-scale 2.5", "drag 700 400 800 450", "click ortho-btn",
+                "pick " + file, "key ctrl+shift+s"));
+            OrbitCamera cam = ProgramRun.Find<OrbitCamera>();
+            cam.GetViewState(out Vector3 _, out float distance, out float yaw, out float pitch);
+            float orthoSize = cam.GetOrthoSize();
+            float mmPerUnit = ProgramRun.Find<MeasureState>().mmPerUnit;
+            Assert.True(mmPerUnit > 0f);
+
+            EngineLoop.Reset();
+            run.Session.Start();
+            foreach (string f in Directory.GetFiles(run.DataPath, "tex*")) File.Delete(f);
+            Assert.True(run.Do("pick " + file, "key ctrl+o", "frames 30", "key ctrl+e"));
+
+            Assert.NotEmpty(Directory.GetFiles(run.DataPath, "tex_*.png"));
+            Assert.True(File.Exists(Path.Combine(run.DataPath, "tex" + OnlineMaterialCredits.FileSuffix)));
+            SymmetrySettings symmetry = ProgramRun.Find<SymmetrySettings>();
+            Assert.Equal((true, SymmetrySettings.Axis.Z), (symmetry.enabled, symmetry.axis));
+            cam = ProgramRun.Find<OrbitCamera>();
+            cam.GetViewState(out Vector3 _, out float distance2, out float yaw2, out float pitch2);
+            Assert.Equal((distance, yaw, pitch, true, orthoSize), (distance2, yaw2, pitch2, cam.orthographic, cam.GetOrthoSize()));
+            MeasureState measure = ProgramRun.Find<MeasureState>();
+            Assert.Equal((-1, 100f, mmPerUnit), (measure.knownObjectIndex, measure.knownLengthMm, measure.mmPerUnit));
+            Assert.Equal(2.5f, ProgramRun.Find<IdealTexelRulerOverlay>().unitsPerMetre);
+        }
+
+        [Fact]
+        public void ANewModel_ForgetsTheLastModelsExportLinkAndCredits()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            string png = Path.Combine(run.DataPath, "tex.png");
+            OnlineMaterialCredits credits = ProgramRun.Find<OnlineMaterialCredits>();
+            credits.Add(new OnlineMaterialCredit { provider = "Poly Haven", assetId = "red_bricks", title = "Red Bricks" });
+            Assert.True(run.Do("pick " + png, "key ctrl+e", "click Export..."));
+            foreach (string f in Directory.GetFiles(run.DataPath, "tex*")) File.Delete(f);
+            ProgramRun.Find<PaintEngine>().paintResolutionOverride = TestModel.Size;
+
+            Assert.True(run.Do("key ctrl+n", "click np-box-btn", "frames 20", "key ctrl+e", "click Cancel"));
+
+            Assert.Equal("Box", ProgramRun.Find<AppManager>().currentModelName);
+            Assert.Empty(Directory.GetFiles(run.DataPath, "tex*"));
+            Assert.False(credits.HasAny);
+        }
     }
 }
