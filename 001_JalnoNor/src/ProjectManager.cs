@@ -100,13 +100,16 @@ public partial class ProjectManager : MonoBehaviour
         assetsDirty = true;
     }
 
-    /// <summary>Forgets the open project, so the scene cannot be saved over it by accident.</summary>
+    /// <summary>Forgets the open project, so the scene cannot be saved over it by accident, and its export link
+    /// and credits, so a new model does not export over the last one's file.</summary>
     public void ClearCurrentProject()
     {
         currentProjectName = "";
         currentProjectFilePath = "";
         assetsDirty = false;
         layerStateDirty = false;
+        if (exportLink != null) exportLink.ClearForNewSession();
+        if (onlineCredits != null) onlineCredits.Clear();
     }
 
     // ------------------------------------------------------------------
@@ -263,6 +266,7 @@ public partial class ProjectManager : MonoBehaviour
         if (colorFavorites != null) data.favorites.AddRange(colorFavorites.favorites);
         WriteShelvesAndTape(dir, data);
         WriteReferences(data, dir);
+        WriteSessionState(data);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -414,6 +418,7 @@ public partial class ProjectManager : MonoBehaviour
             if (colorFavorites != null) colorFavorites.ReplaceAll(data.favorites);
             RestoreShelvesAndTape(open);
             RestoreReferences(open.dir, data);
+            RestoreSessionState(data);
         }
         finally
         {
