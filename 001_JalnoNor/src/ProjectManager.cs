@@ -107,6 +107,7 @@ public partial class ProjectManager : MonoBehaviour
         currentProjectFilePath = "";
         assetsDirty = false;
         layerStateDirty = false;
+        openedSourcePath = "";
     }
 
     // ------------------------------------------------------------------
@@ -187,6 +188,7 @@ public partial class ProjectManager : MonoBehaviour
         data.brushOpacity = paintEngine.brushOpacity;
 
         string source = modelImporter != null ? modelImporter.currentFilePath : "";
+        if (string.IsNullOrEmpty(source)) source = openedSourcePath;
         data.sourceModelPath = source ?? "";
         data.sourceModelFileName = string.IsNullOrEmpty(source) ? "" : Path.GetFileName(source);
 
@@ -261,6 +263,7 @@ public partial class ProjectManager : MonoBehaviour
         if (guidesStore != null) data.guides.AddRange(guidesStore.items);
         if (savedViews != null) data.savedViews.AddRange(savedViews.SnapshotForSave());
         if (colorFavorites != null) data.favorites.AddRange(colorFavorites.favorites);
+        WritePartState(data);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -353,7 +356,7 @@ public partial class ProjectManager : MonoBehaviour
         var baseNames = new List<string>(data.submeshFileBaseNames);
         for (int i = baseNames.Count; i < data.submeshCount; i++) baseNames.Add("submesh" + i);
 
-        GameObject model = ProjectMeshIO.BuildModel(dir, baseNames, data.projectName);
+        GameObject model = BuildNamedModel(dir, baseNames, data);
         if (model == null)
         {
             Report(false, "'" + name + "' holds no model JalnoNor could rebuild.");
@@ -410,6 +413,7 @@ public partial class ProjectManager : MonoBehaviour
             if (guidesStore != null) guidesStore.ReplaceAll(data.guides);
             if (savedViews != null) savedViews.LoadFrom(data.savedViews);
             if (colorFavorites != null) colorFavorites.ReplaceAll(data.favorites);
+            RestorePartState(data);
         }
         finally
         {

@@ -151,5 +151,56 @@ namespace JalnoNor.Tests
             Assert.Equal(new[] { "smudge True", "smudge False", "blur True" }, calls);
             Assert.False(smudgeBtn.ClassListContains(ToolsPanel.ActiveClass));
         }
+
+        [Fact]
+        public void AReopenedModel_KeepsItsNamesItsTransparentPartAndItsBaseMaterial()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            Assert.True(run.Do("key ctrl+k", "set feature-search-field \"Toggle Submesh Opacity\"", "key Return"));
+            ProgramRun.Find<SubmeshSelectionController>().Select(1);
+            Assert.True(run.Do("click \"Base Material\"", "click basemat-preset-metal-btn"));
+            string[] Export(string folder)
+            {
+                Directory.CreateDirectory(folder);
+                Assert.True(run.Do("click tb-export-btn", "pick " + Path.Combine(folder, "x.png"), "click export-window/Browse...", "click export-window/Export"));
+                Assert.True(ServicesTests.Until(run, () => Directory.GetFiles(folder).Length == 2));
+                return Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+            }
+            string[] exported = Export(Path.Combine(run.DataPath, "before"));
+            string file = Path.Combine(run.DataPath, "p1.mpaintz");
+            Assert.True(run.Do("pick " + file, "key ctrl+shift+s"));
+
+            EngineLoop.Reset();
+            run.Session.Start();
+            Assert.True(run.Do("pick " + file, "key ctrl+o", "frames 20"));
+
+            engine = ProgramRun.Find<PaintEngine>();
+            Assert.Equal(new[] { "FastOBJ_Red", "FastOBJ_Blue" }, new[] { engine.GetSubmeshDisplayName(0), engine.GetSubmeshDisplayName(1) });
+            Assert.Equal(new[] { 0 }, ProgramRun.Find<ModelOpacityController>().TransparentIndices());
+            var baseMaterials = ProgramRun.Find<JalnoNor.PBR.SubmeshBaseMaterialController>();
+            Assert.Equal(new[] { 1 }, baseMaterials.TrackedIndices());
+            Assert.Equal((1f, 0.25f), (baseMaterials.PeekValues(1).metallic, baseMaterials.PeekValues(1).rough));
+            Assert.Equal(new[] { "strip_FastOBJ_Blue_albedo.png", "strip_FastOBJ_Red_albedo.png" }, exported);
+            Assert.Equal(exported, Export(Path.Combine(run.DataPath, "after")));
+        }
+
+        [Fact]
+        public void AReopenedPolytoriaAvatar_HasItsAvatarExports()
+        {
+            using var run = new ProgramRun();
+            ProgramRun.Find<PolytoriaAvatarController>().forcedResolution = 128;
+            Assert.True(run.Do("click tb-new-btn", "click np-polytoria-btn", "frames 30"));
+            string file = Path.Combine(run.DataPath, "avatar.mpaintz");
+            Assert.True(run.Do("pick " + file, "key ctrl+shift+s"));
+
+            EngineLoop.Reset();
+            run.Session.Start();
+            Assert.False(ProgramRun.Find<PolytoriaAvatarController>().IsPolytoriaAvatarLoaded());
+            Assert.True(run.Do("pick " + file, "key ctrl+o", "frames 20"));
+
+            Assert.True(ProgramRun.Find<PolytoriaAvatarController>().IsPolytoriaAvatarLoaded());
+            Assert.True(ProgramRun.Find<ExportWindowController>().HasContextualExports());
+        }
     }
 }
