@@ -110,6 +110,7 @@ public partial class ProjectManager : MonoBehaviour
         layerStateDirty = false;
         if (exportLink != null) exportLink.ClearForNewSession();
         if (onlineCredits != null) onlineCredits.Clear();
+        openedSourcePath = "";
     }
 
     // ------------------------------------------------------------------
@@ -190,6 +191,7 @@ public partial class ProjectManager : MonoBehaviour
         data.brushOpacity = paintEngine.brushOpacity;
 
         string source = modelImporter != null ? modelImporter.currentFilePath : "";
+        if (string.IsNullOrEmpty(source)) source = openedSourcePath;
         data.sourceModelPath = source ?? "";
         data.sourceModelFileName = string.IsNullOrEmpty(source) ? "" : Path.GetFileName(source);
 
@@ -267,6 +269,7 @@ public partial class ProjectManager : MonoBehaviour
         WriteShelvesAndTape(dir, data);
         WriteReferences(data, dir);
         WriteSessionState(data);
+        WritePartState(data);
         File.WriteAllText(Path.Combine(dir, ProjectPaths.ManifestFileName), data.ToText());
         return data;
     }
@@ -359,7 +362,7 @@ public partial class ProjectManager : MonoBehaviour
         var baseNames = new List<string>(data.submeshFileBaseNames);
         for (int i = baseNames.Count; i < data.submeshCount; i++) baseNames.Add("submesh" + i);
 
-        GameObject model = ProjectMeshIO.BuildModel(dir, baseNames, data.projectName);
+        GameObject model = BuildNamedModel(dir, baseNames, data);
         if (model == null)
         {
             Report(false, "'" + name + "' holds no model JalnoNor could rebuild.");
@@ -419,6 +422,7 @@ public partial class ProjectManager : MonoBehaviour
             RestoreShelvesAndTape(open);
             RestoreReferences(open.dir, data);
             RestoreSessionState(data);
+            RestorePartState(data);
         }
         finally
         {
