@@ -58,6 +58,21 @@ public class ReferenceMeshLoader : MonoBehaviour
             Error("File not found: " + path);
             return;
         }
+        if (Path.GetExtension(path).Equals(".obj", StringComparison.OrdinalIgnoreCase))
+        {
+            GameObject obj;
+            try
+            {
+                obj = FastObjImporter.Load(path, null, false);
+            }
+            catch (Exception e)
+            {
+                Error(e.Message);
+                return;
+            }
+            Adopt(obj, path);
+            return;
+        }
         isLoading = true;
         AssetLoaderOptions options = AssetLoader.CreateDefaultLoaderOptions(false, true);
         options.GenerateColliders = false;

@@ -268,6 +268,22 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void AnObjReferenceMesh_Loads()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            string obj = Path.Combine(run.DataPath, "quad.obj");
+            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 1 2 0\nv 0 2 0\nf 1 2 3 4\n");
+            Assert.True(run.Do("key ctrl+k", "set feature-search-field \"Reference Mesh\"", "key Return", "frames 3",
+                "pick " + obj, "click reference-load-btn"));
+
+            ReferenceMeshLoader loader = ProgramRun.Find<ReferenceMeshLoader>();
+            Assert.True(loader.HasReference());
+            Assert.Equal("quad.obj", loader.ReferenceFileName());
+            Assert.Equal("quad.obj", HostSession.MainRoot().Q<Label>("reference-file-label").text);
+        }
+
+        [Fact]
         public void AReopenedProject_KeepsItsExportLinkSymmetryViewCreditsAndScales()
         {
             using var run = new ProgramRun();
