@@ -30,7 +30,8 @@ public partial class ProjectManager
 
     /// <summary>Rebuilds the model from the project's part OBJs under the names it was saved with:
     /// the model after its source file (else the project), each part and its material after the
-    /// submesh's name, so parts are found and exports named as before.</summary>
+    /// submesh's name, so parts are found and exports named as before. Of a "Source" save each part
+    /// gets a blank texture of the saved canvas size, which its canvas takes.</summary>
     private static GameObject BuildNamedModel(string dir, List<string> baseNames, ProjectData data)
     {
         List<string> paths = baseNames.ConvertAll(b => ProjectPaths.SubmeshObjPathNamed(dir, b));
@@ -38,10 +39,13 @@ public partial class ProjectManager
         GameObject root = ProjectMeshIO.BuildModelFromObjPaths(paths, data.submeshDisplayNames,
             string.IsNullOrEmpty(model) ? data.projectName : model);
         if (root == null) return null;
+        Texture2D blank = data.paintResolution == 0 && data.canvasWidth > 0 && data.canvasHeight > 0
+            ? new Texture2D(data.canvasWidth, data.canvasHeight) : null;
         foreach (Transform part in root.transform)
         {
             Renderer r = part.GetComponent<Renderer>();
             if (r != null && r.sharedMaterial != null) r.sharedMaterial.name = part.name;
+            if (r != null) ImportedMaterialFactory.ApplyColorTexture(r.sharedMaterial, blank);
         }
         return root;
     }

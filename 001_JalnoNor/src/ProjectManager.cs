@@ -369,9 +369,8 @@ public partial class ProjectManager : MonoBehaviour
             return;
         }
         pending = new PendingOpen { dir = dir, filePath = filePath, name = name, data = data, baseNames = baseNames, model = model };
-        // The rebuilt model has no textures, so a "Source" save (0) reopens at its saved canvas size.
-        int size = data.paintResolution > 0 ? data.paintResolution : Mathf.Max(data.canvasWidth, data.canvasHeight);
-        if (paintEngine != null && size > 0) paintEngine.paintResolutionOverride = size;
+        // A "Source" save (0) reopens at its saved canvas size, which BuildNamedModel's blank textures carry.
+        if (paintEngine != null) paintEngine.paintResolutionOverride = data.paintResolution;
         if (channelLayerIO != null) channelLayerIO.RegisterClaims(data);
         LwoContentSource.RememberProjectSource(data.sourceModelPath);
 
