@@ -31,7 +31,7 @@ public partial class ProjectManager
     /// <summary>Rebuilds the model from the project's part OBJs under the names it was saved with:
     /// the model after its source file (else the project), each part and its material after the
     /// submesh's name, so parts are found and exports named as before. Of a "Source" save each part
-    /// gets a blank texture of the saved canvas size, which its canvas takes.</summary>
+    /// gets a blank texture of its own saved size, which its canvas takes.</summary>
     private static GameObject BuildNamedModel(string dir, List<string> baseNames, ProjectData data)
     {
         List<string> paths = baseNames.ConvertAll(b => ProjectPaths.SubmeshObjPathNamed(dir, b));
@@ -39,15 +39,27 @@ public partial class ProjectManager
         GameObject root = ProjectMeshIO.BuildModelFromObjPaths(paths, data.submeshDisplayNames,
             string.IsNullOrEmpty(model) ? data.projectName : model);
         if (root == null) return null;
-        Texture2D blank = data.paintResolution == 0 && data.canvasWidth > 0 && data.canvasHeight > 0
-            ? new Texture2D(data.canvasWidth, data.canvasHeight) : null;
+        int i = 0;
         foreach (Transform part in root.transform)
         {
             Renderer r = part.GetComponent<Renderer>();
             if (r != null && r.sharedMaterial != null) r.sharedMaterial.name = part.name;
-            if (r != null) ImportedMaterialFactory.ApplyColorTexture(r.sharedMaterial, blank);
+            if (r != null) ImportedMaterialFactory.ApplyColorTexture(r.sharedMaterial, SourceBlank(dir, baseNames[i], data));
+            i++;
         }
         return root;
+    }
+
+    /// <summary>Of a "Source" save, a blank texture of the part's own saved size (its first layer
+    /// PNG's), else of the saved canvas size; null for a save at a chosen resolution.</summary>
+    private static Texture2D SourceBlank(string dir, string baseName, ProjectData data)
+    {
+        if (data.paintResolution != 0) return null;
+        string png = ProjectPaths.LayerPngPathNamed(dir, baseName, 0);
+        Texture2D saved = File.Exists(png) ? ImageFileLoader.Load(png, false, false) : null;
+        int w = saved != null ? saved.width : data.canvasWidth, h = saved != null ? saved.height : data.canvasHeight;
+        if (saved != null) Object.Destroy(saved);
+        return w > 0 && h > 0 ? new Texture2D(w, h) : null;
     }
 
     /// <summary>Writes the avatar or starter kind and each part's transparency and base material.</summary>

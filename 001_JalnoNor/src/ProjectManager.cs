@@ -369,7 +369,7 @@ public partial class ProjectManager : MonoBehaviour
             return;
         }
         pending = new PendingOpen { dir = dir, filePath = filePath, name = name, data = data, baseNames = baseNames, model = model };
-        // A "Source" save (0) reopens at its saved canvas size, which BuildNamedModel's blank textures carry.
+        // A "Source" save (0) reopens each part at its own saved size, which BuildNamedModel's blank textures carry.
         if (paintEngine != null) paintEngine.paintResolutionOverride = data.paintResolution;
         if (channelLayerIO != null) channelLayerIO.RegisterClaims(data);
         LwoContentSource.RememberProjectSource(data.sourceModelPath);

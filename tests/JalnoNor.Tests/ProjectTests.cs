@@ -375,9 +375,12 @@ namespace JalnoNor.Tests
         {
             using var run = new ProgramRun();
             string obj = Path.Combine(run.DataPath, "quad.obj");
-            File.WriteAllText(obj, "mtllib quad.mtl\nv -1 -0.5 0\nv 1 -0.5 0\nv 1 0.5 0\nv -1 0.5 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nusemtl skin\nf 1/1 2/2 3/3 4/4\n");
-            File.WriteAllText(Path.Combine(run.DataPath, "quad.mtl"), "newmtl skin\nmap_Kd skin.png\n");
+            // Two parts, each painting at its own texture's size.
+            File.WriteAllText(obj, "mtllib quad.mtl\nv -1 -0.5 0\nv 0 -0.5 0\nv 0 0.5 0\nv -1 0.5 0\nv 1 -0.5 0\nv 1 0.5 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\n"
+                + "usemtl skin\nf 1/1 2/2 3/3 4/4\nusemtl cap\nf 2/1 5/2 6/3 3/4\n");
+            File.WriteAllText(Path.Combine(run.DataPath, "quad.mtl"), "newmtl skin\nmap_Kd skin.png\nnewmtl cap\nmap_Kd cap.png\n");
             File.WriteAllBytes(Path.Combine(run.DataPath, "skin.png"), new Texture2D(256, 128).EncodeToPNG());
+            File.WriteAllBytes(Path.Combine(run.DataPath, "cap.png"), new Texture2D(128, 128).EncodeToPNG());
             string p1 = Path.Combine(run.DataPath, "p1.mpaintz"), p2 = Path.Combine(run.DataPath, "p2.mpaintz");
             Assert.True(run.Do("drop " + obj, "frames 10", "pick " + p1, "key ctrl+shift+s"));
 
@@ -386,10 +389,13 @@ namespace JalnoNor.Tests
             Assert.True(run.Do("pick " + p1, "key ctrl+o", "frames 20", "pick " + p2, "key ctrl+shift+s"));
 
             Assert.Equal(new Vector2Int(256, 128), ProgramRun.Find<PaintEngine>().GetSubmeshResolution(0));
+            Assert.Equal(new Vector2Int(128, 128), ProgramRun.Find<PaintEngine>().GetSubmeshResolution(1));
             string unpacked = Path.Combine(run.DataPath, "p2");
             Assert.True(ProjectArchive.Unpack(p2, unpacked, out _));
             Texture2D layer = ImageFileLoader.Load(Path.Combine(unpacked, "submesh0_layer0.png"));
             Assert.Equal((256, 128), (layer.width, layer.height));
+            layer = ImageFileLoader.Load(Path.Combine(unpacked, "submesh1_layer0.png"));
+            Assert.Equal((128, 128), (layer.width, layer.height));
         }
 
         [Fact]
