@@ -172,7 +172,8 @@ public static class AbrParser
 
             string type = r.ReadAscii(4);
             int size = r.ReadInt32();
-            // A negative size puts next before the block, so the scan can move backwards.
+            // A negative size cannot move the scan forward, so it ends the scan.
+            if (size < 0) break;
             int next = r.position + size;
             if (next > r.Length) next = r.Length;
 
@@ -510,6 +511,7 @@ public static class AbrParser
     {
         // Only one descriptor is read; blockEnd is not used, and ParseV6 seeks past the block
         // afterwards.
+        r.ReadInt32(); // descriptor version
         Dictionary<string, object> desc = ReadDescriptor(r);
 
         if (!desc.TryGetValue("Brsh", out object brshObj)) return;
