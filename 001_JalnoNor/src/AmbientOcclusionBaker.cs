@@ -71,6 +71,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
     // True while AO is applied to the model, as a layer or multiplied into its materials.
     public bool aoApplied { get; private set; }
     private System.Collections.Generic.Dictionary<Renderer, Texture> originalTextures = new System.Collections.Generic.Dictionary<Renderer, Texture>();
+    private System.Collections.Generic.Dictionary<Material, Texture> originalMaterialTextures = new System.Collections.Generic.Dictionary<Material, Texture>();
     private System.Collections.Generic.List<MeshCollider> addedColliders = new System.Collections.Generic.List<MeshCollider>();
 
     public event System.Action<Texture2D> OnAOBaked;
@@ -184,6 +185,7 @@ public class AmbientOcclusionBaker : MonoBehaviour
         aoApplied = false;
         aoLayerHandle = null;
         originalTextures.Clear();
+        originalMaterialTextures.Clear();
     }
 
     // Locates the AO layer: by its handle first, then by name, then by the legacy name.
@@ -802,10 +804,12 @@ public class AmbientOcclusionBaker : MonoBehaviour
                 if (!mat.HasProperty(prop)) continue;
 
                 Texture original = mat.GetTexture(prop);
-                // Only the first material's texture is kept per renderer, and removal restores
-                // that one texture to every material on the renderer.
+                // The first material's texture is kept per renderer, and each material's own
+                // texture is kept so removal restores every material to its original.
                 if (!originalTextures.ContainsKey(rend))
                     originalTextures[rend] = original;
+                if (!originalMaterialTextures.ContainsKey(mat))
+                    originalMaterialTextures[mat] = original;
 
                 // A missing texture becomes white at the bake resolution, so the material then
                 // shows the AO alone.
@@ -853,11 +857,12 @@ public class AmbientOcclusionBaker : MonoBehaviour
             {
                 string prop = mat.HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex";
                 if (mat.HasProperty(prop))
-                    mat.SetTexture(prop, entry.Value);
+                    mat.SetTexture(prop, originalMaterialTextures.TryGetValue(mat, out Texture own) ? own : entry.Value);
             }
         }
 
         originalTextures.Clear();
+        originalMaterialTextures.Clear();
         aoApplied = false;
         Debug.Log("[AOBaker] Original textures restored.");
     }
