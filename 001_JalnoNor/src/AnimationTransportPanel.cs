@@ -387,9 +387,9 @@ public class AnimationTransportPanel : MonoBehaviour
             scrubSlider.SetValueWithoutNotify(modelAnimation.NormalizedTime());
         RefreshTimeLabel();
 
-        // Refreshes only while playing, so the label can flip to Play when playback stops by
-        // itself.
-        if (modelAnimation.isPlaying) RefreshPlayLabel();
+        // Refreshes only when the label no longer matches the play state, so it can flip to Play
+        // when playback stops by itself.
+        if (playButton != null && playButton.text != (modelAnimation.isPlaying ? "Pause" : "Play")) RefreshPlayLabel();
     }
 
     void SetVisible(bool visible)
