@@ -150,6 +150,7 @@ public class BakeEdgeWearRegionWindow : MonoBehaviour
         // Body row: controls + the transparent hole (controls on the left).
         body = new VisualElement();
         body.name = "edgewear-bake-region-body";
+        body.pickingMode = PickingMode.Ignore;
         body.style.flexDirection = FlexDirection.Row;
         body.style.flexGrow      = 1f;
         window.Add(body);

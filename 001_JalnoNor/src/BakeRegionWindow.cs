@@ -157,6 +157,7 @@ public class BakeRegionWindow : MonoBehaviour
         // Body: settings panel on the left and a transparent hole on the right filling the rest.
         body = new VisualElement();
         body.name = "ao-bake-region-body";
+        body.pickingMode = PickingMode.Ignore;
         body.style.flexDirection = FlexDirection.Row;
         body.style.flexGrow = 1f;
         window.Add(body);

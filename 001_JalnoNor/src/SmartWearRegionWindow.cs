@@ -185,6 +185,7 @@ public class SmartWearRegionWindow : MonoBehaviour
 
         body = new VisualElement();
         body.name = "smartwear-bake-region-body";
+        body.pickingMode = PickingMode.Ignore;
         body.style.flexDirection = FlexDirection.Row;
         body.style.flexGrow = 1f;
         window.Add(body);

@@ -150,6 +150,21 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void TheBakeRegionWindowsLetThePointerThroughTheirHoles()
+        {
+            using var run = new ProgramRun();
+            VisualElement root = HostSession.MainRoot();
+            foreach ((string feature, string prefix) in new[] { ("edge wear", "edgewear"), ("ambient occlusion", "ao"), ("smart wear", "smartwear") })
+            {
+                Assert.True(run.Do("key ctrl+k", "set feature-search-field " + feature, "key Return", "click " + prefix + "-region-btn", "frames 2"));
+                VisualElement hole = root.Q(prefix + "-bake-region-hole");
+                Assert.True(hole.worldBound.width > 0f && hole.worldBound.height > 0f);
+                Assert.False(Within(root.panel.Pick(hole.worldBound.center), root.Q(prefix + "-bake-region-window")), prefix);
+                Assert.True(run.Do("click " + prefix + "-region-btn"));
+            }
+        }
+
+        [Fact]
         public void StyleSheetHidesAClosedPopoverAndGivesTheCaptureWindowItsRegion()
         {
             using var run = new ProgramRun();
