@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using XDPaint;
 
@@ -51,6 +52,9 @@ public class BevelNormalBaker : MonoBehaviour
 
     /// <summary>Total sharp edges found across the last bake.</summary>
     public int lastSharpEdgeCount;
+
+    /// <summary>Normal maps created by this baker that are currently assigned to a material.</summary>
+    private readonly HashSet<Texture> bakedTextures = new HashSet<Texture>();
 
     /// <summary>
     /// Generates and applies the bevel normal map for every positional submesh.
@@ -283,7 +287,11 @@ public class BevelNormalBaker : MonoBehaviour
 
         if (m.HasProperty("_BumpMap"))
         {
+            Texture previous = m.GetTexture("_BumpMap");
             m.SetTexture("_BumpMap", normalTex);
+            bakedTextures.Add(normalTex);
+            if (previous != null && previous != normalTex && bakedTextures.Remove(previous))
+                Destroy(previous);
             // URP decodes a tangent-space normal map only when _NORMALMAP is set.
             m.EnableKeyword("_NORMALMAP");
             if (m.HasProperty("_BumpScale")) m.SetFloat("_BumpScale", bumpScale);
@@ -295,6 +303,7 @@ public class BevelNormalBaker : MonoBehaviour
         {
             Debug.LogWarning("[BevelNormalBaker] Material '" + m.name +
                 "' has no _BumpMap; normal map not applied to submesh " + pm.SubMesh + ".");
+            Destroy(normalTex);
         }
     }
 
