@@ -355,7 +355,7 @@ public class BlendPreviewWindow : MonoBehaviour
         int idx = layerManager.IndexOfLayer(layerHandle);
         // The handle no longer resolves, so the layer is gone; the window closes rather than keep
         // pointing at a stale index.
-        if (idx < 0) { Close(); return; }                           // target layer removed
+        if (idx < 0) { layerIndex = -1; Close(); return; }          // target layer removed
         layerIndex = idx;
         // The committed mode is reread from the layer because it may have been changed elsewhere
         // while the window was open.
