@@ -30,8 +30,6 @@ public class BlurSettingsPanel : MonoBehaviour
     {
         uiDocument = doc;
         blurBrush = brush;
-        if (doc == null || doc.rootVisualElement == null) return;
-        uiRoot = doc.rootVisualElement;
         if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
 
         // A saved preference wins over the brush's inspector value; the brush value, or 0.5 when
@@ -41,6 +39,8 @@ public class BlurSettingsPanel : MonoBehaviour
         // Pushed before the bar exists so the brush paints with the restored values even if the
         // panel is never shown.
         PushToBrush();
+        if (doc == null || doc.rootVisualElement == null) return;
+        uiRoot = doc.rootVisualElement;
         EnsureBar();
     }
 
@@ -67,6 +67,7 @@ public class BlurSettingsPanel : MonoBehaviour
     bool EnsureBar()
     {
         if (barRoot != null) return true;
+        if (uiRoot == null && uiDocument != null) uiRoot = uiDocument.rootVisualElement;
         if (uiRoot == null) return false;
 
         VisualElement host = uiRoot.Q("central-tool-settings");

@@ -30,8 +30,6 @@ public class SmudgeSettingsPanel : MonoBehaviour
     {
         uiDocument = doc;
         smudgeBrush = brush;
-        if (doc == null || doc.rootVisualElement == null) return;
-        uiRoot = doc.rootVisualElement;
         if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
 
         // A saved preference wins; the brush's current value is only the fallback when nothing is
@@ -40,6 +38,8 @@ public class SmudgeSettingsPanel : MonoBehaviour
         falloff  = UserPreferences.GetSmudgeFalloff(smudgeBrush != null ? smudgeBrush.smudgeFalloff : 0.5f);
         // Push before building so the brush and the chips agree from the first frame.
         PushToBrush();
+        if (doc == null || doc.rootVisualElement == null) return;
+        uiRoot = doc.rootVisualElement;
         EnsureBar();
     }
 
@@ -82,6 +82,7 @@ public class SmudgeSettingsPanel : MonoBehaviour
     bool EnsureBar()
     {
         if (barRoot != null) return true;
+        if (uiRoot == null && uiDocument != null) uiRoot = uiDocument.rootVisualElement;
         if (uiRoot == null) return false; // hostless panel
 
         // Falls back through broader containers so the bar always gets a host, ending at the
