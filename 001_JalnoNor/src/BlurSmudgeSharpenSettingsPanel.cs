@@ -79,6 +79,13 @@ public class BlurSmudgeSharpenSettingsPanel : MonoBehaviour
 
     void Update()
     {
+        // Finishes an Initialize that returned early before the UI root existed.
+        if (uiRoot == null && uiDocument != null && uiDocument.rootVisualElement != null)
+        {
+            Initialize(uiDocument, blurBrush, smudgeBrush, sharpenBrush, streakBrush);
+            lastActive = false;
+        }
+
         // Checked in a fixed order, so if several brushes report active at once, blur wins, then
         // smudge, sharpen, streak.
         string active = ActiveMode();
