@@ -32,7 +32,7 @@ public class BrushAngleSettingsPanel : MonoBehaviour
         angleDeg = UserPreferences.GetBrushAngleDegrees(cutoff != null ? cutoff.maxAngleDegrees : 30f);
         if (cutoff != null)
         {
-            cutoff.maxAngleDegrees = angleDeg;
+            cutoff.SetAngle(angleDeg);
         }
 
         angleSlider = root.Q<Slider>("brush-angle-slider");
