@@ -36,6 +36,7 @@ public class BrushBuilderCanvas : MonoBehaviour
 
     private readonly List<RenderTexture> undoStack = new List<RenderTexture>();
     private readonly List<bool> undoHadContent = new List<bool>();
+    private readonly List<bool> undoWasHeight = new List<bool>();
 
     /// <summary>Grid background value for the current mode (black felt / neutral height).</summary>
     public float BackgroundValue => heightMode ? HeightNeutral : 0f;
@@ -370,15 +371,17 @@ public class BrushBuilderCanvas : MonoBehaviour
         Graphics.Blit(pad, snap);
 
         undoStack.Add(snap);
-        // Content flag is stored in step with each snapshot; the two lists must always stay the
-        // same length.
+        // Content flag and mode are stored in step with each snapshot; the lists must always stay
+        // the same length.
         undoHadContent.Add(HasContent);
+        undoWasHeight.Add(heightMode);
         // Never below 1 so undo isn't disabled.
         while (undoStack.Count > Mathf.Max(1, undoDepth))
         {
             RenderTexture oldest = undoStack[0];
             undoStack.RemoveAt(0);
             undoHadContent.RemoveAt(0);
+            undoWasHeight.RemoveAt(0);
             if (oldest != null)
             {
                 oldest.Release();
@@ -404,14 +407,27 @@ public class BrushBuilderCanvas : MonoBehaviour
         // Restores the flag too, so undoing back to an empty pad lets a mode switch clear rather
         // than remap.
         HasContent = undoHadContent[last];
+        bool snapWasHeight = undoWasHeight[last];
         undoStack.RemoveAt(last);
         undoHadContent.RemoveAt(last);
+        undoWasHeight.RemoveAt(last);
 
         if (snap != null)
         {
             Graphics.Blit(snap, pad);
             snap.Release();
             Destroy(snap);
+            if (snapWasHeight != heightMode)
+            {
+                if (HasContent)
+                {
+                    RemapForMode(heightMode);
+                }
+                else
+                {
+                    Clear();
+                }
+            }
         }
         return true;
     }
@@ -428,6 +444,7 @@ public class BrushBuilderCanvas : MonoBehaviour
         }
         undoStack.Clear();
         undoHadContent.Clear();
+        undoWasHeight.Clear();
     }
 
     /// <summary>

@@ -84,6 +84,17 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void UndoAfterASwitchToHeight_GivesTheFlatMidGreyPadBack()
+        {
+            using var run = new ProgramRun();
+            Assert.True(run.Do("click section-stamps/Stamps", "click brush-builder-open-btn", "click brush-builder-window/Clear",
+                "click brush-builder-window/Clear", "click brush-builder-window/Height", "click brush-builder-window/Undo"));
+            BrushBuilderCanvas canvas = ProgramRun.Find<BrushBuilderCanvas>();
+            Assert.True(canvas.heightMode);
+            Assert.Equal(128, ((Color32)PaintEngine.ReadBack(canvas.Pad).GetPixel(4, 4)).r);
+        }
+
+        [Fact]
         public void TheLuminanceToggle_MakesTheDarkInkOnALightImageTheMark()
         {
             using var run = new ProgramRun();
