@@ -105,6 +105,8 @@ public class CanvasResolutionWindow : MonoBehaviour
         if (btnCancel != null) btnCancel.clicked += () => SetOpen(false);
         if (btnOkay != null) btnOkay.clicked += Commit;
 
+        BuildHeaderReadout(root);
+
         // Built before the pointer callbacks are registered. The header keeps its name, so presses
         // on its empty parts still walk up to the window as drag surfaces.
         BuildWindowChrome();
