@@ -157,7 +157,7 @@ public class CrashReportUploader : MonoBehaviour
         Field(sb, "errorCount", scan.errorCount.ToString(), first: false);
         Field(sb, "exceptionCount", scan.exceptionCount.ToString(), first: false);
         Field(sb, "endedAbruptly", scan.endedAbruptly ? "true" : "false", first: false);
-        Field(sb, "firstError", scan.firstErrorLine, first: false);
+        Field(sb, "firstError", RedactField(scan.firstErrorLine), first: false);
         Field(sb, "note", userNote ?? "", first: false);
 
         // Signatures as a JSON array of strings.
@@ -165,7 +165,7 @@ public class CrashReportUploader : MonoBehaviour
         for (int i = 0; i < scan.signatures.Count; i++)
         {
             if (i > 0) sb.Append(',');
-            sb.Append('"').Append(Escape(scan.signatures[i])).Append('"');
+            sb.Append('"').Append(Escape(RedactField(scan.signatures[i]))).Append('"');
         }
         sb.Append(']');
 
@@ -174,6 +174,11 @@ public class CrashReportUploader : MonoBehaviour
         Field(sb, "log", log, first: false);
         sb.Append('}');
         return sb.ToString();
+    }
+
+    private static string RedactField(string s)
+    {
+        return string.IsNullOrEmpty(s) ? "" : LogRedactor.Redact(s).TrimEnd('\n');
     }
 
     private static void Field(StringBuilder sb, string key, string value, bool first)
