@@ -183,13 +183,19 @@ public class CurvatureBaker : MonoBehaviour
 
     public void BakeAll()
     {
-        // A submesh that fails to rasterize stays pending, so the attempts are bounded.
-        int attempts = paintEngine != null ? paintEngine.activePaintManagers.Count : 0;
-        // Each call bakes at most one submesh.
-        while (attempts-- > 0 && BakeNextPending()) { }
+        // A submesh that fails to rasterize stays pending; the ones after it are still baked.
+        if (paintEngine == null || rasterizer == null) return;
+        // Each visible stale submesh is attempted once.
+        for (int i = 0; i < paintEngine.activePaintManagers.Count; i++)
+        {
+            PaintManager pm = paintEngine.activePaintManagers[i];
+            if (pm == null || !pm.Initialized) continue;
+            if (layerManager != null && layerManager.IsPositionalSubmeshHidden(i)) continue;
+            if (!HasFreshCurvature(pm)) BuildCurvature(pm);
+        }
     }
 
-    private void BuildCurvature(PaintManager pm)
+    public void BuildCurvature(PaintManager pm)
     {
         Mesh mesh = PaintEngine.GetPaintManagerPosedMesh(pm);
         if (mesh == null) return;

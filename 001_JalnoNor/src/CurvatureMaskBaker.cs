@@ -77,11 +77,13 @@ public abstract class CurvatureMaskBaker : MonoBehaviour
             positional.Add(i);
         }
 
-        int attempts = positional.Count;
-        while (attempts-- > 0 && curvatureBaker.PendingCount() > 0 && !cancelRequested)
+        // Each stale sub-mesh is attempted once, so one that fails does not hold back the rest.
+        for (int n = 0; n < positional.Count && curvatureBaker.rasterizer != null && !cancelRequested; n++)
         {
-            Report(onProgress, 0.5f * (positional.Count - attempts) / Mathf.Max(1, positional.Count), "measuring curvature");
-            curvatureBaker.BakeNextPending();
+            PaintManager pm = paintEngine.activePaintManagers[positional[n]];
+            if (curvatureBaker.HasFreshCurvature(pm)) continue;
+            Report(onProgress, 0.5f * (n + 1) / positional.Count, "measuring curvature");
+            curvatureBaker.BuildCurvature(pm);
             yield return null;
         }
 
