@@ -156,6 +156,7 @@ public class DecalBridge : MonoBehaviour
         if (!scratch.Activated)
         {
             Debug.LogWarning("[DecalBridge] Scratch texture failed to activate (mesh not readable?).");
+            Destroy(scratch);
             return null;
         }
 
