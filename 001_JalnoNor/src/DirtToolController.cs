@@ -192,11 +192,23 @@ public class DirtToolController : MonoBehaviour
         }
     }
 
+    void OnEnable()
+    {
+        if (dirtActive && dirtInitialized) KickWarmup();
+    }
+
     void OnDisable()
     {
         if (strokePainting) CommitPaint();
         LockCamera(false);
         ReleaseSnapshots();
+        if (warmupRoutine != null)
+        {
+            StopCoroutine(warmupRoutine);
+            warmupRoutine = null;
+            CloseWarmupDialog();
+            if (dirtBaker != null) dirtBaker.EndCavityBatch();
+        }
     }
 
     void OnDestroy()
@@ -632,6 +644,8 @@ public class DirtToolController : MonoBehaviour
     {
         dirtInitialized = false;
         if (warmupRoutine != null) { StopCoroutine(warmupRoutine); warmupRoutine = null; }
+        CloseWarmupDialog();
+        if (dirtBaker != null) dirtBaker.EndCavityBatch();
         ApplyInitState();
     }
 

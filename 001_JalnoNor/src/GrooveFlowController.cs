@@ -138,6 +138,28 @@ public class GrooveFlowController : MonoBehaviour
         }
     }
 
+    private void OnEnable()
+    {
+        if (grooveFlowActive)
+        {
+            KickWarmup();
+        }
+    }
+
+    private void OnDisable()
+    {
+        if (warmupRoutine != null)
+        {
+            StopCoroutine(warmupRoutine);
+            warmupRoutine = null;
+            CloseWarmupDialog();
+            if (dirtBaker != null)
+            {
+                dirtBaker.EndCavityBatch();
+            }
+        }
+    }
+
     private void OnDestroy()
     {
         if (paintEngine != null)

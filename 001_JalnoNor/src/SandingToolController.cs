@@ -239,6 +239,7 @@ public class SandingToolController : MonoBehaviour
             StopCoroutine(warmupRoutine);
             warmupRoutine = null;
         }
+        CloseWarmupDialog();
 
         // drop every mesh's map and pending request so nothing is reused
         // against the new model
@@ -368,6 +369,14 @@ public class SandingToolController : MonoBehaviour
         }
     }
 
+    void OnEnable()
+    {
+        if (sandingActive && sandingInitialized)
+        {
+            KickWarmup();
+        }
+    }
+
     void OnDisable()
     {
         // an in-progress stroke must not be left stranded if the tool
@@ -379,6 +388,12 @@ public class SandingToolController : MonoBehaviour
 
         LockCamera(false);
         ReleaseSnapshots();
+        if (warmupRoutine != null)
+        {
+            StopCoroutine(warmupRoutine);
+            warmupRoutine = null;
+            CloseWarmupDialog();
+        }
     }
 
     void OnDestroy()
