@@ -29,6 +29,9 @@ public class EdgeAngleBaker : MonoBehaviour
     /// <summary>Runtime bake resolution, taken from the layer texture.</summary>
     private int bakeResolution;
 
+    /// <summary>Runtime bake height, taken from the layer texture.</summary>
+    private int bakeHeight;
+
     /// <summary>Line stamp half-width in pixels.</summary>
     private int halfWidth;
 
@@ -533,6 +536,7 @@ public class EdgeAngleBaker : MonoBehaviour
 
         // match the resolution of the layer texture
         bakeResolution = rt.width;
+        bakeHeight = rt.height;
         // Line width and dot size scale with the layer's width, relative to 1024. Example:
         // widthScale 1.5 at 2048 gives a half-width of 3, so each line stamp is 7 pixels square.
         // The width can round down to 0, which leaves a single-pixel line, but a dot radius is at
@@ -860,7 +864,7 @@ public class EdgeAngleBaker : MonoBehaviour
         // UVs in 0..1 map to pixel 0..res-1. Values outside that range give coordinates that
         // BlendPixel drops, and UVs are never wrapped.
         int cx = Mathf.RoundToInt(uv.x * (res - 1));
-        int cy = Mathf.RoundToInt(uv.y * (res - 1));
+        int cy = Mathf.RoundToInt(uv.y * (bakeHeight - 1));
         int r = dotRadius;
         int r2 = r * r;
         for (int dy = -r; dy <= r; dy++)
@@ -884,9 +888,9 @@ public class EdgeAngleBaker : MonoBehaviour
         // from both sides and no seam gaps are left between triangles.
         const float tolerance = 0.002f;
         int res = bakeResolution;
-        Vector2 a = uvA * (res - 1);
-        Vector2 b = uvB * (res - 1);
-        Vector2 c = uvC * (res - 1);
+        Vector2 a = Vector2.Scale(uvA, new Vector2(res - 1, bakeHeight - 1));
+        Vector2 b = Vector2.Scale(uvB, new Vector2(res - 1, bakeHeight - 1));
+        Vector2 c = Vector2.Scale(uvC, new Vector2(res - 1, bakeHeight - 1));
 
         // This is twice the signed area. Its sign follows the UV winding, and dividing by it makes
         // the weights positive inside for either winding.
@@ -902,7 +906,7 @@ public class EdgeAngleBaker : MonoBehaviour
         int minX = Mathf.Max(0, Mathf.FloorToInt(Mathf.Min(a.x, Mathf.Min(b.x, c.x))) - 1);
         int maxX = Mathf.Min(res - 1, Mathf.CeilToInt(Mathf.Max(a.x, Mathf.Max(b.x, c.x))) + 1);
         int minY = Mathf.Max(0, Mathf.FloorToInt(Mathf.Min(a.y, Mathf.Min(b.y, c.y))) - 1);
-        int maxY = Mathf.Min(res - 1, Mathf.CeilToInt(Mathf.Max(a.y, Mathf.Max(b.y, c.y))) + 1);
+        int maxY = Mathf.Min(bakeHeight - 1, Mathf.CeilToInt(Mathf.Max(a.y, Mathf.Max(b.y, c.y))) + 1);
 
         for (int y = minY; y <= maxY; y++)
         {
@@ -933,9 +937,9 @@ public class EdgeAngleBaker : MonoBehaviour
     {
         int res = bakeResolution;
         int x0 = Mathf.RoundToInt(uvA.x * (res - 1));
-        int y0 = Mathf.RoundToInt(uvA.y * (res - 1));
+        int y0 = Mathf.RoundToInt(uvA.y * (bakeHeight - 1));
         int x1 = Mathf.RoundToInt(uvB.x * (res - 1));
-        int y1 = Mathf.RoundToInt(uvB.y * (res - 1));
+        int y1 = Mathf.RoundToInt(uvB.y * (bakeHeight - 1));
         int dx = Mathf.Abs(x1 - x0);
         int dy = Mathf.Abs(y1 - y0);
         int sx = x0 < x1 ? 1 : -1;
@@ -980,7 +984,7 @@ public class EdgeAngleBaker : MonoBehaviour
     /// out-of-range pixels are ignored.</summary>
     private void BlendPixel(Texture2D tex, int x, int y, Color src)
     {
-        if (x < 0 || x >= bakeResolution || y < 0 || y >= bakeResolution)
+        if (x < 0 || x >= bakeResolution || y < 0 || y >= bakeHeight)
         {
             return;
         }

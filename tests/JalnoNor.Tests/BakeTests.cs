@@ -177,6 +177,26 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void EdgeAngleBakeOfANonSquareCanvasFillsOnlyTheRowsItsUvsCover()
+        {
+            using var run = new ProgramRun();
+            string obj = Path.Combine(run.DataPath, "half.obj");
+            // A flat quad over the lower half of the UV square, painted on a 64 x 32 texture.
+            File.WriteAllText(obj, "mtllib half.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 1 0.5\nvt 0 0.5\nusemtl skin\nf 1/1 2/2 3/3 4/4\n");
+            File.WriteAllText(Path.Combine(run.DataPath, "half.mtl"), "newmtl skin\nmap_Kd skin.png\n");
+            File.WriteAllBytes(Path.Combine(run.DataPath, "skin.png"), new Texture2D(64, 32).EncodeToPNG());
+            Assert.True(run.Do("drop " + obj, "frames 10"));
+            var layers = ProgramRun.Find<LayerManager>();
+            int layer = layers.AddLayer();
+
+            Assert.True(ProgramRun.Find<EdgeAngleBaker>().BakeEdgeAngleIntoLayer(layer));
+            Texture2D baked = layers.ReadLayerTexture(layer, 0, 0, 0);
+            Assert.Equal((64, 32), (baked.width, baked.height));
+            int filledRows = Enumerable.Range(0, 32).Count(y => baked.GetPixel(32, y).a > 0.5f);
+            Assert.InRange(filledRows, 16, 19);
+        }
+
+        [Fact]
         public void BakesWithoutAModelOrAHighPolySourceAreRefused()
         {
             using var run = new ProgramRun();
