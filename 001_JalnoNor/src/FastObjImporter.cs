@@ -620,6 +620,8 @@ public static class FastObjImporter
 							faceVertices.Length * 2);
 					}
 
+					int tokenStart = i;
+
 					// Indices resolve against counts read so far, so negative (relative) indices
 					// point at earlier vertices only.
 					faceVertices[
@@ -630,6 +632,12 @@ public static class FastObjImporter
 								sourceVertices.Count,
 								sourceUvs.Count,
 								sourceNormals.Count);
+
+					// A token that is not a face corner ends the corner list for this line.
+					if (i == tokenStart)
+					{
+						break;
+					}
 
 					count++;
 				}
