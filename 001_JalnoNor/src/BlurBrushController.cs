@@ -277,7 +277,9 @@ public class BlurBrushController : MonoBehaviour
             snapshots[pm] = src;
         }
 
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, src);
+        RenderTexture.active = prevActive;
         // keep the snapshot's mips coherent
         if (src.useMipMap) src.GenerateMips();
         snapshotFrame[pm] = Time.frameCount;

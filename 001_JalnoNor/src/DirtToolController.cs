@@ -372,7 +372,9 @@ public class DirtToolController : MonoBehaviour
         }
         // The snapshot's mips are regenerated after the copy so the shader samples consistent mip
         // levels.
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         if (snap.useMipMap)
             snap.GenerateMips();
         // Marks this frame as captured, for the reuse check above.

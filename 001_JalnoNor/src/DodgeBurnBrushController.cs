@@ -334,7 +334,9 @@ public class DodgeBurnBrushController : MonoBehaviour
             snap.wrapMode = TextureWrapMode.Clamp;
             snapshots[pm] = snap;
         }
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         if (snap.useMipMap) snap.GenerateMips();
         snapshotFrame[pm] = Time.frameCount;
         return snap;

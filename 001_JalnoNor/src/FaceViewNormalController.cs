@@ -313,7 +313,9 @@ public class FaceViewNormalController : MonoBehaviour
             snap = RenderTexture.GetTemporary(rt.descriptor);
             frameSnaps[pm] = snap;
         }
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         if (snap.useMipMap) snap.GenerateMips();
         frameSnapFrame[pm] = Time.frameCount;
         return snap;

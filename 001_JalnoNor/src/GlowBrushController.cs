@@ -308,7 +308,9 @@ public float haloSpread    = 0.9f;  // edge reach (0..1)
             cached.wrapMode = TextureWrapMode.Clamp;
             snapshots[pm] = cached;
         }
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, cached);
+        RenderTexture.active = prevActive;
         if (cached.useMipMap) cached.GenerateMips();
         snapshotFrame[pm] = Time.frameCount;
         return cached;

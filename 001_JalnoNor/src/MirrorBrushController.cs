@@ -411,7 +411,9 @@ public class MirrorBrushController : MonoBehaviour
             if (composite != null) blitSource = composite;
         }
 
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(blitSource, snap);
+        RenderTexture.active = prevActive;
         // GetResultTexture returns a new Texture2D per call here; it is destroyed right after the
         // blit because only the snapshot copy is kept.
         if (composite != null) Object.Destroy(composite);

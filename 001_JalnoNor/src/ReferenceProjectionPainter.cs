@@ -526,7 +526,9 @@ public class ReferenceProjectionPainter : MonoBehaviour
         // content that the tape restores from.
         if (maskSnaps.ContainsKey(pm)) return;
         RenderTexture snap = RenderTexture.GetTemporary(rt.descriptor);
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         maskSnaps[pm] = snap;
     }
 

@@ -789,7 +789,9 @@ public class SandingToolController : MonoBehaviour
             frameSnaps[pm] = snap;
         }
 
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         if (snap.useMipMap)
         {
             snap.GenerateMips();
@@ -814,7 +816,9 @@ public class SandingToolController : MonoBehaviour
             RenderTexture.ReleaseTemporary(snap);
         }
         snap = RenderTexture.GetTemporary(rt.descriptor);
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         if (snap.useMipMap)
         {
             snap.GenerateMips();

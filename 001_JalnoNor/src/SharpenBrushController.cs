@@ -300,7 +300,9 @@ public class SharpenBrushController : MonoBehaviour
         snapshots[pm] = existing;
         // Copying from the live RT before any draw this stroke makes later stamps read unsharpened
         // pixels, so overlapping stamps don't sharpen twice.
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, existing);
+        RenderTexture.active = prevActive;
         if (existing.useMipMap) existing.GenerateMips();
         return existing;
     }

@@ -374,7 +374,9 @@ public class SmudgeBrushController : MonoBehaviour
             snapshots[pm] = snap;
         }
 
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, snap);
+        RenderTexture.active = prevActive;
         if (snap.useMipMap)
         {
             snap.GenerateMips();

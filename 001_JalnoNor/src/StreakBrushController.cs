@@ -900,7 +900,9 @@ public class StreakBrushController : MonoBehaviour
             snapshots[pm] = ex;
         }
 
+        RenderTexture prevActive = RenderTexture.active;
         Graphics.Blit(rt, ex);
+        RenderTexture.active = prevActive;
         if (ex.useMipMap) ex.GenerateMips();
         snapshotFrame[pm] = version;
         return ex;
