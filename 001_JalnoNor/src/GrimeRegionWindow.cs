@@ -146,6 +146,7 @@ public class GrimeRegionWindow : MonoBehaviour
 
         body = new VisualElement();
         body.name = "grime-bake-region-body";
+        body.pickingMode = PickingMode.Ignore;
         body.style.flexDirection = FlexDirection.Row;
         body.style.flexGrow      = 1f;
         window.Add(body);
