@@ -572,6 +572,7 @@ public class GrooveFlowController : MonoBehaviour
         if (hitBudget)
         {
             // Run.alpha is nulled so that DoGrooveFill stops before building a tile.
+            run.alpha = null;
             run.message = "The run escaped the groove (" + maxTexels + " texel budget hit). "
                           + "Nothing painted - lower Tolerance and click again.";
             return run;
