@@ -176,7 +176,7 @@ public class HeadJarController : MonoBehaviour
         {
             DestroyTex(cut);
         }
-        if (fed != null && fed != fresh)
+        if (fed != null && fed != fresh && fed != sourcePhoto)
         {
             DestroyTex(fed);
         }
