@@ -182,7 +182,7 @@ public class HeadJarReferencePicker {
 
         // A pooled temporary target. It is released in finally whatever happens.
         RenderTexture rt = RenderTexture.GetTemporary(src.width, src.height, 0,
-                                                      RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
+                                                      RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
         // Restored in finally, so the caller's active render target is unchanged even when the
         // copy throws.
         RenderTexture previous = RenderTexture.active;
