@@ -34,6 +34,8 @@ public class HemisphereTracer : MonoBehaviour
     private NativeArray<RaycastCommand> commands;
     private NativeArray<RaycastHit> results;
     private int allocatedChunk;
+    private JobHandle pendingHandle;
+    private int bufferUses;
 
     private void OnDestroy()
     {
@@ -43,6 +45,8 @@ public class HemisphereTracer : MonoBehaviour
     /// <summary>Release this tracer's native collections.</summary>
     public void DisposeBuffers()
     {
+        pendingHandle.Complete();
+        bufferUses++;
         if (commands.IsCreated)
         {
             commands.Dispose();
@@ -56,6 +60,8 @@ public class HemisphereTracer : MonoBehaviour
 
     private void EnsureBuffers(int size)
     {
+        pendingHandle.Complete();
+        bufferUses++;
         // Reuse the persistent buffers only when both exist at exactly the requested size; any
         // other size disposes and reallocates.
         if (allocatedChunk == size && commands.IsCreated && results.IsCreated)
@@ -410,6 +416,13 @@ public class HemisphereTracer : MonoBehaviour
         while (cast < totalRays)
         {
             int chunk = (int)Mathf.Min(size, totalRays - cast);
+            // A tracer destroyed meanwhile has freed its buffers for good; the trace ends unreported.
+            if (this == null)
+            {
+                yield break;
+            }
+            EnsureBuffers(size);
+            int use = bufferUses;
             for (int s = 0; s < chunk; s++)
             {
                 long ray = cast + s;
@@ -420,6 +433,7 @@ public class HemisphereTracer : MonoBehaviour
 
             JobHandle handle = RaycastCommand.ScheduleBatch(commands.GetSubArray(0, chunk), results.GetSubArray(0, chunk),
                 Mathf.Max(1, minCommandsPerJob));
+            pendingHandle = handle;
             // Polls once per frame instead of blocking, so the frame keeps rendering while the
             // batch runs; Complete is still needed to release the job's hold on the buffers.
             while (!handle.IsCompleted)
@@ -427,6 +441,11 @@ public class HemisphereTracer : MonoBehaviour
                 yield return null;
             }
             handle.Complete();
+            if (use != bufferUses)
+            {
+                // Another trace used the shared buffers meanwhile; this chunk is cast again.
+                continue;
+            }
 
             for (int i = 0; i < chunk; i++)
             {
