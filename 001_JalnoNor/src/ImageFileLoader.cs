@@ -170,8 +170,8 @@ public static class ImageFileLoader
 
         Texture2D t = new Texture2D(img.width, img.height, TextureFormat.RGBA32, mipmaps, linear);
         t.SetPixels32(rows);
-        // Apply(false) leaves the mipmap levels as they are and does not recalculate them.
-        t.Apply(false);
+        // Apply(mipmaps) recalculates the mipmap levels from the top level when the texture has them.
+        t.Apply(mipmaps);
         return TextureOrientation.Correct(t, originalBytes, mipmaps, linear);
     }
 
