@@ -161,9 +161,10 @@ public class FbxSceneExporter : MonoBehaviour
         options.ExportCameras = false;
         options.ExportLights = false;
         options.ExportInactiveGameObjects = false;
-        Action restore = materialSwap != null ? materialSwap.Apply(root, out lastMaterialReport) : null;
+        Action restore = null;
         try
         {
+            restore = materialSwap != null ? materialSwap.Apply(root, out lastMaterialReport) : null;
             AssetWriter.ExportToFile(root, path, options, context =>
             {
                 lastFileSize = File.Exists(path) ? new FileInfo(path).Length : 0L;

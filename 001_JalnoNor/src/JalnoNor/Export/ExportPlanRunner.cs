@@ -156,6 +156,13 @@ namespace JalnoNor.Export
                 if (scaled) model.transform.localScale = scaleBefore * applied;
                 fbxExporter.ExportGameObject(model, path);
             }
+            catch (Exception e)
+            {
+                if (fbxHandler != null) fbxExporter.OnFinished -= fbxHandler;
+                fbxHandler = null;
+                Fail("FBX: " + e.Message);
+                return false;
+            }
             finally
             {
                 if (scaled) model.transform.localScale = scaleBefore;
