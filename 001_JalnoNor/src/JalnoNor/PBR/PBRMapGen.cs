@@ -64,7 +64,7 @@ namespace JalnoNor.PBR
 					outp[y * w + x] = new Color32(rr, rg, rb, 255);
 				}
 			}
-			Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = "PBR_Normal" };
+			Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false, true) { name = "PBR_Normal" };
 			tex.SetPixels32(outp);
 			tex.Apply(false);
 			return tex;
