@@ -300,6 +300,7 @@ namespace JalnoNor.PatternMaker
         {
             // The layer cache is keyed only by size. Changing a layer's own inset does not clear
             // it, so InvalidateLayer must be called for that.
+            while (layerCache.Count < layerTextures.Count) { layerCache.Add(null); layerCacheSize.Add(-1); }
             if (layerCache[i] != null && layerCacheSize[i] == size) return layerCache[i];
             int usedSize;
             // Global and per-layer inset add up, then get clamped to 0..0.4. Example: 0.3 + 0.2
