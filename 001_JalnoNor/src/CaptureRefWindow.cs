@@ -91,8 +91,8 @@ public class CaptureRefWindow : MonoBehaviour
         // and offset by the cascade index so successive windows stagger.
         float hostW = host.resolvedStyle.width;
         float hostH = host.resolvedStyle.height;
-        if (hostW < 1f) hostW = 800f;
-        if (hostH < 1f) hostH = 600f;
+        if (float.IsNaN(hostW) || hostW < 1f) hostW = 800f;
+        if (float.IsNaN(hostH) || hostH < 1f) hostH = 600f;
         width = Mathf.Clamp(width, minWidth, hostW);
         height = Mathf.Clamp(height, minHeight, hostH);
         float cascadeOffset = 24f * (cascadeIndex % 8);

@@ -90,8 +90,8 @@ namespace JalnoNor.PatternMaker
 
             // Before the first layout pass resolvedStyle can be zero or NaN, so fallback host
             // sizes stand in to keep the size and position math sensible.
-            float hostW = host.resolvedStyle.width; if (hostW < 1f) hostW = 1000f;
-            float hostH = host.resolvedStyle.height; if (hostH < 1f) hostH = 700f;
+            float hostW = host.resolvedStyle.width; if (float.IsNaN(hostW) || hostW < 1f) hostW = 1000f;
+            float hostH = host.resolvedStyle.height; if (float.IsNaN(hostH) || hostH < 1f) hostH = 700f;
             // The window is kept at least 10 px inside each host edge, shrinking the default size
             // on small hosts.
             width = Mathf.Min(width, hostW - 20f);

@@ -59,12 +59,12 @@ namespace JalnoNor.TextureFactory
             manager = mgr;
             host = hostElement;
 
-            // Before layout, resolvedStyle can report zero or NaN. NaN < 1f is false, so only the
-            // zero case falls back to the default.
+            // Before layout, resolvedStyle can report zero or NaN. Both the NaN and the zero case
+            // fall back to the default.
             float hostW = host.resolvedStyle.width;
-            if (hostW < 1f) hostW = 1000f;
+            if (float.IsNaN(hostW) || hostW < 1f) hostW = 1000f;
             float hostH = host.resolvedStyle.height;
-            if (hostH < 1f) hostH = 700f;
+            if (float.IsNaN(hostH) || hostH < 1f) hostH = 700f;
             // This shrinks the window to leave a 10px margin on each side of the host. With a
             // 700px-tall host, height becomes min(580, 680) = 580.
             width = Mathf.Min(width, hostW - 20f);
