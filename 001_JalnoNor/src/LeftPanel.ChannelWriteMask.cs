@@ -189,10 +189,10 @@ public class ChannelWriteMask : MonoBehaviour
     public void Solo(PaintChannel ch)
     {
         bool alreadySolo = IsWriting(ch);
-        // The loop exits early once alreadySolo turns false; Opacity counts among the other
-        // channels here.
+        // The loop exits early once alreadySolo turns false; Opacity is not counted among the
+        // other channels here.
         for (int i = 0; i < AllChannels.Length && alreadySolo; i++)
-            if (AllChannels[i] != ch && IsWriting(AllChannels[i])) alreadySolo = false;
+            if (AllChannels[i] != ch && AllChannels[i] != PaintChannel.Opacity && IsWriting(AllChannels[i])) alreadySolo = false;
 
         // Soloing a channel that is already the only one on restores every aux channel. Opacity is
         // left as it is.
