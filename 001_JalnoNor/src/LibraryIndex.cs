@@ -119,11 +119,10 @@ public static class LibraryIndex
 
             File.WriteAllText(tmp, sb.ToString());
 
-            // File.Move refuses an existing destination, so clear it first.
-            if (File.Exists(path)) File.Delete(path);
-            // If Move fails after the delete, the catch below removes the temporary file as well,
-            // leaving no index on disk.
-            File.Move(tmp, path);
+            // File.Move refuses an existing destination, so an existing index is swapped in place
+            // with File.Replace, which leaves it untouched if the swap fails.
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
             return true;
         }
         catch (Exception e)
