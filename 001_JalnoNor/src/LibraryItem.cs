@@ -427,7 +427,7 @@ public static class LibraryThumbnailMaker
     }
 
     /// <summary>
-    /// A square Size x Size read-back of the source, blitted through a scaled, centred UV window.
+    /// A square Size x Size read-back of the source, drawn centred and fitted inside the square.
     /// Dimensions are clamped to at least 1 so the scale never divides by zero.
     /// </summary>
     public static Texture2D Downscale(Texture2D source)
@@ -451,14 +451,17 @@ public static class LibraryThumbnailMaker
             float w = Mathf.Max(1, source.width);
             float h = Mathf.Max(1, source.height);
 
-            // Normalized UV scale and offset for Graphics.Blit, centred on the source.
+            // Pixel rectangle in the target, centred, never scaled above the source's own size.
             float fill = Mathf.Min(1f, Mathf.Min(Size / w, Size / h));
-            float uvW = (w * fill) / Size;
-            float uvH = (h * fill) / Size;
-            float uvX = (1f - uvW) * 0.5f;
-            float uvY = (1f - uvH) * 0.5f;
+            float dstW = w * fill;
+            float dstH = h * fill;
+            float dstX = (Size - dstW) * 0.5f;
+            float dstY = (Size - dstH) * 0.5f;
 
-            Graphics.Blit(source, rt, new Vector2(uvW, uvH), new Vector2(uvX, uvY));
+            GL.PushMatrix();
+            GL.LoadPixelMatrix(0, Size, Size, 0);
+            Graphics.DrawTexture(new Rect(dstX, dstY, dstW, dstH), source);
+            GL.PopMatrix();
 
             readback = new Texture2D(Size, Size, TextureFormat.RGBA32, false);
             readback.ReadPixels(new Rect(0, 0, Size, Size), 0, 0, false);

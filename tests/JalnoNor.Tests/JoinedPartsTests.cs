@@ -7,7 +7,7 @@ using Xunit;
 
 namespace JalnoNor.Tests
 {
-    /// <summary>The light tool, text stamps, kept brush tips, luminance masks and the trial mark on GLB images.</summary>
+    /// <summary>The light tool, text stamps, kept brush tips, library thumbnails, luminance masks and the trial mark on GLB images.</summary>
     public class JoinedPartsTests
     {
         /// <summary>Writes a 16x16 PNG: a disc of <paramref name="inside"/> on <paramref name="outside"/>.</summary>
@@ -92,6 +92,25 @@ namespace JalnoNor.Tests
             BrushBuilderCanvas canvas = ProgramRun.Find<BrushBuilderCanvas>();
             Assert.True(canvas.heightMode);
             Assert.Equal(128, ((Color32)PaintEngine.ReadBack(canvas.Pad).GetPixel(4, 4)).r);
+        }
+
+        [Fact]
+        public void AWideImageAddedToThePersonalLibrary_HasItsThumbnailFittedWithClearBorders()
+        {
+            using var run = new ProgramRun();
+            var wide = new Texture2D(256, 128, TextureFormat.RGBA32, false);
+            wide.SetPixels32(Enumerable.Repeat(new Color32(255, 0, 0, 255), 256 * 128).ToArray());
+            string path = Path.Combine(run.DataPath, "wide.png");
+            Directory.CreateDirectory(run.DataPath);
+            File.WriteAllBytes(path, wide.EncodeToPNG());
+            Assert.True(run.Do("click library-btn", "pick " + path, "click \"Add Files...\""));
+
+            var thumb = new Texture2D(2, 2);
+            Assert.True(thumb.LoadImage(File.ReadAllBytes(Directory.GetFiles(LibraryPaths.ThumbsDir()).Single())));
+            Color32[] px = thumb.GetPixels32();
+            Assert.Equal((128, 128), (thumb.width, thumb.height));
+            Assert.Equal(new Color32(255, 0, 0, 255), px[64 * 128 + 64]);
+            Assert.Equal((0, 0), ((int)px[16 * 128 + 64].a, (int)px[112 * 128 + 64].a));
         }
 
         [Fact]

@@ -222,6 +222,28 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Draws a texture into a pixel rectangle of the active render texture, bilinear-resampled (the GL matrix is not applied).</summary>
+        public static void DrawTexture(Rect screenRect, Texture texture)
+        {
+            RenderTexture dest = RenderTexture.active;
+            Color[] src = texture?.CpuPixels;
+            if (dest is null || src == null || screenRect.width <= 0f || screenRect.height <= 0f)
+            {
+                return;
+            }
+            Color[] dst = dest.CpuPixels;
+            PixelLayout layout = dest.Layout;
+            int dw = dest.width, dh = dest.height;
+            for (int y = Math.Max(0, (int)screenRect.yMin); y < Math.Min(dh, (int)Math.Ceiling(screenRect.yMax)); y++)
+            {
+                for (int x = Math.Max(0, (int)screenRect.xMin); x < Math.Min(dw, (int)Math.Ceiling(screenRect.xMax)); x++)
+                {
+                    dst[y * dw + x] = layout.Store(texture.SampleBilinear((x + 0.5f - screenRect.x) / screenRect.width, (y + 0.5f - screenRect.y) / screenRect.height));
+                }
+            }
+            dest.IncrementUpdate();
+        }
+
         /// <summary>Shaders that only draw their main texture, so a blit through them is a copy.</summary>
         private static readonly HashSet<string> CopyShaders = new HashSet<string> { "Hidden/BlitCopy", "Unlit/Texture", "Unlit/Transparent" };
 
