@@ -28,8 +28,8 @@ public static class MapPixelCorrections
             px[i].b = (byte)(255 - px[i].b);
         }
         tex.SetPixels32(px);
-        // Uploads without regenerating mipmaps and keeps the texture readable for later edits.
-        tex.Apply(false, false);
+        // Uploads with regenerated mipmaps and keeps the texture readable for later edits.
+        tex.Apply(true, false);
         return tex;
     }
 
@@ -54,7 +54,7 @@ public static class MapPixelCorrections
             px[i].g = (byte)(255 - px[i].g);
         }
         tex.SetPixels32(px);
-        tex.Apply(false, false);
+        tex.Apply(true, false);
         return tex;
     }
 
@@ -86,7 +86,7 @@ public static class MapPixelCorrections
             px[i] = new Color(1f - px[i].r, 1f - px[i].g, 1f - px[i].b, px[i].a);
         }
         tex.SetPixels(px);
-        tex.Apply(false, false);
+        tex.Apply(true, false);
         return tex;
     }
 
@@ -104,7 +104,7 @@ public static class MapPixelCorrections
             px[i].g = 1f - px[i].g;
         }
         tex.SetPixels(px);
-        tex.Apply(false, false);
+        tex.Apply(true, false);
         return tex;
     }
 
