@@ -170,7 +170,7 @@ public class BevelNormalBaker : MonoBehaviour
             // World-space tangent frame. The first corner's mesh tangent is
             // projected onto the face plane, and the bitangent follows that
             // corner's tangent sign.
-            Vector3 tL = model.TransformDirection(new Vector3(tans[ia].x, tans[ia].y, tans[ia].z));
+            Vector3 tL = model.TransformVector(new Vector3(tans[ia].x, tans[ia].y, tans[ia].z));
             float sgn = tans[ia].w >= 0f ? 1f : -1f;
             Vector3 n = faceWorld;
             Vector3 T = tL - n * Vector3.Dot(tL, n);

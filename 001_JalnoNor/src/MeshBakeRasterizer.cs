@@ -162,7 +162,7 @@ public class MeshBakeRasterizer : MonoBehaviour
 
                         // The INPUT normal arrives in mesh space, so it must go through
                         // meshTransform too.
-                        Vector3 worldN = meshTransform.TransformDirection(worldNormal).normalized;
+                        Vector3 worldN = meshTransform.worldToLocalMatrix.transpose.MultiplyVector(worldNormal).normalized;
 
                         // The bitangent is deliberately NEVER stored — it is redundant (cross(N,T)*sign).
                         Vector3 modelTangent = Vector3.right;
@@ -175,7 +175,7 @@ public class MeshBakeRasterizer : MonoBehaviour
                             sign = tg.w < 0f ? -1f : 1f;
                         }
                         texelWorldNormal[idx] = worldN;
-                        texelWorldTangent[idx] = meshTransform.TransformDirection(modelTangent).normalized;
+                        texelWorldTangent[idx] = meshTransform.TransformVector(modelTangent).normalized;
                         // A mirrored transform (negative scale determinant) flips the tangent frame's handedness, so the bake must fold that sign in
                         // or a mirrored mesh's normal map comes out with its green channel inverted — see TransformHandedness.
                         texelTangentSign[idx] = sign * TransformHandedness(meshTransform);

@@ -115,12 +115,13 @@ namespace JalnoNor.Tests
             Enumerable.Range(0, 4).SelectMany(k => new[] { Corners[k], Corners[(k + 1) % 4], new Vector3(0, 0.5f, 0) }).ToArray(), new Vector2[12]);
 
         /// <summary>Projects the low quad's texels onto the high copy within the cage and encodes them, as MeshBakeManager does.</summary>
-        static Texture2D BakeNormals(float cage, out NormalMapBaker baker)
+        static Texture2D BakeNormals(float cage, out NormalMapBaker baker, float mirrorX = 1f)
         {
             var rasterizer = ProgramRun.Find<MeshBakeRasterizer>();
             var projector = ProgramRun.Find<HighPolyProjector>();
             baker = ProgramRun.Find<NormalMapBaker>();
             GameObject low = LowQuad();
+            low.transform.localScale = new Vector3(mirrorX, 1f, 1f);
             rasterizer.resolution = 32;
             Assert.True(rasterizer.Rasterize(low.GetComponent<MeshFilter>().sharedMesh, low.transform, 0));
             foreach (var pending in projector.PrepareHighPolyColliders(new List<GameObject> { HighPyramid() }))
@@ -144,6 +145,18 @@ namespace JalnoNor.Tests
             AssertColour(new Color(1f - tilt, 0.5f, up), At(map, new Vector2(0.25f, 0.5f)));
             AssertColour(new Color(0.5f, tilt, up), At(map, new Vector2(0.5f, 0.75f)));
             Assert.Equal((32 * 32, 0), (baker.lastTexelsEncoded, baker.lastTexelsMissed));
+        }
+
+        [Fact]
+        public void AMirroredLowCopyBakesTheSameTangentSpaceSlopes()
+        {
+            using var run = new ProgramRun();
+            Texture2D map = BakeNormals(1f, out NormalMapBaker baker, -1f);
+
+            // The tangent frame mirrors with the quad, so over the symmetric pyramid the map is the unmirrored one.
+            float tilt = 0.5f + 0.5f * 0.5f / Mathf.Sqrt(1.25f), up = 0.5f + 0.5f / Mathf.Sqrt(1.25f);
+            AssertColour(new Color(tilt, 0.5f, up), At(map, new Vector2(0.75f, 0.5f)));
+            AssertColour(new Color(0.5f, tilt, up), At(map, new Vector2(0.5f, 0.75f)));
         }
 
         static void AssertColour(Color want, Color got)
