@@ -565,6 +565,7 @@ public class MultiverseBrushController : MonoBehaviour
 
         PaintManager pm = ResolvePaintManager(hitGo, SubMeshFromTriangle(hitMesh, h.triangleIndex));
         if (pm == null) { lastDabRefusal = "no PaintManager (submesh locked or hidden)"; return false; }
+        if (!CanPaintHere(pm)) { lastDabRefusal = "painting not allowed here (source problem, missing map or hidden layer)"; return false; }
         RenderTexture rt = layerManager.GetActiveLayerRenderTexture(pm);
         if (rt == null) { lastDabRefusal = "active layer has no RenderTexture"; return false; }
 
