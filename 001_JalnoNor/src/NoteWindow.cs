@@ -238,7 +238,8 @@ public class NoteWindow : MonoBehaviour
             if (note == null) return;
             note.body = evt.newValue;
             if (store != null) store.NoteEdited(note);
-            KeepTypingVisible();
+            // only follow the end when the caret is there; edits further up stay in view
+            if (bodyField.cursorIndex >= (evt.newValue?.Length ?? 0)) KeepTypingVisible();
         });
         bodyScroll.Add(bodyField);
         body.Add(bodyScroll);

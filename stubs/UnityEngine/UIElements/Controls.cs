@@ -394,6 +394,8 @@ namespace UnityEngine.UIElements
         }
 
         public string text { get => value; set => this.value = value; }
+        /// <summary>The caret, always after the last character (typing appends).</summary>
+        public int cursorIndex => value?.Length ?? 0;
         public bool isDelayed { get; set; }
         public bool multiline { get; set; }
         public bool isReadOnly { get; set; }
