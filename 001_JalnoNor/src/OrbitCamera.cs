@@ -148,7 +148,7 @@ public class OrbitCamera : MonoBehaviour
         }
 
         yaw = transform.eulerAngles.y;
-        pitch = transform.eulerAngles.x;
+        pitch = Mathf.DeltaAngle(0f, transform.eulerAngles.x);
 
         initialized = true;
         SyncTrackballFromYawPitch();
