@@ -48,6 +48,10 @@ public class OriginGrid : MonoBehaviour
         // DestroyGrid is the only place it is freed.
         gridMaterial = new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
 
+        // A quad saved with the scene is untracked, so it is removed before a new one is built. The
+        // quad takes no DontSave flag: FindObjectsOfType would then skip it in FindGridRenderer.
+        for (Transform stale = transform.Find("OriginGrid_Quad"); stale != null; stale = transform.Find("OriginGrid_Quad"))
+            DestroyImmediate(stale.gameObject);
         gridQuad = new GameObject("OriginGrid_Quad");
         gridQuad.transform.SetParent(transform, false);
         gridQuad.transform.localPosition = Vector3.zero;
