@@ -244,7 +244,7 @@ public class PaletteRaster
     {
         // Caps are semicircles only when h is at least w; shorter bars get overlapping cap tests.
         float rr = w * 0.5f; // corner radius = half the bar width
-        int x0 = Mathf.Max(0, Mathf.FloorToInt(x)), x1 = Mathf.Min(width - 1, Mathf.CeilToInt(x + w));
+        int x0 = Mathf.Max(0, Mathf.FloorToInt(x)), x1 = Mathf.Min(width - 1, Mathf.CeilToInt(x + w) - 1);
         int y0 = Mathf.Max(0, Mathf.FloorToInt(y)), y1 = Mathf.Min(height - 1, Mathf.CeilToInt(y + h));
         for (int py = y0; py <= y1; py++)
         {
