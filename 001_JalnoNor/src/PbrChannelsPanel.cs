@@ -93,6 +93,10 @@ public class PbrChannelsPanel : MonoBehaviour
         // until then the tags would show their default state.
         RefreshAllocation();
         ApplySelectionStyles();
+        // Header buttons from an earlier Initialize are removed first, so the row holds one set.
+        var pbrHeader = root.Q<CollapsibleSection>("section-pbr")?.Q(null, "collapsible-header");
+        if (pbrHeader != null)
+            foreach (var oldBtn in pbrHeader.Query<Button>(className: "pbr-header-btn").ToList()) oldBtn.RemoveFromHierarchy();
         // The gear and Extract buttons are added before Load Set, so they come first in the header
         // row.
         AddHeaderButton(root);
