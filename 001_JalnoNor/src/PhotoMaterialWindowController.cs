@@ -528,8 +528,8 @@ public class PhotoMaterialWindowController : MonoBehaviour
             tex.filterMode = FilterMode.Bilinear;
 
             // The dialog owns the loaded texture. The previous one is destroyed before it is
-            // replaced, and OnDestroy frees the last one.
-            if (loadedPhoto != null) Destroy(loadedPhoto);
+            // replaced unless the controller still holds it as its source photo, and OnDestroy frees the last one.
+            if (loadedPhoto != null && (photoMaterial == null || photoMaterial.sourcePhoto != loadedPhoto)) Destroy(loadedPhoto);
             loadedPhoto = tex;
 
             // Preset loading happens after the photo is stored and before the preview, so the

@@ -129,6 +129,25 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void ChoosingAnotherPhotoAfterAnApplyKeepsTheAppliedOne()
+        {
+            using var run = new ProgramRun();
+            LoadQuad(run);
+            string first = Path.Combine(run.DataPath, "first.png"), second = Path.Combine(run.DataPath, "second.png");
+            File.WriteAllBytes(first, ExportTests.Solid(Color.red).EncodeToPNG());
+            File.WriteAllBytes(second, ExportTests.Solid(Color.blue).EncodeToPNG());
+            var window = ProgramRun.Find<PhotoMaterialWindowController>();
+            window.Show();
+            Assert.True(run.Do("pick " + first, "click Choose Photo...", "click Apply", "frames 2"));
+            window.Show();
+            Assert.True(run.Do("pick " + second, "click Choose Photo...", "click Cancel"));
+
+            Texture2D applied = ProgramRun.Find<PhotoMaterialController>().sourcePhoto;
+            Assert.True(applied != null, "the applied photo was destroyed");
+            Assert.Equal(Color.red, applied.GetPixel(0, 0));
+        }
+
+        [Fact]
         public void PhotoWithADepthMapBecomesAMeshWhoseGridFollowsThePhotoSize()
         {
             using var run = new ProgramRun();
