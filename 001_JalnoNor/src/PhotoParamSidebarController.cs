@@ -650,7 +650,7 @@ public class PhotoParamSidebarController : MonoBehaviour
         if (noPhotoBanner == null)
             return;
 
-        bool hasPhoto = photoMaterial != null && photoMaterial.sourcePhoto != null;
+        bool hasPhoto = extractMode || (photoMaterial != null && photoMaterial.sourcePhoto != null);
         noPhotoBanner.style.display = hasPhoto ? DisplayStyle.None : DisplayStyle.Flex;
 
         // Revert is disabled along with Apply when no photo is loaded, though Revert itself needs

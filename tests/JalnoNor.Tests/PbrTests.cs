@@ -129,6 +129,18 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void ExtractedLayerMapsAreAppliedAtFullQualityWithNoPhotoLoaded()
+        {
+            using var run = new ProgramRun();
+            LoadQuad(run);
+            ProgramRun.Find<LayerManager>().AddLayerWithTexture("Red", ExportTests.Solid(Color.red), false);
+            Assert.True(run.Do("click section-pbr/Pbr", "click Extract PBR"));
+            Assert.True(UserActions.Click(HostSession.MainRoot().Q(className: "pbr-header-gear")));
+
+            Assert.True(run.Do("click photo-params-sidebar/Apply Full Quality"), "the extract job needs no photo");
+        }
+
+        [Fact]
         public void ChoosingAnotherPhotoAfterAnApplyKeepsTheAppliedOne()
         {
             using var run = new ProgramRun();
