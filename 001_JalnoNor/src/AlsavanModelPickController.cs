@@ -270,9 +270,9 @@ public class AlsavanModelPickController : MonoBehaviour
     private void ApplyCursor(bool on)
     {
         if (on && cursorTex != null)
-            Cursor.SetCursor(cursorTex, cursorHotspot, CursorMode.ForceSoftware);
+            UnityEngine.Cursor.SetCursor(cursorTex, cursorHotspot, CursorMode.ForceSoftware);
         else
-            Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+            UnityEngine.Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
     }
 
     /// <summary>Cross-hair cursor: a ring, a centre dot and four ticks, white with

@@ -188,9 +188,9 @@ public class FaceToolController : MonoBehaviour
     void ApplyCursor(bool on)
     {
         if (on && cursorTex != null)
-            Cursor.SetCursor(cursorTex, cursorHotspot, CursorMode.ForceSoftware);
+            UnityEngine.Cursor.SetCursor(cursorTex, cursorHotspot, CursorMode.ForceSoftware);
         else
-            Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+            UnityEngine.Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
     }
 
     void BuildCursorTexture()

@@ -133,10 +133,10 @@ public class PickBottomToolController : MonoBehaviour
         {
             // Centred hotspot: the click is at the reticle's middle, which is what
             // the gap and the ring are drawn around.
-            Cursor.SetCursor(cursorTex, cursorHotspot, CursorMode.ForceSoftware);
+            UnityEngine.Cursor.SetCursor(cursorTex, cursorHotspot, CursorMode.ForceSoftware);
             return;
         }
-        Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+        UnityEngine.Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
     }
 
     private void BuildCursorTexture()
