@@ -545,12 +545,11 @@ public class PopupChipBar
         dragOffsetX = 0f;
         if (openChip == null || popup == null) return;
         Rect tr = popup.worldBound;
-        // When layout has not run yet, worldBound is 0 wide, so the code falls back to
-        // sliderLength to avoid dividing by roughly zero.
-        float travel = tr.width > 1f ? tr.width : sliderLength;
-        // This uses the full popup width, while UpdateThumb draws across UsableWidth minus the
-        // diameter, so the pointer-to-value mapping and the drawn thumb use different spans.
-        float thumbCenterX = tr.xMin + Norm(openChip, openChip.get()) * travel;
+        // Uses the same span as UpdateThumb (UsableWidth minus the diameter, inside the 1 px
+        // border), so the pointer-to-value mapping matches the drawn thumb.
+        float d = ThumbDiameter();
+        float travel = Mathf.Max(1f, UsableWidth() - d);
+        float thumbCenterX = tr.xMin + 1f + d * 0.5f + Norm(openChip, openChip.get()) * travel;
         dragOffsetX = pos.x - thumbCenterX;
     }
 
@@ -558,11 +557,12 @@ public class PopupChipBar
     {
         if (openChip == null) return;
         Rect tr = popup.worldBound;
-        float travel = tr.width > 1f ? tr.width : sliderLength;
+        float d = ThumbDiameter();
+        float travel = Mathf.Max(1f, UsableWidth() - d);
         // dragOffsetX keeps the thumb's offset under the finger, so a drag that began away from
         // the thumb moves the value relative to where it started instead of jumping. A direct
         // press on the track sets the offset to 0 and takes the value under the finger.
-        float t = Mathf.Clamp01((pos.x - dragOffsetX - tr.xMin) / travel);
+        float t = Mathf.Clamp01((pos.x - dragOffsetX - tr.xMin - 1f - d * 0.5f) / travel);
         float value = Mathf.Lerp(openChip.min, openChip.max, t);
 
         // Snapping applies only while the pointer is outside the popup's bounds; on the track the
