@@ -347,6 +347,7 @@ public class ProjectData {
         Line(sb, "exportStem", Escape(exportStem));
         Line(sb, "exportFormat", exportFormat.ToString(CultureInfo.InvariantCulture));
         Line(sb, "exportAllSubmeshes", B(exportAllSubmeshes));
+        Line(sb, "exportAllLayers", B(exportAllLayers));
         Line(sb, "exportMerge", B(exportMerge));
         Line(sb, "exportTarget", Escape(exportTarget));
         Line(sb, "avatarKind", Escape(avatarKind));
