@@ -219,10 +219,10 @@ public static class ProjectPaths
             sb.Append(bad ? '_' : c);
         }
 
-        // Trimming after the replacement can leave nothing, e.g. "   ", which then becomes
-        // "Untitled".
+        // Trimming after the replacement can leave nothing (e.g. "   "), and "." or ".." would be
+        // the projects root or its parent; all of these become "Untitled".
         string cleaned = sb.ToString().Trim();
-        return cleaned.Length > 0 ? cleaned : "Untitled";
+        return cleaned.Length > 0 && cleaned != "." && cleaned != ".." ? cleaned : "Untitled";
     }
 
     /// <summary>
