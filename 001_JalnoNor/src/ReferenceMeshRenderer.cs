@@ -30,13 +30,14 @@ public class ReferenceMeshRenderer : MonoBehaviour
     public bool captureHidden;
 
     /// <summary>
-    /// These four lists run in parallel: index i of ghostRenderers pairs with ghostSets[i] and
-    /// captureSets[i]. ghostMaterials is flat and holds both kinds of instance.
+    /// These lists run in parallel: index i of ghostRenderers pairs with ghostSets[i],
+    /// captureSets[i] and originalSets[i]. ghostMaterials is flat and holds both kinds of instance.
     /// </summary>
     List<Renderer> ghostRenderers = new List<Renderer>();
     List<Material> ghostMaterials = new List<Material>();
     List<Material[]> ghostSets = new List<Material[]>();
     List<Material[]> captureSets = new List<Material[]>();
+    List<Material[]> originalSets = new List<Material[]>();
     bool wearingCapture;
 
     public GameObject root;
@@ -53,6 +54,7 @@ public class ReferenceMeshRenderer : MonoBehaviour
         if (ghostMaterials == null) ghostMaterials = new List<Material>();
         if (ghostSets == null) ghostSets = new List<Material[]>();
         if (captureSets == null) captureSets = new List<Material[]>();
+        if (originalSets == null) originalSets = new List<Material[]>();
     }
 
     public void Adopt(GameObject referenceRoot)
@@ -152,6 +154,7 @@ public class ReferenceMeshRenderer : MonoBehaviour
         r.sharedMaterials = ghosts;
         ghostSets.Add(ghosts);
         captureSets.Add(caps);
+        originalSets.Add(shared);
         // The overlay must not cast or receive shadows on the user's model.
         r.shadowCastingMode = ShadowCastingMode.Off;
         r.receiveShadows = false;
@@ -180,6 +183,11 @@ public class ReferenceMeshRenderer : MonoBehaviour
     public void Forget()
     {
         EnsureLists();
+        for (int i = 0; i < ghostRenderers.Count && i < originalSets.Count; i++)
+        {
+            if (ghostRenderers[i] != null) ghostRenderers[i].sharedMaterials = originalSets[i];
+        }
+        originalSets.Clear();
         for (int i = 0; i < ghostMaterials.Count; i++)
         {
             // Only instances made by Capture are destroyed. The imported materials are left for
@@ -191,8 +199,8 @@ public class ReferenceMeshRenderer : MonoBehaviour
         ghostSets.Clear();
         captureSets.Clear();
         wearingCapture = false;
-        // The renderers still wear arrays whose entries are now destroyed, so call Adopt before
-        // drawing again.
+        // The renderers are back on their imported materials, so call Adopt before drawing the
+        // ghost again.
         root = null;
     }
 
