@@ -39,8 +39,8 @@ public static class RetopoFanCloser
                     // it, the remaining candidates for this edge are dropped.
                     if (!builder.IsBoundaryEdge(a, b)) break;
 
-                    if (!builder.HasFace(new int[] { a, b, adjacent }) &&
-                        builder.AddFace(new int[] { a, b, adjacent }))
+                    if (!builder.HasFace(new int[] { b, a, adjacent }) &&
+                        builder.AddFace(new int[] { b, a, adjacent }))
                     {
                         added++;
                     }

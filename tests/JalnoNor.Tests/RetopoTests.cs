@@ -57,6 +57,25 @@ namespace JalnoNor.Tests
             Assert.Equal(1, RetopoObjWriter.LastQuadCount);
         }
 
+        [Fact]
+        public void AFaceBesideAnOpenCornerClosesItWoundTheWayOfTheFacesAround()
+        {
+            var builder = new GameObject("Retopo").AddComponent<RetopoMeshBuilder>();
+            // Counter-clockwise around x: q, b, a, p; the corner b-x-a is open and c lies past the edge a-b.
+            int[] v = new[] { (0f, 0f), (1f, 0f), (0.5f, 0.87f), (-0.5f, 0.87f), (-1f, 0f), (0f, 1.7f) }
+                .Select(xy => builder.AddVertex(new Vector3(xy.Item1, xy.Item2, 0f), Vector3.back)).ToArray();
+            int x = v[0], q = v[1], b = v[2], a = v[3], p = v[4], c = v[5];
+            Assert.True(builder.AddFace(new[] { x, q, b }) && builder.AddFace(new[] { x, a, p }) && builder.AddFace(new[] { a, b, c }));
+
+            Assert.Equal(1, RetopoFanCloser.CloseAround(builder, new[] { a, b, c }));
+            foreach (RetopoFace face in builder.faces)
+            {
+                Vector3 p0 = builder.vertices[face.indices[0]].basePosition;
+                Assert.True(Vector3.Cross(builder.vertices[face.indices[1]].basePosition - p0, builder.vertices[face.indices[2]].basePosition - p0).z > 0f);
+            }
+            UnityEngine.Object.DestroyImmediate(builder.gameObject);
+        }
+
         static Mesh MakeMesh(Vector3[] verts, int[] tris)
         {
             var m = new Mesh { vertices = verts, triangles = tris };
