@@ -260,13 +260,19 @@ public class RetopoOverlay : MonoBehaviour
 
     void OnDestroy()
     {
-        if (faceMesh        != null) Destroy(faceMesh);
-        if (wireMesh        != null) Destroy(wireMesh);
-        if (previewFaceMesh != null) Destroy(previewFaceMesh);
-        if (previewWireMesh != null) Destroy(previewWireMesh);
-        if (highlightMesh   != null) Destroy(highlightMesh);
+        if (faceMesh        != null) DestroyAny(faceMesh);
+        if (wireMesh        != null) DestroyAny(wireMesh);
+        if (previewFaceMesh != null) DestroyAny(previewFaceMesh);
+        if (previewWireMesh != null) DestroyAny(previewWireMesh);
+        if (highlightMesh   != null) DestroyAny(highlightMesh);
         // Meshes are not owned by the GameObjects, so they are destroyed separately from the
         // container.
-        if (container       != null) Destroy(container); // takes the render children with it
+        if (container       != null) DestroyAny(container); // takes the render children with it
+    }
+
+    static void DestroyAny(UnityEngine.Object obj)
+    {
+        if (Application.isPlaying) Destroy(obj);
+        else DestroyImmediate(obj);
     }
 }
