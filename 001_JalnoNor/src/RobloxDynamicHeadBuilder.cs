@@ -138,8 +138,9 @@ public class RobloxDynamicHeadBuilder : MonoBehaviour
                 if (inflate != 0f)
                 {
                     // Push straight out from the axis, and up or down in proportion to the distance from mid-height.
+                    // A pole stays on the axis, so the cage stays closed at both ends.
                     float len = Mathf.Sqrt(sin * sin + cos * cos);
-                    if (len > 1e-5f) { rx += sin / len * inflate; rz += cos / len * inflate; }
+                    if (len > 1e-5f && r > 0f) { rx += sin / len * inflate; rz += cos / len * inflate; }
                     // The vertical push is largest at the ends and zero at mid-height. For
                     // example, p.y = 1 rises by the full inflate and p.y = 0.75 by half of it.
                     y += Mathf.Sign((p.y  - 0.5f)) * inflate * Mathf.Abs(p.y - 0.5f) * 2f;
