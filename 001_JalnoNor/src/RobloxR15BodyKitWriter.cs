@@ -46,6 +46,9 @@ public static class RobloxR15BodyKitWriter
         // OBJ indices are 1-based and global across the file. Each part's local indices are offset
         // by the vertices already written, e.g. after a 24-vertex part the next part starts at 25.
         int vertexBase = 1;
+        // Texture-coordinate and normal indices count only the parts that wrote them.
+        int uvBase = 1;
+        int normalBase = 1;
         List<string> materialNames = new List<string>();
         List<string> materialTextures = new List<string>();
 
@@ -135,15 +138,24 @@ public static class RobloxR15BodyKitWriter
                 c = tmp;
 
                 obj.Append("f ");
-                AppendFaceVertex(obj, a, hasUv, hasNormal);
+                AppendFaceIndices(obj, a, a - vertexBase + uvBase, a - vertexBase + normalBase, hasUv, hasNormal);
                 obj.Append(' ');
-                AppendFaceVertex(obj, b, hasUv, hasNormal);
+                AppendFaceIndices(obj, b, b - vertexBase + uvBase, b - vertexBase + normalBase, hasUv, hasNormal);
                 obj.Append(' ');
-                AppendFaceVertex(obj, c, hasUv, hasNormal);
+                AppendFaceIndices(obj, c, c - vertexBase + uvBase, c - vertexBase + normalBase, hasUv, hasNormal);
                 obj.Append('\n');
             }
 
             vertexBase += verts.Length;
+            if (hasUv)
+            {
+                uvBase += verts.Length;
+            }
+
+            if (hasNormal)
+            {
+                normalBase += verts.Length;
+            }
         }
 
         // Still 1 means every entry was skipped, so no files are written.
@@ -214,6 +226,27 @@ public static class RobloxR15BodyKitWriter
             if (hasNormal)
             {
                 sb.Append('/').Append(idx);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Like AppendFaceVertex, but with separate position, texture-coordinate and normal indices.
+    /// </summary>
+    static void AppendFaceIndices(StringBuilder sb, int idx, int uvIdx, int normalIdx, bool hasUv, bool hasNormal)
+    {
+        sb.Append(idx);
+        if (hasUv || hasNormal)
+        {
+            sb.Append('/');
+            if (hasUv)
+            {
+                sb.Append(uvIdx);
+            }
+
+            if (hasNormal)
+            {
+                sb.Append('/').Append(normalIdx);
             }
         }
     }
