@@ -55,11 +55,11 @@ public static class RoundTripShape
 		{
 			Vector3.back, Vector3.back, Vector3.back, Vector3.back
 		};
-		// Wound 0,1,2 and 0,2,3 to match the -z normals.
+		// Wound 0,2,1 and 0,3,2 to match the -z normals.
 		m.triangles = new int[]
 		{
-			0, 1, 2,
-			0, 2, 3
+			0, 2, 1,
+			0, 3, 2
 		};
 		m.RecalculateBounds();
 		return m;
