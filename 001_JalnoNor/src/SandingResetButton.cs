@@ -41,7 +41,7 @@ public class SandingResetButton : MonoBehaviour
     public string anchorButtonText = "More Settings...";
 
     // When false the button is taken off the bar and not attached again.
-    public bool showButton;
+    public bool showButton = true;
 
     private Button button;
 
