@@ -155,9 +155,9 @@ public class ScreenSpinController : MonoBehaviour
         }
         Vector3 oNscreen = Vector3.ProjectOnPlane(modelAxis, viewDir);
         if (oNscreen.sqrMagnitude < 1e-8f) return 0f;
-        // Negated so the value has the same sign as RotateAround about camera forward, which
-        // SpinToDetent uses to land on the detent.
-        return -Vector3.SignedAngle(screenUp, oNscreen, viewDir);
+        // Signed about the view direction so the value has the same sign as RotateAround about
+        // camera forward, which SpinToDetent uses to land on the detent.
+        return Vector3.SignedAngle(screenUp, oNscreen, viewDir);
     }
 
     // One undo entry per rest-to-rest gesture.
