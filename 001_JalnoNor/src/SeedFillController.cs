@@ -248,21 +248,29 @@ public class SeedFillController : MonoBehaviour
             {
                 HitComponent polyComp = gradDragPiece; HitComponent polyMirrorComp = gradDragPieceMirror;
                 gradDragPiece = null; gradDragPieceMirror = null;
-                bool group = polyComp != null && polyMirrorComp != null && paintEngine != null;
-                // The piece and its mirror are one undo step; a single piece needs no group.
+                bool coverChannels = CoversChannels();
+                bool albedoQuiet = ColorFillSuppressed();   // a channel fill stands in for the color fill
+                bool group = polyComp != null && (polyMirrorComp != null || coverChannels) && paintEngine != null;
+                // The piece, its mirror and any channel fan-out are one undo step; a single write needs no group.
                 if (group) paintEngine.BeginUndoGroup(true);
-                if (polyComp != null)
+                if (polyComp != null && !albedoQuiet)
                     layerManager.FillComponentGradient(polyComp.renderer, polyComp.mesh, polyComp.triangleIndicesPerSubmesh,
                                                        gradientManager.startColor, gradientManager.endColor,
                                                        0, gradCamVP, gradViewportRect,   // linear
                                                        gradDragStart, screenPos, 0f,
                                                        modelOpacity, targetA, seamFix);
-                if (polyComp != null && polyMirrorComp != null)
+                if (polyComp != null && polyMirrorComp != null && !albedoQuiet)
                     layerManager.FillComponentGradient(polyMirrorComp.renderer, polyMirrorComp.mesh, polyMirrorComp.triangleIndicesPerSubmesh,
                                                        gradientManager.startColor, gradientManager.endColor,
                                                        0, gradMirrorVP, gradViewportRect,   // linear
                                                        gradDragStart, screenPos, 0f,
                                                        modelOpacity, targetA, seamFix);
+                if (polyComp != null && coverChannels)
+                {
+                    plainFill.FanOut(polyComp.renderer, polyComp.mesh, polyComp.triangleIndicesPerSubmesh, seamFix);
+                    if (polyMirrorComp != null)
+                        plainFill.FanOut(polyMirrorComp.renderer, polyMirrorComp.mesh, polyMirrorComp.triangleIndicesPerSubmesh, seamFix);
+                }
                 if (group) paintEngine.EndUndoGroup(true);
             }
             else

@@ -45,6 +45,20 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void LinearGradientDragOverAnIslandWithColourOff_FillsTheRoughChannelAndLeavesTheColour()
+        {
+            using var run = new ProgramRun();
+            PaintEngine engine = TestModel.Load(run);
+            Assert.True(run.Do("click section-layers/Layers", "click channel-mask-tog-albedo", "click channel-mask-tog-normal",
+                "click channel-mask-tog-metallic", "click channel-mask-tog-ao", "click channel-mask-tog-height", "click channel-mask-rough",
+                "set channel-mask-slider 0.3", "click color-fab", "click gradient-mode-linear-btn", "click color-fab",
+                "click seedfill-tool-btn", "click seed-fill-modes/Islands", "drag " + At(0.9f, 0.5f) + " " + At(0.6f, 0.5f)));
+
+            Assert.Equal(0.3f, Channel(engine, PaintChannel.Rough, 0.5f, 0.5f).Value.r, 2);
+            Assert.Equal(Color.white, Albedo(engine, 0.5f, 0.5f));
+        }
+
+        [Fact]
         public void GlassStroke_MovesTheMaskToItsGoal_TheSaveHoldsItAndUndoTakesItBack()
         {
             using var run = new ProgramRun();
