@@ -28,8 +28,7 @@ public class SharpenSettingsPanel : MonoBehaviour
     {
         uiDocument = doc;
         sharpenBrush = brush;
-        if (doc == null || doc.rootVisualElement == null) return;
-        uiRoot = doc.rootVisualElement;
+        if (doc != null) uiRoot = doc.rootVisualElement;
         if (theme == null) theme = FindObjectOfType<UIThemeController>(true);
 
         // The saved preference wins; the brush's own current value is only the default when
@@ -69,6 +68,7 @@ public class SharpenSettingsPanel : MonoBehaviour
     {
         // Idempotent: a second call never adds a second bar to the strip.
         if (barRoot != null) return true;
+        if (uiRoot == null && uiDocument != null) uiRoot = uiDocument.rootVisualElement;
         if (uiRoot == null) return false;
 
         // Slot into the viewport central chip strip.
