@@ -545,6 +545,7 @@ public class StampToolController : MonoBehaviour
             if (strokePainting)
             {
                 PaintSegment(lastPaintScreen, screenPos);
+                RefreshStamp();
                 CommitPaint();
                 LockCamera(false);
             }
