@@ -31,7 +31,15 @@ namespace TriLibExporter
             path = FileUtil.SanitizePath(path);
             var fileExtension = FileUtil.GetFileExtension(path, false);
             var stream = File.Create(path);
-            ExportToStream(sourceGameObject, stream, fileExtension, options, onComplete, onError, path, async);
+            try
+            {
+                ExportToStream(sourceGameObject, stream, fileExtension, options, onComplete, onError, path, async);
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
