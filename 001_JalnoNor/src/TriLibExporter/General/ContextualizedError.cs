@@ -22,9 +22,9 @@ namespace TriLibExporter.General
         /// <param name="errorContext">The error context.</param>
         public ContextualizedError(Exception innerException, T errorContext) : base("A contextualized error has occurred.", innerException)
         {
-            // Captures the stack at construction time, so StackTrace reports where this wrapper
-            // was created rather than where the inner exception was thrown.
-            _innerStackTrace = Environment.StackTrace;
+            // Keeps the inner exception's stack trace, so StackTrace reports where the inner
+            // exception was thrown rather than where this wrapper was created.
+            _innerStackTrace = innerException?.StackTrace ?? Environment.StackTrace;
             ErrorContext = errorContext;
         }
 
