@@ -89,10 +89,22 @@ public class TutorialController : MonoBehaviour
     public void Next()
     {
         TutorialStep cur = steps != null && index >= 0 && index < steps.Count ? steps[index] : null;
-        if (cur != null && !string.IsNullOrEmpty(cur.actionOnNext)) RunAction(cur.actionOnNext);
+        if (cur != null && !string.IsNullOrEmpty(cur.actionOnNext))
+        {
+            RunAction(cur.actionOnNext);
+            // Waits a frame so that style and layout of what the action opened are resolved first.
+            int from = index;
+            window.schedule.Execute(() => { if (isOpen && index == from) AdvanceFrom(from); });
+            return;
+        }
+        AdvanceFrom(index);
+    }
+
+    private void AdvanceFrom(int from)
+    {
         // Steps whose targets are hidden or not laid out are skipped. If none remain, the tour
         // ends.
-        for (int i = index + 1; i < steps.Count; i++)
+        for (int i = from + 1; i < steps.Count; i++)
         {
             if (StepIsShowable(steps[i])) { index = i; ShowStep(); return; }
         }
