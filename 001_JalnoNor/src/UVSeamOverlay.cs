@@ -120,6 +120,8 @@ public class UVSeamOverlay : MonoBehaviour
     {
         if (seamsOn)
             needsRebuild = true;
+        else
+            ClearOverlays();
     }
 
     void Update()
