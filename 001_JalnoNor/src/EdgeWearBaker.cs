@@ -718,9 +718,9 @@ public class EdgeWearBaker : MonoBehaviour
     {
         int res = bakeResolution;
         int x0 = Mathf.RoundToInt(uvA.x * (res - 1));
-        int y0 = Mathf.RoundToInt(uvA.y * (res - 1));
+        int y0 = Mathf.RoundToInt(uvA.y * (tex.height - 1));
         int x1 = Mathf.RoundToInt(uvB.x * (res - 1));
-        int y1 = Mathf.RoundToInt(uvB.y * (res - 1));
+        int y1 = Mathf.RoundToInt(uvB.y * (tex.height - 1));
         int dx = Mathf.Abs(x1 - x0);
         int dy = Mathf.Abs(y1 - y0);
         int sx = x0 < x1 ? 1 : -1;
@@ -785,9 +785,9 @@ public class EdgeWearBaker : MonoBehaviour
     // Source-over blend of src onto the texel.
     void BlendPixel(Texture2D tex, int x, int y, Color src)
     {
-        // Stamps near the texture border are clipped per texel. The texture is taken as square,
-        // with bakeResolution being the width.
-        if (x < 0 || x >= bakeResolution || y < 0 || y >= bakeResolution) return;
+        // Stamps near the texture border are clipped per texel, with bakeResolution being the
+        // width.
+        if (x < 0 || x >= bakeResolution || y < 0 || y >= tex.height) return;
 
         float a = src.a;
         if (a >= 1f)

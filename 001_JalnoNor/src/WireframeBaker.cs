@@ -94,8 +94,8 @@ public class WireframeBaker : MonoBehaviour
             return false;
         }
 
-        // The layer width is used for both axes: lines are placed and bounds-checked as if the
-        // texture were square.
+        // The layer width is used for the horizontal axis; the vertical axis uses the texture
+        // height, so non-square layers are handled.
         bakeResolution = rt.width;
 
         // Read the current layer back so the lines blend over the artist's paint
@@ -154,9 +154,9 @@ public class WireframeBaker : MonoBehaviour
         // UV 0..1 maps to pixel 0..size-1, e.g. u = 0.5 on 1024 gives 512 after rounding; UVs
         // outside 0..1 give points that BlendPixel drops.
         int x0 = Mathf.RoundToInt(uvA.x * (size - 1));
-        int y0 = Mathf.RoundToInt(uvA.y * (size - 1));
+        int y0 = Mathf.RoundToInt(uvA.y * (tex.height - 1));
         int x1 = Mathf.RoundToInt(uvB.x * (size - 1));
-        int y1 = Mathf.RoundToInt(uvB.y * (size - 1));
+        int y1 = Mathf.RoundToInt(uvB.y * (tex.height - 1));
 
         int dx = Mathf.Abs(x1 - x0);
         int dy = Mathf.Abs(y1 - y0);
@@ -182,7 +182,7 @@ public class WireframeBaker : MonoBehaviour
     // "over" blend on unpremultiplied data.
     void BlendPixel(Texture2D tex, int x, int y, Color src)
     {
-        if (x < 0 || x >= bakeResolution || y < 0 || y >= bakeResolution)
+        if (x < 0 || x >= bakeResolution || y < 0 || y >= tex.height)
         {
             return;
         }

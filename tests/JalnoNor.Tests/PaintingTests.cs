@@ -140,5 +140,28 @@ namespace JalnoNor.Tests
             Assert.True(run.Do("click Screen"));
             Assert.Equal(XDPaint.Core.BlendingMode.Screen, layers.GetLayerBlendingMode(0));
         }
+
+        [Fact]
+        public void BakedWireframeOnAWideCanvas_DrawsTheQuadsTopEdgeOnItsTopRow()
+        {
+            using var run = new ProgramRun();
+            string glb = Path.Combine(run.DataPath, "wide.glb");
+            Directory.CreateDirectory(run.DataPath);
+            var model = SharpGLTF.Schema2.ModelRoot.CreateModel();
+            var wide = new Texture2D(64, 32, TextureFormat.RGBA32, false);
+            SharpGLTF.Schema2.Image image = model.CreateImage("wide");
+            image.Content = new SharpGLTF.Memory.MemoryImage(wide.EncodeToPNG());
+            var mat = GltfModels.Material(model, "Wide", ("BaseColor", model.UseTexture(image)));
+            model.UseScene("Scene").CreateNode("Panel").Mesh = GltfModels.Quad(model, "Panel", mat);
+            GltfModels.Save(model, glb);
+            Assert.True(run.Do("drop " + glb, "frames 20"));
+            LayerManager layers = ProgramRun.Find<LayerManager>();
+
+            Assert.True(ProgramRun.Find<WireframeBaker>().BakeWireframeIntoLayer(0, Color.green));
+
+            Color[] px = TestModel.Pixels(layers, 0, 0);
+            Assert.Equal(64 * 32, px.Length);
+            Assert.Equal(Color.green, px[31 * 64 + 10]);
+        }
     }
 }
