@@ -162,7 +162,7 @@ public class BakeQualityDialogController : MonoBehaviour
         bakeBtn.AddToClassList("save-opt-confirm");
         buttons.Add(bakeBtn);
 
-        bakeBtn.Focus();
+        bakeBtn.schedule.Execute(() => bakeBtn.Focus());
     }
 
     private void AddOptionRow(string heading, string[] labels, int initialIndex, System.Action<int> onChange)

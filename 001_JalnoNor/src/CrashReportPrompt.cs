@@ -136,7 +136,7 @@ public class CrashReportPrompt : MonoBehaviour
         row.Add(sendBtn);
 
         // Focus starts on decline, so a stray Enter or Space does not send.
-        skipBtn.Focus();
+        skipBtn.schedule.Execute(() => skipBtn.Focus());
     }
 
     public string BuildMessage()

@@ -101,7 +101,7 @@ public class HeavyBakeConfirmDialogController : MonoBehaviour
             if (onConfirm != null) onConfirm();
         };
         buttons.Add(confirmBtn);
-        confirmBtn.Focus();
+        confirmBtn.schedule.Execute(() => confirmBtn.Focus());
     }
 
     void Cancel()

@@ -117,8 +117,8 @@ public class WireframeConfirmDialogController : MonoBehaviour
         opt.clicked += () => { pendingCancel = null; Hide(); onConfirm?.Invoke(); };
         buttons.Add(opt);
 
-        // Focus starts on the confirm button, so Enter accepts.
-        opt.Focus();
+        // Focus starts on the confirm button, so Enter accepts. Deferred until the overlay is in a panel.
+        opt.schedule.Execute(() => opt.Focus());
     }
 
     private void Cancel()
