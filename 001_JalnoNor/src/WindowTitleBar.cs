@@ -3,34 +3,33 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 /// <summary>
-/// The window title bar and its close button — the canon values from INTERFACE.md §3.
+/// The window title bar and its close button — the canon values.
 /// Dark header (#0d0e11, 28px) with the title in Cascadia Mono medium 12px #e6e9ef on the
 /// left, the close button — a bare X in #c2c7d0, rising to #ff6b78 on hover, on no plate
-/// (§3.4) — on the right. This is the first canon building block: the next sandbox build
-/// (a canon window) and later XDS adoption both pull from this file.
-/// Render colours are straight UI values (NOT cursor-pipeline secondaries — XS-MAP Class B).
+/// — on the right. This is the first canon building block.
+/// Render colours are straight UI values (NOT cursor-pipeline secondaries).
 /// </summary>
 public static class WindowTitleBar
 {
-    public static readonly Color TitleText = new Color(0.902f, 0.914f, 0.937f, 1f); // §3.3 #e6e9ef
-    public static readonly Color CloseRest = new Color(0.761f, 0.780f, 0.816f, 1f); // §3.4 #c2c7d0
-    public static readonly Color CloseHover = new Color(1f, 0.420f, 0.471f, 1f);    // §3.4 #ff6b78
-    public static readonly Color HeaderBackground = new Color(0.051f, 0.055f, 0.067f, 1f); // §3.3 #0d0e11
-    public static readonly Color WindowBackground = new Color(0.059f, 0.071f, 0.09f, 1f);  // §3.2 #0f1217
+    public static readonly Color TitleText = new Color(0.902f, 0.914f, 0.937f, 1f); // #e6e9ef
+    public static readonly Color CloseRest = new Color(0.761f, 0.780f, 0.816f, 1f); // #c2c7d0
+    public static readonly Color CloseHover = new Color(1f, 0.420f, 0.471f, 1f);    // #ff6b78
+    public static readonly Color HeaderBackground = new Color(0.051f, 0.055f, 0.067f, 1f); // #0d0e11
+    public static readonly Color WindowBackground = new Color(0.059f, 0.071f, 0.09f, 1f);  // #0f1217
 
-    public const float CloseHoverPlateAlpha = 0.16f; // hover plate = close colour at 16% (§3.4)
-    public const float CloseSize = 22f;              // §3.4 size 22
+    public const float CloseHoverPlateAlpha = 0.16f; // hover plate = close colour at 16%
+    public const float CloseSize = 22f;              // size 22
     public const float CloseRadius = 6f;             // border radius 6 — only visible on hover
-    public const float CloseFontSize = 12f;          // "X" at 12, centred (§3.4)
-    public const float CloseInset = 3f;              // 3px from right and top (§3.4)
-    public const float CloseMarginRight = 2f;        // 2px between the button and the header edge (§3.4)
-    public const float TitleMarginLeft = 6f;         // title left padding (§3.3)
-    public const float TitleFontSize = 12f;          // §3.3 12px medium (weight approximated)
-    public const float HeaderHeight = 28f;           // §3.3 height 28
-    public const float HeaderCornerRadius = 9f;      // §3.3 top corners 9, Bottom corners 0
+    public const float CloseFontSize = 12f;          // "X" at 12, centred
+    public const float CloseInset = 3f;              // 3px from right and top
+    public const float CloseMarginRight = 2f;        // 2px between the button and the header edge
+    public const float TitleMarginLeft = 6f;         // title left padding
+    public const float TitleFontSize = 12f;          // 12px medium (weight approximated)
+    public const float HeaderHeight = 28f;           // height 28
+    public const float HeaderCornerRadius = 9f;      // top corners 9, Bottom corners 0
 
-    /// <summary>The canon close button: bare 'X', rising from glass to pink-red on hover
-    /// (INTERFACE.md §3.4). No idle plate — the hover plate is the close colour at 16%.</summary>
+    /// <summary>The canon close button: bare 'X', rising from glass to pink-red on hover.
+    /// No idle plate — the hover plate is the close colour at 16%.</summary>
     public static Button CreateCloseButton(Action onClick, string tooltip)
     {
         // The Button(Action) constructor wires the click; a null handler yields a button with no
@@ -82,7 +81,7 @@ public static class WindowTitleBar
             return;
         }
         btn.style.color = CloseRest;
-        btn.style.backgroundColor = Color.clear;   // no plate at rest (§3.4)
+        btn.style.backgroundColor = Color.clear;   // no plate at rest
     }
 
     public static void SetHover(Button btn)
@@ -96,8 +95,8 @@ public static class WindowTitleBar
         btn.style.backgroundColor = new Color(CloseHover.r, CloseHover.g, CloseHover.b, CloseHoverPlateAlpha);
     }
 
-    /// <summary>The canon window title (§3.3): Cascadia Mono per the spec — approximated by
-    /// the ENGINE DEFAULT font: § 13 no-runtime-font rule + EXE-hang fix (UPDATE-6).
+    /// <summary>The canon window title: Cascadia Mono per the spec — approximated by
+    /// the ENGINE DEFAULT font (no-runtime-font rule + EXE-hang fix).
     /// Medium weight is approximated with bold.</summary>
     public static void StyleTitle(Label title)
     {
@@ -129,7 +128,7 @@ public static class WindowTitleBar
     }
 
     /// <summary>The canon header surface: a small ELEVATED bar inside the window, not a
-    /// window-coloured strip (INTERFACE.md §3.3 — height 28, background #0d0e11, top corners
+    /// window-coloured strip (height 28, background #0d0e11, top corners
     /// 9). The title rides the bar's vertical centre, and the close button's height
     /// centres in it.</summary>
     public static void StyleHeader(VisualElement header)
