@@ -14,8 +14,8 @@ using UnityEngine.UIElements;
 /// </summary>
 public static class WindowChromeButtons
 {
-    // DESIGN.md titlebar close button. The close button is WindowTitleBar.CreateCloseButton
-    // — the canon header close button (INTERFACE.md §3.4), bare X rising from glass on the
+    // Titlebar close button. The close button is WindowTitleBar.CreateCloseButton
+    // — the canon header close button, bare X rising from glass on the
     // dark header. These opacity values are kept for reference; the canon path no longer
     // uses them.
     public const float CloseRestAlpha  = 0.16f; // resting plate for the close button
@@ -24,14 +24,14 @@ public static class WindowChromeButtons
     public const float CloseSize       = 22f;   // close button edge
     public const float IconSize        = 22f;   // icon button edge
     public const float IconGlyphSize   = 15f;   // action glyph inside the emboss plate
-    // EDGE-STEP STANDARD (RESTYLE.md round-2 finding 6): fractions of the named
+    // EDGE-STEP STANDARD: fractions of the named
     // steps applied to the 1px EDGE channel rather than the plate. Without this three
     // hover-er buttons on a row showed unmatched outline brightness.
     public const float EdgeStepDamping = 0.5f;
     // Close button: flush into the header's rounded corner clip. Pull equals the
     // canon inset (CloseInset 3 + GripClearance 8 - CornerInset 3 = 8).
     public const float CornerInsetPull = -8f;   // = canon inset minus header corner inset
-    // Zero — click pitch delivered by gap (TOOL_CHROME_SURGERY) — the button size is right, its
+    // Zero — click pitch delivered by gap — the button size is right, its
     // deliberately wide glyph margins were the phantom-space and gap sources.
     public const float CloseBoxAdvance = 0f;
 
@@ -78,7 +78,7 @@ public static class WindowChromeButtons
     }
 
     /// <summary>The close button — delegated to the canon header close button
-    /// (INTERFACE.md §3.4, WindowTitleBar.CreateCloseButton): bare X, rises from glass to
+    /// (WindowTitleBar.CreateCloseButton): bare X, rises from glass to
     /// pink-red (#ff6b78). The opacity constants above are the previous-generation look.</summary>
     public static Button CreateCloseButton(Action onClick, string tooltip)
     {
@@ -184,7 +184,7 @@ public static class WindowChromeButtons
 /// </summary>
 public class WindowResizeGrip
 {
-    public const float GripSize = 14f;   // matches Panel.ResizeGrip.Size — the footer grip's size (FORENSICS-11)
+    public const float GripSize = 14f;   // matches Panel.ResizeGrip.Size — the footer grip's size
 
     public VisualElement window;
     public VisualElement grip;
@@ -236,7 +236,7 @@ public class WindowResizeGrip
         grip.style.width = GripSize;
         grip.style.height = GripSize;
         grip.style.backgroundColor = new Color(1f, 1f, 1f, 0.16f);
-        grip.style.borderTopLeftRadius = 7f;       // == grip extent / 2: 14px ROUND, not 14px square (FORENSICS-11)
+        grip.style.borderTopLeftRadius = 7f;       // == grip extent / 2: 14px ROUND, not 14px square
         grip.style.borderTopRightRadius = 7f;
         grip.style.borderBottomLeftRadius = 7f;
         grip.style.borderBottomRightRadius = 7f;
