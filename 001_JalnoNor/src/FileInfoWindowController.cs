@@ -14,7 +14,7 @@ using XDPaint;
 public class FileInfoWindowController : MonoBehaviour
 {
     [SerializeField]
-    [Tooltip("Drives the menu item (MEC-13 wires them).")]
+    [Tooltip("Drives the menu item.")]
     public ModelImporter modelImporter;
 
     [Tooltip("Holds the Godot glTF-lineage PBR sets and their per-map flags (UsesDefaultMetallic etc).")]
