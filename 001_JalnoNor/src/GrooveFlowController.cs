@@ -4,7 +4,7 @@ using UnityEngine.UIElements;
 using XDPaint;
 
 /// <summary>
-/// Groove Flow tool (PaintDeco §10): plain left-clicks flood-fill the concave chain under the cursor.
+/// Groove Flow tool: plain left-clicks flood-fill the concave chain under the cursor.
 /// Owns the tool switch, the per-model curvature bake, the settings persistence, the paint-cleared
 /// cache invalidation, and the "Computing groove map" progress form.
 /// </summary>
@@ -23,22 +23,22 @@ public class GrooveFlowController : MonoBehaviour
     /// <summary>Source of the per-model curvature field the seed test and the flood read.</summary>
     public CurvatureBaker curvatureBaker;
 
-    /// <summary>Feeds the composite's Cavity gate the multi-scale cavity map (PaintDeco §10.2.2 /
-    ///  §7.1.2). Only consulted while <see cref="useCavityGate"/> is on.</summary>
+    /// <summary>Feeds the composite's Cavity gate the multi-scale cavity map.
+    ///  Only consulted while <see cref="useCavityGate"/> is on.</summary>
     public DirtBaker dirtBaker;
 
-    /// <summary>Shared progress form (PaintDeco "Progress reporting for post processing").
+    /// <summary>Shared progress form.
     ///  Raised by the warmup routine only while the crevice map is being built.</summary>
     public BakeProgressDialogController bakeProgress;
 
-    /// <summary>The Groove Flow option bar (PaintDeco §8), or null in a scene that has not built
-    ///  one. The bake-progress label (§10.2.1) and the runreport readout (§10.2.3) ride on it.</summary>
+    /// <summary>The Groove Flow option bar, or null in a scene that has not built
+    ///  one. The bake-progress label and the runreport readout ride on it.</summary>
     public GrooveFlowOptionBar optionBar;
 
-    /// <summary>The live mask tint (PaintDeco "Groove Flow tool" §9).</summary>
+    /// <summary>The live mask tint.</summary>
     public GrooveFlowPreviewOverlay preview;
 
-    /// <summary>Master switch for the crevice gate (PaintDeco §10.2.2). ON keeps the run in one
+    /// <summary>Master switch for the crevice gate. ON keeps the run in one
     ///  carved chain; OFF skips the multi-scale cavity bake and fills with curvature alone, for
     ///  meshes whose crevice map cannot be built. The stored preference overrides it on start.</summary>
     public bool useCavityGate;
@@ -65,8 +65,8 @@ public class GrooveFlowController : MonoBehaviour
     /// <summary>Minimum cavity a texel needs to pass the Cavity gate.</summary>
     public float cavityFloor = 0.35f;
 
-    /// <summary>Concavity of the texel under the cursor below which the click is rejected
-    ///  (PaintDeco §10.2.3 R3). Fixed, not an option-bar field.</summary>
+    /// <summary>Concavity of the texel under the cursor below which the click is rejected.
+    ///  Fixed, not an option-bar field.</summary>
     public float minSeedConcavity = 0.10f;
 
     private Vector2 pressScreen;
@@ -74,7 +74,7 @@ public class GrooveFlowController : MonoBehaviour
     private bool pressHitModel;
 
     /// <summary>Per-model derived concavity, so move frames re-read a cached array instead of
-    ///  rebuilding one (PaintDeco §10.2.3 R7). Keyed on the curvature bake's signature: a re-bake
+    ///  rebuilding one. Keyed on the curvature bake's signature: a re-bake
     ///  (different settings) or a cache eviction gives a different signature and rebuilds.</summary>
     private readonly Dictionary<PaintManager, ConcavityEntry> concavityCache
         = new Dictionary<PaintManager, ConcavityEntry>();
@@ -111,12 +111,12 @@ public class GrooveFlowController : MonoBehaviour
     ///  <see cref="MaxStalledBakePasses"/>.</summary>
     public bool warmupStalled;
 
-    /// <summary>§10.2.2 ReachedBorder gate: how many MAPPED alpha>0 texels must carry a neighbour
+    /// <summary>ReachedBorder gate: how many MAPPED alpha>0 texels must carry a neighbour
     ///  that names nothing before the runreport calls the part's border "reached" — see
     ///  <see cref="RunTouchesBorder"/>.</summary>
     public const int BorderTexelEvidence = 8;
 
-    /// <summary>§10.2.3 livelock guard: consecutive warmup passes that complete without the
+    /// <summary>Livelock guard: consecutive warmup passes that complete without the
     ///  pending count changing before the loop gives up.</summary>
     public const int MaxStalledBakePasses = 4;
 
@@ -167,7 +167,7 @@ public class GrooveFlowController : MonoBehaviour
             paintEngine.OnPaintCleared -= HandlePaintCleared;
         }
 
-        // Release the cavity batch the warmup routine holds open (PaintDeco §10.2.2 r10 B3).
+        // Release the cavity batch the warmup routine holds open.
         if (dirtBaker != null)
         {
             dirtBaker.EndCavityBatch();
@@ -228,7 +228,7 @@ public class GrooveFlowController : MonoBehaviour
         else
         {
             // Leaving the tool resolves the batch — a coroutine stopped mid-flight would
-            // strand the baker in batch mode (PaintDeco §10.2.2 r10 B3).
+            // strand the baker in batch mode.
             if (dirtBaker != null)
             {
                 dirtBaker.EndCavityBatch();
@@ -242,7 +242,7 @@ public class GrooveFlowController : MonoBehaviour
         }
     }
 
-    /// <summary>Fill from the cursor, plain left-click (PaintDeco §10.2.3 R8): a press-release
+    /// <summary>Fill from the cursor, plain left-click: a press-release
     ///  pair within 6 px and 1 s, with the press over neither the magic area nor UI, no
     ///  navigation in progress and the tools not dormant.</summary>
     private void Update()
@@ -339,7 +339,7 @@ public class GrooveFlowController : MonoBehaviour
     }
 
     /// <summary>Build the run under the cursor, turn it into a swatch-coloured RGBA tile, and
-    ///  mask-commit it into the layer (PaintDeco §8 / §15).</summary>
+    ///  mask-commit it into the layer.</summary>
     public void DoGrooveFill(Vector2 screenPos)
     {
         // The hidden-layer gate the paint tools share: a refused layer gets no fill.
@@ -406,7 +406,7 @@ public class GrooveFlowController : MonoBehaviour
 
     /// <summary>res x res RGBA32 tile of the run: the current brush colour at opacity α.
     ///  <see cref="GrooveFlood.Flood"/>'s output is already the coverage, so it is used as-is,
-    ///  and <c>settings.opacity</c> applies exactly once, as the global α multiply (§15).</summary>
+    ///  and <c>settings.opacity</c> applies exactly once, as the global α multiply.</summary>
     private Texture2D BuildOverlayTexture(RunResult run)
     {
         int res = run.resolution;
@@ -444,7 +444,7 @@ public class GrooveFlowController : MonoBehaviour
         return tile;
     }
 
-    /// <summary>Resolve the click to a fill result (PaintDeco §10.2.3 R1) — every failure mode
+    /// <summary>Resolve the click to a fill result — every failure mode
     ///  is a distinct readout, not a silent no-op.</summary>
     public RunResult BuildRun(Vector2 screenPos)
     {
@@ -595,7 +595,7 @@ public class GrooveFlowController : MonoBehaviour
         return run;
     }
 
-    /// <summary>Publish the verdict to the option bar's readout, or clear it (PaintDeco §8).</summary>
+    /// <summary>Publish the verdict to the option bar's readout, or clear it.</summary>
     public void Report(RunResult run)
     {
         if (optionBar == null)
@@ -606,7 +606,7 @@ public class GrooveFlowController : MonoBehaviour
         optionBar.SetReadout(run == null ? "" : run.message);
     }
 
-    /// <summary>PaintDeco §10.2.3 R5: true when at least <see cref="BorderTexelEvidence"/> covered
+    /// <summary>True when at least <see cref="BorderTexelEvidence"/> covered
     ///  texels carry a missing neighbour in any of the 4-neighbour slots — texels of the run
     ///  touching the part's map edge.</summary>
     private static bool RunTouchesBorder(float[] alpha, int[] neighbors, int res)
@@ -644,8 +644,7 @@ public class GrooveFlowController : MonoBehaviour
 
     /// <summary>The per-texel concavity in [0,1]: curv is negative where concave, so
     ///  concavity = -curv / maxConcave, normalised by the model's maximum.
-    ///  Cached per paint manager, re-derived when the bake signature changes
-    ///  (PaintDeco §10.2.3 R7).</summary>
+    ///  Cached per paint manager, re-derived when the bake signature changes.</summary>
     private float[] ConcavityFor(PaintManager pm, CurvatureBaker.CurvatureData data)
     {
         if (data.curv == null || data.resolution <= 0)
@@ -686,7 +685,7 @@ public class GrooveFlowController : MonoBehaviour
         return concavity;
     }
 
-    /// <summary>The crevice map (PaintDeco §7.1.2 multi-scale cavity), resampled onto the
+    /// <summary>The crevice map (multi-scale cavity), resampled onto the
     ///  curvature texel grid so it indexes exactly like <c>curv</c>. Returns null when it is
     ///  not ready — the caller degrades, it never fills unchecked.</summary>
     private float[] CavityAtCurvatureResolution(PaintManager pm, int curvRes)
@@ -734,7 +733,7 @@ public class GrooveFlowController : MonoBehaviour
         return resampled;
     }
 
-    /// <summary>Raycast hit → uv (PaintDeco §10.2.3 R2): only a non-convex mesh collider with a
+    /// <summary>Raycast hit → uv: only a non-convex mesh collider with a
     ///  readable mesh reports a texture coordinate.</summary>
     public bool TryGetTextureCoord(RaycastHit hit, out Vector2 uv)
     {
@@ -894,7 +893,7 @@ public class GrooveFlowController : MonoBehaviour
 
     #region OptionsAndWarmup
 
-    /// <summary>Clamp the settings (PaintDeco §10.2.3 R4), persist them, invalidate the tint, and
+    /// <summary>Clamp the settings, persist them, invalidate the tint, and
     ///  kick a re-warmup when the Cavity switch flipped — the cavity map only exists once the
     ///  warmup has built it.</summary>
     public void SaveOptions(bool cavityGateChanged)
@@ -928,7 +927,7 @@ public class GrooveFlowController : MonoBehaviour
     }
 
     /// <summary>Start the bake routine if it is not already running. Progress is drawn by the
-    ///  option bar's label (PaintDeco §10.2.1); the form is raised only for the crevice bake.</summary>
+    ///  option bar's label; the form is raised only for the crevice bake.</summary>
     public void KickWarmup()
     {
         // Both flags are reset here, so picking the tool again after a cancel or a stall starts a
@@ -944,8 +943,8 @@ public class GrooveFlowController : MonoBehaviour
         }
     }
 
-    /// <summary>Per-model groove-map warmup (PaintDeco §10.2.3). With the cavity gate on, the same
-    ///  loop also feeds the multi-scale cavity map (PaintDeco §10.2.2).</summary>
+    /// <summary>Per-model groove-map warmup. With the cavity gate on, the same
+    ///  loop also feeds the multi-scale cavity map.</summary>
     private System.Collections.IEnumerator WarmupRoutine()
     {
         int lastPending = -1;
@@ -990,7 +989,7 @@ public class GrooveFlowController : MonoBehaviour
                 stalledPasses++;
                 if (stalledPasses >= MaxStalledBakePasses)
                 {
-                    // Shut the batch and the form down first (PaintDeco §10.2.2 r10 B3).
+                    // Shut the batch and the form down first.
                     if (dirtBaker != null)
                     {
                         dirtBaker.EndCavityBatch();
@@ -1028,7 +1027,7 @@ public class GrooveFlowController : MonoBehaviour
             if (curvaturePending > 0)
             {
                 // Curvature passes run ahead of ALL cavity work: the flood cannot run at all
-                // while any submesh lacks a fresh curvature field (§10.2.3 R1).
+                // while any submesh lacks a fresh curvature field.
                 SetLabel("Reading the surface (" + curvaturePending + " left)...");
                 yield return null;
                 curvatureBaker.BakeNextPending();
@@ -1070,7 +1069,7 @@ public class GrooveFlowController : MonoBehaviour
                 }
 
                 // A pass that did nothing leaves nothing to publish, so the batch closes
-                // before the frame yields (r10 B3); the stall guard above still counts it.
+                // before the frame yields; the stall guard above still counts it.
                 if (!didWork && dirtBaker != null)
                 {
                     dirtBaker.EndCavityBatch();
