@@ -168,7 +168,7 @@ public class PhotoMeshMiniBar
 
         // The width is written only when it has changed, so the bar is not re-laid out on
         // every call.
-        float width = Mathf.Max(120f, safe.width - 10f);
+        float width = Mathf.Max(120f, safe.width - SafeInset);
         if (!posValid || !Mathf.Approximately(appliedWidth, width))
         {
             appliedWidth = width;

@@ -108,7 +108,7 @@ public class SeedFillController : MonoBehaviour
     }
 
     private void ApplyPolyMode()  { if (polygonFill != null)  polygonFill.SetActive(seedFillActive && mode == 2); }
-    private void ApplyGrooveMode(){ if (grooveFlow != null)   grooveFlow.SetActive(seedFillActive && mode == 5); }
+    private void ApplyGrooveMode(){ if (grooveFlow != null)   grooveFlow.SetActive(seedFillActive && mode == ModeGroove); }
 
     void Update()
     {
@@ -117,7 +117,7 @@ public class SeedFillController : MonoBehaviour
 
         // Poly and Groove handle their own input.
         if (mode == 2) return;
-        if (mode == 5) return;
+        if (mode == ModeGroove) return;
 
         if (appManager == null || appManager.currentState != AppManager.AppState.Painting || paintEngine == null || layerManager == null) return;
         // While tools are dormant the pending press is dropped, so releasing afterwards does not
