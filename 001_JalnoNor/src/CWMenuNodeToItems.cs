@@ -76,11 +76,10 @@ public static class CWMenuNodeToItems
             return null;
 
         string token = n.token;
-        MenuItemData cmd = MenuItemData.Command(n.label, n.hint, !n.disabled, () =>
+        return MenuItemData.Command(n.label, n.hint, !n.disabled, () =>
         {
             if (run != null) run(token);
         });
-        return cmd;
     }
 
     static void TrimEdgeSeparators(List<MenuItemData> rows)

@@ -306,11 +306,10 @@ public static class CWUSDBridge
     {
         if (template != null)
         {
-            var material = new Material(template)
+            return new Material(template)
             {
                 name = template.name + "_" + nodeName + "_" + submeshIndex
             };
-            return material;
         }
         return ImportedMaterialFactory.CreateWhite(nodeName + "_" + submeshIndex);
     }

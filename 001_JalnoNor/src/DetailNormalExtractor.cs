@@ -334,7 +334,7 @@ public class DetailNormalExtractor : MonoBehaviour
         if (sum <= 1e-12) return 1f;
         // Example: 4 square units of area over a 1024x1024 canvas gives sqrt(4 / 1048576), about
         // 0.00195 per texel.
-        return Mathf.Sqrt((float)(sum / ((double)size.x * (double)size.y)));
+        return Mathf.Sqrt((float)(sum / ((double)size.x * size.y)));
     }
 
     /// <summary>
@@ -365,7 +365,7 @@ public class DetailNormalExtractor : MonoBehaviour
         CheckTangents(mesh);
         // The handedness must be set before SetPass, so the geometry pass picks up this mesh's
         // convention.
-        mat.SetFloat(HandedSignId, (float)tangentWConvention);
+        mat.SetFloat(HandedSignId, tangentWConvention);
 
         RenderTexture prevActive = RenderTexture.active;
         try

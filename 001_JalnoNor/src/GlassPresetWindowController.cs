@@ -165,8 +165,8 @@ public class GlassPresetWindowController : MonoBehaviour
         // decides against a drag.
         for (var e = target; e != null; e = e.parent)
         {
-            if (e == (VisualElement)window) return true;
-            if (e == (VisualElement)resizeGrip) return false;
+            if (e == window) return true;
+            if (e == resizeGrip) return false;
             if (e is Button || e is TextField || e is UnityEngine.UIElements.Toggle || e is SliderInt ||
                 e is Slider || e is ScrollView || e is DarkDropdown || e is Image) return false;
             // The preset tiles carry the click.

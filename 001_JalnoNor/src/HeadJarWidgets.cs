@@ -150,8 +150,7 @@ public static class HeadJarWidgets
     {
         // Normal white-space lets the sentence wrap within the 16px left and 20px right insets;
         // picking is ignored so clicks fall through to the controls beneath.
-        var l = new Label(text) { style = { fontSize = 11f, color = color, whiteSpace = WhiteSpace.Normal, marginLeft = ProseLeft, marginRight = ProseRight }, pickingMode = PickingMode.Ignore };
-        return l;
+        return new Label(text) { style = { fontSize = 11f, color = color, whiteSpace = WhiteSpace.Normal, marginLeft = ProseLeft, marginRight = ProseRight }, pickingMode = PickingMode.Ignore };
     }
 
     /// <summary>Horizontal grouping row.</summary>

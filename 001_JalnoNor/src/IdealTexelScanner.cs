@@ -124,7 +124,7 @@ public class IdealTexelScanner : MonoBehaviour
             // are neither measured nor counted as skipped.
             if (canvas.x <= 0 || canvas.y <= 0) { lastNoCanvas = true; continue; }
             // Example: a 2048x2048 canvas gives 4194304 texels.
-            float canvasTexels = (float)canvas.x * (float)canvas.y;
+            float canvasTexels = (float)canvas.x * canvas.y;
 
             int[] tris = mesh.GetTriangles(sub);
             // The t + 2 bound ignores a trailing partial triangle instead of reading past the
@@ -189,7 +189,7 @@ public class IdealTexelScanner : MonoBehaviour
                  * The average is weighted by world area, so a tiny polygon and a large one
                  * do not count as equals.
                  */
-                weighted  += (double)density * (double)worldArea;
+                weighted  += (double)density * worldArea;
                 totalArea += (double)worldArea;
             }
         }

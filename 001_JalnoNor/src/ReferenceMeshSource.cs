@@ -94,7 +94,7 @@ public class ReferenceMeshSource : MonoBehaviour
         // The average number of triangles in each occupied cell. The log reports it as a measure
         // of grid density.
         lastCellOccupancy = index.occupiedCells > 0
-            ? (float)index.triangleCount / (float)index.occupiedCells
+            ? (float)index.triangleCount / index.occupiedCells
             : 0f;
         Debug.Log("[ReferenceMeshSource] Surface index built: grid " + index.gridResolution +
             ", " + index.occupiedCells + " cells, " +
@@ -377,7 +377,7 @@ public class ReferenceMeshSource : MonoBehaviour
         index.gridResolution = Mathf.Clamp(res, 32, 256);
         index.Build(positions, uvs, parts);
         lastCellOccupancy = index.occupiedCells > 0
-            ? (float)index.triangleCount / (float)index.occupiedCells
+            ? (float)index.triangleCount / index.occupiedCells
             : 0f;
         built = index.isBuilt;
         lastReport = built

@@ -1020,7 +1020,7 @@ public class StampToolController : MonoBehaviour
 		}
 		Graphics.Blit(stampSource, previewRT);
 
-		float aspect = w > 0 ? (float)h / (float)w : 0.5625f;
+		float aspect = w > 0 ? (float)h / w : 0.5625f;
 		previewImage.style.width = previewWidth;
 		previewImage.style.height = previewWidth * aspect;
 		previewImage.style.backgroundImage = new StyleBackground(Background.FromRenderTexture(previewRT));
@@ -1167,7 +1167,7 @@ public class StampToolController : MonoBehaviour
 		// call.
 		for (int i = 1; i <= steps; i++)
 		{
-			ProjectPaintAt(Vector2.Lerp(from, to, (float)i / (float)steps));
+			ProjectPaintAt(Vector2.Lerp(from, to, (float)i / steps));
 		}
 	}
 

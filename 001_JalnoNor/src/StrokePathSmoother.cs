@@ -110,7 +110,7 @@ public class StrokePathSmoother:MonoBehaviour
         // not repeated.
         for(int i=1;i<=segs;i++)
         {
-            float t=(float)i/(float)segs;
+            float t=(float)i/segs;
             PathPoint p;
             p.pos=CatmullRom(cp0,cp1,cp2,cp3,t);
             // Pressure is lerped linearly between the span's ends, not curved like the position.

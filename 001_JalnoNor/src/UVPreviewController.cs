@@ -628,7 +628,7 @@ public class UVPreviewController : MonoBehaviour
         Vector2Int res = paintEngine != null ? paintEngine.GetSubmeshResolution(idx) : Vector2Int.zero;
         // Width over height, with 1 as the fallback for an unknown resolution. Example: 2048 x
         // 1024 gives 2.
-        if (res.x > 0 && res.y > 0) ratio = (float)res.x / (float)res.y;
+        if (res.x > 0 && res.y > 0) ratio = (float)res.x / res.y;
         // Written only on a real change, because this runs every frame and each assignment makes
         // the fitter lay out again.
         if (!Mathf.Approximately(displayAspect.aspectRatio, ratio))
