@@ -2,10 +2,10 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 // make a one page note ! as a ui element.
-public static class NoteGlyphs
+public static partial class NoteGlyphs
 {
     /// This makes a note page """icon"""
-    public static VisualElement Note(float size, Color col, bool filled)
+    public static VisualElement BoxNote(float size, Color col, bool filled)
     {
         // The icon is a fixed size box that ignores picking, so clicks and hover land on whatever
         // holds it; the filled flag is never read.

@@ -3,7 +3,7 @@ using UnityEngine.UIElements;
 
 // Draws crisp glyphs as Painter2D strokes / triangle fills instead of UI Text
 // labels. Used by the fold-note panel toggle and the toolbox tool button.
-public static class NoteGlyphs
+public static partial class NoteGlyphs
 {
     public static readonly Color Green = new Color(0.514f, 0.855f, 0.502f, 1f);    // #83da80
     public static readonly Color GreenDim = new Color(0.514f, 0.855f, 0.502f, 0.7f);
