@@ -48,7 +48,7 @@ public static class AbrParser
             }
             else if (version >= 6)
             {
-                // The subversion is read to move past it but is not used.
+                // The subversion sets where each sampled tip's header sits.
                 int subversion = r.ReadUInt16();
                 ParseV6(r, subversion, invertTips, result);
             }
@@ -180,7 +180,7 @@ public static class AbrParser
             if (type == "samp")
             {
                 // Not wrapped in try: TryReadV6Sample catches its own decode failures.
-                ParseSampV6(r, next, invert, sampled);
+                ParseSampV6(r, next, subversion, invert, sampled);
             }
             else if (type == "desc")
             {
@@ -202,7 +202,7 @@ public static class AbrParser
     }
 
     // Walks the length-prefixed sub-records inside a `samp` block.
-    private static void ParseSampV6(AbrBinaryReader r, int blockEnd, bool invert, List<AbrBrush> outList)
+    private static void ParseSampV6(AbrBinaryReader r, int blockEnd, int subversion, bool invert, List<AbrBrush> outList)
     {
         // A size of 0 or less ends the samp block, since it could not move the reader forward.
         while (r.position + 4 <= blockEnd)
@@ -219,7 +219,7 @@ public static class AbrParser
             if (next > blockEnd) next = blockEnd;
 
             // contentStart is the record start, after its 4-byte size.
-            AbrBrush brush = TryReadV6Sample(r, contentStart, next, invert);
+            AbrBrush brush = TryReadV6Sample(r, contentStart, next, subversion, invert);
 
             if (brush != null)
             {
@@ -232,11 +232,12 @@ public static class AbrParser
     }
 
     // The sample header sits at different offsets depending on the record layout,
-    // so each candidate offset is tried until one yields a plausible image header.
-    private static AbrBrush TryReadV6Sample(AbrBinaryReader r, int contentStart, int next, bool invert)
+    // so each candidate offset is tried until one yields a plausible image header;
+    // subversion 2 records put it after a 301-byte header.
+    private static AbrBrush TryReadV6Sample(AbrBinaryReader r, int contentStart, int next, int subversion, bool invert)
     {
         // The first offset that passes every header check wins, so their order matters.
-        int[] offsets = new int[] { 0, 4, 8, 12, 16, 20, 24, 37, 47 };
+        int[] offsets = subversion == 2 ? new int[] { 301 } : new int[] { 0, 4, 8, 12, 16, 20, 24, 37, 47 };
 
         foreach (int delta in offsets)
         {
