@@ -41,6 +41,36 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void ZipOfAGltfWithItsBufferAndATextureInASubfolderLoadsTheMeshAndAppliesTheMap()
+        {
+            using var run = new ProgramRun();
+            ProgramRun.Find<PaintEngine>().paintResolutionOverride = 256;
+            string dir = Path.Combine(run.DataPath, "gltf"), zip = Path.Combine(run.DataPath, "Rock.zip");
+            var model = ModelRoot.CreateModel();
+            var mat = GltfModels.Material(model, "Rock", ("BaseColor", GltfModels.Png(model, "Rock_basecolor", new Color32(200, 30, 40, 255))));
+            model.UseScene("Scene").CreateNode("Rock").Mesh = GltfModels.Quad(model, "Rock", mat);
+            model.LogicalImages[0].AlternateWriteFileName = "Rock_basecolor.png";
+            Directory.CreateDirectory(dir);
+            model.SaveGLTF(Path.Combine(dir, "Rock.gltf"));
+            using (var archive = new System.IO.Compression.ZipArchive(File.Create(zip), System.IO.Compression.ZipArchiveMode.Create))
+            {
+                using (var w = new StreamWriter(archive.CreateEntry("Rock.gltf").Open()))
+                    w.Write(File.ReadAllText(Path.Combine(dir, "Rock.gltf")).Replace("\"Rock_basecolor.png\"", "\"textures/Rock_basecolor.png\""));
+                using (Stream s = archive.CreateEntry("Rock.bin").Open()) s.Write(File.ReadAllBytes(Path.Combine(dir, "Rock.bin")));
+                using (Stream s = archive.CreateEntry("textures/Rock_basecolor.png").Open()) s.Write(File.ReadAllBytes(Path.Combine(dir, "Rock_basecolor.png")));
+            }
+            var importer = ProgramRun.Find<MaterialFolderImporter>();
+
+            Assert.True(run.Do("drop " + zip));
+            Assert.True(ServicesTests.Until(run, () => !importer.busy));
+
+            Assert.True(importer.lastReport.ok, importer.lastReport.Text());
+            Assert.Equal("Rock", ProgramRun.Find<ModelImporter>().currentModel.name);
+            Assert.Contains("Base colour <- Rock_basecolor.png", importer.lastReport.lines);
+            Assert.Equal("Rock", ProgramRun.Find<PaintEngine>().GetPaintManagerByIndex(0).LayersController.Layers[0].Name);
+        }
+
+        [Fact]
         public void ModelWithTwoLodNodesShowsTwoLevelsAndBakesTheLowOneFromTheHighOne()
         {
             using var run = new ProgramRun();
