@@ -235,7 +235,7 @@ public class EdgeWearBaker : MonoBehaviour
             RenderTexture rt = layer.RenderTexture;
             if (rt == null) continue;
 
-            Mesh mesh = GetMesh(pm.ObjectForPainting);
+            Mesh mesh = GetMesh(pm.ObjectForPainting, true);
             if (mesh == null) continue;
 
             RegionCtx region = new RegionCtx
@@ -812,15 +812,15 @@ public class EdgeWearBaker : MonoBehaviour
         tex.SetPixel(x, y, new Color(r, g, b, outA));
     }
 
-    Mesh GetMesh(GameObject go)
+    Mesh GetMesh(GameObject go, bool posed = false)
     {
         if (go == null) return null;
         MeshFilter mf = go.GetComponent<MeshFilter>();
-        // A MeshFilter's mesh is preferred; for a skinned mesh the bind-pose mesh is used, not the
-        // posed one.
+        // A MeshFilter's mesh is preferred; for a skinned mesh the bind-pose mesh is used, or with
+        // posed the snapshot in the current pose that the region colliders also hold.
         if (mf != null && mf.sharedMesh != null) return mf.sharedMesh;
         SkinnedMeshRenderer smr = go.GetComponent<SkinnedMeshRenderer>();
-        if (smr != null && smr.sharedMesh != null) return smr.sharedMesh;
+        if (smr != null && smr.sharedMesh != null) return posed ? SkinnedMeshSnapshot.MeshFor(smr) : smr.sharedMesh;
         return null;
     }
 }

@@ -2,9 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using JalnoNor.Host;
+using SharpGLTF.Memory;
+using SharpGLTF.Schema2;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
+using Mesh = UnityEngine.Mesh;
 
 namespace JalnoNor.Tests
 {
@@ -207,6 +213,38 @@ namespace JalnoNor.Tests
             Assert.Equal((64, 32), (baked.width, baked.height));
             int filledRows = Enumerable.Range(0, 32).Count(y => baked.GetPixel(32, y).a > 0.5f);
             Assert.InRange(filledRows, 16, 19);
+        }
+
+        [Fact]
+        public void EdgeWearRegionBakeOfAPosedSkinnedModelStampsTheEdgesShownInTheHole()
+        {
+            using var run = new ProgramRun();
+            string glb = Path.Combine(run.DataPath, "posed.glb");
+            // A coarse ball skinned wholly to one bone, bound at the origin and posed 5 along x.
+            var model = ModelRoot.CreateModel();
+            var ball = GltfModels.Sphere(model, "Ball", 0.5f, 4, 6, GltfModels.Material(model, "Ball"));
+            int count = ball.Primitives[0].GetVertexAccessor("POSITION").Count;
+            Accessor Attribute<T>(T[] data, EncodingType encoding) where T : unmanaged
+            {
+                Accessor a = model.CreateAccessor();
+                a.SetVertexData(model.UseBufferView(MemoryMarshal.AsBytes(data.AsSpan()).ToArray(), 0, null, 0, BufferMode.ARRAY_BUFFER),
+                    0, count, new AttributeFormat(DimensionType.VEC4, encoding, false));
+                return a;
+            }
+            ball.Primitives[0].SetVertexAccessor("JOINTS_0", Attribute(new ushort[4 * count], EncodingType.UNSIGNED_SHORT));
+            ball.Primitives[0].SetVertexAccessor("WEIGHTS_0", Attribute(Enumerable.Range(0, 4 * count).Select(i => i % 4 == 0 ? 1f : 0f).ToArray(), EncodingType.FLOAT));
+            Node bone = model.UseScene("Scene").CreateNode("Bone");
+            Node body = model.UseScene("Scene").CreateNode("Body");
+            body.Mesh = ball;
+            body.Skin = model.CreateSkin("Rig");
+            body.Skin.BindJoints(new[] { (bone, System.Numerics.Matrix4x4.Identity) });
+            bone.LocalMatrix = System.Numerics.Matrix4x4.CreateTranslation(5, 0, 0);
+            GltfModels.Save(model, glb);
+            ProgramRun.Find<PaintEngine>().paintResolutionOverride = 64;
+
+            Assert.True(run.Do("drop " + glb, "frames 10", "key ctrl+k", "set feature-search-field \"edge wear\"", "key Return",
+                               "click edgewear-region-btn", "frames 2", "click \"Bake Wear in Hole\"", "frames 10"));
+            Assert.Equal("Edge wear baked into the visible region.", HostSession.MainRoot().Q<Label>("status-label").text);
         }
 
         [Fact]
