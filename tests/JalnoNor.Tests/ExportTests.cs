@@ -86,6 +86,32 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void FbxMaterialMapsTakeEachChannelOfAMaskMapTheirOwn()
+        {
+            var mask = Solid(new Color32(200, 100, 0, 50));
+            var root = new GameObject("Masked");
+            foreach (string shader in new[] { "HDRP/Lit", "Universal Render Pipeline/Lit" })
+            {
+                var part = new GameObject(shader.Substring(0, 4));
+                part.transform.SetParent(root.transform, false);
+                part.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
+                var material = new Material(Shader.Find(shader));
+                material.SetTexture(shader == "HDRP/Lit" ? "_MaskMap" : "_MetallicGlossMap", mask);
+                part.AddComponent<MeshRenderer>().sharedMaterial = material;
+            }
+            TriLibExporter.AssetWriterContext done = null;
+            string path = Path.Combine(Path.GetTempPath(), "masked-" + Guid.NewGuid().ToString("N") + ".fbx");
+            TriLibExporter.AssetWriter.ExportToFile(root, path, null, c => done = c, e => throw e.GetInnerException(), false);
+            File.Delete(path);
+            byte Red(string part, TriLibExporter.Objects.GenericMaterialProperty map) =>
+                done.MaterialMapping[root.transform.Find(part).GetComponent<MeshRenderer>().sharedMaterial].Textures[map].Data[0].r;
+            Assert.Equal(((byte)200, (byte)100, (byte)50), (Red("HDRP", TriLibExporter.Objects.GenericMaterialProperty.MetallicMap),
+                Red("HDRP", TriLibExporter.Objects.GenericMaterialProperty.OcclusionMap), Red("HDRP", TriLibExporter.Objects.GenericMaterialProperty.GlossinessMap)));
+            Assert.Equal(((byte)200, (byte)50), (Red("Univ", TriLibExporter.Objects.GenericMaterialProperty.MetallicMap),
+                Red("Univ", TriLibExporter.Objects.GenericMaterialProperty.GlossinessMap)));
+        }
+
+        [Fact]
         public void ExportPlanIsRefusedWithoutAFormatAFolderOrAModel()
         {
             using var run = new ProgramRun();

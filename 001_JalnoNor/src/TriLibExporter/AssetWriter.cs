@@ -276,7 +276,7 @@ namespace TriLibExporter
         /// <summary>
         /// The textures mapping.
         /// </summary>
-        public Dictionary<UnityEngine.Texture, Objects.Texture> TextureMapping;
+        public Dictionary<(UnityEngine.Texture, int), Objects.Texture> TextureMapping;
         /// <summary>
         /// The asset writer.
         /// </summary>
@@ -369,7 +369,7 @@ namespace TriLibExporter
             {
                 return;
             }
-            assetWriterContext.TextureMapping = new Dictionary<UnityEngine.Texture, Objects.Texture>();
+            assetWriterContext.TextureMapping = new Dictionary<(UnityEngine.Texture, int), Objects.Texture>();
             assetWriterContext.MaterialMapping = new Dictionary<UnityEngine.Material, Objects.Material>();
             assetWriterContext.LoadMaterial(assetWriterContext, assetWriterContext.RootModel);
         }

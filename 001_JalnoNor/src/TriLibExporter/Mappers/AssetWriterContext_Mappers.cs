@@ -85,9 +85,9 @@ namespace TriLibExporter.Mappers
             {
                 return null;
             }
-            // The cache is keyed by the source texture alone, so whichever of the normal or
-            // channel variants runs first is the one returned for that texture afterwards.
-            if (texture != null && assetWriterContext.TextureMapping.TryGetValue(texture, out var outputTexture))
+            // The normal and plain variants share the cache key (texture, -1), so whichever of them
+            // runs first is the one returned for that texture afterwards.
+            if (texture != null && assetWriterContext.TextureMapping.TryGetValue((texture, -1), out var outputTexture))
             {
                 return outputTexture;
             }
@@ -117,7 +117,7 @@ namespace TriLibExporter.Mappers
             }
             // Add throws if this texture is already mapped, so the cache check above must come
             // first.
-            assetWriterContext.TextureMapping.Add(texture, outputTexture);
+            assetWriterContext.TextureMapping.Add((texture, -1), outputTexture);
             return outputTexture;
         }
 
@@ -131,9 +131,7 @@ namespace TriLibExporter.Mappers
             {
                 return null;
             }
-            // The cache check ignores channelIndex, so when several calls on one source use
-            // different channels, every call after the first gets the first result.
-            if (texture != null && assetWriterContext.TextureMapping.TryGetValue(texture, out var outputTexture))
+            if (texture != null && assetWriterContext.TextureMapping.TryGetValue((texture, channelIndex), out var outputTexture))
             {
                 return outputTexture;
             }
@@ -166,7 +164,7 @@ namespace TriLibExporter.Mappers
             {
                 SaveTexture(assetWriterContext, outputTexture);
             }
-            assetWriterContext.TextureMapping.Add(texture, outputTexture);
+            assetWriterContext.TextureMapping.Add((texture, channelIndex), outputTexture);
             return outputTexture;
         }
 
@@ -176,7 +174,7 @@ namespace TriLibExporter.Mappers
             {
                 return null;
             }
-            if (texture != null && assetWriterContext.TextureMapping.TryGetValue(texture, out var outputTexture))
+            if (texture != null && assetWriterContext.TextureMapping.TryGetValue((texture, -1), out var outputTexture))
             {
                 return outputTexture;
             }
@@ -193,7 +191,7 @@ namespace TriLibExporter.Mappers
             {
                 SaveTexture(assetWriterContext, outputTexture);
             }
-            assetWriterContext.TextureMapping.Add(texture, outputTexture);
+            assetWriterContext.TextureMapping.Add((texture, -1), outputTexture);
             return outputTexture;
         }
 
@@ -245,8 +243,6 @@ namespace TriLibExporter.Mappers
             material.SetColor(GenericMaterialProperty.EmissionColor, unityMaterial.GetColorSafe("_EmissiveColor"));
             material.SetTexture(GenericMaterialProperty.DiffuseMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_BaseColorMap")));
             material.SetTexture(GenericMaterialProperty.NormalMap, GetNormalTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_NormalMap")));
-            // Each mask channel is requested separately, but because of the shared cache the
-            // occlusion and glossiness calls get the metallic result.
             material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MaskMap"), 0));
             material.SetTexture(GenericMaterialProperty.OcclusionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MaskMap"), 1));
             material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MaskMap"), 3));
@@ -273,10 +269,9 @@ namespace TriLibExporter.Mappers
             material.SetColor(GenericMaterialProperty.EmissionColor, unityMaterial.GetColorSafe("_EmissionColor"));
             material.SetTexture(GenericMaterialProperty.DiffuseMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MainTex")));
             material.SetTexture(GenericMaterialProperty.NormalMap, GetNormalTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_BumpMap")));
-            // Glossiness comes from the red channel and metallic from alpha of the same map, and
-            // only the first of these requests gets its own extract.
-            material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 0));
-            material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 3));
+            // Metallic comes from the red channel and glossiness from alpha of the same map.
+            material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 3));
+            material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 0));
             material.SetTexture(GenericMaterialProperty.OcclusionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_OcclusionMap")));
             material.SetTexture(GenericMaterialProperty.EmissionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_EmissionMap")));
             material.SetTexture(GenericMaterialProperty.DisplacementMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_ParallaxMap")));
@@ -303,8 +298,8 @@ namespace TriLibExporter.Mappers
             material.SetColor(GenericMaterialProperty.EmissionColor, unityMaterial.GetColorSafe("_EmissionColor"));
             material.SetTexture(GenericMaterialProperty.DiffuseMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_BaseMap")));
             material.SetTexture(GenericMaterialProperty.NormalMap, GetNormalTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_BumpMap")));
-            material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 0));
-            material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 3));
+            material.SetTexture(GenericMaterialProperty.GlossinessMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 3));
+            material.SetTexture(GenericMaterialProperty.MetallicMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_MetallicGlossMap"), 0));
             material.SetTexture(GenericMaterialProperty.OcclusionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_OcclusionMap")));
             material.SetTexture(GenericMaterialProperty.EmissionMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_EmissionMap")));
             material.SetTexture(GenericMaterialProperty.DisplacementMap, GetTextureData(materialMapperContext.AssetWriterContext, unityMaterial.GetTextureSafe("_ParallaxMap")));
