@@ -112,6 +112,23 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void InactiveModelWithInactiveObjectsLeftOutWritesAnEmptyFbx()
+        {
+            var root = new GameObject("Hidden");
+            root.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.up }, triangles = new[] { 0, 1, 2 } };
+            root.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            root.SetActive(false);
+            var options = ScriptableObject.CreateInstance<TriLibExporter.AssetWriterOptions>();
+            options.ExportInactiveGameObjects = false;
+            string path = Path.Combine(Path.GetTempPath(), "hidden-" + Guid.NewGuid().ToString("N") + ".fbx");
+            TriLibExporter.AssetWriterContext done = null;
+            TriLibExporter.AssetWriter.ExportToFile(root, path, options, c => done = c, e => throw e.GetInnerException(), false);
+            bool probed = FbxFileProbe.Probe(path, out _, out _, out _, out string detail);
+            File.Delete(path);
+            Assert.True(done != null && done.RootModel == null && probed, detail);
+        }
+
+        [Fact]
         public void ExportPlanIsRefusedWithoutAFormatAFolderOrAModel()
         {
             using var run = new ProgramRun();

@@ -310,6 +310,10 @@ namespace TriLibExporter
             // LoadAnimations reads for blend shapes.
             assetWriterContext.ObjectsByName = new Dictionary<string, ObjectBase>();
             LoadModels(assetWriterContext);
+            if (assetWriterContext.RootModel == null)
+            {
+                return;
+            }
             LoadGeometryGroups(assetWriterContext);
             LoadMaterials(assetWriterContext);
             LoadBones(assetWriterContext);
