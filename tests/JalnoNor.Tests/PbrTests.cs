@@ -200,5 +200,18 @@ namespace JalnoNor.Tests
 
             Assert.Equal(vertices, builder.PredictedVertexCount());
         }
+
+        [Fact]
+        public void RoughnessFromColourAsSmoothness_IsOneMinusTheRoughness()
+        {
+            var colour = new Texture2D(2, 1, TextureFormat.RGBA32, false);
+            colour.SetPixels32(new[] { new Color32(0, 0, 0, 255), new Color32(255, 255, 255, 255) });
+            colour.Apply();
+
+            Color32[] smooth = PBRMapGen.RoughnessFromAlbedo(colour, 0.5f, 0.4f, true).GetPixels32();
+
+            Assert.Equal(0.3f, smooth[0].r / 255f, 2);
+            Assert.Equal(0.7f, smooth[1].r / 255f, 2);
+        }
     }
 }

@@ -72,8 +72,8 @@ namespace JalnoNor.PBR
 
 		// --------------------------------------------------------- roughness
 		/// <summary>Roughness map: base roughness +/- luminance offset scaled by detail.
-		/// Dark pixels read rougher, bright pixels smoother. asSmoothness names the
-		/// texture as a smoothness map; on the quality path it also inverts the values.</summary>
+		/// Dark pixels read rougher, bright pixels smoother. asSmoothness gives a smoothness
+		/// map (1 - roughness) instead, with baseValue then taken as the base smoothness.</summary>
 		public static Texture2D RoughnessFromAlbedo(Texture2D src, float baseValue, float detail, bool asSmoothness)
 		{
 			if (src == null) return null;
@@ -86,10 +86,10 @@ namespace JalnoNor.PBR
 				float lum  = Luminance(pix[i]);
 				// Luminance 0.5 leaves the base unchanged; with base 0.5 and detail 0.4, black
 				// gives 0.7 and white gives 0.3.
-				float rough = baseValue + (0.5f - lum) * detail;
+				float rough = (asSmoothness ? 1f - baseValue : baseValue) + (0.5f - lum) * detail;
 				// Clamping before encoding keeps large detail values from wrapping past 0 or 255.
 				float v = Mathf.Clamp01(rough);
-				byte g = Enc01(v);
+				byte g = Enc01(asSmoothness ? 1f - v : v);
 				outp[i] = new Color32(g, g, g, 255);
 			}
 			Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false)
