@@ -1094,7 +1094,13 @@ public class LayersPanel : MonoBehaviour
                     // index. For example, with 4 layers, dragging layer 3 to below layer 1 gives
                     // slot 2, and 4-1-2 = layer 1.
                     int toLayerIndex = count - 1 - target;
-                    layerManager.MoveLayer(fromLayerIndex, toLayerIndex);
+                    int groupId = layerGroups != null ? layerGroups.GroupOfAlbedoIndex(fromLayerIndex) : -1;
+                    if (groupId >= 0)
+                    {
+                        for (int i = fromLayerIndex; i < toLayerIndex; i++) layerGroups.MoveGroupUp(groupId);
+                        for (int i = fromLayerIndex; i > toLayerIndex; i--) layerGroups.MoveGroupDown(groupId);
+                    }
+                    else layerManager.MoveLayer(fromLayerIndex, toLayerIndex);
                 }
             }
             else
