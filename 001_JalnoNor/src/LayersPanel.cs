@@ -102,7 +102,9 @@ public class LayersPanel : MonoBehaviour
             removeBtn.clicked += () =>
             {
                 int idx = layerManager.GetActiveLayerIndex();
-                layerManager.RemoveLayer(idx);
+                int groupId = layerGroups != null ? layerGroups.GroupOfAlbedoIndex(idx) : -1;
+                if (groupId < 0) layerManager.RemoveLayer(idx);
+                else if (!layerGroups.DeleteGroup(groupId)) SetStatus(layerGroups.GroupDeleteRefusal(groupId));
             };
         }
 

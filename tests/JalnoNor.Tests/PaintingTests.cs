@@ -96,6 +96,37 @@ namespace JalnoNor.Tests
             Assert.True(changes >= 4);
         }
 
+        /// <summary>Applies a material with colour and roughness maps onto a new layer: a material group.</summary>
+        static void ApplyMaterialGroup(LayerManager layers, string name)
+        {
+            layers.AddLayer();
+            var set = new OnlineMaterialSet { asset = new OnlineAsset { title = name } };
+            set.Add(JalnoNor.PBR.PaintChannel.Albedo, new Texture2D(4, 4));
+            set.Add(JalnoNor.PBR.PaintChannel.Rough, new Texture2D(4, 4));
+            Assert.True(ProgramRun.Find<OnlineMaterialApplier>().Apply(set));
+        }
+
+        static string[] RoughLayerNames()
+        {
+            ChannelLayerManager channels = ProgramRun.Find<ChannelLayerManager>();
+            var names = new string[channels.GetLayerCount(0, JalnoNor.PBR.PaintChannel.Rough)];
+            for (int i = 0; i < names.Length; i++) names[i] = channels.GetLayerName(0, JalnoNor.PBR.PaintChannel.Rough, i);
+            return names;
+        }
+
+        [Fact]
+        public void RemovingAMaterialGroupWithTheHeaderButton_TakesItsRoughnessLayerToo()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            LayerManager layers = ProgramRun.Find<LayerManager>();
+            ApplyMaterialGroup(layers, "MatA");
+            Assert.True(run.Do("click section-layers/Layers", "click layer-remove-btn"));
+
+            Assert.Equal(1, layers.GetLayerCount());
+            Assert.Equal(new[] { "Roughness" }, RoughLayerNames());
+        }
+
         [Fact]
         public void UndoOfAFill_BringsBackTheLayerAndRedoRepaintsIt()
         {
