@@ -128,6 +128,26 @@ namespace JalnoNor.Tests
         }
 
         [Fact]
+        public void DraggingAMaterialGroupRowToTheTop_TakesItsRoughnessLayerAlong()
+        {
+            using var run = new ProgramRun();
+            TestModel.Load(run);
+            LayerManager layers = ProgramRun.Find<LayerManager>();
+            ApplyMaterialGroup(layers, "MatA");
+            ApplyMaterialGroup(layers, "MatB");
+            layers.AddLayer();
+            Assert.True(run.Do("click section-layers/Layers"));
+
+            List<VisualElement> rows = HostSession.MainRoot().Q("layer-list").Query(null, "layer-row").ToList();
+            Rect name = rows.Find(r => r.Q<Label>(null, "layer-name").text == "MatA").Q<Label>(null, "layer-name").worldBound;
+            int x = Mathf.RoundToInt(name.center.x);
+            Assert.True(run.Do("drag " + x + " " + Mathf.RoundToInt(Screen.height - name.yMax + 1) + " " + x + " " + Mathf.RoundToInt(Screen.height - rows[0].worldBound.y - 2) + " 40"));
+
+            Assert.Equal("MatA", layers.GetLayerName(3));
+            Assert.Equal(new[] { "Roughness", "MatB", "MatA" }, RoughLayerNames());
+        }
+
+        [Fact]
         public void UndoOfAFill_BringsBackTheLayerAndRedoRepaintsIt()
         {
             using var run = new ProgramRun();

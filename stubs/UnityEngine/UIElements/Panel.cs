@@ -265,7 +265,8 @@ namespace UnityEngine.UIElements
         {
             if (!(handler is VisualElement e) || e.elementPanel == null || !HasPointerCapture(e, pointerId)) return;
             e.elementPanel.captures.Remove(pointerId);
-            using (var evt = PointerCaptureOutEvent.GetPooled(e, null, pointerId)) e.SendEvent(evt);
+            // As in the engine, the element hears it has lost the pointer after the event that released it.
+            Dispatcher.Later(() => { using (var evt = PointerCaptureOutEvent.GetPooled(e, null, pointerId)) e.SendEvent(evt); });
         }
 
         public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId)

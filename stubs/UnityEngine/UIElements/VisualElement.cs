@@ -428,7 +428,30 @@ namespace UnityEngine.UIElements
     /// <summary>Runs event dispatch: trickle-down from the root, the target, then bubble-up.</summary>
     internal static class Dispatcher
     {
+        static int depth;
+        static readonly List<Action> later = new List<Action>();
+
+        /// <summary>Runs the action once the event being dispatched has been handled (at once when none is).</summary>
+        internal static void Later(Action action)
+        {
+            if (depth == 0) action();
+            else later.Add(action);
+        }
+
         internal static void Dispatch(EventBase evt, VisualElement target)
+        {
+            depth++;
+            try { DispatchNow(evt, target); }
+            finally { depth--; }
+            while (depth == 0 && later.Count > 0)
+            {
+                Action action = later[0];
+                later.RemoveAt(0);
+                action();
+            }
+        }
+
+        static void DispatchNow(EventBase evt, VisualElement target)
         {
             if (target == null) return;
             evt.target ??= target;
